@@ -1,0 +1,10 @@
+namespace NorbeTo.ViewModels.Projects;
+
+/// <summary>
+/// Whether sharing a project is permitted.
+/// </summary>
+public enum ProjectSharedAccess
+{
+    Allowed,
+    Disallowed
+}

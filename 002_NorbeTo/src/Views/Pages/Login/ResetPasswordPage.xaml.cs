@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+using NorbeTo.ViewModels.Login;
+
+namespace NorbeTo.Views.Pages.Login;
+
+public partial class ResetPasswordPage : UserControl
+{
+    public ResetPasswordPage(ResetPasswordViewModel viewModel)
+    {
+        ViewModel = viewModel;
+        // DataContext is assigned ahead of InitializeComponent so the XAML bindings see the view
+        // model from the start.
+        DataContext = viewModel;
+        InitializeComponent();
+    }
+
+    public ResetPasswordViewModel ViewModel { get; }
+}

@@ -1,0 +1,7 @@
+namespace NorbeTo.Core.Models.ScreenRecorder;
+
+public enum ScreenCaptureMode
+{
+    EntireWindow,
+    SingleApp
+}

@@ -1,0 +1,8 @@
+namespace NorbeTo.Core.Models.ScreenRecorder;
+
+public enum ScreenRecordingMethod
+{
+    Auto,
+    DesktopDuplication,
+    GraphicsCapture
+}

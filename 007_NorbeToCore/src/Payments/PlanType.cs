@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace NorbeTo.Core.Payments;
+
+/// <summary>
+/// Descriptions hold display labels.
+/// </summary>
+public enum PlanType
+{
+    [Description("Pay as you go")]
+    PayAsYouGo,
+    [Description("Subscription")]
+    Subscription
+}

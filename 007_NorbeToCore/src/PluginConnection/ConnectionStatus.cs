@@ -1,0 +1,11 @@
+namespace NorbeTo.Core.PluginConnection;
+
+/// <summary>
+/// State of the plugin connection.
+/// </summary>
+public enum ConnectionStatus
+{
+    Idle,
+    Connecting,
+    Connected
+}

@@ -1,0 +1,12 @@
+namespace NorbeTo.Core.Realtime;
+
+/// <summary>
+/// State of the realtime connection.
+/// </summary>
+public enum RealtimeConnectionStatus
+{
+    Connecting,
+    Connected,
+    Disconnected,
+    Reconnecting
+}

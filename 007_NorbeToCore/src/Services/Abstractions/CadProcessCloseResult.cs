@@ -1,0 +1,10 @@
+namespace NorbeTo.Core.Services.Abstractions;
+
+/// <summary>
+/// Outcome of closing host app processes.
+/// </summary>
+public enum CadProcessCloseResult
+{
+    Closed,
+    Cancelled
+}
