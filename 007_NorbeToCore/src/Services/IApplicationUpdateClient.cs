@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using NuGet.Versioning;
 using Velopack;
 
 namespace NorbeTo.Core.Services;

@@ -11,8 +11,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using AutoGrid;
-using AutoGrid.API;
 using NorbeTo.Core;
 using NorbeTo.Core.ApiClients;
 using NorbeTo.Domain;
