@@ -1,0 +1,74 @@
+// Stand-in for WPF-UI 4.x (not served here): the application themes, the manager that swaps the
+// theme dictionary, and the accent colour manager.
+using System.Windows;
+using System.Windows.Media;
+using Wpf.Ui.Markup;
+
+namespace Wpf.Ui.Appearance;
+
+public enum ApplicationTheme
+{
+    Light,
+    Dark
+}
+
+internal static class ApplicationThemeManager
+{
+    /// <summary>The theme of the ThemesDictionary merged last into the application's resources (Light when none is).</summary>
+    public static ApplicationTheme GetAppTheme()
+        => FindThemesDictionary()?.Theme ?? ApplicationTheme.Light;
+
+    /// <summary>Switches the application's ThemesDictionary to the theme, adding one when there is none.</summary>
+    public static void Apply(ApplicationTheme theme)
+    {
+        var resources = Application.Current?.Resources
+            ?? throw new InvalidOperationException("There is no application to apply the theme to.");
+
+        if (FindThemesDictionary() is { } themes)
+        {
+            themes.Theme = theme;
+        }
+        else
+        {
+            resources.MergedDictionaries.Insert(0, new ThemesDictionary { Theme = theme });
+        }
+    }
+
+    private static ThemesDictionary? FindThemesDictionary()
+        => Application.Current?.Resources.MergedDictionaries.OfType<ThemesDictionary>().LastOrDefault();
+}
+
+public static class ApplicationAccentColorManager
+{
+    /// <summary>
+    /// Sets the accent colour resources of the application from one colour: the accent fill as
+    /// given, and an accent text colour darker on the light theme and lighter on the dark one.
+    /// With either system flag set, the Windows accent (glass) colour replaces the given one.
+    /// </summary>
+    public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light,
+        bool systemGlassColor = false, bool systemAccentColor = false)
+    {
+        var resources = Application.Current?.Resources
+            ?? throw new InvalidOperationException("There is no application to apply the accent to.");
+
+        var accent = systemGlassColor || systemAccentColor ? SystemParameters.WindowGlassColor : systemAccent;
+        var text = applicationTheme == ApplicationTheme.Dark ? Mix(accent, Colors.White, 0.4) : Mix(accent, Colors.Black, 0.4);
+
+        resources["SystemAccentColor"] = accent;
+        resources["AccentFillColorDefaultBrush"] = Frozen(accent);
+        resources["AccentTextFillColorPrimaryBrush"] = Frozen(text);
+    }
+
+    private static Color Mix(Color color, Color with, double amount)
+        => Color.FromArgb(color.A,
+            (byte)(color.R + (with.R - color.R) * amount),
+            (byte)(color.G + (with.G - color.G) * amount),
+            (byte)(color.B + (with.B - color.B) * amount));
+
+    private static SolidColorBrush Frozen(Color color)
+    {
+        var brush = new SolidColorBrush(color);
+        brush.Freeze();
+        return brush;
+    }
+}
