@@ -59,9 +59,9 @@ public class CardAction : System.Windows.Controls.Primitives.ButtonBase
 /// <summary>A text block that takes the theme's text colour.</summary>
 public class TextBlock : System.Windows.Controls.TextBlock
 {
-    public TextBlock()
+    static TextBlock()
     {
-        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(TextBlock), new FrameworkPropertyMetadata(typeof(TextBlock)));
     }
 }
 
