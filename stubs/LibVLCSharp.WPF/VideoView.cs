@@ -1,15 +1,18 @@
 // Stand-in for LibVLCSharp.WPF (not served here): VideoView, the control the player's XAML hosts.
-// It gives libvlc a native child window to draw into (MediaPlayer.Hwnd) and shows its Content
-// above that window. Written from VlcPlayerControl's use of it.
+// It gives libvlc a native child window to draw into (MediaPlayer.Hwnd) and shows its Content in a
+// borderless transparent window kept over it, since WPF cannot draw over a native window. Written
+// from VlcPlayerControl's use of it.
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using Brushes = System.Windows.Media.Brushes;
+using Visual = System.Windows.Media.Visual;
 using LibVLCSharp.Shared;
 
 namespace LibVLCSharp.WPF;
 
-public class VideoView : ContentControl, IDisposable
+public class VideoView : ContentControl
 {
     public static readonly DependencyProperty MediaPlayerProperty =
         DependencyProperty.Register(nameof(MediaPlayer), typeof(MediaPlayer), typeof(VideoView),
@@ -17,19 +20,22 @@ public class VideoView : ContentControl, IDisposable
 
     private readonly VideoSurface _surface = new();
     private readonly ContentPresenter _overlay = new();
-    private readonly Grid _root = new();
-    private bool _disposed;
+    private Window? _owner;
+    private Window? _foreground;
 
     public VideoView()
     {
-        _root.Children.Add(_surface);
-        _root.Children.Add(_overlay);
         _surface.HandleCreated += (_, _) => AttachPlayer(MediaPlayer);
 
-        // The view draws its own tree (the video surface with the Content over it) instead of a
-        // template.
+        // The view draws its own tree (the video surface) instead of a template; the Content goes
+        // to the foreground window.
         Template = new ControlTemplate(typeof(VideoView));
-        AddVisualChild(_root);
+        AddVisualChild(_surface);
+
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        IsVisibleChanged += (_, _) => UpdateForeground();
+        LayoutUpdated += (_, _) => UpdateForeground();
     }
 
     /// <summary>The player that draws into this view; null detaches it.</summary>
@@ -41,18 +47,18 @@ public class VideoView : ContentControl, IDisposable
 
     protected override int VisualChildrenCount => 1;
 
-    protected override System.Windows.Media.Visual GetVisualChild(int index)
-        => index == 0 ? _root : throw new ArgumentOutOfRangeException(nameof(index));
+    protected override Visual GetVisualChild(int index)
+        => index == 0 ? _surface : throw new ArgumentOutOfRangeException(nameof(index));
 
     protected override Size MeasureOverride(Size constraint)
     {
-        _root.Measure(constraint);
-        return _root.DesiredSize;
+        _surface.Measure(constraint);
+        return _surface.DesiredSize;
     }
 
     protected override Size ArrangeOverride(Size arrangeBounds)
     {
-        _root.Arrange(new Rect(arrangeBounds));
+        _surface.Arrange(new Rect(arrangeBounds));
         return arrangeBounds;
     }
 
@@ -79,16 +85,67 @@ public class VideoView : ContentControl, IDisposable
         }
     }
 
-    public void Dispose()
+    private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (_disposed)
+        _owner = Window.GetWindow(this);
+        if (_owner is null || _foreground is not null)
             return;
-        _disposed = true;
-        if (MediaPlayer is { } player)
+
+        _foreground = new Window
         {
-            player.Hwnd = IntPtr.Zero;
+            WindowStyle = WindowStyle.None,
+            AllowsTransparency = true,
+            Background = Brushes.Transparent,
+            ShowInTaskbar = false,
+            ShowActivated = false,
+            ResizeMode = ResizeMode.NoResize,
+            Owner = _owner,
+            Content = _overlay
+        };
+        _owner.LocationChanged += OnOwnerMoved;
+        UpdateForeground();
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (_owner is not null)
+        {
+            _owner.LocationChanged -= OnOwnerMoved;
         }
-        _surface.Dispose();
+        if (_foreground is not null)
+        {
+            _foreground.Content = null;
+            _foreground.Close();
+            _foreground = null;
+        }
+        _owner = null;
+    }
+
+    private void OnOwnerMoved(object? sender, EventArgs e) => UpdateForeground();
+
+    /// <summary>Keeps the foreground window over the view while the view is shown, and hides it otherwise.</summary>
+    private void UpdateForeground()
+    {
+        if (_foreground is null)
+            return;
+
+        if (!IsVisible || ActualWidth <= 0 || ActualHeight <= 0 || PresentationSource.FromVisual(this) is not { CompositionTarget: { } target })
+        {
+            _foreground.Hide();
+            return;
+        }
+
+        var fromDevice = target.TransformFromDevice;
+        var topLeft = fromDevice.Transform(PointToScreen(new Point(0, 0)));
+        var bottomRight = fromDevice.Transform(PointToScreen(new Point(ActualWidth, ActualHeight)));
+        _foreground.Left = topLeft.X;
+        _foreground.Top = topLeft.Y;
+        _foreground.Width = bottomRight.X - topLeft.X;
+        _foreground.Height = bottomRight.Y - topLeft.Y;
+        if (!_foreground.IsVisible)
+        {
+            _foreground.Show();
+        }
     }
 
     /// <summary>A plain native child window that libvlc renders the video into.</summary>
