@@ -25,7 +25,7 @@ public abstract class Behavior : Animatable
     /// <summary>The element this behaviour is attached to, or null while detached.</summary>
     protected DependencyObject? AssociatedObjectCore { get; private set; }
 
-    public void Attach(DependencyObject dependencyObject)
+    internal void Attach(DependencyObject dependencyObject)
     {
         if (ReferenceEquals(dependencyObject, AssociatedObjectCore))
             return;
@@ -40,7 +40,7 @@ public abstract class Behavior : Animatable
         OnAttached();
     }
 
-    public void Detach()
+    internal void Detach()
     {
         if (AssociatedObjectCore is null)
             return;

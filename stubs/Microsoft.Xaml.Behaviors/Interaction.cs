@@ -37,7 +37,7 @@ public sealed class BehaviorCollection : FreezableCollection<Behavior>
         ((INotifyCollectionChanged)this).CollectionChanged += OnCollectionChanged;
     }
 
-    public DependencyObject? AssociatedObject { get; private set; }
+    private DependencyObject? AssociatedObject { get; set; }
 
     internal void Attach(DependencyObject associatedObject)
     {

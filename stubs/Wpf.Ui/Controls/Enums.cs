@@ -38,8 +38,7 @@ public enum ContentDialogResult
 public enum MessageBoxResult
 {
     None,
-    Primary,
-    Secondary
+    Primary
 }
 
 public delegate void TypedEventHandler<in TSender, in TArgs>(TSender sender, TArgs args);

@@ -20,17 +20,5 @@ public class SymbolIconExtension : MarkupExtension
     [ConstructorArgument("symbol")]
     public SymbolRegular Symbol { get; set; }
 
-    public bool Filled { get; set; }
-
-    public double FontSize { get; set; }
-
-    public override object ProvideValue(IServiceProvider serviceProvider)
-    {
-        var icon = new SymbolIcon(Symbol, filled: Filled);
-        if (FontSize > 0)
-        {
-            icon.FontSize = FontSize;
-        }
-        return icon;
-    }
+    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(Symbol);
 }
