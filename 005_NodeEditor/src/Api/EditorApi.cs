@@ -334,7 +334,6 @@ public sealed class EditorApi
             ports: ports,
             mediaKind: mediaKind,
             borderEffect: NodeBorderEffect.None,
-            isProcessing: false,
             payload: payload,
             topIcon: topIcon,
             centerIcon: centerIcon,
@@ -405,7 +404,7 @@ public sealed class EditorApi
             height: height,
             bitmap: bitmap,
             ports: ports,
-            centerIcon: centerIcon, isProcessing: false, payload: payload,
+            centerIcon: centerIcon, payload: payload,
             canResize: canResize,
             minWidth: minWidth,
             minHeight: minHeight,
@@ -476,7 +475,6 @@ public sealed class EditorApi
             color: new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorHex)),
             ports: ports,
             borderEffect: NodeBorderEffect.None,
-            isProcessing: false,
             payload: payload, topIcon: topIcon, centerIcon: centerIcon);
 
         await _nodePositionService.ApplyInitialPositionAsync(node, nodePosition, Nodes, nearNodeId);
@@ -507,7 +505,6 @@ public sealed class EditorApi
             width: width,
             height: height,
             color: new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorHex)),
-            isProcessing: false,
             canResize: canResize,
             minWidth: minWidth,
             minHeight: minHeight,

@@ -38,8 +38,8 @@ namespace NodeEditor.Converters
         }
 
         /// <summary>
-        /// A NodeIcon value not listed here throws, so each new icon needs both a case and a
-        /// matching resource key.
+        /// Any other NodeIcon reads the resource named "Icon" + its name; a missing resource gives
+        /// an empty string.
         /// </summary>
         private static string GetResourceKey(NodeIcon icon) => icon switch
         {
@@ -60,7 +60,7 @@ namespace NodeEditor.Converters
             NodeIcon.Warning => "IconWarning",
             NodeIcon.Brush => "IconBrush",
             NodeIcon.Converting => "IconConverting",
-            _ => throw new ArgumentOutOfRangeException(nameof(icon), icon, null)
+            _ => "Icon" + icon
         };
     }
 }

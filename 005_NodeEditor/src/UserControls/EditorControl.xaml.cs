@@ -60,11 +60,63 @@ namespace NodeEditor.UserControls
         private PortViewModel? _pressedSuggestedEndPort;
         private readonly FpsCounterViewModel _fpsCounterViewModel = new();
 
+        static EditorControl()
+        {
+            // Node hosts are made by the node DataTemplates; each one is joined to the editor
+            // that holds it once it is loaded.
+            EventManager.RegisterClassHandler(typeof(NodeControlHostBase), LoadedEvent, new RoutedEventHandler(NodeHost_Loaded));
+        }
+
+        private static void NodeHost_Loaded(object sender, RoutedEventArgs e)
+        {
+            var host = (NodeControlHostBase)sender;
+            DependencyObject? current = host;
+            while (current != null && current is not EditorControl)
+            {
+                current = VisualTreeHelper.GetParent(current);
+            }
+
+            (current as EditorControl)?.AttachNodeHost(host);
+        }
+
+        /// <summary>
+        /// Removing before adding keeps a host that is loaded again from raising each event twice.
+        /// </summary>
+        private void AttachNodeHost(NodeControlHostBase host)
+        {
+            host.NodeLeftButtonDown -= Node_MouseLeftButtonDown;
+            host.NodeLeftButtonDown += Node_MouseLeftButtonDown;
+            host.NodeLeftButtonUp -= Node_MouseLeftButtonUp;
+            host.NodeLeftButtonUp += Node_MouseLeftButtonUp;
+            host.NodeRightButtonDown -= Node_MouseRightButtonDown;
+            host.NodeRightButtonDown += Node_MouseRightButtonDown;
+            host.NodeMouseMove -= Node_MouseMove;
+            host.NodeMouseMove += Node_MouseMove;
+            host.PortLeftButtonDown -= Ellipse_MouseLeftButtonDown;
+            host.PortLeftButtonDown += Ellipse_MouseLeftButtonDown;
+            host.PortLeftButtonUp -= Ellipse_MouseLeftButtonUp;
+            host.PortLeftButtonUp += Ellipse_MouseLeftButtonUp;
+            host.PortMouseEnter -= Ellipse_MouseEnter;
+            host.PortMouseEnter += Ellipse_MouseEnter;
+            host.PortMouseLeave -= Ellipse_MouseLeave;
+            host.PortMouseLeave += Ellipse_MouseLeave;
+            host.PortMouseMove -= Ellipse_MouseMove;
+            host.PortMouseMove += Ellipse_MouseMove;
+            host.NodeResizeCompleted -= Node_ResizeCompleted;
+            host.NodeResizeCompleted += Node_ResizeCompleted;
+        }
+
         public EditorControl()
         {
             InitializeComponent();
+            FpsCounter.DataContext = _fpsCounterViewModel;
             _editorViewModel = EditorViewModel.Instance;
             DataContext = _editorViewModel;
+            // Arrow keys jump between nodes unless the host binds other commands.
+            SetBinding(LeftKeyCommandProperty, nameof(EditorViewModel.NavigateLeftCommand));
+            SetBinding(RightKeyCommandProperty, nameof(EditorViewModel.NavigateRightCommand));
+            SetBinding(UpKeyCommandProperty, nameof(EditorViewModel.NavigateUpSameSourceCommand));
+            SetBinding(DownKeyCommandProperty, nameof(EditorViewModel.NavigateDownSameSourceCommand));
             NodeGeometryService.SetNodeBoundsResolver(GetNodeInnerBorderRect);
 
             _editorViewModel.Nodes.CollectionChanged += Nodes_CollectionChanged;
@@ -379,7 +431,8 @@ namespace NodeEditor.UserControls
                     foreach (var node in _editorViewModel.Nodes) node.IsSelected = false;
                     foreach (var connection in _editorViewModel.Connections) connection.IsSelected = false;
                     nodeVm.IsSelected = true;
-                    if (_editorViewModel.NodeLeftClickCommand?.CanExecute(nodeVm) == true)
+                    // The click command takes media nodes only; other nodes are just selected.
+                    if (nodeVm is MediaNodeViewModel && _editorViewModel.NodeLeftClickCommand?.CanExecute(nodeVm) == true)
                     {
                         _editorViewModel.NodeLeftClickCommand.Execute(nodeVm);
                     }

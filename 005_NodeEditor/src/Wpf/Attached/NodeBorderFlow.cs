@@ -21,9 +21,9 @@ namespace NodeEditor.Wpf.Attached
 
         public static readonly DependencyProperty EffectProperty =
             DependencyProperty.RegisterAttached(
-                "Effect", typeof(Enums.NodeBorderEffect),
+                "Effect", typeof(NodeEditor.Enums.NodeBorderEffect),
                 typeof(NodeBorderFlow),
-                new PropertyMetadata(Enums.NodeBorderEffect.None, OnRebuild));
+                new PropertyMetadata(NodeEditor.Enums.NodeBorderEffect.None, OnRebuild));
 
         public static readonly DependencyProperty PeriodSecondsProperty =
             DependencyProperty.RegisterAttached(
@@ -205,8 +205,8 @@ namespace NodeEditor.Wpf.Attached
         public static void SetIsEnabled(DependencyObject d, bool v) => d.SetValue(IsEnabledProperty, v);
         public static bool GetIsEnabled(DependencyObject d) => (bool)d.GetValue(IsEnabledProperty);
 
-        public static void SetEffect(DependencyObject d, Enums.NodeBorderEffect v) => d.SetValue(EffectProperty, v);
-        public static Enums.NodeBorderEffect GetEffect(DependencyObject d) => (Enums.NodeBorderEffect)d.GetValue(EffectProperty);
+        public static void SetEffect(DependencyObject d, NodeEditor.Enums.NodeBorderEffect v) => d.SetValue(EffectProperty, v);
+        public static NodeEditor.Enums.NodeBorderEffect GetEffect(DependencyObject d) => (NodeEditor.Enums.NodeBorderEffect)d.GetValue(EffectProperty);
 
         public static void SetPeriodSeconds(DependencyObject d, double v) => d.SetValue(PeriodSecondsProperty, v);
         public static double GetPeriodSeconds(DependencyObject d) => (double)d.GetValue(PeriodSecondsProperty);
@@ -377,17 +377,17 @@ namespace NodeEditor.Wpf.Attached
 
             switch (GetEffect(s))
             {
-                case Enums.NodeBorderEffect.Flow:
+                case NodeEditor.Enums.NodeBorderEffect.Flow:
                     StopPulseAnimation(s);
                     ConfigureFlowAnimation(s);
                     break;
 
-                case Enums.NodeBorderEffect.Pulse:
+                case NodeEditor.Enums.NodeBorderEffect.Pulse:
                     StopFlowAnimation(s);
                     ConfigurePulseAnimation(s);
                     break;
 
-                case Enums.NodeBorderEffect.None:
+                case NodeEditor.Enums.NodeBorderEffect.None:
                 default:
                     StopFlowAnimation(s);
                     StopPulseAnimation(s);

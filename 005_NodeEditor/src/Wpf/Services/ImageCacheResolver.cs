@@ -66,9 +66,8 @@ public static class ImageCacheResolver
         if (File.Exists(destinationPath))
             return;
 
-        // With throwOnCancel false a cancelled wait continues into the body, and the copy or
-        // download then observes the token.
-        using (await FileLocks.LockAsync(destinationPath, ct, throwOnCancel: false).ConfigureAwait(false))
+        // A cancelled wait throws OperationCanceledException, as the copy or download would.
+        using (await FileLocks.LockAsync(destinationPath, ct).ConfigureAwait(false))
         {
             // Double check: another holder may have finished the file while this call waited for
             // the lock.

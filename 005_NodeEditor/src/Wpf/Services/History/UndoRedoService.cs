@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NodeEditor.Models;
 using NodeEditor.ViewModels;
+using NodeEditor.Wpf.Enums;
 using System.Collections.ObjectModel;
 using System.Windows;
 

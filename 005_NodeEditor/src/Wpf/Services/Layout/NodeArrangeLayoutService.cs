@@ -1,5 +1,4 @@
 using NodeEditor.Models;
-using NodeEditor.Services;
 using NodeEditor.ViewModels;
 using NodeEditor.Wpf.Enums;
 

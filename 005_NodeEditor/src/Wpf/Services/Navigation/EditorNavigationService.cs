@@ -1,4 +1,3 @@
-using NodeEditor.Core.Contracts;
 using NodeEditor.ViewModels;
 
 namespace NodeEditor.Wpf.Services.Navigation;
@@ -76,7 +75,7 @@ public sealed class EditorNavigationService : IEditorNavigationService
 
     public NodeViewModel? FindTargetSharingSameSource(
         IReadOnlyCollection<NodeViewModel> nodes,
-        IReadOnlyCollection<Models.Connection> connections,
+        IReadOnlyCollection<NodeEditor.Models.Connection> connections,
         int direction)
     {
         if (nodes.Count == 0)

@@ -1,0 +1,14 @@
+namespace NodeEditor.Wpf.Enums
+{
+    /// <summary>
+    /// The role a port plays on its node.
+    /// </summary>
+    public enum PortDescription
+    {
+        Undefined,
+        Input,
+        Source,
+        Stream,
+        Additional
+    }
+}
