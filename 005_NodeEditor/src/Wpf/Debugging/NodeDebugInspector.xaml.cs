@@ -9,7 +9,7 @@ namespace NodeEditor.Wpf.Debugging;
 public partial class NodeDebugInspector : UserControl
 {
     /// <summary>
-    /// The editors are declared in XAML; no field values are loaded into them here.
+    /// The editors are bound in XAML to the window's NodeDebugViewModel.
     /// </summary>
     public NodeDebugInspector()
     {
