@@ -511,9 +511,9 @@ public partial class RendererMainViewModel : ViewModelBase
         {
             EditorApi.Instance.ZoomToNode(
                 wasPreviewSelected.Id, 
-                zoom: 0.8,
-                panelClearance: 20,
-                duration: 400);
+                targetScale: 0.8,
+                padding: 20,
+                durationMs: 400);
         }, System.Windows.Threading.DispatcherPriority.Background);
     }
 

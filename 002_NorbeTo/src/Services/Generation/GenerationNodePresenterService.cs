@@ -71,11 +71,11 @@ public sealed class GenerationNodePresenterService : IGenerationNodePresenterSer
             {
                 EditorApi.Instance.UpdateCustomNode(
                     nodeId: dummyNodeId,
-                    backgroundUrl: imageDetails.BlurredThumbnailLocalPath,
+                    imageUrl: imageDetails.BlurredThumbnailLocalPath,
                     centerIcon: centerIcon, 
-                    expandPorts: true,
                     payload: workflowItem,
-                    borderEffect: NodeBorderEffect.Pending);
+                    borderEffect: NodeBorderEffect.Pending,
+                    updatePayload: true);
 
                 // The placeholder is deselected and unused ports are removed before its incoming
                 // connections switch to the pending style.
@@ -360,7 +360,7 @@ public sealed class GenerationNodePresenterService : IGenerationNodePresenterSer
         if (targetNode == null)
             return null;
 
-        EditorApi.Instance.DeleteDummyMediaNodes();
+        EditorApi.Instance.DeleteDummyMediaNodes(isProcessing: false);
         targetNode.IsProcessing = false;
         targetNode.BorderEffect = NodeBorderEffect.None;
 

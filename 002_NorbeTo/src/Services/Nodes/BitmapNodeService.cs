@@ -94,25 +94,25 @@ public class BitmapNodeService : ViewModelBase
         // The drawing key goes into the description, and the lookups by drawing key later find
         // this node through it.
         node = await editorApi.CreateBitmapNodeAsync(
-            title: "Preview",
+            innerText: "Preview",
             width: width,
             height: height,
             bitmap: _previewViewModel.DrawingPreviewBitmap,
-            filePath: null,
-            description: payload.DrawingKey.ToString(),
-            prompt: null,
-            mediaKind: MediaKind.Image.ToString(),
-            position: NodePosition.Top,
+            inPortCustomId: null,
+            outPortCustomId: payload.DrawingKey.ToString(),
+            inPortCategory: null,
+            outPortCategory: MediaKind.Image.ToString(),
+            nodePosition: NodePosition.Top,
             centerIcon: NodeIcon.Media,
-            innerIcon: NodeIcon.None,
-            headerIcon: NodeIcon.Featured,
+            inPortIcon: NodeIcon.None,
+            outPortIcon: NodeIcon.Featured,
             dummyNode.Id,
-            isProcessing: false,
-            relativeMinX: 20,
-            relativeMinY: 20,
-            relativeMaxX: 600,
-            relativeMaxY: 600,
-            tag: payload);
+            canResize: false,
+            minWidth: 20,
+            minHeight: 20,
+            maxWidth: 600,
+            maxHeight: 600,
+            payload: payload);
 
         await editorApi.AddNodeAsync(node);
         
@@ -316,7 +316,7 @@ public class BitmapNodeService : ViewModelBase
             AdditionalImagesMaxFiles = _enginesViewModel.AdditionalImagesMaxFiles,
             AdditionalMediaKind = _enginesViewModel.AdditionalMediaKind,
             RenderOptionsInfo =
-                _enginesViewModel.OptionsViewModel?.BuildInfoString(maxFieldsPerColumn: 10) ?? string.Empty,
+                _enginesViewModel.OptionsViewModel?.BuildInfoString(maxItems: 10) ?? string.Empty,
             OutputMediaKind = _enginesViewModel.SelectedEngine?.OutputMediaKind ?? MediaKind.Image,
             
             InputMediaKind = _enginesViewModel.SelectedEngine?.InputMediaKind ?? MediaKind.None

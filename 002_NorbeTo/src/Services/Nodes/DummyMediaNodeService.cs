@@ -304,19 +304,19 @@ namespace NorbeTo.Services.Nodes
                 null,
                 width: 280,
                 height: 300,
-                leftPortId: null,
-                rightPortId: null,
-                leftPortCategory: null,
-                rightPortCategory: null,
-                description: null,
-                position: NodePosition.Center,
+                inPortCustomId: null,
+                outPortCustomId: null,
+                inPortCategory: null,
+                outPortCategory: null,
+                imageUrl: null,
+                nodePosition: NodePosition.Center,
                 topIcon: _userPreferencesService.PrivateMode ? NodeIcon.GhostSmiley : NodeIcon.FubuccioSmiley,
-                leftIcon: NodeIcon.FubuccioSmiley,
-                rightIcon: NodeIcon.FubuccioSmiley,
+                inPortIcon: NodeIcon.FubuccioSmiley,
+                outPortIcon: NodeIcon.FubuccioSmiley,
                 centerIcon: NodeIcon.FubuccioSmiley,
-                parentId: null,
-                color: "#252525",
-                seed: null
+                nearNodeId: null,
+                colorHex: "#252525",
+                payload: null
             );
 
             await EditorApi.Instance.AddNodeAsync(node, false);
@@ -395,19 +395,19 @@ namespace NorbeTo.Services.Nodes
                 null,
                 width: (int)startNode.Width,
                 height: (int)startNode.Height,
-                leftPortId: null,
-                rightPortId: outPort.CustomId,
-                leftPortCategory: null,
-                rightPortCategory: outPort.Category,
-                description: null,
-                position: NodePosition.Explicit,
+                inPortCustomId: null,
+                outPortCustomId: outPort.CustomId,
+                inPortCategory: null,
+                outPortCategory: outPort.Category,
+                imageUrl: null,
+                nodePosition: NodePosition.Explicit,
                 topIcon: NodeIcon.FubuccioSmiley,
-                leftIcon: NodeIcon.FubuccioSmiley,
-                rightIcon: dummyNodeInputIcon,
+                inPortIcon: NodeIcon.FubuccioSmiley,
+                outPortIcon: dummyNodeInputIcon,
                 centerIcon: dummyNodeOutputIcon,
-                parentId: startNode.Id,
-                color: "#252525",
-                seed: null
+                nearNodeId: startNode.Id,
+                colorHex: "#252525",
+                payload: null
             );
 
             await EditorApi.Instance.AddNodeAsync(node, false);

@@ -41,10 +41,10 @@ public partial class GroupNodeService : ViewModelBase
 
         var groupNode = await editor.CreateGroupNodeAsync(
             name: "Group", 
-            description: "You can edit this text", 
-            resultValue: string.Empty,
-            x: 1000,
-            y: 1000
+            info: "You can edit this text", 
+            subname: string.Empty,
+            width: 1000,
+            height: 1000
         );
 
         await editor.AddNodeAsync(groupNode);

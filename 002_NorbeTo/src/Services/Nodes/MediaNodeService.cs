@@ -575,7 +575,7 @@ namespace NorbeTo.Services.Nodes
                 if (rearrangeNodes)
                 {
                     EditorApi.Instance.AutoConnectByPortName(false);
-                    EditorApi.Instance.ArrangeFlatSlotsFrom(startNodeId: null, slotWidth: 100, slotHeight: 100, minSpacingX: 120, minSpacingY: 120, sugiyamaIterations: 120, lengthScale: null);
+                    EditorApi.Instance.ArrangeFlatSlotsFrom(rootNodeId: null, startX: 100, startY: 100, horizontalGap: 120, verticalGap: 120, groupGap: 120, reserved: null);
                 }
 
                 // Zooms to the first node whose input or output matches the clicked media, after

@@ -776,7 +776,7 @@ public sealed class PresentationModeService : IPresentationModeService
             });
         }
 
-        await EditorApi.Instance.AddNodeAsync(dummyNode, save: false);
+        await EditorApi.Instance.AddNodeAsync(dummyNode, fullRefresh: false);
         _dummyNodeIdsByTargetNodeId[targetNode.Id] = dummyNode.Id;
         return dummyNode;
     }

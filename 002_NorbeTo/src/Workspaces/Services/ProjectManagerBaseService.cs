@@ -356,7 +356,7 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
             var focus = added.GetSelectedOrLatestNode() ?? added.FirstOrDefault();
             if (focus is not null)
             {
-                editor.ZoomToNode(focus.Id, visibilityRatio: 0.8, minimumNodesToDisplay: 20, animationMilliseconds: 400);
+                editor.ZoomToNode(focus.Id, targetScale: 0.8, padding: 20, durationMs: 400);
             }
 
             // A merge adds content into the current project, so its identity and origin are kept

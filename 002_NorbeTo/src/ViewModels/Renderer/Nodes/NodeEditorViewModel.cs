@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Hosting;
 using NodeEditor.Api;
-using NodeEditor.Services;
 using NodeEditor.ViewModels;
 using NodeEditor.Wpf;
 using NodeEditor.Wpf.Debugging;
@@ -303,7 +302,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
                 .Distinct()
                 .ToList();
 
-            return editor.ZoomToNodesAsync(nodeIds, zoomMargin: 20, durationMs: durationMs);
+            return editor.ZoomToNodesAsync(nodeIds, padding: 20, durationMs: durationMs);
         }
 
         public bool DeleteNodeByPayload<TPayload>(Guid? payloadKey)
@@ -420,7 +419,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
 
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                EditorApi.Instance.ZoomToNode(target.Id, zoom: 2);
+                EditorApi.Instance.ZoomToNode(target.Id, targetScale: 2);
             }, DispatcherPriority.ContextIdle);
         }
 
@@ -462,7 +461,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             if (_previewViewModel.SelectedImageSourceTab != ImageSourceTab.Compare)
                 _previewViewModel.SelectedImageSourceTabIndex = 0;
 
-            await EditorApi.Instance.ZoomToNodeAsync(node.Id, zoom: 0.8, animate: false, durationMs: 400);
+            await EditorApi.Instance.ZoomToNodeAsync(node.Id, targetScale: 0.8, durationMs: 0);
 
             // Toggle behavior
             if (SelectedNode?.Id == node.Id)
@@ -553,7 +552,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
                     _projectManager.MarkUnsaved();
 
                     // refresh the visual connections
-                    editor.RefreshConnectionsVisuals(syncFromViewModels: true);
+                    editor.RefreshConnectionsVisuals(fullRefresh: true);
                 };
 
                 var window = new DebugNodeWindow(vm)
@@ -596,7 +595,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
 
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                EditorApi.Instance.ZoomToNode(nodeId, zoom: 2);
+                EditorApi.Instance.ZoomToNode(nodeId, targetScale: 2);
             }, DispatcherPriority.ContextIdle);
             _unwatchedService.RemoveUnwatched(node.Id);
         }
@@ -721,11 +720,11 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             // rootNodeId null lays out from no specific root.
             EditorApi.Instance.ArrangeFlatSlotsFrom(
                 rootNodeId: null,
-                marginX: 100,
-                marginY: 100,
-                spacingX: 120,
-                spacingY: 120,
-                slotSize: 120);
+                startX: 100,
+                startY: 100,
+                horizontalGap: 120,
+                verticalGap: 120,
+                groupGap: 120);
 
             _projectManager.MarkUnsaved();
         }
@@ -735,10 +734,10 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             StopPresentationModeForUserAction();
             EditorApi.Instance.ArrangeConnectedGridFrom(
                 rootNodeId: null,
-                marginX: 100,
-                marginY: 100,
-                spacingX: 120,
-                spacingY: 120);
+                startX: 100,
+                startY: 100,
+                horizontalGap: 120,
+                verticalGap: 120);
 
             _projectManager.MarkUnsaved();
         }
