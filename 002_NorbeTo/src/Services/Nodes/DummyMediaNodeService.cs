@@ -192,7 +192,7 @@ namespace NorbeTo.Services.Nodes
                     continue;
 
                 var inputPorts = dummyNode.Ports
-                    .Where(p => p.Type == PortType.Input && p.Description == PortDescription.Input)
+                    .Where(p => p.Type == PortType.Input && p.Description == PortDescription.Additional)
                     .ToList();
 
                 // Only input ports with a CustomId count as filled additional slots. Their ids
@@ -200,7 +200,7 @@ namespace NorbeTo.Services.Nodes
                 var additionalPortIds = dummyNode.Ports
                     .Where(p =>
                         p.Type == PortType.Input &&
-                        p.Description == PortDescription.Input &&
+                        p.Description == PortDescription.Additional &&
                         !string.IsNullOrWhiteSpace(p.CustomId))
                     .Select(p => p.CustomId)
                     .ToList();
@@ -216,9 +216,9 @@ namespace NorbeTo.Services.Nodes
                 {
                     foreach (var port in dummyNode.Ports)
                     {
-                        // The Input description marks an additional-media port. Any other port
+                        // The Additional description marks an additional-media port. Any other port
                         // takes the main input kind and icon.
-                        var isAdditionalPort = port.Description == PortDescription.Input;
+                        var isAdditionalPort = port.Description == PortDescription.Additional;
 
                         port.Category = (isAdditionalPort
                             ? state.AdditionalMediaKind
@@ -249,7 +249,7 @@ namespace NorbeTo.Services.Nodes
                         Type = PortType.Input,
                         Category = state.AdditionalMediaKind.ToString(),
                         CustomId = null,
-                        Description = PortDescription.Input,
+                        Description = PortDescription.Additional,
                         Icon = additionalIcon,
                         AllowDisconnection = true
                     };

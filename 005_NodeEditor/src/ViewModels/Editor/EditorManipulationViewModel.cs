@@ -67,6 +67,7 @@ namespace NodeEditor.ViewModels.Editor
 
         public void HandleZoom(MouseWheelEventArgs e)
         {
+            StopZoomAnimation();
             double oldZoom = _zoomTransform.ScaleX;
 
             bool scrollUp = e.Delta > 0;
@@ -145,6 +146,7 @@ namespace NodeEditor.ViewModels.Editor
                 // The start point is moved to the current position after each step, so each move
                 // applies only the increment since the previous event.
                 Vector delta = currentPos - _panStartPoint;
+                StopZoomAnimation();
 
                 _panTransform.X += delta.X;
                 _panTransform.Y += delta.Y;
@@ -158,6 +160,7 @@ namespace NodeEditor.ViewModels.Editor
         /// </summary>
         public void MoveViewport(double horizontalOffset, double verticalOffset)
         {
+            StopZoomAnimation();
             _panTransform.X -= horizontalOffset;
             _panTransform.Y -= verticalOffset;
         }
@@ -167,6 +170,7 @@ namespace NodeEditor.ViewModels.Editor
         /// </summary>
         public void ZoomViewportAtCenter(double logarithmicDelta)
         {
+            StopZoomAnimation();
             double oldZoom = _zoomTransform.ScaleX;
             // The delta is logarithmic, so equal positive and negative deltas cancel: exp(0.1) *
             // exp(-0.1) = 1.
@@ -254,9 +258,7 @@ namespace NodeEditor.ViewModels.Editor
 
                 foreach (var node in _editor.Nodes)
                 {
-                    // Hit testing uses a fixed width of 155 rather than node.Width, so selection
-                    // assumes that node width.
-                    Rect nodeRect = new Rect(node.X, node.Y, 155, node.Height);
+                    Rect nodeRect = new Rect(node.X, node.Y, node.Width, node.Height);
                     if (selectionRect.IntersectsWith(nodeRect))
                     {
                         node.IsSelected = true;
@@ -351,6 +353,36 @@ namespace NodeEditor.ViewModels.Editor
             return ZoomToBoundsAsync(minX, minY, maxX, maxY, null, padding, duration, easing, false);
         }
 
+        /// <summary>
+        /// Stops a running zoom animation where it stands: the values on screen become the base
+        /// values and its awaiter is released, so its Completed handler no longer writes its older
+        /// target over a newer pan or zoom.
+        /// </summary>
+        private void StopZoomAnimation()
+        {
+            if (_zoomCompletionSource == null)
+                return;
+
+            double scaleX = _zoomTransform.ScaleX;
+            double scaleY = _zoomTransform.ScaleY;
+            double panX = _panTransform.X;
+            double panY = _panTransform.Y;
+
+            _zoomTransform.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+            _zoomTransform.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+            _panTransform.BeginAnimation(TranslateTransform.XProperty, null);
+            _panTransform.BeginAnimation(TranslateTransform.YProperty, null);
+
+            _zoomTransform.ScaleX = scaleX;
+            _zoomTransform.ScaleY = scaleY;
+            _panTransform.X = panX;
+            _panTransform.Y = panY;
+            _currentZoom = scaleX;
+
+            _zoomCompletionSource.TrySetResult();
+            _zoomCompletionSource = null;
+        }
+
         private Task ZoomToBoundsAsync(
             double minX,
             double minY,
@@ -404,6 +436,7 @@ namespace NodeEditor.ViewModels.Editor
             // synchronously.
             if (duration == null || duration.Value <= TimeSpan.Zero)
             {
+                StopZoomAnimation();
                 _zoomTransform.ScaleX = newScale;
                 _zoomTransform.ScaleY = newScale;
                 _panTransform.X = targetPanX;

@@ -6,7 +6,6 @@ namespace NodeEditor.Wpf.Enums
     public enum PortDescription
     {
         Undefined,
-        Input,
         Source,
         Stream,
         Additional
