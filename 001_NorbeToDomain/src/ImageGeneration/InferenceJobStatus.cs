@@ -1,7 +1,7 @@
 namespace NorbeTo.Domain.ImageGeneration;
 
 /// <summary>
-/// Created is 0, the default. The last four members are end states.
+/// Created is 0, the default. The last five members are end states.
 /// </summary>
 public enum InferenceJobStatus
 {
@@ -10,5 +10,6 @@ public enum InferenceJobStatus
     Succeeded,
     Failed,
     Expired,
-    Cancelled
+    Cancelled,
+    ReviewRejected
 }

@@ -21,9 +21,9 @@ public class SubscriptionStatusToAppearanceConverter : IValueConverter
             // Transparent, which is the same look as expired or canceled.
             return status switch
             {
-                SubscriptionStatus.ACTIVE => ControlAppearance.Success,
-                SubscriptionStatus.EXPIRED or SubscriptionStatus.CANCELED => ControlAppearance.Transparent,
-                SubscriptionStatus.INCOMPLETE or SubscriptionStatus.INCOMPLETE_EXPIRED or SubscriptionStatus.UNPAID or SubscriptionStatus.PAUSED => ControlAppearance.Caution,
+                SubscriptionStatus.Active => ControlAppearance.Success,
+                SubscriptionStatus.Inactive or SubscriptionStatus.Cancelled => ControlAppearance.Transparent,
+                SubscriptionStatus.PastDue or SubscriptionStatus.Unpaid => ControlAppearance.Caution,
                 _ => Default
             };
         }

@@ -519,7 +519,7 @@ namespace NorbeTo.UserControls
                         Model3dExportFormat format = extension switch
                         {
                             ".glb" => Model3dExportFormat.Glb,
-                            ".zip" => Model3dExportFormat.Obj,
+                            ".zip" => Model3dExportFormat.ObjZip,
                             ".fbx" => Model3dExportFormat.Fbx,
                             _ => throw new NotSupportedException($"Unsupported model export extension: {extension}")
                         };
@@ -557,7 +557,7 @@ namespace NorbeTo.UserControls
                         p.Message(choice.Value.Format switch
                         {
                             Model3dExportFormat.Glb => "Writing GLB...",
-                            Model3dExportFormat.Obj => "Converting to OBJ and packaging textures...",
+                            Model3dExportFormat.ObjZip => "Converting to OBJ and packaging textures...",
                             Model3dExportFormat.Fbx => "Converting to FBX...",
                             _ => "Saving model..."
                         });

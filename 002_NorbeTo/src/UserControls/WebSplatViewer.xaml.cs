@@ -619,7 +619,7 @@ public partial class WebSplatViewer : UserControl
 
         var resolved = await _fileResolver.ResolveAsync(
             source,
-            MediaKind.SplatData,
+            MediaKind.Splats,
             cancellationToken: cancellationToken);
 
         // A null result or a blank path is treated as a file that cannot be resolved.

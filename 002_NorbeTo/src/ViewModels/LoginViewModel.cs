@@ -67,7 +67,7 @@ public partial class LoginViewModel : ObservableObject, IParameterReceiver
         {
             // Unverified accounts are not shown an error; they go to the confirmation page with
             // the typed email and the resend token from the server.
-            if (loginResult.SignInErrorCode == SignInErrorCode.AccountNeedsVerification)
+            if (loginResult.SignInErrorCode == SignInErrorCode.EmailNotConfirmed)
             {
                 _pageNavigation.Navigate(
                     typeof(ConfirmEmailPage),
@@ -163,7 +163,7 @@ public partial class LoginViewModel : ObservableObject, IParameterReceiver
         {
             Notification = SnackNotification.Info("You've successfully confirmed your email address. Now you can sign in", "Success");
         }
-        if (loginParams.SignInPhase == SignInPhase.PasswordReset)
+        if (loginParams.SignInPhase == SignInPhase.PostResetPassword)
         {
             Notification = SnackNotification.Info("You've successfully reset your password", "Success");
         }

@@ -34,8 +34,8 @@ public class ClientInferenceEngineResponse
     public MediaKind AdditionalMediaKind
     {
         // Taken from the first images-list field of the form; with no form or no such field the
-        // value is MediaKind.None.
-        get => UiFormDefinition?.Fields.OfType<ImagesListFieldDefinition>().FirstOrDefault()?.MediaKind ?? MediaKind.None;
+        // value is MediaKind.Unknown.
+        get => UiFormDefinition?.Fields.OfType<ImagesListFieldDefinition>().FirstOrDefault()?.MediaKind ?? MediaKind.Unknown;
     }
 
     public string? Description { get; set; }

@@ -1,4 +1,4 @@
-namespace NorbeTo.Core.Environment;
+namespace NorbeTo.Core.SystemInfo;
 
 /// <summary>
 /// Checks and clears the system attribute on the local app data folder.

@@ -19,7 +19,7 @@ public sealed class DnsRetryHttpHandler : DelegatingHandler
     public DnsRetryHttpHandler(ILogger<DnsRetryHttpHandler> logger)
     {
         _logger = logger;
-        _retry = new NetworkRetryService(maxAttempts: 2, delay: TimeSpan.FromSeconds(1));
+        _retry = new NetworkRetryService(maxRetries: 1, baseDelay: TimeSpan.FromSeconds(1));
     }
 
     protected override Task<HttpResponseMessage> SendAsync(

@@ -28,7 +28,7 @@ public abstract class HttpClientBase
     {
         Converters =
         {
-            new UnknownEnumJsonConverter(emitDiagnostics: true)
+            new UnknownEnumJsonConverter()
         }
     };
 

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
-using NorbeTo.Core.Environment;
+using NorbeTo.Core.SystemInfo;
 using NorbeTo.Core.Plugins.HostApps;
 using NorbeTo.Core.Plugins.Installers;
 using NorbeTo.Core.Resources;

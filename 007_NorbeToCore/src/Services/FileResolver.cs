@@ -498,7 +498,7 @@ public sealed class FileResolver : IFileResolver
 
             MediaKind.Model3d => AppPaths.AppDataUserModels3dFilesPath,
 
-            MediaKind.World3d => AppPaths.AppDataUserWorld3dFilesPath,
+            MediaKind.Splats => AppPaths.AppDataUserWorld3dFilesPath,
 
             _ => throw new ArgumentOutOfRangeException(
                 nameof(mediaKind),

@@ -9,7 +9,7 @@ public static class Hashing
     /// <summary>
     /// SHA-256 of the UTF-8 bytes, returned as a lowercase hex string.
     /// </summary>
-    public static string ToSha256Hex(string value)
+    public static string ToSha256Hex(this string value)
     {
         // An empty string is allowed and hashes normally; only null is rejected.
         if (value == null) throw new ArgumentNullException(nameof(value));

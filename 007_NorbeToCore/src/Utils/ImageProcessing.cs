@@ -112,10 +112,15 @@ public static class ImageProcessing
 
             try
             {
+                // No metadata is written: ImageSharp 2.1 encodes what the image carries, so the
+                // profiles are dropped first.
+                img.Metadata.ExifProfile = null;
+                img.Metadata.IccProfile = null;
+                img.Metadata.IptcProfile = null;
+                img.Metadata.XmpProfile = null;
                 JpegEncoder encoder = new JpegEncoder
                 {
-                    Quality = Math.Clamp(jpegQuality, 1, 100),
-                    SkipMetadata = true
+                    Quality = Math.Clamp(jpegQuality, 1, 100)
                 };
 
                 await using FileStream fs = new FileStream(
@@ -359,11 +364,11 @@ public static class ImageProcessing
             Position = AnchorPositionMode.Center
         }));
 
-        // The white canvas flattens any alpha before JPEG encoding. Its size is fixed at 1024x1024
-        // and the resized image is drawn at its top-left.
-        using var canvas = new Image<Rgba32>(1024, 1024, SixLabors.ImageSharp.Color.White);
+        // The white canvas, of the resized image's size, flattens any alpha before JPEG encoding.
+        // A new canvas carries no metadata, so none is written.
+        using var canvas = new Image<Rgba32>(width, height, SixLabors.ImageSharp.Color.White);
         canvas.Mutate(c => c.DrawImage(img, 1f));
-        JpegEncoder jpegEncoder = new JpegEncoder { Quality = Math.Clamp(jpegQuality, 1, 100), SkipMetadata = true };
+        JpegEncoder jpegEncoder = new JpegEncoder { Quality = Math.Clamp(jpegQuality, 1, 100) };
         canvas.Save(outputPath, jpegEncoder);
     }
 
@@ -604,11 +609,11 @@ public static class ImageProcessing
         // layout WPF's CopyPixels produces.
         using var rgba = img.CloneAs<Rgba32>();
 
+        // Pixels loaded from a buffer carry no metadata; ImageSharp 2.1 writes baseline JPEG
+        // interleaved.
         var jpegEncoder = new JpegEncoder
         {
-            Quality = Math.Clamp(quality, 1, 100),
-            Interleaved = true,
-            SkipMetadata = true
+            Quality = Math.Clamp(quality, 1, 100)
         };
 
         using var ms = new MemoryStream();

@@ -49,7 +49,7 @@ public class LinksService
     /// </summary>
     public string? GetWorldShareUrl(string url, MediaKind mediaKind)
     {
-        if (mediaKind != MediaKind.Spz)
+        if (mediaKind != MediaKind.Splats)
         {
             return null;
         }

@@ -176,7 +176,7 @@ public static class MediaTypeMapper
                 MimeType: "model/vnd.spz",
                 Format: MediaFormat.Spz,
                 Extension: ".spz",
-                Kind: MediaKind.Spz),
+                Kind: MediaKind.Splats),
 
             // Common alias
             ["image/jpg"] = new(
@@ -232,7 +232,7 @@ public static class MediaTypeMapper
                 MimeType: "model/vnd.spz",
                 Format: MediaFormat.Spz,
                 Extension: ".spz",
-                Kind: MediaKind.Spz),
+                Kind: MediaKind.Splats),
         };
 
     private static readonly IReadOnlyDictionary<MediaFormat, MediaTypeInfo> MapByFormat =
@@ -272,6 +272,6 @@ public static class MediaTypeMapper
                 MimeType: "model/vnd.spz",
                 Format: MediaFormat.Spz,
                 Extension: ".spz",
-                Kind: MediaKind.Spz),
+                Kind: MediaKind.Splats),
         };
     }

@@ -70,7 +70,7 @@ namespace NorbeTo.Services.Files
             // local path.
             var resolvedModel = await _fileResolver.ResolveAsync(
                 pathOrUrl: path,
-                expectedKind: MediaKind.Vrm3d,
+                expectedKind: MediaKind.Model3d,
                 download: true);
 
             if (resolvedModel is null)
@@ -216,7 +216,7 @@ namespace NorbeTo.Services.Files
                     dialogTitle = "Save video";
                     filter = "Video|*.mp4;*.mov;*.mkv;*.webm|All files|*.*";
                 }
-                else if(mediaType.Kind == MediaKind.Vrm3d)
+                else if(mediaType.Kind == MediaKind.Model3d)
                 {
                     dialogTitle = "Save 3d model";
                     filter = "3D models|*.glb;*.obj;*.fbx|All files|*.*";

@@ -139,7 +139,7 @@ public class GenerationNodeStartService
         bool requireEnoughCredits = true)
     {
         // --- Check if the user is in drawing tab ---
-        if (selectedImageSourceTab == ImageSourceTab.Drawing &&
+        if (selectedImageSourceTab == ImageSourceTab.Draw &&
             !hasVisibleInkLayerContent &&
             !hasVisibleAddedDrawingImage &&
             !hasVisibleArrowTextContent &&

@@ -319,7 +319,7 @@ public class BitmapNodeService : ViewModelBase
                 _enginesViewModel.OptionsViewModel?.BuildInfoString(maxFieldsPerColumn: 10) ?? string.Empty,
             OutputMediaKind = _enginesViewModel.SelectedEngine?.OutputMediaKind ?? MediaKind.Image,
             
-            InputMediaKind = _enginesViewModel.SelectedEngine?.InputMediaKind ?? MediaKind.None
+            InputMediaKind = _enginesViewModel.SelectedEngine?.InputMediaKind ?? MediaKind.Unknown
         };
         
         _dummyMediaNodeService.RequestDummyMediaNodeSync(state, dummyNode);

@@ -120,7 +120,7 @@ namespace NorbeTo.Services.Nodes
             {
                 MediaNodeViewModel? node = null;
 
-                if (mediaKind == MediaKind.ModelGlb)
+                if (mediaKind == MediaKind.Model3d)
                 {
                     node = await EditorApi.Instance.CreateMediaNodeAsync(
                         "3d model",
@@ -150,7 +150,7 @@ namespace NorbeTo.Services.Nodes
                         mediaKind
                     );
                 }
-                else if (mediaKind == MediaKind.Splat)
+                else if (mediaKind == MediaKind.Splats)
                 {
                     node = await EditorApi.Instance.CreateMediaNodeAsync(
                         "splats",
@@ -342,7 +342,7 @@ namespace NorbeTo.Services.Nodes
                     convertedPath = await Task.Run(() =>
                         _videoProcessor.ConvertAsync(
                             payload.FileLocation,
-                            VideoQuality.Default,
+                            VideoQuality.Good,
                             maxWidth: 1920));
                 }
 
@@ -470,12 +470,12 @@ namespace NorbeTo.Services.Nodes
                     centerIcon = NodeIcon.VideoCameraBack;
                     deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
                 }
-                else if (inferenceWorkflow.MediaKind == Domain.MediaKind.ModelGlb)
+                else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Model3d)
                 {
                     centerIcon = NodeIcon.Code3d;
                     deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
                 }
-                else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Splat)
+                else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Splats)
                 {
                     centerIcon = NodeIcon.Visual3d;
                     deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
@@ -524,8 +524,8 @@ namespace NorbeTo.Services.Nodes
                 {
                     Domain.MediaKind.Video => NodeIcon.VideoCameraBack,
                     Domain.MediaKind.Image => NodeIcon.Photo,
-                    Domain.MediaKind.ModelGlb => NodeIcon.Code3d,
-                    Domain.MediaKind.Splat => NodeIcon.Visual3d,
+                    Domain.MediaKind.Model3d => NodeIcon.Code3d,
+                    Domain.MediaKind.Splats => NodeIcon.Visual3d,
                     _ => NodeIcon.None
                 };
 

@@ -245,7 +245,7 @@ public partial class PainterView : IPainterHistoryTarget
             return explicitName;
         }
 
-        return Instruction == GenerationInstruction.ArrowTextOnly
+        return Instruction == GenerationInstruction.ArrowWithText
             ? "Arrow with text"
             : "AI Generation";
     }

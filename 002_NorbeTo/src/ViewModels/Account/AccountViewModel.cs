@@ -173,7 +173,7 @@ public partial class AccountViewModel : ViewModelBase
 
             // Both Cancelling and Cancelled show the warning with the renewal date as the last day
             // of access.
-            if (Customer.Subscription.Status is SubscriptionStatus.Cancelling or SubscriptionStatus.Cancelled)
+            if (Customer.Subscription.Status is SubscriptionStatus.PendingCancellation or SubscriptionStatus.Cancelled)
             {
                 return
                     $"You've cancelled your subscription but you still will have an access to your subscription until the end of your billing cycle, which ends on {Customer.Subscription.RenewalDate:dd MMM, yyyy}";
@@ -207,9 +207,9 @@ public partial class AccountViewModel : ViewModelBase
     /// Cancelling is allowed only while Active or on Trial, so an already Cancelling subscription
     /// cannot be cancelled twice.
     /// </summary>
-    public bool CanCancelSubscription => Customer?.Subscription is not null && Customer.Subscription.Status is SubscriptionStatus.Active or SubscriptionStatus.Trial;
+    public bool CanCancelSubscription => Customer?.Subscription is not null && Customer.Subscription.Status is SubscriptionStatus.Active or SubscriptionStatus.Trialing;
 
-    public bool IsOnTrial => Customer?.Subscription?.Status == SubscriptionStatus.Trial;
+    public bool IsOnTrial => Customer?.Subscription?.Status == SubscriptionStatus.Trialing;
 
     /// <summary>
     /// IsOnTrial being true guarantees Customer and Subscription are non-null, which the

@@ -56,8 +56,8 @@ namespace NorbeTo.ViewModels.History
             new() { DisplayName = "All", MediaKind = null },
             new() { DisplayName = "Image", MediaKind = MediaKind.Image },
             new() { DisplayName = "Video", MediaKind = MediaKind.Video },
-            new() { DisplayName = "3d Model", MediaKind = MediaKind.Model3D },
-            new() { DisplayName = "3d World", MediaKind = MediaKind.World }
+            new() { DisplayName = "3d Model", MediaKind = MediaKind.Model3d },
+            new() { DisplayName = "3d World", MediaKind = MediaKind.Splats }
         };
 
         [ObservableProperty]

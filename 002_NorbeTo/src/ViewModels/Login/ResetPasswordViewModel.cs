@@ -60,9 +60,9 @@ namespace NorbeTo.ViewModels.Login
             // Inputs are cleared only on success; after a failure the user can correct the code or
             // passwords without retyping everything.
             ClearFormInputs();
-            // SignInPhase.Succeeded lets the login page show that the reset worked.
+            // SignInPhase.PostResetPassword lets the login page show that the reset worked.
             _pageNavigation.Navigate(typeof(LoginPage),
-                new LoginViewModel.Params() { SignInPhase = SignInPhase.Succeeded});
+                new LoginViewModel.Params() { SignInPhase = SignInPhase.PostResetPassword});
         }
 
         private bool CanResetPassword()

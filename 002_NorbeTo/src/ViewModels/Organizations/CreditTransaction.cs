@@ -26,8 +26,8 @@ public class CreditTransaction
         => TransactionType switch
         {
             CreditTransactionType.TopUp => "Credits Top-Up",
-            CreditTransactionType.Allocation => "Credits Allocation",
-            CreditTransactionType.Deduction => "Credits Deduction",
+            CreditTransactionType.Allocate => "Credits Allocation",
+            CreditTransactionType.Deduct => "Credits Deduction",
             CreditTransactionType.Recovery => "Credits Recovery",
             _ => throw new NotImplementedException(),
         };
@@ -47,8 +47,8 @@ public class CreditTransaction
     public string AmountColor
         => TransactionType switch
         {
-            CreditTransactionType.TopUp or CreditTransactionType.Allocation => "#10B981",
-            CreditTransactionType.Deduction => "#EF4444",
+            CreditTransactionType.TopUp or CreditTransactionType.Allocate => "#10B981",
+            CreditTransactionType.Deduct => "#EF4444",
             _ => "#ffffff"
         };
 
@@ -56,8 +56,8 @@ public class CreditTransaction
         => TransactionType switch
         {
             CreditTransactionType.TopUp => "AddCircle32",
-            CreditTransactionType.Allocation => "ArrowMove20",
-            CreditTransactionType.Deduction => "ArrowMove20",
+            CreditTransactionType.Allocate => "ArrowMove20",
+            CreditTransactionType.Deduct => "ArrowMove20",
             CreditTransactionType.Recovery => "ArrowSyncCircle20",
             _ => "Document24"
         };
@@ -71,7 +71,7 @@ public class CreditTransaction
     public string Details
         => TransactionType switch
         {
-            CreditTransactionType.Allocation or CreditTransactionType.Deduction => "Recipient: " + RecipientUserEmail,
+            CreditTransactionType.Allocate or CreditTransactionType.Deduct => "Recipient: " + RecipientUserEmail,
             CreditTransactionType.TopUp => "Credits purchased by the owner",
             CreditTransactionType.Recovery => "Credits recovered from deactivated user",
             _ => "-"

@@ -359,7 +359,7 @@ namespace NorbeTo.ViewModels.Organizations
                 return;
 
             // Invitations always use the User role.
-            var result = await _httpClient.InviteToOrganization(Membership.OrganizationId, email, OrganizationMemberRole.User);
+            var result = await _httpClient.InviteToOrganization(Membership.OrganizationId, email, OrganizationMemberRole.Member);
             if (result.Succeeded)
             {
                 Dashboard.PendingInvitations++;

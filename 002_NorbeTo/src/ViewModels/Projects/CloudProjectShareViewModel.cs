@@ -23,7 +23,7 @@ public partial class CloudProjectShareViewModel : ObservableObject
     private readonly LinksService links;
     private readonly Guid projectId;
     private readonly string ownerUserId;
-    private ProjectRole _role = ProjectRole.Viewer;
+    private ProjectRole _role = ProjectRole.View;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="CloudProjectShareViewModel"/> class.

@@ -96,7 +96,7 @@ public partial class CloudProjectsViewModel : ObservableObject
     private bool CanEditProject(CloudProjectItemViewModel? project) => CanUseProject() &&
                                                                        project?.Role is ProjectRole.Owner
                                                                        or ProjectRole.Admin
-                                                                       or ProjectRole.Editor;
+                                                                       or ProjectRole.Edit;
 
     private bool CanUseProject() => !IsBusy && !IsLoading;
 

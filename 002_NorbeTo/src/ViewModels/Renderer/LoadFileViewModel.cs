@@ -478,7 +478,7 @@ public partial class LoadFileViewModel : ViewModelBase
         using IDisposable loading = _rendererLoadingState.BeginLoading();
         try
         {
-            await LocalMediaReady!(filePath, MediaKind.Splat, null);
+            await LocalMediaReady!(filePath, MediaKind.Splats, null);
 
             // Same as for 3D models: the project is marked unsaved only after a successful add.
             _projectManager.MarkUnsaved(true);

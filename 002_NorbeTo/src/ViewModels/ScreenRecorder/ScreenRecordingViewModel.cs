@@ -24,7 +24,7 @@ public partial class ScreenRecordingViewModel : ObservableObject, IDisposable
     private static readonly IReadOnlyList<KeyValuePair<ScreenRecordingMethod, string>> EntireScreenMethods =
     [
         new(ScreenRecordingMethod.Auto, "Auto"),
-        new(ScreenRecordingMethod.WindowsGraphicsCapture, "Method 1"),
+        new(ScreenRecordingMethod.GraphicsCapture, "Method 1"),
         new(ScreenRecordingMethod.GdiBitBlt, "Method 2")
     ];
 

@@ -170,7 +170,7 @@ public sealed class ProjectCloudService : IProjectCloudService
         {
             var saved = await SaveCoreAsync(
                 document, userId, activeProjectContextId, saveAs, ct);
-            return saved ? SaveAttemptResult.Saved : SaveAttemptResult.Cancelled;
+            return saved ? SaveAttemptResult.Saved : SaveAttemptResult.NotSaved;
         }
         catch (ProjectVersionConflictException)
         {
@@ -178,8 +178,8 @@ public sealed class ProjectCloudService : IProjectCloudService
             // overwrite, and anything else cancels it.
             return await _dialogManager.ShowAsync(DialogKey.CloudProjectResolutionRequired, null, ct)
                 == ContentDialogResult.Primary
-                ? SaveAttemptResult.RetryOverwrite
-                : SaveAttemptResult.Cancelled;
+                ? SaveAttemptResult.Conflict
+                : SaveAttemptResult.NotSaved;
         }
     }
 
@@ -515,7 +515,7 @@ public sealed class ProjectCloudService : IProjectCloudService
             // Each retry after a conflict passes saveAs false, so the retry overwrites the state
             // chosen on the first attempt instead of asking for new details again. The loop ends
             // only when the user declines the resolution dialog or a save completes.
-            while (result == SaveAttemptResult.RetryOverwrite)
+            while (result == SaveAttemptResult.Conflict)
                 result = await SaveAttemptAsync(
                     document, userId, activeProjectContextId, false, ct);
 

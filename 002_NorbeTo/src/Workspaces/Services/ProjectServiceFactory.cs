@@ -19,7 +19,7 @@ public sealed class ProjectServiceFactory : IProjectServiceFactory
     /// </summary>
     public IProjectService Get(ProjectDefinition.ProjectSource source) => source switch
     {
-        ProjectDefinition.ProjectSource.Disk => _services.GetRequiredService<IProjectLocalService>(),
+        ProjectDefinition.ProjectSource.Local => _services.GetRequiredService<IProjectLocalService>(),
         ProjectDefinition.ProjectSource.Cloud => _services.GetRequiredService<IProjectCloudService>(),
         _ => throw new ArgumentOutOfRangeException(nameof(source), source, "Unknown project source.")
     };

@@ -26,49 +26,49 @@ public class ServerHttpClient : HttpClientBase
     }
 
     public Task<Result<LoginResult>> Login(LoginRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<LoginResult>(HttpMethod.Post, "api/account/login", request, cancellationToken);
     }
 
     public Task<Result<RegisterResponse>> Register(RegisterRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<RegisterResponse>(HttpMethod.Post, "api/account/register", request, cancellationToken);
     }
 
-    public Task<Result<LoginResult>> ExchangeGoogleToken(TokenExchangeRequest request, CancellationToken cancellationToken)
+    public Task<Result<LoginResult>> ExchangeGoogleToken(TokenExchangeRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync<LoginResult>(HttpMethod.Post, "api/account/google/exchange", request, cancellationToken);
     }
 
-    public Task<Result> ConfirmEmail(EmailConfirmationRequest request, CancellationToken cancellationToken)
+    public Task<Result> ConfirmEmail(EmailConfirmationRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Post, "api/account/confirm-email", request, cancellationToken);
     }
 
-    public Task<Result> ResendConfirmationCode(ResendConfirmationCodeRequest request, CancellationToken cancellationToken)
+    public Task<Result> ResendConfirmationCode(ResendConfirmationCodeRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Post, "api/account/resend-confirmation-code", request, cancellationToken);
     }
 
-    public Task<Result> ChangePassword(ChangePasswordRequest request, CancellationToken cancellationToken)
+    public Task<Result> ChangePassword(ChangePasswordRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Post, "api/account/change-password", request, cancellationToken);
     }
 
-    public Task<Result> ForgotPassword(ForgotPasswordRequest request, CancellationToken cancellationToken)
+    public Task<Result> ForgotPassword(ForgotPasswordRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Post, "api/account/forgot-password", request, cancellationToken);
     }
 
-    public Task<Result> ResetPassword(ResetPasswordRequest request, CancellationToken cancellationToken)
+    public Task<Result> ResetPassword(ResetPasswordRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Post, "api/account/reset-password", request, cancellationToken);
     }
 
     public Task<Result<MediaUploadResponse>> UploadImage(StreamContent imageStream, string name, bool privateMode,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var requestModel = new ImageUploadForm
         {
@@ -79,7 +79,7 @@ public class ServerHttpClient : HttpClientBase
     }
 
     public Task<Result<MediaUploadResponse>> UploadVideo(StreamContent videoStream, string name, bool privateMode,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var requestModel = new VideoUploadForm
         {
@@ -91,7 +91,7 @@ public class ServerHttpClient : HttpClientBase
     }
 
     public Task<Result<MediaThumbnailUpdateResponse>> UpdateThumbnail(Guid mediaId, StreamContent imageStream,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var requestModel = new UpdateThumbnailForm
         {
@@ -102,21 +102,21 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<InferenceWorkflowItem>> ToolMake(ToolRequest request, CancellationToken cancellationToken)
+    public Task<Result<InferenceWorkflowItem>> ToolMake(ToolRequest request, CancellationToken cancellationToken = default)
         => SendAsync<InferenceWorkflowItem>(HttpMethod.Post, "api/tools/make", request, cancellationToken);
 
-    public Task<Result<ToolCostResponse>> ToolCost(ToolRequest request, CancellationToken cancellationToken)
+    public Task<Result<ToolCostResponse>> ToolCost(ToolRequest request, CancellationToken cancellationToken = default)
         => SendAsync<ToolCostResponse>(HttpMethod.Post, "api/tools/cost", request, cancellationToken);
 
-    public Task<Result<InferenceWorkflowItem>> Generate(MediaGenerationRequest request, CancellationToken cancellationToken)
+    public Task<Result<InferenceWorkflowItem>> Generate(MediaGenerationRequest request, CancellationToken cancellationToken = default)
         => SendAsync<InferenceWorkflowItem>(HttpMethod.Post, "api/inference/generate-v5", request, cancellationToken);
 
-    public Task<Result> MediaExist(Guid mediaId, CancellationToken cancellationToken)
+    public Task<Result> MediaExist(Guid mediaId, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Get, $"api/image/media-exist/{mediaId}", null, cancellationToken);
     }
 
-    public Task<Result> DeleteInference(Guid inferenceAttemptId, CancellationToken cancellationToken)
+    public Task<Result> DeleteInference(Guid inferenceAttemptId, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Delete, $"api/inference/{inferenceAttemptId}", null, cancellationToken);
     }
@@ -142,63 +142,63 @@ public class ServerHttpClient : HttpClientBase
         }, cancellationToken);
     }
 
-    public Task<Result<CostResponse>> CheckCost(CostRequest request, CancellationToken cancellationToken)
+    public Task<Result<CostResponse>> CheckCost(CostRequest request, CancellationToken cancellationToken = default)
     {
         return SendAsync<CostResponse>(HttpMethod.Post, "api/customer/check-cost-v2", request, cancellationToken);
     }
 
     public Task<Result<List<InferenceWorkflowItem>>> GetWorkflow(InferenceWorkflowRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<List<InferenceWorkflowItem>>(HttpMethod.Post, "api/image/workflow-v3", request,
             cancellationToken);
     }
 
     public Task<Result<List<InferenceWorkflowItem>>> GetInferenceAttemptsStatus(InferenceAttemptsStatusRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<List<InferenceWorkflowItem>>(HttpMethod.Post, "api/image/attempts-status-v2", request,
             cancellationToken);
     }
 
-    public Task<Result<List<PromptPresetResponse>>> GetPromptPresets(CancellationToken cancellationToken)
+    public Task<Result<List<PromptPresetResponse>>> GetPromptPresets(CancellationToken cancellationToken = default)
     {
         return SendAsync<List<PromptPresetResponse>>(HttpMethod.Get, "api/clientconfiguration/get-prompt-presets", null,
             cancellationToken);
     }
 
-    public Task<Result<List<PromptPresetResponse>>> GetMyPromptPresets(CancellationToken cancellationToken)
+    public Task<Result<List<PromptPresetResponse>>> GetMyPromptPresets(CancellationToken cancellationToken = default)
     {
         return SendAsync<List<PromptPresetResponse>>(HttpMethod.Get, "api/userconfiguration/my-prompt-presets", null,
             cancellationToken);
     }
 
-    public Task<Result<PromptPresetResponse>> GetMyPromptPresetById(Guid id, CancellationToken cancellationToken)
+    public Task<Result<PromptPresetResponse>> GetMyPromptPresetById(Guid id, CancellationToken cancellationToken = default)
     {
         return SendAsync<PromptPresetResponse>(HttpMethod.Get, $"api/userconfiguration/my-prompt-presets/{id}", null,
             cancellationToken);
     }
 
     public Task<Result<PromptPresetResponse>> CreateMyPromptPreset(AddUserPromptPresetRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<PromptPresetResponse>(HttpMethod.Post, "api/userconfiguration/create-prompt-preset", request,
             cancellationToken);
     }
 
     public Task<Result<PromptPresetResponse>> UpdateMyPromptPreset(UpdateUserPromptPresetRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<PromptPresetResponse>(HttpMethod.Put, "api/userconfiguration/update-prompt-preset", request,
             cancellationToken);
     }
 
-    public Task<Result> DeleteMyPromptPreset(Guid id, CancellationToken cancellationToken)
+    public Task<Result> DeleteMyPromptPreset(Guid id, CancellationToken cancellationToken = default)
     {
         return SendAsync(HttpMethod.Delete, $"api/userconfiguration/delete-prompt-preset/{id}", null, cancellationToken);
     }
 
-    public Task<Result<List<ClientInferenceEngineResponse>>> GetClientEngines(CancellationToken cancellationToken)
+    public Task<Result<List<ClientInferenceEngineResponse>>> GetClientEngines(CancellationToken cancellationToken = default)
     {
         // An empty query dictionary sends the request with no parameters.
         return GetAsync<List<ClientInferenceEngineResponse>>(
@@ -208,7 +208,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<List<ClientInferenceEngineResponse>>> GetClientEnginesV3(CancellationToken cancellationToken)
+    public Task<Result<List<ClientInferenceEngineResponse>>> GetClientEnginesV3(CancellationToken cancellationToken = default)
     {
         return GetAsync<List<ClientInferenceEngineResponse>>(
             HttpMethod.Get,
@@ -218,7 +218,7 @@ public class ServerHttpClient : HttpClientBase
     }
 
     public Task<Result<PagedResult<ProjectResponse>>> GetProjects(int page, int pageSize,
-        CancellationToken cancellationToken, string? folder = null, bool sharedAccessOnly = false)
+        CancellationToken cancellationToken = default, string? folder = null, bool sharedAccessOnly = false)
     {
         // Builds the query by hand; the folder is escaped, but page and pageSize are integers and
         // need none.
@@ -239,7 +239,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<List<ProjectFolderResponse>>> GetProjectFolders(CancellationToken cancellationToken)
+    public Task<Result<List<ProjectFolderResponse>>> GetProjectFolders(CancellationToken cancellationToken = default)
     {
         return SendAsync<List<ProjectFolderResponse>>(
             HttpMethod.Get,
@@ -248,7 +248,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<ProjectResponse>> GetProject(Guid id, CancellationToken cancellationToken)
+    public Task<Result<ProjectResponse>> GetProject(Guid id, CancellationToken cancellationToken = default)
     {
         return SendAsync<ProjectResponse>(
             HttpMethod.Get,
@@ -257,7 +257,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<ProjectResponse>> GetSharedProject(string token, CancellationToken cancellationToken)
+    public Task<Result<ProjectResponse>> GetSharedProject(string token, CancellationToken cancellationToken = default)
     {
         return SendAsync<ProjectResponse>(
             HttpMethod.Get,
@@ -266,7 +266,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<ProjectSaveResponse>> SaveProject(ProjectSaveRequest request, CancellationToken cancellationToken)
+    public Task<Result<ProjectSaveResponse>> SaveProject(ProjectSaveRequest request, CancellationToken cancellationToken = default)
     {
         // Rejects bad input locally with a 400-style Result so no upload is attempted; the length
         // check uses the trimmed name, matching what is sent.
@@ -308,11 +308,11 @@ public class ServerHttpClient : HttpClientBase
             "api/workspace",
             form,
             cancellationToken,
-            requestSizeLimit: 20_000_000);
+            maxContentLength: 20_000_000);
     }
 
     public Task<Result<ProjectResponse>> RenameProject(Guid id, ProjectRenameRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<ProjectResponse>(
             HttpMethod.Patch,
@@ -321,7 +321,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result> DeleteProject(Guid id, CancellationToken cancellationToken)
+    public Task<Result> DeleteProject(Guid id, CancellationToken cancellationToken = default)
     {
         return SendAsync(
             HttpMethod.Delete,
@@ -332,7 +332,7 @@ public class ServerHttpClient : HttpClientBase
 
     public Task<Result<TokenAccessResponse>> CreateProjectTokenAccess(Guid projectId,
         TokenAccessRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<TokenAccessResponse>(
             HttpMethod.Post,
@@ -343,7 +343,7 @@ public class ServerHttpClient : HttpClientBase
 
     public Task<Result<TokenAccessResponse>> GrantProjectTokenAccess(Guid projectId,
         TokenAccessRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return SendAsync<TokenAccessResponse>(
             HttpMethod.Post,
@@ -352,7 +352,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result> RevokeProjectTokenAccess(Guid projectId, CancellationToken cancellationToken)
+    public Task<Result> RevokeProjectTokenAccess(Guid projectId, CancellationToken cancellationToken = default)
     {
         return SendAsync(
             HttpMethod.Delete,
@@ -361,7 +361,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result> SendContactTicket(ContactTicketRequest request, CancellationToken cancellationToken)
+    public Task<Result> SendContactTicket(ContactTicketRequest request, CancellationToken cancellationToken = default)
     {
         return SendFormAsync(
             HttpMethod.Post,
@@ -370,7 +370,7 @@ public class ServerHttpClient : HttpClientBase
             cancellationToken);
     }
 
-    public Task<Result<Dictionary<string, bool>>> GetFeatureFlags(CancellationToken cancellationToken)
+    public Task<Result<Dictionary<string, bool>>> GetFeatureFlags(CancellationToken cancellationToken = default)
     {
         return GetAsync<Dictionary<string, bool>>(
             HttpMethod.Get,

@@ -4,5 +4,6 @@ public enum ScreenRecordingMethod
 {
     Auto,
     DesktopDuplication,
-    GraphicsCapture
+    GraphicsCapture,
+    GdiBitBlt
 }

@@ -62,12 +62,12 @@ public sealed class SubscriptionEligibilityService : ISubscriptionEligibilitySer
 		}
 
 		// Trial takes priority over paid: if any plan offers a trial, TrialAvailable is returned.
-		// With no trial plans, any plan at all gives PaidActivationAvailable, and an empty list
+		// With no trial plans, any plan at all gives SubscriptionAvailable, and an empty list
 		// gives Unavailable.
 		SubscriptionActivationState state = plansResult.Value.Any(plan => CanActivateTrial(customer, plan))
 			? SubscriptionActivationState.TrialAvailable
 			: plansResult.Value.Count > 0
-				? SubscriptionActivationState.PaidActivationAvailable
+				? SubscriptionActivationState.SubscriptionAvailable
 				: SubscriptionActivationState.Unavailable;
 
 		return Result<SubscriptionActivationState>.Success(state);

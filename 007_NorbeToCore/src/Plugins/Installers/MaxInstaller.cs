@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
-using NorbeTo.Core.Environment;
+using NorbeTo.Core.SystemInfo;
 using NorbeTo.Core.Plugins.Helpers;
 using System.IO;
 using System.Linq;

@@ -32,7 +32,7 @@ public interface IProjectCloudStorageService
     /// <summary>
     /// Role defaults to Editor for both token access calls.
     /// </summary>
-    Task<TokenAccessResponse> CreateTokenAccessAsync(Guid id, CancellationToken ct, ProjectRole role = ProjectRole.Editor);
-    Task<TokenAccessResponse> GrantTokenAccessAsync(Guid id, CancellationToken ct, ProjectRole role = ProjectRole.Editor);
-    Task RevokeTokenAccessAsync(Guid id, CancellationToken ct);
+    Task<TokenAccessResponse> CreateTokenAccessAsync(Guid id, CancellationToken ct = default, ProjectRole role = ProjectRole.Edit);
+    Task<TokenAccessResponse> GrantTokenAccessAsync(Guid id, CancellationToken ct = default, ProjectRole role = ProjectRole.Edit);
+    Task RevokeTokenAccessAsync(Guid id, CancellationToken ct = default);
 }

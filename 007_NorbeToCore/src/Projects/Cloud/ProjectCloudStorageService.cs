@@ -63,19 +63,19 @@ namespace NorbeTo.Core.Projects.Cloud
         }
         public Task DeleteAsync(Guid id, CancellationToken ct) => RequestAsync(() => _serverHttpClient.DeleteProject(id, ct), RequireUserId(), ct);
 
-        public async Task<NorbeTo.Core.Projects.Cloud.Contracts.TokenAccessResponse> CreateTokenAccessAsync(Guid id, CancellationToken ct, ProjectRole role = ProjectRole.Manage)
+        public async Task<NorbeTo.Core.Projects.Cloud.Contracts.TokenAccessResponse> CreateTokenAccessAsync(Guid id, CancellationToken ct = default, ProjectRole role = ProjectRole.Edit)
         {
             var result = await RequestAsync(() => _serverHttpClient.CreateProjectTokenAccess(id, new(role), ct), RequireUserId(), ct);
             return result.Value!;
         }
 
-        public async Task<NorbeTo.Core.Projects.Cloud.Contracts.TokenAccessResponse> GrantTokenAccessAsync(Guid id, CancellationToken ct, ProjectRole role = ProjectRole.Manage)
+        public async Task<NorbeTo.Core.Projects.Cloud.Contracts.TokenAccessResponse> GrantTokenAccessAsync(Guid id, CancellationToken ct = default, ProjectRole role = ProjectRole.Edit)
         {
             var result = await RequestAsync(() => _serverHttpClient.GrantProjectTokenAccess(id, new(role), ct), RequireUserId(), ct);
             return result.Value!;
         }
 
-        public Task RevokeTokenAccessAsync(Guid id, CancellationToken ct) => RequestAsync(() => _serverHttpClient.RevokeProjectTokenAccess(id, ct), RequireUserId(), ct);
+        public Task RevokeTokenAccessAsync(Guid id, CancellationToken ct = default) => RequestAsync(() => _serverHttpClient.RevokeProjectTokenAccess(id, ct), RequireUserId(), ct);
         public async Task<ProjectDefinition> SaveAsync(CloudProjectState state, ProjectDefinition project, Guid? coverMediaId, CancellationToken ct)
         {
             // Saves on one project state run one at a time, so PendingSave and Version cannot be
@@ -141,7 +141,7 @@ namespace NorbeTo.Core.Projects.Cloud
                 var result = await RequestAsync(() => _serverHttpClient.SaveProject(snapshot.Request, ct), state.UserId, ct);
                 AcceptSave(state, result.Value!);
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
             {
                 // The snapshot is kept with the id now in state, so the next SaveAsync can ask the
                 // server whether this upload arrived before sending it again.
@@ -169,9 +169,9 @@ namespace NorbeTo.Core.Projects.Cloud
                 // A hash match means the lost response was a successful save and it is accepted as
                 // one. On a mismatch PendingSave is left set, and SaveAsync uploads it again.
                 if (saved.Value?.FileSha256 == pending.Request.FileSha256)
-                    AcceptSave(state, new NorbeTo.Core.Projects.Cloud.Contracts.ProjectSaveResponse(saved.Value!.Id, saved.Value.Version, saved.Value.FileSha256, false, saved.Value.CreatedAt));
+                    AcceptSave(state, new NorbeTo.Core.Projects.Cloud.Contracts.ProjectSaveResponse(saved.Value!.Id, saved.Value.CreatedAt, saved.Value.FileSha256, saved.Value.Version));
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
             {
                 throw new IOException("The pending save is still uncertain. Check your connection before retrying.", ex);
             }
@@ -279,9 +279,11 @@ namespace NorbeTo.Core.Projects.Cloud
             EnsureCurrentUser(expectedUserId);
             if (!result.Succeeded)
             {
-                // A failure with a status code becomes ProjectApiException, carrying any retry
-                // delay. A failure without one means the outcome is unknown and becomes
-                // IOException.
+                // A failure with a status code becomes ProjectApiException (a 409 version
+                // conflict its ProjectVersionConflictException), carrying any retry delay. A
+                // failure without one means the outcome is unknown and becomes IOException.
+                if (result.StatusCode is HttpStatusCode.Conflict)
+                    throw new ProjectVersionConflictException(result.RetryAfter);
                 if (result.StatusCode is { } status)
                     throw new ProjectApiException(status, result.RetryAfter);
                 throw new IOException("The cloud request could not be confirmed. Check your connection and try again.");

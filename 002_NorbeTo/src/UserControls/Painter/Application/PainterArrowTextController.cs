@@ -126,7 +126,7 @@ namespace NorbeTo.UserControls.Painter.Application
             // Returns null unless the tool is active, the annotation layer is shown, and at least
             // one complete item exists.
             return isActive && allowed && hasCompleteItem
-                ? GenerationInstruction.InspireBasedOnMask
+                ? GenerationInstruction.ArrowWithText
                 : null;
         }
 

@@ -98,7 +98,7 @@ public partial class CheckoutSessionViewModel : ObservableObject, IWebViewSessio
             case CheckoutType.Subscription:
                 ArgumentNullException.ThrowIfNull(_subscriptionPlan);
                 // A null IsBilledYearly falls back to monthly billing.
-                var billingCycle = IsBilledYearly.GetValueOrDefault() ? BillingCycle.PricePerYear : BillingCycle.PricePerMonth;
+                var billingCycle = IsBilledYearly.GetValueOrDefault() ? BillingCycle.Yearly : BillingCycle.Monthly;
                 result = await _paymentService.GetSubscriptionCheckoutUrl(theme, _subscriptionPlan.PlanId, billingCycle);
                 break;
             case CheckoutType.Credits:

@@ -91,9 +91,9 @@ public sealed partial class PromptFillFieldViewModel : ObservableObject
 
     public bool IsIconSelection => IsIconsItemList || IsIconsCheckList;
 
-    public bool IsText => FieldType == PromptParameterType.Text;
+    public bool IsText => FieldType == PromptParameterType.Option;
 
-    public bool IsList => FieldType is PromptParameterType.List or PromptParameterType.CheckList;
+    public bool IsList => FieldType is PromptParameterType.NumberList or PromptParameterType.ItemList;
 
     public bool IsRal => FieldType == PromptParameterType.Ral;
 

@@ -59,7 +59,7 @@ public class PaymentHttpClient : HttpClientBase
         CancellationToken cancellationToken)
     {
         return SendAsync<CreateCustomerPortalSessionResult>(HttpMethod.Post, "api/payment/customer-portal-session",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     /// <summary>
@@ -78,28 +78,28 @@ public class PaymentHttpClient : HttpClientBase
         CancellationToken cancellationToken)
     {
         return SendAsync(HttpMethod.Post, "api/subscription/activate",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     public Task<Result> CancelSubscription(
         CancellationToken cancellationToken)
     {
         return SendAsync(HttpMethod.Post, "api/subscription/cancel",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     public Task<Result> RevokeSubscriptionCancellation(
         CancellationToken cancellationToken)
     {
         return SendAsync(HttpMethod.Post, "api/subscription/cancel/revoke",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     public Task<Result<RetentionOfferDto>> GetRetentionOffer(
         CancellationToken cancellationToken)
     {
         return SendAsync<RetentionOfferDto>(HttpMethod.Get, "api/subscription/retention-offer",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     public Task<Result<AcceptRetentionOfferResult>> AcceptRetentionOffer(
@@ -108,7 +108,7 @@ public class PaymentHttpClient : HttpClientBase
         // The same path as GetRetentionOffer; only the HTTP method separates reading the offer
         // from accepting it.
         return SendAsync<AcceptRetentionOfferResult>(HttpMethod.Post, "api/subscription/retention-offer",
-            request: null, cancellationToken);
+            content: null, cancellationToken);
     }
 
     public Task<Result<IReadOnlyCollection<CreditPackDto>>> GetCreditPacks(bool hideLargePacks,

@@ -14,7 +14,7 @@ public interface IFfmpegVideoProcessor
 
     Task<string> ConvertAsync(
         string inputPath,
-        VideoQuality quality = VideoQuality.Normal,
+        VideoQuality quality = VideoQuality.Good,
         int maxLongSide = 1920,
         CancellationToken cancellationToken = default);
 }

@@ -1,0 +1,42 @@
+// Stand-in for the AssimpNet types that the model export uses: the export format description,
+// the post-processing flags, the scene with its metadata, and the library's exception.
+namespace Assimp;
+
+public sealed class ExportFormatDescription(string formatId)
+{
+    public string FormatId { get; } = formatId;
+}
+
+[Flags]
+public enum PostProcessSteps
+{
+    Triangulate = 1,
+    JoinIdenticalVertices = 2,
+    ValidateDataStructure = 4,
+    SortByPrimitiveType = 8
+}
+
+public sealed class Scene
+{
+    public Metadata Metadata { get; } = new();
+}
+
+public enum MetaDataType
+{
+    Double
+}
+
+/// <summary>
+/// Scene metadata: typed values by key.
+/// </summary>
+public sealed class Metadata : Dictionary<string, Metadata.Entry>
+{
+    public readonly struct Entry(MetaDataType dataType, object data)
+    {
+        public MetaDataType DataType { get; } = dataType;
+
+        public object Data { get; } = data;
+    }
+}
+
+public sealed class AssimpException(string message) : Exception(message);
