@@ -10,7 +10,7 @@ using System.Windows.Interop;
 using NorbeTo.Services.Ui;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
-using NorbeTo.Core.Workspaces.ProjectDefinition;
+using static NorbeTo.Core.Workspaces.ProjectDefinition;
 using TextBlock = System.Windows.Controls.TextBlock;
 using Image = System.Windows.Controls.Image;
 

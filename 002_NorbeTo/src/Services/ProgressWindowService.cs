@@ -37,7 +37,7 @@ public sealed class ProgressWindowService : IProgressWindowService
             // none.
             owner = Application.Current.MainWindow ?? _windowService.CurrentWindow;
 
-            window = _windowService.ShowSingleWindow<ProgressWindow>(show: true);
+            window = _windowService.ShowSingleWindow<ProgressWindow>();
             vm = window.ViewModel;
 
             vm.Start(title, initialMessage, canCancel);

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using NorbeTo.Core.Services;
 using NorbeTo.Core.Services.Abstractions;
-using NorbeTo.Core.Workspaces.ProjectDefinition;
+using static NorbeTo.Core.Workspaces.ProjectDefinition;
 using NorbeTo.Messages;
 using NorbeTo.Services;
 using NorbeTo.Services.Announcement;
@@ -157,7 +157,7 @@ public partial class MainViewModel : ViewModelBase
         {
             // The plugins dialog appears only on a first launch, after the startup project
             // decision.
-            _windowService.ShowSingleWindow<PluginsInstallWindow>(isDialog: true);
+            _windowService.ShowSingleWindow<PluginsInstallWindow>(showAsDialog: true);
         }
 
         // After first-run and the startup project decision (which may legitimately
@@ -178,7 +178,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        var startupWindow = _windowService.ShowSingleWindow<StartupProjectWindow>(isDialog: true);
+        var startupWindow = _windowService.ShowSingleWindow<StartupProjectWindow>(showAsDialog: true);
 
         // Modal dialog response: wait for the window to close before navigating.
         var closed = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -304,9 +304,9 @@ public partial class RendererMainViewModel : ViewModelBase
     /// </summary>
     private async void OnPainterOpened(Guid? drawingKey)
     {
-        EnginesViewModel.FilterRoles([EngineRole.ImageModify, EngineRole.ImageModifyMulti], "This option is not available in Draw mode.");
+        EnginesViewModel.FilterRoles([EngineRole.ImageEditor, EngineRole.ImageTool], "This option is not available in Draw mode.");
         EnginesViewModel.FilterUiFormDefinitions(["aspect_ratio"]);
-        EnginesViewModel.SelectedRole = EngineRole.ImageModify;
+        EnginesViewModel.SelectedRole = EngineRole.ImageEditor;
         PromptViewModel.NotifyCanGenerateChanged();
         await NodeEditorViewModel.AddDrawingMediaNode(new DrawingNodePayload { DrawingKey = drawingKey });
     }

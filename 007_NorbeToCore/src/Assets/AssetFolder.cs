@@ -8,5 +8,7 @@ namespace NorbeTo.Core.Assets;
 public enum AssetFolder
 {
     [Description("resource/announcement")]
-    Announcement
+    Announcement,
+    [Description("resource")]
+    Root
 }

@@ -48,7 +48,7 @@ public sealed class FileResolver : IFileResolver
     public async Task<ResolvedFile?> ResolveAsync(
         string fileUrl,
         MediaKind mediaKind,
-        bool tryCreateBlurredThumbnail,
+        bool tryCreateBlurredThumbnail = false,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(fileUrl))

@@ -7,7 +7,7 @@ public enum PluginType
 {
     Revit = 1,
     SketchUp = 2,
-    ThreeDsMax = 3,
+    Max = 3,
     Archicad = 4,
     Rhino = 5,
     Unreal = 6,

@@ -162,7 +162,7 @@ public sealed class AnnouncementService(
     {
         ArgumentNullException.ThrowIfNull(definition);
 
-        AnnouncementWindow announcementWindow = _windowService.ShowSingleWindow<AnnouncementWindow>(definition, showActivated: true);
+        AnnouncementWindow announcementWindow = _windowService.ShowSingleWindow<AnnouncementWindow>(definition);
 
         // Only definitions with an Id are remembered as seen, and only once the window closes.
         if (definition.Id is int id)

@@ -66,12 +66,10 @@ namespace NorbeTo.Services.Files
             if (path is null)
                 return;
 
-            // download: true lets the resolver fetch remote models so the viewer always receives a
-            // local path.
+            // The resolver fetches remote models, so the viewer always receives a local path.
             var resolvedModel = await _fileResolver.ResolveAsync(
-                pathOrUrl: path,
-                expectedKind: MediaKind.Model3d,
-                download: true);
+                outputFileUrl: path,
+                mediaKind: MediaKind.Model3d);
 
             if (resolvedModel is null)
             {

@@ -118,7 +118,7 @@ public class GenerationNodeStartService
     /// Only the image generator runs without input media; a null role counts as requiring media.
     /// </summary>
     public bool IsMediaRequired(EngineRole? selectedRole)
-        => selectedRole != EngineRole.ImageGenerator;
+        => selectedRole != EngineRole.ImageCreator;
 
     public bool CanGenerate(
         ClientInferenceEngineResponse? selectedEngine,
@@ -223,8 +223,7 @@ public class GenerationNodeStartService
         var resolvedSource = await Task.Run(
             async () => await _fileResolver.ResolveAsync(
                 model.FileUrl,
-                MediaKind.Image,
-                allowCache: true));
+                MediaKind.Image));
 
         // Unlike Render, a missing source here also raises a snackbar and the node is marked
         // failed.
@@ -331,8 +330,7 @@ public class GenerationNodeStartService
                     await Task.Run(async () =>
                         await _fileResolver.ResolveAsync(
                             filePathOrUrl,
-                            nodeMediaKind,
-                            allowCache: true));
+                            nodeMediaKind));
 
                 if (resolvedFilePath is null)
                 {
@@ -353,8 +351,7 @@ public class GenerationNodeStartService
                     var resolvedSourceThumb = await Task.Run(async () =>
                         await _fileResolver.ResolveAsync(
                             selectedNode.ImageUrl,
-                            MediaKind.Image,
-                            allowCache: true));
+                            MediaKind.Image));
 
                     if (resolvedSourceThumb is not null)
                     {
@@ -630,8 +627,7 @@ public class GenerationNodeStartService
 
                     var resolvedFilePath = await _fileResolver.ResolveAsync(
                         filePathOrUrl, 
-                        additionalMediaKind,
-                        allowCache: true);
+                        additionalMediaKind);
 
                     if (resolvedFilePath is null)
                     {

@@ -57,8 +57,7 @@ public sealed class GenerationPainterPresenterService(IFileResolver fileResolver
 
                 var file = await _fileResolver.ResolveAsync(
                     message.OutputFileUrl,
-                    MediaKind.Image,
-                    cacheLocally: true);
+                    MediaKind.Image);
 
                 if (file == null)
                 {

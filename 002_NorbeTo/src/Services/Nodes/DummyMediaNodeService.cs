@@ -72,7 +72,7 @@ namespace NorbeTo.Services.Nodes
             try
             {
                 DummyMediaNodeViewModel? node2;
-                if (selectedEngineRole == EngineRole.None)
+                if (selectedEngineRole == EngineRole.Unknown)
                     node2 = await AddStandaloneDummyMediaNode();
                 else if (node != null)
                     node2 = await AddConnectedDummyMediaNode(node, engineInput);

@@ -806,7 +806,7 @@ public sealed class PresentationModeService : IPresentationModeService
             var resolved = await _fileResolver.ResolveAsync(
                 snapshot.ProcessingSourceUrl,
                 snapshot.ProcessingMediaKind,
-                ensureThumbnail: true);
+                tryCreateBlurredThumbnail: true);
 
             var blurredPath = resolved?.BlurredThumbnailPath;
             if (string.IsNullOrWhiteSpace(blurredPath))

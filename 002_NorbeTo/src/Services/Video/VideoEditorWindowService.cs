@@ -95,17 +95,17 @@ public sealed class VideoEditorWindowService : IVideoEditorWindowService
                 existing is null ? "Edit" : "Existing",
                 existing is null ? null : "New",
                 "Use",
-                AppMessageBoxButtonStyle.Info,
-                AppMessageBoxButtonStyle.Secondary,
-                AppMessageBoxButtonStyle.Secondary,
+                AppMessageBoxButtonStyle.Information,
+                AppMessageBoxButtonStyle.Standard,
+                AppMessageBoxButtonStyle.Standard,
                 AppMessageBoxResult.Tertiary,
                 allowDiscard ? "Discard" : null,
-                AppMessageBoxButtonStyle.Light),
+                AppMessageBoxButtonStyle.Standard),
             cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
         // Discard is only honoured when the caller allowed it; the file is deleted and nothing
         // else happens.
-        if (allowDiscard && result == AppMessageBoxResult.Quartenary)
+        if (allowDiscard && result == AppMessageBoxResult.Additional)
         {
             try
             {

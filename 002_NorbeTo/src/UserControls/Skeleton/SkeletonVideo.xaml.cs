@@ -297,8 +297,7 @@ namespace NorbeTo.UserControls.Skeleton
                 var resolved = await resolver.ResolveAsync(
                     url,
                     MediaKind.Video,
-                    useHolding: false,
-                    ct: ct);
+                    cancellationToken: ct);
 
                 // A hover-out or a newer hover during the await makes this result stale, so it is
                 // discarded.

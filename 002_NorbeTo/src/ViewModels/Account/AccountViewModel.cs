@@ -265,7 +265,7 @@ public partial class AccountViewModel : ViewModelBase
             SubscriptionDescriptors = plansResult.Value.ToList();
 
             Result<IReadOnlyCollection<CreditPackDto>> packsResult = await Task.Run(async () =>
-                await _paymentService.GetCreditPacks(showInDisplay: true, CancellationTokenSource.Token));
+                await _paymentService.GetCreditPacks(hideLargePacks: true, CancellationTokenSource.Token));
 
             if (!packsResult.Succeeded)
             {

@@ -81,12 +81,12 @@ public sealed partial class AnnouncementPageViewModel : ObservableObject
     /// <summary>
     /// Gets the resolved <see cref="AnnouncementPageViewModel.BannerUri"/> path.
     /// </summary>
-    public string ResolvedBannerUri => AssetResolver.Resolve(BannerUri, AssetFolder.Screenshot, "NorbeTo");
+    public string ResolvedBannerUri => AssetResolver.Resolve(BannerUri, AssetFolder.Announcement, "NorbeTo");
 
     /// <summary>
     /// Gets the resolved <see cref="VideoBannerUri"/> path.
     /// </summary>
-    public string ResolvedVideoBannerUri => AssetResolver.Resolve(VideoBannerUri, AssetFolder.Screenshot, "NorbeTo");
+    public string ResolvedVideoBannerUri => AssetResolver.Resolve(VideoBannerUri, AssetFolder.Announcement, "NorbeTo");
 
     /// <summary>
     /// Gets whether this page shows a looping video banner.

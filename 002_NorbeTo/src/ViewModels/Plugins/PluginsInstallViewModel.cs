@@ -136,11 +136,11 @@ public partial class PluginsInstallViewModel : ObservableObject
             var result = await task;
             operationSummaries.Add(new PluginOperationSummary(plugin, operation, result));
 
-            // Installation counts toward the post-install tip only when both the Success and
-            // WarningCadRunning bits are set in the result; success alone does not qualify.
+            // Installation counts toward the post-install tip only when both the Installed and
+            // Integrated bits are set in the result; installed alone does not qualify.
             if (operation == PluginOperation.Installation &&
-                (result & (PluginInstaller.Result.Success | PluginInstaller.Result.WarningCadRunning))
-                == (PluginInstaller.Result.Success | PluginInstaller.Result.WarningCadRunning))
+                (result & PluginInstaller.Result.InstalledAndIntegrated)
+                == PluginInstaller.Result.InstalledAndIntegrated)
             {
                 showTutorialsFor.Add(hostApp);
             }
@@ -251,10 +251,10 @@ public partial class PluginsInstallViewModel : ObservableObject
                 break;
             }
 
-            // Only the ErrorCadIsRunning bit triggers the close-and-retry prompt. Any other
+            // Only the BlockedByRunningProcess bit triggers the close-and-retry prompt. Any other
             // failure returns at once with that result.
-            if ((result & PluginInstaller.Result.ErrorCadIsRunning) ==
-                PluginInstaller.Result.ErrorCadIsRunning)
+            if ((result & PluginInstaller.Result.BlockedByRunningProcess) ==
+                PluginInstaller.Result.BlockedByRunningProcess)
             {
                 var retry = await EnsureCadIsClosed(
                     hostApp,

@@ -246,13 +246,13 @@ public partial class EnginesViewModel : ViewModelBase
         var visibleRoles = _rolesAvailable
             .Where(role => Engines.Any(engine => engine.Role == role && engine.IsVisible))
             .ToList();
-        // The previous role wins if it still has a visible engine. After that comes Image, then
+        // The previous role wins if it still has a visible engine. After that comes ImageEditor, then
         // the first visible role in enum order. With no visible role at all, the selection becomes
         // null.
         SelectedRole = previousRole is not null && visibleRoles.Contains(previousRole.Value)
             ? previousRole
-            : visibleRoles.Contains(EngineRole.Image)
-                ? EngineRole.Image
+            : visibleRoles.Contains(EngineRole.ImageEditor)
+                ? EngineRole.ImageEditor
                 : visibleRoles.Cast<EngineRole?>().FirstOrDefault();
         RefreshVisibleRoles();
         RefreshCategoryStates();

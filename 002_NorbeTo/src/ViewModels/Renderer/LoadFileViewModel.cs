@@ -242,7 +242,7 @@ public partial class LoadFileViewModel : ViewModelBase
                 return "Revit";
             case PluginType.SketchUp:
                 return "SketchUp";
-            case PluginType.ThreeDsMax:
+            case PluginType.Max:
                 return "3dsMax";
             case PluginType.Archicad:
                 return "Archicad";

@@ -124,7 +124,7 @@ public partial class ToolsViewModel : ViewModelBase
     {
         // Passing activate brings an already open panorama window to the front instead of opening
         // a second one.
-        _windowService.ShowSingleWindow<PanoramaToolWindow>(activate: true);
+        _windowService.ShowSingleWindow<PanoramaToolWindow>();
     }
 
     /// <summary>

@@ -36,5 +36,14 @@ public enum EngineRole
     [Description("3D Model Creator"), ItemIconKey("Cube32")]
     Model3dCreator,
     [Description("3D World Creator"), ItemIconKey("GlobeSurface24")]
-    World3dCreator
+    World3dCreator,
+    /// <summary>
+    /// The training roles have no icon of their own and show the default one.
+    /// </summary>
+    [Description("Image Training")]
+    ImageTraining,
+    [Description("Training Trigger")]
+    TrainingTrigger,
+    [Description("Training Data Input")]
+    TrainingDataInput
 }

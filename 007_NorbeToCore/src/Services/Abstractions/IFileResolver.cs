@@ -17,7 +17,7 @@ public interface IFileResolver
     Task<ResolvedFile> ResolveAsync(
         string outputFileUrl,
         MediaKind mediaKind,
-        bool tryCreateBlurredThumbnail,
+        bool tryCreateBlurredThumbnail = false,
         CancellationToken cancellationToken = default);
 
     string CopyToOutput(string localPath, MediaKind mediaKind, string outputFileName);

@@ -299,7 +299,7 @@ internal sealed class PainterImageController
         {
             // ConfigureAwait(false) lets decoding continue off the UI thread; the UI work below is
             // marshalled back through the dispatcher.
-            BitmapSource? decoded = await ImageProcessing.LoadBitmapFromUriAsync(uri, cancellationToken: token).ConfigureAwait(false);
+            BitmapSource? decoded = await ImageProcessing.LoadBitmapFromUriAsync(uri, ct: token).ConfigureAwait(false);
             if (token.IsCancellationRequested || decoded == null)
             {
                 return;

@@ -189,7 +189,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             // For video-to-video, the acquired placeholder is also selected through NodeClicked.
             // NodeClicked returns early for placeholder nodes, so this causes no preview or
             // recursion.
-            if (selectedEngineRole == EngineRole.VideoToVideo && dummyNode != null)
+            if (selectedEngineRole == EngineRole.VideoTool && dummyNode != null)
                 await NodeClicked(dummyNode);
 
             return dummyNode;
@@ -507,7 +507,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             // Deselection is ignored in video-to-video mode, so that mode's placeholder selection
             // is not torn down.
-            if (_enginesViewModel.SelectedEngine?.Role == EngineRole.VideoToVideo)
+            if (_enginesViewModel.SelectedEngine?.Role == EngineRole.VideoTool)
                 return;
 
             if (node is DummyMediaNodeViewModel)
