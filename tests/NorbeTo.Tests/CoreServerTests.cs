@@ -1,0 +1,235 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NorbeTo.Core;
+using NorbeTo.Core.Authentication;
+using NorbeTo.Core.Authentication.Abstractions;
+using NorbeTo.Core.ExternalClients;
+using NorbeTo.Core.ExternalClients.Server;
+using NorbeTo.Core.ExternalClients.Server.Payment;
+using NorbeTo.Core.Fingerprints;
+using NorbeTo.Core.Messages;
+using NorbeTo.Core.Payments;
+using NorbeTo.Core.Payments.Subscriptions;
+using NorbeTo.Core.Projects.Cloud;
+using NorbeTo.Core.Services;
+using NorbeTo.Core.Workspaces;
+using Xunit;
+
+namespace NorbeTo.Tests;
+
+/// <summary>
+/// The server jobs through Core's own clients and handlers, wired as Core registers them, with a
+/// test handler in place of the network. The tests share the stored token, so they run in one
+/// class (one at a time).
+/// </summary>
+public class CoreServerTests
+{
+    [ModuleInitializer]
+    internal static void KeepUserDataInTemp() =>
+        // The token store (user.config under LocalApplicationData) goes to a temp folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("norbeto-tests").FullName);
+
+    private sealed class FakeServer(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
+            Requests.Add((request, body));
+            return answer(request, body);
+        }
+    }
+
+    private sealed class PlainProtection : IDataProtection
+    {
+        public string Encrypt(string token) => token;
+        public string Decrypt(string encryptedToken) => encryptedToken;
+    }
+
+    private sealed class Fingerprint : IClientFingerprintService
+    {
+        public string GetFingerprint() => "fp-1";
+    }
+
+    private static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>
+        new(status) { Content = JsonContent.Create(body) };
+
+    private static string Jwt(string userId, DateTime expires)
+    {
+        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." +
+               Part($"{{\"sub\":\"{userId}\",\"exp\":{new DateTimeOffset(expires).ToUnixTimeSeconds()}}}") + ".";
+    }
+
+    /// <summary>
+    /// The "Server" and "TokenRefresher" clients with Core's handlers in Core's order.
+    /// </summary>
+    private static ServiceProvider Services(FakeServer server)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        services.AddTransient<UnauthorizedResponseHttpHandler>();
+        services.AddTransient<AuthorizationHttpHandler>();
+        services.AddTransient<AddFingerprintHttpHandler>();
+        services.AddTransient<DnsRetryHttpHandler>();
+        services.AddSingleton<IClientFingerprintService, Fingerprint>();
+        services.AddHttpClient(HttpClientNames.Server, c => c.BaseAddress = new Uri("http://server.test/"))
+            .ConfigurePrimaryHttpMessageHandler(() => server)
+            .AddHttpMessageHandler<AuthorizationHttpHandler>()
+            .AddHttpMessageHandler<AddFingerprintHttpHandler>()
+            .AddHttpMessageHandler<UnauthorizedResponseHttpHandler>()
+            .AddHttpMessageHandler<DnsRetryHttpHandler>();
+        services.AddHttpClient(HttpClientNames.TokenRefresher, c => c.BaseAddress = new Uri("http://server.test/"))
+            .ConfigurePrimaryHttpMessageHandler(() => server)
+            .AddHttpMessageHandler<DnsRetryHttpHandler>();
+        services.AddSingleton<IDataProtection, PlainProtection>();
+        services.AddSingleton<IJwtManager, JwtManager>();
+        services.AddSingleton<IRefreshTokenClient, RefreshTokenClient>();
+        services.AddSingleton<SignOutRequestService>();
+        services.AddSingleton<AccessTokenRefresher>();
+        services.AddSingleton<IDataCryptoService, DataCryptoService>();
+        services.AddScoped<ServerHttpClient>();
+        services.AddScoped<PaymentHttpClient>();
+        services.AddScoped<OrganizationHttpClient>();
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<IPaymentService, PaymentService>();
+        services.AddScoped<ISubscriptionEligibilityService, SubscriptionEligibilityService>();
+        services.AddScoped<IProjectCloudStorageService, ProjectCloudStorageService>();
+        return services.BuildServiceProvider();
+    }
+
+    [Fact]
+    public async Task SignIn_StoresTheToken_AndLaterRequestsCarryItAndTheFingerprint()
+    {
+        var token = Jwt("user-1", DateTime.UtcNow.AddHours(1));
+        var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/account/login" => Json(new { succeeded = true, accessToken = token, refreshToken = "r1", expiresAt = DateTime.UtcNow.AddDays(1) }),
+            _ => Json(new { creditsBalance = 12.5m })
+        });
+        using var provider = Services(server);
+        var auth = provider.GetRequiredService<IAuthService>();
+
+        var login = await auth.Login("a@b.c", "Secret-1", rememberMe: true);
+        var customer = await provider.GetRequiredService<IPaymentService>().GetCustomer();
+
+        Assert.True(login.Succeeded);
+        Assert.True(provider.GetRequiredService<IJwtManager>().HasValidToken());
+        Assert.Contains("\"email\":\"a@b.c\"", server.Requests[0].Body);
+        Assert.Equal(12.5m, customer.Value.CreditsBalance);
+        var customerRequest = server.Requests[1].Request;
+        Assert.Equal($"Bearer {token}", customerRequest.Headers.Authorization?.ToString());
+        Assert.Equal("fp-1", customerRequest.Headers.GetValues("X-Appfpt").Single());
+    }
+
+    [Fact]
+    public async Task ExpiredToken_IsRefreshedBeforeTheRequest_AndA401IsReported()
+    {
+        var fresh = Jwt("user-1", DateTime.UtcNow.AddHours(1));
+        var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/account/refresh-token" => Json(new { accessToken = fresh, refreshToken = "r2", expiresAt = DateTime.UtcNow.AddDays(1) }),
+            _ => new HttpResponseMessage(HttpStatusCode.Unauthorized)
+        });
+        using var provider = Services(server);
+        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddMinutes(-5)), "r1", DateTime.UtcNow.AddDays(1)));
+        var recipient = new object();
+        HttpRequestUnauthorizedMessage? reported = null;
+        WeakReferenceMessenger.Default.Register<HttpRequestUnauthorizedMessage>(recipient, (_, m) => reported = m);
+
+        var result = await provider.GetRequiredService<ServerHttpClient>().GetFeatureFlags();
+        WeakReferenceMessenger.Default.UnregisterAll(recipient);
+
+        Assert.Equal("/api/account/refresh-token", server.Requests[0].Request.RequestUri!.AbsolutePath);
+        Assert.Contains("\"refreshToken\":\"r1\"", server.Requests[0].Body);
+        Assert.Equal($"Bearer {fresh}", server.Requests[1].Request.Headers.Authorization?.ToString());
+        Assert.Equal(fresh, provider.GetRequiredService<IJwtManager>().GetToken().AccessToken);
+        Assert.False(result.Succeeded);
+        Assert.Equal(HttpStatusCode.Unauthorized, result.StatusCode);
+        Assert.Same(server.Requests[1].Request, reported?.Request);
+    }
+
+    [Fact]
+    public async Task SignUp_SendsTheRegistration_AndAServerErrorBodyBecomesAFailedResult()
+    {
+        var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/account/register" => Json(new { codeResendToken = "resend-1" }),
+            _ => Json(new { errors = new Dictionary<string, string[]> { ["Email"] = ["Unknown address"] } }, HttpStatusCode.BadRequest)
+        });
+        using var provider = Services(server);
+        var auth = provider.GetRequiredService<IAuthService>();
+
+        var registered = await auth.Register("a@b.c", "Secret-1", "Secret-1");
+        var forgot = await auth.ForgotPassword("x@b.c");
+
+        Assert.Equal("resend-1", registered.Value.CodeResendToken);
+        var body = JsonNode.Parse(server.Requests[0].Body)!;
+        Assert.Equal(("a@b.c", "Secret-1", "Secret-1"), ((string?)body["email"], (string?)body["password"], (string?)body["confirmPassword"]));
+        Assert.False(forgot.Succeeded);
+        Assert.Equal(HttpStatusCode.BadRequest, forgot.StatusCode);
+        Assert.Equal("Email: Unknown address", forgot.Error);
+    }
+
+    [Fact]
+    public async Task DnsFailures_AreTriedTwiceInAll()
+    {
+        var server = new FakeServer((_, _) => throw new HttpRequestException(HttpRequestError.NameResolutionError, "no such host"));
+        using var provider = Services(server);
+
+        var result = await provider.GetRequiredService<ServerHttpClient>().GetFeatureFlags();
+
+        Assert.Equal(ErrorDescriptor.NetworkUnavailable, result.Error);
+        Assert.Null(result.StatusCode);
+        Assert.Equal(2, server.Requests.Count);
+    }
+
+    [Fact]
+    public async Task CloudSave_RefusedByItsLocalValidation_NeverReachesTheServer()
+    {
+        var server = new FakeServer((_, _) => Json(new { }));
+        using var provider = Services(server);
+        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        var storage = provider.GetRequiredService<IProjectCloudStorageService>();
+        var state = new CloudProjectState("user-1", "  ", null);
+
+        var refused = await Assert.ThrowsAsync<ProjectApiException>(() =>
+            storage.SaveAsync(state, new ProjectDefinition { Nodes = [new NodeDto { Id = Guid.NewGuid() }] }, null, CancellationToken.None));
+
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Empty(server.Requests);
+        Assert.False(state.HasPendingSave);
+    }
+
+    [Fact]
+    public async Task Payments_AndOrganizations_ReadTheServersAnswers()
+    {
+        var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/customer" => Json(new { creditsBalance = 3, subscription = (object?)null }),
+            "/api/subscription/plan" => Json(new[] { new { planId = Guid.NewGuid(), planName = "Pro", showTrial = false } }),
+            _ => Json(new { items = new[] { new { userId = "u2", userEmail = "m@b.c", role = "Member", credits = 40 } }, totalCount = 21, page = 2 })
+        });
+        using var provider = Services(server);
+        var organizationId = Guid.NewGuid();
+
+        var activation = await provider.GetRequiredService<ISubscriptionEligibilityService>().GetActivationStateAsync();
+        var members = await provider.GetRequiredService<OrganizationHttpClient>().GetOrganizationMembers(organizationId, 2, 20, "a b");
+
+        // No trial on offer but a plan to buy: a paid subscription can be started.
+        Assert.Equal(SubscriptionActivationState.SubscriptionAvailable, activation.Value);
+        Assert.Equal($"/api/organization/{organizationId}/member?page=2&pageSize=20&search=a%20b", server.Requests[^1].Request.RequestUri!.PathAndQuery);
+        Assert.Equal((21, 2), (members.Value.TotalCount, members.Value.Page));
+        var member = Assert.Single(members.Value.Items);
+        Assert.Equal(("m@b.c", Domain.Organizations.OrganizationMemberRole.Member, 40m), (member.UserEmail, member.Role, member.Credits));
+    }
+}
