@@ -211,6 +211,21 @@ public class CoreServerTests
     }
 
     [Fact]
+    public async Task CloudSave_LostConnection_KeepsTheSaveAsPending()
+    {
+        var server = new FakeServer((_, _) => throw new HttpRequestException(HttpRequestError.ConnectionError, "connection reset"));
+        using var provider = Services(server);
+        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        var state = new CloudProjectState("user-1", "House", null);
+
+        await Assert.ThrowsAsync<IOException>(() => provider.GetRequiredService<IProjectCloudStorageService>()
+            .SaveAsync(state, new ProjectDefinition { Name = "House" }, null, CancellationToken.None));
+
+        Assert.Equal("/api/workspace", Assert.Single(server.Requests).Request.RequestUri!.AbsolutePath);
+        Assert.Equal("House", state.PendingSave?.Request.Name);
+    }
+
+    [Fact]
     public async Task Payments_AndOrganizations_ReadTheServersAnswers()
     {
         var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch

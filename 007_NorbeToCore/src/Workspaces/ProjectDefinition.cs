@@ -17,7 +17,7 @@ public class ProjectDefinition
 
     public Guid Id { get; set; }
 
-    public string Name { get; set; } = string.Empty;
+    public string? Name { get; set; }
 
     public string? CoverUrl { get; set; }
 

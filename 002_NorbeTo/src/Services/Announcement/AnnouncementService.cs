@@ -102,8 +102,8 @@ public sealed class AnnouncementService(
     {
         IAnnouncementPageDefinition? definition = state switch
         {
-            SubscriptionActivationState.Trial => _trialActivationDefinition,
-            SubscriptionActivationState.Activated => _subscriptionActivationDefinition,
+            SubscriptionActivationState.TrialAvailable => _trialActivationDefinition,
+            SubscriptionActivationState.SubscriptionAvailable => _subscriptionActivationDefinition,
             _ => null
         };
 

@@ -749,7 +749,7 @@ public class GenerationNodeStartService
                 InputFileUrl = upload.FileUrl,
                 InputThumbnailUrl = upload.ThumbnailUrl,
                 MediaKind = upload.Kind,
-                Status = InferenceJobStatus.Completed
+                Status = InferenceJobStatus.Succeeded
             };
 
             drawingNode.CenterIcon = NodeIcon.None;

@@ -132,7 +132,7 @@ namespace NorbeTo.ViewModels.Organizations
                 {
                     JoinedAt = DateTime.Now.AddDays(-7),
                     OrganizationName = "Test organization",
-                    OrganizationType = OrganizationType.Personal,
+                    OrganizationType = OrganizationType.Enterprise,
                     Role = OrganizationMemberRole.Admin,
                     UserId = "1"
                 };
