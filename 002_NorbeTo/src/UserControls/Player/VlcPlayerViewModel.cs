@@ -107,7 +107,7 @@ public sealed partial class VlcPlayerViewModel : ObservableObject, IDisposable
     {
         lock (NativeInitializationLock)
         {
-            Core.Initialize();
+            LibVLCSharp.Shared.Core.Initialize();
             return new LibVLC(
                 "--no-video-title-show",
                 "--aout=directsound",

@@ -7,5 +7,5 @@ namespace NorbeTo.Core.Projects.Cloud.Contracts;
 /// </summary>
 public sealed record CloudProjectLoadResult(
     ProjectDefinition Project,
-    CloudProjectState State,
+    CloudProjectState? State,
     string CoverUrl);
