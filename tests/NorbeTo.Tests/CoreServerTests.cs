@@ -104,7 +104,10 @@ public class CoreServerTests
         services.AddScoped<IPaymentService, PaymentService>();
         services.AddScoped<ISubscriptionEligibilityService, SubscriptionEligibilityService>();
         services.AddScoped<IProjectCloudStorageService, ProjectCloudStorageService>();
-        return services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
+        // Each test starts signed out, whatever an earlier test stored.
+        provider.GetRequiredService<IJwtManager>().RemoveToken();
+        return provider;
     }
 
     [Fact]
