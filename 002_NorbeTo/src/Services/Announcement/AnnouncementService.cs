@@ -102,8 +102,8 @@ public sealed class AnnouncementService(
     {
         IAnnouncementPageDefinition? definition = state switch
         {
-            SubscriptionActivationState.Trial => _trialActivationDefinition,
-            SubscriptionActivationState.Activated => _subscriptionActivationDefinition,
+            SubscriptionActivationState.TrialAvailable => _trialActivationDefinition,
+            SubscriptionActivationState.SubscriptionAvailable => _subscriptionActivationDefinition,
             _ => null
         };
 
@@ -162,7 +162,7 @@ public sealed class AnnouncementService(
     {
         ArgumentNullException.ThrowIfNull(definition);
 
-        AnnouncementWindow announcementWindow = _windowService.ShowSingleWindow<AnnouncementWindow>(definition, showActivated: true);
+        AnnouncementWindow announcementWindow = _windowService.ShowSingleWindow<AnnouncementWindow>(definition);
 
         // Only definitions with an Id are remembered as seen, and only once the window closes.
         if (definition.Id is int id)

@@ -66,12 +66,10 @@ namespace NorbeTo.Services.Files
             if (path is null)
                 return;
 
-            // download: true lets the resolver fetch remote models so the viewer always receives a
-            // local path.
+            // The resolver fetches remote models, so the viewer always receives a local path.
             var resolvedModel = await _fileResolver.ResolveAsync(
-                pathOrUrl: path,
-                expectedKind: MediaKind.Vrm3d,
-                download: true);
+                outputFileUrl: path,
+                mediaKind: MediaKind.Model3d);
 
             if (resolvedModel is null)
             {
@@ -216,7 +214,7 @@ namespace NorbeTo.Services.Files
                     dialogTitle = "Save video";
                     filter = "Video|*.mp4;*.mov;*.mkv;*.webm|All files|*.*";
                 }
-                else if(mediaType.Kind == MediaKind.Vrm3d)
+                else if(mediaType.Kind == MediaKind.Model3d)
                 {
                     dialogTitle = "Save 3d model";
                     filter = "3D models|*.glb;*.obj;*.fbx|All files|*.*";

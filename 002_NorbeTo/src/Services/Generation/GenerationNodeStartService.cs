@@ -116,7 +116,7 @@ public class GenerationNodeStartService
     /// Only the image generator runs without input media; a null role counts as requiring media.
     /// </summary>
     public bool IsMediaRequired(EngineRole? selectedRole)
-        => selectedRole != EngineRole.ImageGenerator;
+        => selectedRole != EngineRole.ImageCreator;
 
     public bool CanGenerate(
         ClientInferenceEngineResponse? selectedEngine,
@@ -137,7 +137,7 @@ public class GenerationNodeStartService
         bool requireEnoughCredits = true)
     {
         // --- Check if the user is in drawing tab ---
-        if (selectedImageSourceTab == ImageSourceTab.Drawing &&
+        if (selectedImageSourceTab == ImageSourceTab.Draw &&
             !hasVisibleInkLayerContent &&
             !hasVisibleAddedDrawingImage &&
             !hasVisibleArrowTextContent &&
@@ -221,8 +221,7 @@ public class GenerationNodeStartService
         var resolvedSource = await Task.Run(
             async () => await _fileResolver.ResolveAsync(
                 model.FileUrl,
-                MediaKind.Image,
-                allowCache: true));
+                MediaKind.Image));
 
         // Unlike Render, a missing source here also raises a snackbar and the node is marked
         // failed.
@@ -329,8 +328,7 @@ public class GenerationNodeStartService
                     await Task.Run(async () =>
                         await _fileResolver.ResolveAsync(
                             filePathOrUrl,
-                            nodeMediaKind,
-                            allowCache: true));
+                            nodeMediaKind));
 
                 if (resolvedFilePath is null)
                 {
@@ -351,8 +349,7 @@ public class GenerationNodeStartService
                     var resolvedSourceThumb = await Task.Run(async () =>
                         await _fileResolver.ResolveAsync(
                             selectedNode.ImageUrl,
-                            MediaKind.Image,
-                            allowCache: true));
+                            MediaKind.Image));
 
                     if (resolvedSourceThumb is not null)
                     {
@@ -628,8 +625,7 @@ public class GenerationNodeStartService
 
                     var resolvedFilePath = await _fileResolver.ResolveAsync(
                         filePathOrUrl, 
-                        additionalMediaKind,
-                        allowCache: true);
+                        additionalMediaKind);
 
                     if (resolvedFilePath is null)
                     {
@@ -751,7 +747,7 @@ public class GenerationNodeStartService
                 InputFileUrl = upload.FileUrl,
                 InputThumbnailUrl = upload.ThumbnailUrl,
                 MediaKind = upload.Kind,
-                Status = InferenceJobStatus.Completed
+                Status = InferenceJobStatus.Succeeded
             };
 
             drawingNode.CenterIcon = NodeIcon.None;
