@@ -38,8 +38,8 @@ namespace NodeEditor.Converters
         }
 
         /// <summary>
-        /// Any other NodeIcon reads the resource named "Icon" + its name; a missing resource gives
-        /// an empty string.
+        /// A NodeIcon value not listed here throws, so each new icon needs both a case and a
+        /// matching resource key.
         /// </summary>
         private static string GetResourceKey(NodeIcon icon) => icon switch
         {
@@ -60,7 +60,24 @@ namespace NodeEditor.Converters
             NodeIcon.Warning => "IconWarning",
             NodeIcon.Brush => "IconBrush",
             NodeIcon.Converting => "IconConverting",
-            _ => "Icon" + icon
+            NodeIcon.Undefined => "IconUndefined",
+            NodeIcon.FubuccioSmiley => "IconFubuccioSmiley",
+            NodeIcon.Video => "IconVideo",
+            NodeIcon.Audio => "IconAudio",
+            NodeIcon.VideoCameraBack => "IconVideoCameraBack",
+            NodeIcon.Text => "IconText",
+            NodeIcon.Media => "IconMedia",
+            NodeIcon.Visual3d => "IconVisual3d",
+            NodeIcon.Photo => "IconPhoto",
+            NodeIcon.Code3d => "IconCode3d",
+            NodeIcon.RobotAssistant => "IconRobotAssistant",
+            NodeIcon.GhostSmiley => "IconGhostSmiley",
+            NodeIcon.Cancel => "IconCancel",
+            NodeIcon.Featured => "IconFeatured",
+            NodeIcon.CheckBioHazard => "IconCheckBioHazard",
+            NodeIcon.image_off => "Iconimage_off",
+            NodeIcon.database_off => "Icondatabase_off",
+            _ => throw new ArgumentOutOfRangeException(nameof(icon), icon, null)
         };
     }
 }
