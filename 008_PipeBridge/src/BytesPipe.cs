@@ -11,10 +11,13 @@ namespace PipeBridge
     /// Sends one byte[] payload over a NamedPipe with length-prefixed framing.
     ///
     /// Protocol of a DATA message:
-    /// [byte op][byte plugin][int32 dataLength][data bytes][int32 metadataLength][metadata bytes]
+    /// [byte op][byte plugin][int32 dataLength][data bytes], then for an instant-render request
+    /// (op 2) only: [int32 metadataLength][metadata bytes]
     /// </summary>
     public static class BytesPipe
     {
+        private const byte InstantRenderRequest = 2;
+
         /// <summary>
         /// Opens a fresh connection per call and closes it after one message, so the receiver sees
         /// end-of-stream once the frame is complete. Throws on a null payload, an empty pipe name
@@ -48,7 +51,7 @@ namespace PipeBridge
                 // before the outer using disposes the client again.
                 using (var bw = new BinaryWriter(client, Encoding.UTF8, leaveOpen: false))
                 {
-                    // [byte][byte][int][data][int][metadata]
+                    // [byte][byte][int][data], op 2: [int][metadata]
                     bw.Write(operationType);                  // type tag
                     bw.Write(pluginType);                 // plugin type
                     // BinaryWriter writes the int32 little-endian, so a 5-byte payload is framed
@@ -56,15 +59,19 @@ namespace PipeBridge
                     bw.Write(data.Length);   // length
                     bw.Write(data);                           // payload
 
-                    // Sending editor metadata which will be displayed with the image preview
+                    // The instant render's prompt and engine (JSON); the app reads this block after
+                    // the image of op 2 only, and would take it for a new operation after op 0.
                     byte[] metadataBytes = string.IsNullOrWhiteSpace(metadataJson)
                         ? Array.Empty<byte>()
                         : Encoding.UTF8.GetBytes(metadataJson);
-                    // The metadata length is always written, as 0 when there is no metadata, so
-                    // the reader can always expect the trailing int32.
-                    bw.Write(metadataBytes.Length);
-                    if (metadataBytes.Length > 0)
-                        bw.Write(metadataBytes);
+                    // For op 2 the metadata length is always written, as 0 when there is no
+                    // metadata, so the reader can always expect the trailing int32.
+                    if (operationType == InstantRenderRequest)
+                    {
+                        bw.Write(metadataBytes.Length);
+                        if (metadataBytes.Length > 0)
+                            bw.Write(metadataBytes);
+                    }
 
                     // Flushes before the writer and pipe are disposed so the whole frame reaches
                     // the server.

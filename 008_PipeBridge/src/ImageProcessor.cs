@@ -56,7 +56,7 @@ namespace PipeBridge
 
                 using (var cropped = new Bitmap(crop.Width, crop.Height, PixelFormat.Format32bppArgb))
                 {
-                    cropped.SetResolution(source.HorizontalResolution, source.VerticalResolution);
+                    cropped.SetResolution(sourceImage.HorizontalResolution, sourceImage.VerticalResolution);
                     using (var graphics = Graphics.FromImage(cropped))
                     {
                         // SourceCopy keeps the alpha values exactly as they are, with no blending

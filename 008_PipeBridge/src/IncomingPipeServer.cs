@@ -48,10 +48,10 @@ namespace PipeBridge
 
                 _pipeName = pipeName;
                 _cts = new CancellationTokenSource();
-                // The token is read inside the lambda, on the new thread. Stop disposes and nulls
-                // _cts, so if the thread starts afterwards this can fail before the loop is
-                // entered.
-                _listenerThread = new Thread(() => ListenLoop(pipeName, _cts.Token))
+                // The token is taken here, not on the new thread: Stop disposes and nulls _cts,
+                // possibly before the thread runs.
+                var token = _cts.Token;
+                _listenerThread = new Thread(() => ListenLoop(pipeName, token))
                 {
                     IsBackground = true,
                     Name = "RalroVel_IncomingPipe_Server"
