@@ -57,7 +57,7 @@ namespace NorbeTo.Revit.Tests
         public void IncomingPipeServer_Receives_Stops_AndRestarts()
         {
             const string name = "RalroVel_Test_Incoming";
-            // A stop straight after the start must not take the process down.
+            // A stop straight after the start, then a new start.
             Assert.True(IncomingPipeServer.Start(name));
             IncomingPipeServer.Stop();
             Thread.Sleep(100);
