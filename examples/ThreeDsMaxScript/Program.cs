@@ -59,6 +59,9 @@ namespace ThreeDsMaxScript
                 Thread.Sleep(100);
             }
             IncomingPipeServer.Stop();
+            // The listener closes its pipe on its own thread; Mono aborts a process that exits
+            // during that close, so leave it a moment.
+            Thread.Sleep(300);
             Console.WriteLine("stopped");
         }
     }

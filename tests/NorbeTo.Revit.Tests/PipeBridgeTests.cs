@@ -81,6 +81,8 @@ namespace NorbeTo.Revit.Tests
             SendText(name, Encoding.UTF8.GetBytes("again"));
             Assert.Equal("again", WaitForText());
             IncomingPipeServer.Stop();
+            // Mono aborts a process that exits while the listener is closing its pipe.
+            Thread.Sleep(300);
         }
 
         [Fact]
