@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using PipeBridge;
 using Xunit;
 
@@ -16,23 +17,23 @@ namespace NorbeTo.Revit.Tests
         private const string AppPipeName = "TorvaTec_AiRenderer_PromptImagePipe";
 
         [Fact]
-        public void BytesPipe_Frames_ReadAsOneOperationEach()
+        public async Task BytesPipe_Frames_ReadAsOneOperationEach()
         {
             var read = AppPipe.ReadOneClient(AppPipeName);
             BytesPipe.SendBytes(new byte[] { 9, 8, 7 }, 0, 3, AppPipeName, 2000, "{\"x\":1}");
-            var sent = Assert.Single(AppPipe.Read(read.Result));
+            var sent = Assert.Single(AppPipe.Read(await read));
             Assert.Equal(new byte[] { 0, 3 }, new[] { sent.Op, sent.Plugin });
             Assert.Equal(new byte[] { 9, 8, 7 }, sent.Image);
 
             read = AppPipe.ReadOneClient(AppPipeName);
             BytesPipe.SendBytes(new byte[] { 1 }, 2, 3, AppPipeName, 2000, "{\"Prompt\":\"p\"}");
-            sent = Assert.Single(AppPipe.Read(read.Result));
+            sent = Assert.Single(AppPipe.Read(await read));
             Assert.Equal(new byte[] { 2, 3 }, new[] { sent.Op, sent.Plugin });
             Assert.Equal("{\"Prompt\":\"p\"}", sent.Metadata);
 
             read = AppPipe.ReadOneClient(AppPipeName);
             BytesPipe.SendCommandFireAndForget(3, 3, AppPipeName, 2000);
-            Assert.Equal(new byte[] { 3, 3 }, read.Result);
+            Assert.Equal(new byte[] { 3, 3 }, await read);
         }
 
         private static void SendText(string pipeName, byte[] bytes)
