@@ -1,4 +1,5 @@
 using System;
+using CommunityToolkit.Mvvm.Messaging;
 using NorbeTo.Core;
 using NorbeTo.Messages;
 
