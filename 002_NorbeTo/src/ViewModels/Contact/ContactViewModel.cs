@@ -7,7 +7,6 @@ using NorbeTo.Core.Services;
 using NorbeTo.Core.Support;
 using NorbeTo.Core.Support.Contracts;
 using NorbeTo.Core.SystemInfo;
-using NorbeTo.Resources.Localization;
 using NorbeTo.Services;
 using NorbeTo.Views.Windows;
 using System.Collections.ObjectModel;

@@ -25,7 +25,7 @@ namespace NorbeTo.ViewModels.Organizations
     /// View model for the organization admin page: dashboard totals, a paged and searchable member
     /// list, and a paged credit history, all read through the organization HTTP client.
     /// </summary>
-    public class OrganizationAdminViewModel : OrganizationViewModelBase
+    public partial class OrganizationAdminViewModel : OrganizationViewModelBase
     {
         private readonly IContentDialogManager _contentDialogManager;
         private readonly IServiceProvider _serviceProvider;

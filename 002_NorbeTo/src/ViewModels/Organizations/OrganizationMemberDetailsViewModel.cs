@@ -163,7 +163,7 @@ public partial class OrganizationMemberDetailsViewModel : OrganizationViewModelB
     {
         var result = await RemoveMemberInternal(MemberDetails.OrganizationId, MemberDetails.UserId, MemberDetails.UserEmail);
 
-        if (result.Result)
+        if (result.Success)
         {
             // After a successful removal the member no longer exists, so the page navigates back
             // instead of reloading.
@@ -188,7 +188,7 @@ public partial class OrganizationMemberDetailsViewModel : OrganizationViewModelB
     {
         var result = await AdjustMemberCredits(MemberDetails.OrganizationId, MemberDetails.UserId, MemberDetails.UserEmail, MemberDetails.Credits, OrganizationCredits);
 
-        if (result.Result)
+        if (result.Success)
         {
             MemberDetails.Credits = result.Response.AmountAfterUpdate;
             OrganizationCredits = result.Response.OrganizationAmountAfterUpdate;

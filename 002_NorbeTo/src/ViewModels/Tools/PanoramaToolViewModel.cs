@@ -69,7 +69,6 @@ public partial class PanoramaToolViewModel : ViewModelBase
         _userPreferencesService = userPreferencesService ?? throw new ArgumentNullException(nameof(userPreferencesService));
         _generationService = generationService ?? throw new ArgumentNullException(nameof(generationService));
         _uiPulseService = uiPulseService ?? throw new ArgumentNullException(nameof(uiPulseService));
-        PreviewImagePath =  @"G:\TorvaTec_New\Sceny tutoriale\360 panorama house concept\Renders\Panorama 2\Panorama2.jpg";
     }
 
     [RelayCommand]
@@ -157,6 +156,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (resolvedFilePath is null)
             {
+                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Cannot resolve file path");
                 return;
             }
@@ -166,6 +166,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (bitmap is null)
             {
+                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Cannot process the image");
                 return;
             }
@@ -180,6 +181,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (uploadResponse is null)
             {
+                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Failed to upload source image");
                 return;
             }
@@ -206,7 +208,11 @@ public partial class PanoramaToolViewModel : ViewModelBase
                 PanoramaPreviewPulseKey,
                 toolWindowId));
 
-        _ = result.Succeeded;
+        if (!result.Succeeded)
+        {
+            _uiPulseService.Stop(PanoramaPreviewPulseKey);
+            _snackbarService.Caution("Generation error", result.Error);
+        }
     }
 
     private bool CanMake()

@@ -1,6 +1,7 @@
 using NorbeTo.Core;
 using NorbeTo.ViewModels;
 using System.Windows;
+using System.Windows.Controls;
 using Wpf.Ui.Controls;
 
 namespace NorbeTo.Views.Windows;
@@ -18,4 +19,10 @@ public partial class RegisterWindow : FluentWindow, IAppWindow
         DataContext = this;
         InitializeComponent();
     }
+
+    private void Password_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.Password = ((PasswordBox)sender).Password;
+
+    private void PasswordConfirm_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.PasswordConfirm = ((PasswordBox)sender).Password;
 }

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorbeTo.Core.Payments.Customers;
 using NorbeTo.Core.Payments.Subscriptions;
+using NorbeTo.Domain.Payments.Subscriptions;
 using System.Collections.Generic;
 using System.Linq;
 namespace NorbeTo.ViewModels.Account.Payments;

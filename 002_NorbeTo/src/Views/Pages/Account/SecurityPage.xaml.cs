@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using Wpf.Ui.Abstractions.Controls;
 
 namespace NorbeTo.Views.Pages.Account;
@@ -15,4 +17,13 @@ public partial class SecurityPage : INavigableView<SecurityViewModel>
     }
 
     public SecurityViewModel ViewModel { get; }
+
+    private void CurrentPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.CurrentPassword = ((PasswordBox)sender).Password;
+
+    private void NewPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.NewPassword = ((PasswordBox)sender).Password;
+
+    private void PasswordConfirm_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.PasswordConfirm = ((PasswordBox)sender).Password;
 }

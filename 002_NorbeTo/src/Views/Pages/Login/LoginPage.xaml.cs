@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using NorbeTo.ViewModels;
 
@@ -15,4 +16,7 @@ public partial class LoginPage : UserControl
     }
 
     public LoginViewModel ViewModel { get; }
+
+    private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.Password = ((PasswordBox)sender).Password;
 }

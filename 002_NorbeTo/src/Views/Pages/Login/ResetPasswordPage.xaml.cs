@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using NorbeTo.ViewModels.Login;
 
@@ -15,4 +16,10 @@ public partial class ResetPasswordPage : UserControl
     }
 
     public ResetPasswordViewModel ViewModel { get; }
+
+    private void NewPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.NewPassword = ((PasswordBox)sender).Password;
+
+    private void ConfirmNewPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        => ViewModel.ConfirmNewPassword = ((PasswordBox)sender).Password;
 }
