@@ -248,6 +248,13 @@ public partial class MainViewModel : ViewModelBase
                 Tag = "Tutorial",
                 Icon = new SymbolIcon { Symbol = SymbolRegular.VideoClip24 },
                 TargetPageType = typeof(Views.Pages.TutorialPage)
+            },
+            new NavigationViewItem()
+            {
+                Content = "Tools",
+                Tag = "Tools",
+                Icon = new SymbolIcon { Symbol = SymbolRegular.Apps16 },
+                TargetPageType = typeof(Views.Pages.Tools.ToolsPage)
             }
         };
 

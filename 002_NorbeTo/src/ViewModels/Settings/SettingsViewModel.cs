@@ -166,7 +166,7 @@ public partial class SettingsViewModel : ViewModelBase
         // A path whose file has been removed is skipped without any message.
         if (!string.IsNullOrWhiteSpace(projectPath) && File.Exists(projectPath))
         {
-            await _localProjects.LoadFromPath(projectPath);
+            await _localProjects.LoadFromPath(projectPath, CancellationToken.None);
         }
     }
     
