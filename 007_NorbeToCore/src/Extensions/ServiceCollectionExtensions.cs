@@ -106,7 +106,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDataCryptoService, DataCryptoService>();
         services.AddSingleton<IRecentProjectsService, RecentProjectsService>();
         services.AddSingleton<FeatureFlagService>();
-        services.AddSingleton<IMediaUpdateWaiter, MediaUpdateWaiter>();
+        // One waiter: the realtime handler feeds the instance that IMediaUpdateWaiter callers wait
+        // on.
+        services.AddSingleton<MediaUpdateWaiter>();
+        services.AddSingleton<IMediaUpdateWaiter>(provider => provider.GetRequiredService<MediaUpdateWaiter>());
         services.AddSingleton<SignalRealtimeHandler>();
         services.AddHttpClient<IFileResolver, FileResolver>();
 

@@ -6,11 +6,12 @@ using NorbeTo.Domain.Media;
 namespace NorbeTo.Core.Media;
 
 /// <summary>
-/// Completes when an update notification for the given media id arrives.
+/// Completes when an update notification for the given media id arrives; null when none comes
+/// within the waiter's time limit.
 /// </summary>
 public interface IMediaUpdateWaiter
 {
-    Task<MediaUpdatedNotification> WaitAsync(
+    Task<MediaUpdatedNotification?> WaitAsync(
         Guid mediaId,
         CancellationToken cancellationToken = default);
 }

@@ -13,7 +13,7 @@ public interface IRecentProjectsService
     /// <summary>
     /// Upsert adds or updates the entry for the path, so one path is listed once.
     /// </summary>
-    void UpsertLocalRecent(string filePath, string coverUrl, DateTime savedAtUtc);
+    void UpsertLocalRecent(string filePath, string? coverUrl, DateTime savedAtUtc);
 
     void RemoveLocalRecent(string filePath);
 
