@@ -200,6 +200,7 @@ public class CoreServicesTests
 
         public override async Task OnConnectedAsync()
         {
+            await Clients.Caller.SendAsync("SignOutRequested", new { reason = "Password changed" });
             await Clients.Caller.SendAsync("MediaDeletedFromServer", new { id = Deleted });
             await Clients.Caller.SendAsync("MediaUpdated", new { mediaId = Updated, width = 640, height = 360, analysisState = 1 });
             await Clients.Caller.SendAsync("FeatureFlagsChanged", new Dictionary<string, bool> { ["EngineOffers"] = true });
@@ -246,6 +247,7 @@ public class CoreServicesTests
         Assert.Equal(640, update!.Width);
         Assert.Equal(NotificationHub.Deleted, deletedId);
         Assert.True(provider.GetRequiredService<FeatureFlagService>().EngineOffers);
+        Assert.Equal("Password changed", provider.GetRequiredService<SignOutRequestService>().Reason);
         Assert.Equal([RealtimeConnectionStatus.Connecting, RealtimeConnectionStatus.Connected], statuses.Take(2));
         WeakReferenceMessenger.Default.UnregisterAll(recipient);
     }
