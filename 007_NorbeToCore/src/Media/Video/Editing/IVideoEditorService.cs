@@ -17,7 +17,7 @@ public interface IVideoEditorService
     Task<byte[]> CreateThumbnailAsync(VideoEditorMedia media, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Progress, when given, reports a double fraction; passing null skips reporting.
+    /// Progress, when given, reports the percentage done (0 to 100); passing null skips reporting.
     /// </summary>
     Task RenderAsync(
         IReadOnlyList<VideoEditorSegment> segments,
