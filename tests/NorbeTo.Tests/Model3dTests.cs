@@ -1,6 +1,8 @@
 using System.IO.Compression;
+using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core.Plugins;
 using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Core.Services.ModelExport;
@@ -165,5 +167,30 @@ public class Model3dTests
         // An instance whose plug-in is not ready gets nothing.
         await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.SendAsync("3ds-max", glb, "key", "12"));
         Assert.Equal(["11"], max.Sent);
+    }
+
+    [Fact]
+    public async Task Max_target_writes_the_model_and_names_it_on_the_plug_in_pipe()
+    {
+        // The pipe the RalroVel plug-in of the 3ds Max process opens (here: this process).
+        var processId = Environment.ProcessId;
+        using var plugIn = new NamedPipeServerStream("RalroVel_3dsMax_ModelImport_" + processId, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var connection = plugIn.WaitForConnectionAsync();
+
+        var sentTo = await new ThreeDsMaxModelImportService(NullLogger<ThreeDsMaxModelImportService>.Instance)
+            .SendAsync(new byte[] { 1, 2, 3 }, "model-key", processId.ToString());
+
+        await connection;
+        var received = new MemoryStream();
+        await plugIn.CopyToAsync(received);
+        var bytes = received.ToArray();
+        // Length-prefixed, as PipeBridge's IncomingPipeServer reads it.
+        Assert.Equal(bytes.Length - 4, BitConverter.ToInt32(bytes, 0));
+        using var message = JsonDocument.Parse(bytes.AsMemory(4));
+        Assert.Equal("import-model", message.RootElement.GetProperty("type").GetString());
+        var path = message.RootElement.GetProperty("path").GetString()!;
+        Assert.Equal("model-key.glb", Path.GetFileName(path));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(path));
+        Assert.Equal(processId, sentTo);
     }
 }

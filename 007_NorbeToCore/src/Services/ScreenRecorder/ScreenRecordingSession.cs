@@ -64,7 +64,16 @@ public sealed class ScreenRecordingSession
     {
         // If no progress arrives within 15 seconds, waiting on Completion surfaces the failure, or
         // blocks until the process ends.
-        if (!await _started.Task.WaitAsync(TimeSpan.FromSeconds(15), cancellationToken).ConfigureAwait(false))
+        bool started;
+        try
+        {
+            started = await _started.Task.WaitAsync(TimeSpan.FromSeconds(15), cancellationToken).ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+            started = false;
+        }
+        if (!started)
             await Completion.ConfigureAwait(false);
         if (Completion.IsCompleted)
             await Completion.ConfigureAwait(false);
