@@ -8,6 +8,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core.Media.Video.Editing;
 using NorbeTo.Core.Media.Video.Ffmpeg;
 using NorbeTo.Core.Media.Video.Ffmpeg.Installation;
+using NorbeTo.Core.Models.ScreenRecorder;
+using NorbeTo.Core.Services.ScreenRecorder;
 using NorbeTo.Domain;
 using Xunit;
 
@@ -149,6 +151,28 @@ public class VideoToolsTests(VideoToolsFixture fixture) : IClassFixture<VideoToo
 
         await Assert.ThrowsAsync<ArgumentException>(() => editor.RenderAsync(
             [new VideoEditorSegment(media, 0, 1, 0, 1)], false, new VideoEditorRenderSettings(255, 144, 30, VideoQuality.Low, false), output, null, default));
+    }
+
+    [Fact]
+    public async Task A_recording_ffmpeg_cannot_start_fails_with_its_error_and_leaves_the_recorder_free()
+    {
+        // GDI capture exists only on Windows, so ffmpeg refuses its options here.
+        var output = Directory.CreateTempSubdirectory("norbeto-recording").FullName;
+        var recorder = new FfmpegScreenRecorderService(fixture.Tools, new ScreenRecorderOptions { OutputDirectory = output }, NullLogger<FfmpegScreenRecorderService>.Instance);
+        var region = new ScreenCaptureRegion(new CaptureDisplay(0, 0, @"\\.\DISPLAY1", 0, 0, 1920, 1080), 0, 0, 640, 360);
+        var settings = new ScreenRecordingSettings(VideoQuality.Good, 30, ScreenRecordingMethod.GdiBitBlt);
+
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings));
+        // The exit code and ffmpeg's own error lines.
+        Assert.Contains("FFmpeg exit code 1", failure.Message);
+        Assert.Contains("offset_x", failure.Message);
+        var again = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings));
+        Assert.DoesNotContain("already running", again.Message);
+        await recorder.StopAsync();
+        Assert.Empty(Directory.GetFiles(output, "*.mp4"));
+
+        var window = new CaptureWindow(1, 1, "Editor", "app");
+        await Assert.ThrowsAsync<ArgumentException>(() => recorder.StartAsync(window, settings with { Method = ScreenRecordingMethod.DesktopDuplication }));
     }
 
     private sealed class SyncProgress(Action<double> report) : IProgress<double>

@@ -6,7 +6,7 @@ using NorbeTo.Domain;
 namespace NorbeTo.Core.Media.Video.Ffmpeg;
 
 /// <summary>
-/// Defaults to Normal quality and a long side of at most 1920 pixels.
+/// Defaults to Good quality and a long side of at most 1920 pixels.
 /// </summary>
 public interface IFfmpegVideoProcessor
 {
