@@ -16,7 +16,6 @@ internal static class CaptureInterop
     public const int DwmwaExtendedFrameBounds = 9;
     public const int DwmwaCloaked = 14;
     private const int SwRestore = 9;
-    private const int DxgiErrorNotFound = unchecked((int)0x887A0002);
 
     [StructLayout(LayoutKind.Sequential)]
     public struct Rect
@@ -142,7 +141,8 @@ internal static class CaptureInterop
     private static extern int CreateDXGIFactory1(ref Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object factory);
 
     /// <summary>
-    /// Every output attached to the desktop, with its adapter and output index.
+    /// Every output attached to the desktop, with its adapter and output index. Enumeration ends
+    /// at the first failure (DXGI_ERROR_NOT_FOUND past the last one).
     /// </summary>
     public static List<(int Adapter, int Output, DxgiOutputDesc Description)> GetOutputs()
     {
@@ -152,11 +152,11 @@ internal static class CaptureInterop
         var factory = (IDxgiFactory1)created;
         try
         {
-            for (uint a = 0; factory.EnumAdapters1(a, out var adapter) != DxgiErrorNotFound; a++)
+            for (uint a = 0; factory.EnumAdapters1(a, out var adapter) >= 0; a++)
             {
                 try
                 {
-                    for (uint o = 0; adapter.EnumOutputs(o, out var output) != DxgiErrorNotFound; o++)
+                    for (uint o = 0; adapter.EnumOutputs(o, out var output) >= 0; o++)
                     {
                         try
                         {
