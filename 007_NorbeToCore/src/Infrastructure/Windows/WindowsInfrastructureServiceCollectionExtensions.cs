@@ -16,7 +16,7 @@ public static class WindowsInfrastructureServiceCollectionExtensions
         services.AddSingleton<ILocalAppDataAttributeService, LocalAppDataAttributeService>();
         services.AddSingleton<IOsInfoService, WindowsOsInfoService>();
 
-        // Screen capture providers (ICaptureDisplayProvider, ICaptureWindowProvider) go here.
+        services.AddWindowsCaptureProviders();
 
         return services;
     }
