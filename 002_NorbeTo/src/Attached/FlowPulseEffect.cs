@@ -453,13 +453,13 @@ namespace NorbeTo.Attached
 
         private sealed class FlowAdorner : Adorner
         {
-            private readonly Path _path;
+            private readonly System.Windows.Shapes.Path _path;
 
             public FlowAdorner(UIElement adornedElement) : base(adornedElement)
             {
                 IsHitTestVisible = false;
 
-                _path = new Path
+                _path = new System.Windows.Shapes.Path
                 {
                     IsHitTestVisible = false,
                     Fill = Brushes.Transparent,

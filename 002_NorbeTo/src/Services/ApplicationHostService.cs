@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using NorbeTo.Core;
 using NorbeTo.Core.Authentication;
 using NorbeTo.Core.Authentication.Abstractions;
-using NorbeTo.Core.Http;
 using NorbeTo.Core.Messages;
 using NorbeTo.Core.Services;
 using NorbeTo.Views.Windows;

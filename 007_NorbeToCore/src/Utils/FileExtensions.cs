@@ -60,7 +60,7 @@ public static class FileExtensions
         => supportedInputImageExtensionsSet.Contains(extension);
 
     /// <summary>Prüft einen Dateipfad gegen die erlaubten Eingabebildformate.</summary>
-    public static bool IsSupportedInputImageFilePath(string fullPath)
+    public static bool IsSupportedInputImageFilePath(this string fullPath)
         => IsSupportedInputImageExtension(Path.GetExtension(fullPath));
 
     public static bool IsSupportedInputVideoExtension(string extension)

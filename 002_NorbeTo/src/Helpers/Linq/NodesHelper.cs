@@ -14,7 +14,7 @@ namespace NorbeTo.Helpers.Linq
 {
     public static class NodesHelper
     {
-        public static (string Source, MediaKind MediaKind)? GetMediaPayload(object payload)
+        public static (string Source, MediaKind MediaKind)? GetMediaPayload(this object payload)
         {
             switch (payload)
             {
@@ -24,7 +24,7 @@ namespace NorbeTo.Helpers.Linq
                 default: return null;
             }
         }
-        public static MediaKind? GetMediaKindFromPayload(object payload)
+        public static MediaKind? GetMediaKindFromPayload(this object payload)
         {
             return payload switch
             {
@@ -33,7 +33,7 @@ namespace NorbeTo.Helpers.Linq
                 _ => null
             };
         }
-        public static object? GetNodePayload(NodeViewModel node)
+        public static object? GetNodePayload(this NodeViewModel node)
         {
             return node switch
             {
@@ -153,7 +153,7 @@ namespace NorbeTo.Helpers.Linq
                     && !connectedNodeIds.Contains(dummyNode.Id));
         }
         public static MediaNodeViewModel? FindSourceNodeByNode(
-    IReadOnlyList<NodeViewModel> nodes,
+    this IReadOnlyList<NodeViewModel> nodes,
     NodeViewModel? node)
         {
             if (nodes is null || node is null)
@@ -294,7 +294,7 @@ namespace NorbeTo.Helpers.Linq
         /// 渡されたノードに対して、接続されている透明ノードを探す。
         /// </summary>
         public static DummyMediaNodeViewModel? FindConnectedDummyNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             IEnumerable<Connection> connections,
             NodeViewModel node)
         {
@@ -376,7 +376,7 @@ namespace NorbeTo.Helpers.Linq
         /// <summary>
         /// workflowノードのpayloadから出力ファイルのパスを取り出す。
         /// </summary>
-        public static string? FindoutputFilePathOrUrlByNode(MediaNodeViewModel node)
+        public static string? FindoutputFilePathOrUrlByNode(this MediaNodeViewModel node)
         {
             if (node.Payload is InferenceWorkflowItem item)
                 return item.OutputFileUrl ?? item.InputFileUrl;
@@ -385,7 +385,7 @@ namespace NorbeTo.Helpers.Linq
 
             return null;
         }
-        public static string? GetPrompt(MediaNodeViewModel node)
+        public static string? GetPrompt(this MediaNodeViewModel node)
         {
             if (node.Payload is InferenceWorkflowItem item)
                 return item.Prompt;
@@ -532,7 +532,7 @@ namespace NorbeTo.Helpers.Linq
             .Distinct()
             .ToList();
         }
-        public static string? OutputPathFromPayload(MediaNodeViewModel node) =>
+        public static string? OutputPathFromPayload(this MediaNodeViewModel node) =>
             node.Payload switch
             {
                 NodeMediaItem media => media.FileLocation,

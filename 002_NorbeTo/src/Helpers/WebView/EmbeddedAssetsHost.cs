@@ -91,10 +91,10 @@ public sealed class EmbeddedAssetsHost : IDisposable
             if (!_assets.TryGetValue(key, out var asset))
             {
                 var notFound = _core.Environment.CreateWebResourceResponse(
-                    content: new MemoryStream(Array.Empty<byte>()),
-                    statusCode: 404,
-                    reasonPhrase: "Not Found",
-                    headers: "Content-Type: text/plain; charset=utf-8"
+                    new MemoryStream(Array.Empty<byte>()),
+                    404,
+                    "Not Found",
+                    "Content-Type: text/plain; charset=utf-8"
                 );
                 e.Response = notFound;
                 return;

@@ -489,8 +489,7 @@ public sealed class PresentationModeService : IPresentationModeService
         var dummyNode = await _dummyMediaNodeService.AddOrUpdate(
             sourceNode,
             engine.Role,
-            engine.InputMediaKind,
-            selectNode: false);
+            engine.InputMediaKind);
         if (dummyNode is null)
         {
             return;

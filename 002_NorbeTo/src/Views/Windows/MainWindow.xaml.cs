@@ -8,6 +8,7 @@ using NorbeTo.Messages;
 using NorbeTo.Services.ApplicationStatus;
 using NorbeTo.Services.SignOut;
 using NorbeTo.Services.Ui;
+using NorbeTo.UserControls.ApplicationStatus;
 using NorbeTo.ViewModels;
 using NorbeTo.ViewModels.Plugins;
 using NorbeTo.Workspaces.Services;
@@ -30,7 +31,7 @@ public partial class MainWindow : FluentWindow, INavigationWindow, IAppWindow
     private readonly UiState _uiState;
     private readonly ILogger<MainWindow> _logger;
     /// <summary>
-    /// Declared but not read or written anywhere in this class.
+    /// Set while a close waits for a requested sign-out to finish.
     /// </summary>
     private bool _handlingClose;
 
@@ -161,9 +162,30 @@ public partial class MainWindow : FluentWindow, INavigationWindow, IAppWindow
         window.Top = top;
     }
 
+    /// <summary>
+    /// A sign-out that was requested (and not yet done) finishes before the window closes, so the
+    /// project is saved first; closes are held back until then. When the sign-out does not
+    /// finish, the window stays open with the status showing why.
+    /// </summary>
+    private async void MainWindow_Closing(object? sender, CancelEventArgs e)
+    {
+        if (!_signOut.IsRequested || _signOut.HasSignedOut)
+            return;
+
+        e.Cancel = true;
+        if (_handlingClose)
+            return;
+
+        _handlingClose = true;
+        var signedOut = await _signOut.SignOutBeforeCloseAsync();
+        _handlingClose = false;
+        if (signedOut)
+            Close();
+    }
+
     private void ApplicationStatusChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(ApplicationStatusState.IsVisible))
+        if (e.PropertyName != nameof(ApplicationStatusViewModel.IsVisible))
             return;
 
         // While the overlay is up, focus is cleared so keystrokes do not reach controls hidden
