@@ -440,6 +440,8 @@ namespace NorbeTo
         {
             TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            // Windows Forms dialogs (folder picker, screens) report their thread's exceptions here.
+            System.Windows.Forms.Application.ThreadException += Application_ThreadException;
         }
 
         private void App_OnUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

@@ -1,3 +1,5 @@
+using NorbeTo.Core;
+using Serilog;
 using Velopack;
 
 namespace NorbeTo;
@@ -22,8 +24,20 @@ public static class Program
             .OnRestarted(_ => ShouldUpdatePluginsOnStartup = true)
             .Run();
 
-        var app = new App();
-        app.InitializeComponent();
-        app.Run();
+        // The host's logging hands every entry to this logger (AddSerilog in App).
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .WriteTo.File(Path.Combine(AppPaths.AppDataRuntimePath, "logs", "log-.txt"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
+            .CreateLogger();
+        try
+        {
+            var app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+        finally
+        {
+            Log.CloseAndFlush();
+        }
     }
 }

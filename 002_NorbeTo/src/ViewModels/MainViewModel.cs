@@ -143,7 +143,7 @@ public partial class MainViewModel : ViewModelBase
             _appLaunchStateService.MarkLaunched();
         }
 
-        await _announcementService.ShowStartupAnnouncementAsync(firstLaunch: !hasLaunchedBefore);
+        await _announcementService.ShowStartupAnnouncementAsync(showGettingStarted: !hasLaunchedBefore);
 
         // An incoming ralrovel:// project must not be covered by the startup
         // project picker — the protocol activation opens it directly below.
