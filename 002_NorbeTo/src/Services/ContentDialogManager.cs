@@ -619,7 +619,7 @@ namespace NorbeTo.Services
                 dialog.ButtonClicked += (_, args) =>
                 {
                     if (args.Button == ContentDialogButton.Primary)
-                        Clipboard.SetText(d.Text ?? string.Empty);
+                        System.Windows.Clipboard.SetText(d.Text ?? string.Empty);
                 };
 
                 return dialog;

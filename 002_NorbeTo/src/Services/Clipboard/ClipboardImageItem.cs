@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using Serilog.Events;
 using System.Text.Json;
 using System.Windows.Media.Imaging;
-using ClipboardDomain = NorbeTo.Domain.Clipboard;
 
 namespace NorbeTo.Services.Clipboard
 {

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Microsoft.Win32;
 
 namespace NorbeTo.UserControls.Painter;
@@ -249,8 +250,8 @@ public sealed class ArrowTextItem : Canvas
     }
 
     /// <summary>
-    /// This is for presses that the canvas routes here by position. It only acts for the erase,
-    /// arrow-text and callout tools, and only when a real child element is under the point, not
+    /// This is for presses that the canvas routes here by position. It only acts for the erase
+    /// and arrow-text (callout) tools, and only when a real child element is under the point, not
     /// just the item's empty bounding box.
     /// </summary>
     internal bool TryHandlePointerDownFromCanvas(Point canvasPoint, MouseButtonEventArgs e)
@@ -258,8 +259,7 @@ public sealed class ArrowTextItem : Canvas
         var painter = FindPainter();
         if (painter is null || painter.Tool is not (
                 DrawingTool.Erase or
-                DrawingTool.ArrowText or
-                DrawingTool.CalloutText))
+                DrawingTool.ArrowText))
         {
             return false;
         }

@@ -1,34 +1,5 @@
 namespace NorbeTo.UserControls.Painter;
-public enum DrawingTool
-{
-    Move,
-    Select,
-    Draw,
-    Brush,
-    Spray,
-    Erase,
-    MagicEraser,
-    Stencil,
-
-    Smudge,
-
-    Lasso,
-    Rectangle,
-
-    /// <summary>
-    /// DrawRectange is a shape tool, separate from the Rectangle marquee tool.
-    /// </summary>
-    DrawRectange,
-    DrawEllipse,
-    DrawLine,
-
-    Colorfill,
-    Marque,
-
-    EditShape,
-
-    Zoom
-}
+// The tool enum is declared once, in PainterEnums.cs; a second, unused list of tools stood here.
 
 public static class DrawingToolExtensions
 {
@@ -37,7 +8,7 @@ public static class DrawingToolExtensions
     /// manual strokes.
     /// </summary>
     public static bool IsInkDrawingTool(this DrawingTool tool)
-        => tool is DrawingTool.Draw or DrawingTool.Brush or DrawingTool.Spray or DrawingTool.Erase;
+        => tool is DrawingTool.Draw or DrawingTool.Line or DrawingTool.Rectangle or DrawingTool.Arrow;
 
     // Only the pen path uses WPF's native InkCanvas drawing path. The other tools remain
     // manual strokes because their semantics do not match WPF InkCanvas.
@@ -45,11 +16,11 @@ public static class DrawingToolExtensions
         => tool == DrawingTool.Draw;
 
     /// <summary>
-    /// Lasso and Rectangle are the marquee tools here, not Marque itself.
+    /// The lasso and rectangle marquees are the marquee tools; the ink Rectangle is a drawing tool.
     /// </summary>
     public static bool IsMarqueTool(this DrawingTool tool)
-        => tool is DrawingTool.Lasso or DrawingTool.Rectangle;
+        => tool is DrawingTool.LassoMarque or DrawingTool.RectangleMarque;
 
     public static bool IsShapeTool(this DrawingTool tool)
-        => tool is DrawingTool.DrawRectange or DrawingTool.DrawEllipse or DrawingTool.DrawLine;
+        => tool is DrawingTool.Shape or DrawingTool.ShapeMove or DrawingTool.ShapeFillet;
 }

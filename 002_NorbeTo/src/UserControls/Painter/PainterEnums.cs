@@ -88,7 +88,8 @@ public enum PainterShapeOperation
     Combine,
     Subtract,
     Intersect,
-    Exclude
+    Exclude,
+    None
 }
 /// <summary>
 /// Все доступные действия для Painter контрола. Используется для кисти и основного меню.

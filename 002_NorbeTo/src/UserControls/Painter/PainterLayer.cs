@@ -18,5 +18,5 @@ internal abstract class PainterLayer
 
     public bool IsVisible { get; set; }
 
-    public PainterMask? Mask { get; set; }
+    public PainterLayerMask? Mask { get; set; }
 }

@@ -87,7 +87,7 @@ internal static partial class PainterShapeMaskRenderer
         {
             // index == polygons.Length flushes the last group. Without this check the final group
             // would never be rendered.
-            if (index >= polygons.Length || polygons[index].Operation == PainterShapeOperation.Add)
+            if (index >= polygons.Length || polygons[index].Operation == PainterShapeOperation.NewShape)
             {
                 if (!RenderPathGroup(
                         alpha,

@@ -1,21 +1,11 @@
 using NodeEditor.ViewModels;
-using NorbeTo.Application;
 using NorbeTo.Core;
-using NorbeTo.MessageBoxes;
-using NorbeTo.MessageBoxes.Windows;
-using NorbeTo.Navigations;
 using NorbeTo.UserControls;
-using NorbeTo.UserControls.Controls;
-using NorbeTo.UserControls.Fragments;
 using NorbeTo.UserControls.Painter.Adjustments;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.LayerMasks.Commands;
-using NorbeTo.UserControls.Painter.LayerMasks;
 using NorbeTo.UserControls.Painter.Rendering;
-using NorbeTo.UserControls.Panels;
-using NorbeTo.UserControls.Windows;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -129,7 +119,7 @@ namespace NorbeTo.UserControls.Painter
                 _interactiveAdjustmentEdits.Add(window.Adjustment.Id);
                 // forceCurrent cancels a render already in progress as well as queued work,
                 // because its result would be stale once interactive dragging begins.
-                _adjustmentPreviewService.Cancel(forceCurrent: true, "AdjustmentWindow_InteractiveEditStarted");
+                _adjustmentPreviewService.Cancel(clearPreview: true, "AdjustmentWindow_InteractiveEditStarted");
             }
         }
 
@@ -260,7 +250,7 @@ namespace NorbeTo.UserControls.Painter
             }
 
             _adjustmentPreviewService.Cancel(
-                forceCurrent: true,
+                clearPreview: true,
                 "VisualEffect:" + reason);
             return true;
         }
@@ -300,7 +290,7 @@ namespace NorbeTo.UserControls.Painter
             int targetMaxSize = Math.Max(1, Math.Max(PainterBitmapWidth, PainterBitmapHeight));
             // Pending strokes on the live surface are flushed into the active drawing layer first,
             // otherwise the composite would miss the most recent brush work.
-            SyncActiveDrawingLayerFromSurface(refreshPreview: false);
+            SyncActiveDrawingLayerFromSurface(force: false);
             return await _previewRenderer.RenderAsync(new PainterPreviewRenderRequest(
                     HasPainterSurface,
                     PainterBitmapWidth,

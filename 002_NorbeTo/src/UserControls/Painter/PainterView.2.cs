@@ -1,7 +1,6 @@
 using NorbeTo.UserControls.Painter.History.Commands;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
-using NorbeTo.UserControls.Painter.Infrastructure;
 using NorbeTo.UserControls.Painter.Tools;
 using System.Diagnostics;
 using System.Windows;

@@ -1,12 +1,6 @@
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
-using NorbeTo.Client.AimlApi.Models;
-using NorbeTo.Core.Debugging;
-using NorbeTo.Infrastructure.WPF.Controls;
-using NorbeTo.Options.Core.Settings;
-using NorbeTo.Resources.Models;
 using NorbeTo.Services;
-using NorbeTo.UserControls.Painter.Actions;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
@@ -192,7 +186,7 @@ namespace NorbeTo.UserControls.Painter
                         isRectangle,
                         bounds,
                         wasDirty,
-                        releaseSourceAfterCopy: true)
+                        reusedComposited: true)
                     .ConfigureAwait(true);
                 PainterDebug.Write($"[Painter][Marque][SelectedBitmap][CompositedPath] prepareMs={TicksToMilliseconds(prepareTicks):0.###} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalStart):0.###}");
             }
@@ -228,7 +222,7 @@ namespace NorbeTo.UserControls.Painter
                             isRectangle,
                             bounds,
                             wasDirty,
-                            releaseSourceAfterCopy: false)
+                            reusedComposited: false)
                         .ConfigureAwait(true);
                     PainterDebug.Write($"[Painter][Marque][SelectedBitmap][LivePath] liveMs={TicksToMilliseconds(liveTicks):0.###} maskMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - maskStart):0.###} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalStart):0.###}");
                 }
@@ -251,7 +245,7 @@ namespace NorbeTo.UserControls.Painter
                         isRectangle,
                         bounds,
                         wasDirty,
-                        releaseSourceAfterCopy: true)
+                        reusedComposited: true)
                     .ConfigureAwait(true);
                 PainterDebug.Write($"[Painter][Marque][SelectedBitmap][FallbackComposited] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - prepareStart):0.###}");
             }

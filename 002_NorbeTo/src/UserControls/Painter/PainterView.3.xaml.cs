@@ -15,27 +15,13 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Microsoft.Extensions.Logging;
-using NorbeTo.Application.Messages;
 using NorbeTo.Core.Extensions;
 using NorbeTo.Core.Logging;
-using NorbeTo.Domain.Models;
-using NorbeTo.Domain.Supports;
-using NorbeTo.Platform.Windows;
-using NorbeTo.Presentation.Desktop.Services;
 using NorbeTo.Services;
-using NorbeTo.Services.Base;
-using NorbeTo.Services.Capture;
 using NorbeTo.Services.Generation;
-using NorbeTo.Services.Painter;
-using NorbeTo.Services.Windows;
-using NorbeTo.ViewModels.Controls;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History.Commands;
 using NorbeTo.UserControls.Painter.Rendering;
-using NorbeTo.UserControls.Painter.Visuals;
-using NorbeTo.UserControls.Painter.Painters;
-using NorbeTo.UserControls.Painter.Windows;
-using NorbeTo.Infrastructure.Capture.Desktop;
 
 namespace NorbeTo.UserControls.Painter
 {
@@ -328,9 +314,9 @@ namespace NorbeTo.UserControls.Painter
             var layer = _layerController.CreateDrawingLayer(
                 PainterBitmapWidth,
                 PainterBitmapHeight,
-                renderBackgroundMask: HasPainterSurface,
+                hasPainterSurface: HasPainterSurface,
                 name: ResolveAiGenerationLayerName(),
-                isVisible: true,
+                createMask: true,
                 backgroundColor: null,
                 contentKind: PainterLayerContentKind.AiGenerated);
             layer.Animation = PainterLayerAnimation.Spin;
@@ -491,7 +477,7 @@ namespace NorbeTo.UserControls.Painter
             // 1024x768 surface.
             var selection = _aiGenerationLayerSelections.TryGetValue(layerId, out var storedSelection)
                 ? storedSelection
-                : layer.AiGenerationSelection ?? new PainterAiGenerationLayerSelection(new Rect(0, 0, PainterBitmapWidth, PainterBitmapHeight), [], isRectangle: true);
+                : layer.AiGenerationSelection ?? new PainterAiGenerationLayerSelection(new Rect(0, 0, PainterBitmapWidth, PainterBitmapHeight), [], IsRectangle: true);
             ImageItem image;
             try
             {
@@ -533,7 +519,7 @@ namespace NorbeTo.UserControls.Painter
             ApplyLayerOrder();
             RefreshDrawingLayerVisuals();
             var orderTicks = Stopwatch.GetTimestamp() - orderStart;
-            RefreshLayerPreviews(suppressDeleteAnimation: true);
+            RefreshLayerPreviews(rebuildLayers: true);
             MarkDrawingDirty();
             // Bookkeeping for this layer is dropped only after the image is in place. A failure
             // earlier in this method leaves the outline and service registration for

@@ -1,7 +1,4 @@
-using NorbeTo.Core.Services.GeminiImage;
-using NorbeTo.Core.Services.GeminiImage.CurveSolver;
 using NorbeTo.Domain;
-using NorbeTo.Infrastructure.Windows;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;

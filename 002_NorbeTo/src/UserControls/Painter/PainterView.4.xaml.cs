@@ -11,11 +11,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using NorbeTo.Core.Generation;
-using NorbeTo.Domain.Generation.Requests;
-using NorbeTo.UserControls.Painter.Generation;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.History.Services;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.Rendering;
 using NorbeTo.Domain.Generation.Enums;
@@ -652,7 +649,7 @@ public partial class PainterView : IPainterHistoryTarget
         }
         else
         {
-            view._previewRenderService.Cancel(selectionOnly: false, reason: e.Property.Name);
+            view._previewRenderService.Cancel(clearPreview: false, reason: e.Property.Name);
         }
     }
     private static void OnIsSelectedAreaActiveChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

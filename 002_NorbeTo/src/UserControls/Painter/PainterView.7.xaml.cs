@@ -5,95 +5,13 @@ using System.Windows.Media;
 using NorbeTo.Core.Extensions;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.Models;
 
 namespace NorbeTo.UserControls.Painter;
 
 public partial class PainterView
 {
-    private sealed partial record ImageShapeMaskResizePreview
-    {
-        /// <summary>
-        /// The record holds the image's bounds before the resize and the previewed bounds after it,
-        /// so both can be read together without recomputing from the live element.
-        /// </summary>
-        public double BeforeHeight
-        {
-            get
-            {
-                return erd;
-            }
-            init
-            {
-                erd = value;
-            }
-        }
-
-        public double Left
-        {
-            get
-            {
-                return ere;
-            }
-            init
-            {
-                ere = value;
-            }
-        }
-
-        public double Top
-        {
-            get
-            {
-                return erf;
-            }
-            init
-            {
-                erf = value;
-            }
-        }
-
-        public double Width
-        {
-            get
-            {
-                return erg;
-            }
-            init
-            {
-                erg = value;
-            }
-        }
-
-        public double Height
-        {
-            get
-            {
-                return erh;
-            }
-            init
-            {
-                erh = value;
-            }
-        }
-
-        /// <summary>
-        /// The out order is the order positional deconstruction binds in; the four Before values
-        /// come before the four new bounds, so reordering shifts every caller's variables.
-        /// </summary>
-        public void Deconstruct(out ImageItem Image, out double BeforeLeft, out double BeforeTop, out double BeforeWidth, out double BeforeHeight, out double Left, out double Top, out double Width, out double Height)
-        {
-            Image = this.Image;
-            BeforeLeft = this.BeforeLeft;
-            BeforeTop = this.BeforeTop;
-            BeforeWidth = this.BeforeWidth;
-            BeforeHeight = this.BeforeHeight;
-            Left = this.Left;
-            Top = this.Top;
-            Width = this.Width;
-            Height = this.Height;
-        }
-    }
+    // ImageShapeMaskResizePreview is the positional record in PainterView.6.xaml.cs; a second part here
+    // re-declared five of its properties over fields the constructor never set.
 
     /// <summary>
     /// Thin adapter over the view's image controller that bundles the view's canvases, selection

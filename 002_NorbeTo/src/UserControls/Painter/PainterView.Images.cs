@@ -20,7 +20,6 @@ using System.Windows.Media;
 
 using NorbeTo.UserControls.Painter.Application;
 
-using NorbeTo.UserControls.Painter.Infrastructure;
 
 namespace NorbeTo.UserControls.Painter;
 
@@ -306,7 +305,7 @@ public partial class PainterView
         UpdateInstruction();
         UpdateDrawingGenerationState();
         PublishRenderDrawingCallback();
-        ScheduleLayerPreviewsRefresh(refreshMasks: true);
+        ScheduleLayerPreviewsRefresh(rebuildLayers: true);
         PainterDebug.Write($"[Painter][SessionReset][End] key={drawingKey ?? "null"} layers={PainterLayers.Count} drawingLayers={_session.DrawingLayers.Count} imageChildren={ImageCanvas?.Children.Count ?? 0} imageItems={ImageCanvas?.Children.OfType<ImageItem>().Count() ?? 0} drawingVisuals={ImageCanvas?.Children.OfType<Image>().Count(image => image.Tag is PainterDrawingLayer) ?? 0} inkStrokes={Ink.Strokes.Count} inkVisibility={Ink.Visibility}");
     }
 
@@ -513,7 +512,7 @@ public partial class PainterView
 
         if (e.Key == Key.Escape && (Tool.IsMarqueTool() || IsSelectedAreaActive))
         {
-            DeselectMarque(clearImageSelection: true);
+            DeselectMarque(publishInactive: true);
             e.Handled = true;
             return;
         }

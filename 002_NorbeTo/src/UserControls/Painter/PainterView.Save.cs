@@ -191,7 +191,7 @@ public partial class PainterView
     {
         // Pushes the live surface into the active layer, recording history, before rendering, so
         // the export includes the latest strokes.
-        SyncActiveDrawingLayerFromSurface(saveHistory: true);
+        SyncActiveDrawingLayerFromSurface(force: true);
         var result = _exportRenderer.RenderAndLogSaveResult(CreateSaveRenderContext(), isAsync);
         ApplySaveRenderResult(result);
         return new PainterSaveResult(result.Original, result.InkOnly, result.Combined);
@@ -207,7 +207,7 @@ public partial class PainterView
         }
 
         var totalStart = Stopwatch.GetTimestamp();
-        SyncActiveDrawingLayerFromSurface(saveHistory: true);
+        SyncActiveDrawingLayerFromSurface(force: true);
 
         var drawingStart = Stopwatch.GetTimestamp();
         var drawingBitmap = await RenderVisibleDrawingLayersBitmapAsync().ConfigureAwait(true);

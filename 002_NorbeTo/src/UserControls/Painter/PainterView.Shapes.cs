@@ -6,10 +6,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.Layers;
 
 namespace NorbeTo.UserControls.Painter;
 
@@ -62,7 +62,7 @@ public partial class PainterView
 
         if (Tool == DrawingTool.Shape)
         {
-            ShapeToolbar.SelectOperation(_draftShapePath?.Operation ?? _shapeDrawingOperation, enabled: true);
+            ShapeToolbar.SelectOperation(_draftShapePath?.Operation ?? _shapeDrawingOperation, isEnabled: true);
             return;
         }
 
@@ -76,13 +76,13 @@ public partial class PainterView
             if (selectedPathIds.Length == 1 &&
                 mask.Paths.FirstOrDefault(candidate => candidate.Id == selectedPathIds[0]) is { } selectedPath)
             {
-                ShapeToolbar.SelectOperation(selectedPath.Operation, enabled: true);
+                ShapeToolbar.SelectOperation(selectedPath.Operation, isEnabled: true);
                 return;
             }
         }
 
         // With no single selected path the toolbar shows the drawing default and is disabled.
-        ShapeToolbar.SelectOperation(_shapeDrawingOperation, enabled: false);
+        ShapeToolbar.SelectOperation(_shapeDrawingOperation, isEnabled: false);
     }
 
     private bool TryGetActiveShapeMask(out string identity, out PainterShapeMask? mask)

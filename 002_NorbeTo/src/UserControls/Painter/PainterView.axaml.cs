@@ -169,7 +169,7 @@ public partial class PainterView : UserControl, IPainterHistoryTarget
     /// Multi-selection is keyed by mask id plus index, so selections from different masks do not
     /// collide.
     /// </summary>
-    private readonly HashSet<(Guid MaskId, int AnchorIndex)> _selectedShapeAnchors = new();
+    private readonly HashSet<(Guid PathId, int AnchorIndex)> _selectedShapeAnchors = new();
     private int _filletShapeAnchorIndex = -1;
 
     /// <summary>

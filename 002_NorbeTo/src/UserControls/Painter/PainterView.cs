@@ -39,8 +39,6 @@ using Size = System.Windows.Size;
 using Image = System.Windows.Controls.Image;
 using MediaColor = System.Windows.Media.Color;
 using NorbeTo.UserControls.Painter.Application;
-using NorbeTo.UserControls.Painter.Application.Commands;
-using NorbeTo.UserControls.Painter.Application.Messages;
 using NorbeTo.UserControls.Painter.History.Commands;
 using NorbeTo.UserControls.Painter.Tools;
 
@@ -97,7 +95,7 @@ public partial class PainterView : UserControl
             // The whole mask is snapshotted before any edit so the commit can record a
             // before/after pair in history.
             _shapeGeometryBefore = mask.Clone();
-            BeginShapeMoveDiagnostics(identity);
+            BeginShapeMoveDiagnostics(identity, _shapeMoveUsesLiveMaskPreview);
             ShapeCanvas.CaptureMouse();
             e.Handled = true;
             RefreshShapeEditorVisuals();
@@ -492,7 +490,7 @@ public partial class PainterView : UserControl
         for (var i = 0; i < count; i++)
             polylineCanvas[i] = ShapeToCanvasPoint(flattened[i]);
 
-        SetActiveMarqueSelection(polylineCanvas);
+        SetActiveMarqueSelection(polylineCanvas, isRectangle: false);
     }
     private void DeleteShape(string identity, Guid pathId)
     {

@@ -401,7 +401,8 @@ internal sealed partial class PainterAdjustmentVisualController
     {
         // The upper 16 bits of Tier hold the rendering tier. The shader needs tier 2 and Pixel
         // Shader 3.0 support.
-        return RenderCapability.Tier >> 16 >= 2 && RenderCapability.IsPixelShaderVersionSupported(3, 0);
+        return RenderCapability.Tier >> 16 >= 2 && RenderCapability.IsPixelShaderVersionSupported(3, 0)
+            && IsAdjustmentShaderShipped();
     }
 
     private void WriteTargetDiagnostics(

@@ -1,4 +1,3 @@
-using NorbeTo.UserControls.Painter.Core;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;

@@ -132,7 +132,7 @@ namespace NorbeTo.UserControls.Painter.Application
 
         public bool TryHandlePointerDown(MouseButtonEventArgs e, DrawingTool tool)
         {
-            if (tool is not (DrawingTool.Select or DrawingTool.BrushMask or DrawingTool.Arrow))
+            if (tool is not (DrawingTool.Erase or DrawingTool.ArrowText))
             {
                 return false;
             }

@@ -5,12 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NorbeTo.UserControls.Painter.Core;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.InfiniteCanvas.Application;
-using NorbeTo.UserControls.Painter.LayerCompositing;
-using NorbeTo.UserControls.Painter.Models;
-using NorbeTo.UserControls.Painter.ViewModels;
 
 namespace NorbeTo.UserControls.Painter.Application;
 
@@ -28,7 +23,7 @@ internal sealed partial class PainterLayerController
 
     // Reselecting the same layer skips sync and reload but still reapplies visibility, since mask
     // selection or layer visibility may have changed while the layer stayed active.
-    if (ReferenceEquals(bpw.ActiveDrawingLayer, layer))
+    if (ReferenceEquals(session.ActiveDrawingLayer, layer))
     {
       ApplyActiveDrawingLayerVisibility(layer, context);
 
@@ -37,7 +32,7 @@ internal sealed partial class PainterLayerController
       return;
     }
 
-    var previousLayer = bpw.ActiveDrawingLayer;
+    var previousLayer = session.ActiveDrawingLayer;
 
     PainterDebug.Write($"[Painter][LayerSelect][Drawing][Begin] from={(previousLayer is null ? "null" : previousLayer.Name + "/" + GetDrawingLayerIdentity(previousLayer))} to={layer.Name}/{GetDrawingLayerIdentity(layer)} fromCache={(previousLayer is null ? "null" : $"full={previousLayer.FullBitmap is not null} thumb={previousLayer.ThumbnailPreview is not null}")} toCache=full={layer.FullBitmap is not null} thumb={layer.ThumbnailPreview is not null} toMask={DescribeDrawingMask(layer, context)}");
 
@@ -67,8 +62,8 @@ internal sealed partial class PainterLayerController
 
     // Everything that reads the previous layer's state from the surface must run before this line,
     // because the load that follows overwrites the shared surface with the new layer's content.
-    bpw.ActiveDrawingLayer = layer;
-    bpw.ActiveMainLayerIdentity = GetDrawingLayerIdentity(layer);
+    session.ActiveDrawingLayer = layer;
+    session.ActiveMainLayerIdentity = GetDrawingLayerIdentity(layer);
 
     var loadTime = Stopwatch.GetTimestamp();
     LoadActiveDrawingLayerToSurface(context);
@@ -91,11 +86,11 @@ internal sealed partial class PainterLayerController
       DrawingLayerContext context)
   {
     bool showDrawingMaskTarget =
-        bpw.ActiveMaskLayer?.Target is PainterDrawingLayer maskTargetDrawingLayer &&
+        session.ActiveMaskLayer?.Target is PainterDrawingLayer maskTargetDrawingLayer &&
         ReferenceEquals(maskTargetDrawingLayer, layer);
 
     bool allowMaskEditingInput =
-        bpw.ActiveMaskLayer is not null;
+        session.ActiveMaskLayer is not null;
 
     ApplyActiveDrawingLayerVisibility(layer.IsVisible, context, allowMaskEditingInput, showDrawingMaskTarget);
   }
@@ -141,10 +136,10 @@ internal sealed partial class PainterLayerController
       LayerStackContext context)
   {
     bool showDrawingMaskTarget =
-        bpw.ActiveMaskLayer?.Target is PainterDrawingLayer maskTargetDrawingLayer &&
-        ReferenceEquals(maskTargetDrawingLayer, bpw.ActiveDrawingLayer);
+        session.ActiveMaskLayer?.Target is PainterDrawingLayer maskTargetDrawingLayer &&
+        ReferenceEquals(maskTargetDrawingLayer, session.ActiveDrawingLayer);
 
-    bool allowMaskEditingInput = bpw.ActiveMaskLayer is not null;
+    bool allowMaskEditingInput = session.ActiveMaskLayer is not null;
     bool showPixelSurface = isVisible || showDrawingMaskTarget;
     bool showInputSurface = isVisible || allowMaskEditingInput;
 
@@ -159,7 +154,7 @@ internal sealed partial class PainterLayerController
     context.Ink.Visibility = showInputSurface ? Visibility.Visible : Visibility.Collapsed;
     context.Ink.Opacity = surfaceOpacity;
 
-    PainterDebug.Write($"[Painter][LayerVisibility][ActiveSurface] activeDrawing={(bpw.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(bpw.ActiveDrawingLayer))} drawingVisible={isVisible} activeMask={(bpw.ActiveMaskLayer is null ? "null" : GetLayerIdentity(bpw.ActiveMaskLayer))} showInputSurface={showInputSurface} showPixelSurface={showPixelSurface} surfaceOpacity={surfaceOpacity:0.##}");
+    PainterDebug.Write($"[Painter][LayerVisibility][ActiveSurface] activeDrawing={(session.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(session.ActiveDrawingLayer))} drawingVisible={isVisible} activeMask={(session.ActiveMaskLayer is null ? "null" : GetLayerIdentity(session.ActiveMaskLayer))} showInputSurface={showInputSurface} showPixelSurface={showPixelSurface} surfaceOpacity={surfaceOpacity:0.##}");
   }
 
   public void SyncActiveDrawingLayerFromSurface(
@@ -168,87 +163,87 @@ internal sealed partial class PainterLayerController
   {
     // If there is no active layer or no ink surface, nothing is synced and the dirty flags are
     // left as they are.
-    if (bpw.ActiveDrawingLayer is null || context.Ink is null)
+    if (session.ActiveDrawingLayer is null || context.Ink is null)
       return;
 
     // With force false, only the parts flagged dirty are copied; force copies both strokes and
     // pixels regardless of the flags.
     if (!force
-        && !bpw.ActiveDrawingLayerStrokesNeedSync
-        && !bpw.ActiveDrawingLayerPixelsNeedSync)
+        && !session.ActiveDrawingLayerStrokesNeedSync
+        && !session.ActiveDrawingLayerPixelsNeedSync)
     {
-      PainterDebug.Write($"[Painter][LayerPerf][SyncActive][Skip] layer={bpw.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(bpw.ActiveDrawingLayer)} force={force} strokesDirty={bpw.ActiveDrawingLayerStrokesNeedSync} pixelsDirty={bpw.ActiveDrawingLayerPixelsNeedSync}");
+      PainterDebug.Write($"[Painter][LayerPerf][SyncActive][Skip] layer={session.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(session.ActiveDrawingLayer)} force={force} strokesDirty={session.ActiveDrawingLayerStrokesNeedSync} pixelsDirty={session.ActiveDrawingLayerPixelsNeedSync}");
       return;
     }
 
     var total = Stopwatch.GetTimestamp();
     long strokesTicks = 0;
     long pixelsTicks = 0;
-    var strokesBefore = bpw.ActiveDrawingLayer.Strokes.Count;
-    var pixelsBefore = bpw.ActiveDrawingLayer.Pixels is not null;
+    var strokesBefore = session.ActiveDrawingLayer.Strokes.Count;
+    var pixelsBefore = session.ActiveDrawingLayer.Pixels is not null;
 
-    if (force || bpw.ActiveDrawingLayerStrokesNeedSync)
+    if (force || session.ActiveDrawingLayerStrokesNeedSync)
     {
       var t0 = Stopwatch.GetTimestamp();
       // The strokes are cloned so that later edits on the ink surface do not change the stored
       // layer.
-      bpw.ActiveDrawingLayer.Strokes = PainterHistoryHelpers.CloneStrokes(context.Ink.Strokes);
+      session.ActiveDrawingLayer.Strokes = PainterHistoryHelpers.CloneStrokes(context.Ink.Strokes);
       strokesTicks = Stopwatch.GetTimestamp() - t0;
     }
 
-    if (force || bpw.ActiveDrawingLayerPixelsNeedSync)
+    if (force || session.ActiveDrawingLayerPixelsNeedSync)
     {
       var t0 = Stopwatch.GetTimestamp();
-      bpw.ActiveDrawingLayer.Pixels = context.CaptureLayerPixels();
+      session.ActiveDrawingLayer.Pixels = context.CaptureLayerPixels();
       pixelsTicks = Stopwatch.GetTimestamp() - t0;
     }
 
     // The render cache is invalidated on every sync that gets past the skip check, even when only
     // one of strokes or pixels was copied.
-    bpw.ActiveDrawingLayer.InvalidateRenderCache();
+    session.ActiveDrawingLayer.InvalidateRenderCache();
 
-    PainterDebug.Write($"[Painter][LayerPerf][SyncActive] layer={bpw.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(bpw.ActiveDrawingLayer)} force={force} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - total):0.###} strokesMs={TicksToMilliseconds(strokesTicks):0.###} pixelsMs={TicksToMilliseconds(pixelsTicks):0.###} strokesDirty={bpw.ActiveDrawingLayerStrokesNeedSync} pixelsDirty={bpw.ActiveDrawingLayerPixelsNeedSync} strokes={strokesBefore}->{bpw.ActiveDrawingLayer.Strokes.Count} pixels={pixelsBefore}->{bpw.ActiveDrawingLayer.Pixels is not null} inkStrokes={context.Ink.Strokes.Count} cacheInvalidated=True");
+    PainterDebug.Write($"[Painter][LayerPerf][SyncActive] layer={session.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(session.ActiveDrawingLayer)} force={force} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - total):0.###} strokesMs={TicksToMilliseconds(strokesTicks):0.###} pixelsMs={TicksToMilliseconds(pixelsTicks):0.###} strokesDirty={session.ActiveDrawingLayerStrokesNeedSync} pixelsDirty={session.ActiveDrawingLayerPixelsNeedSync} strokes={strokesBefore}->{session.ActiveDrawingLayer.Strokes.Count} pixels={pixelsBefore}->{session.ActiveDrawingLayer.Pixels is not null} inkStrokes={context.Ink.Strokes.Count} cacheInvalidated=True");
 
     // The flags are cleared only after the copy, so an exception during capture leaves them set
     // and a later sync retries.
-    bpw.ActiveDrawingLayerStrokesNeedSync = false;
-    bpw.ActiveDrawingLayerPixelsNeedSync = false;
+    session.ActiveDrawingLayerStrokesNeedSync = false;
+    session.ActiveDrawingLayerPixelsNeedSync = false;
   }
 
   public void LoadActiveDrawingLayerToSurface(DrawingLayerContext context)
   {
-    if (bpw.ActiveDrawingLayer is null || context.Ink is null)
+    if (session.ActiveDrawingLayer is null || context.Ink is null)
       return;
 
     var total = Stopwatch.GetTimestamp();
     var inkTimestamp = Stopwatch.GetTimestamp();
     // Strokes and pixels are both restored, so the surface never shows content from the previous
     // layer.
-    context.RestoreInkStrokes(bpw.ActiveDrawingLayer.Strokes);
+    context.RestoreInkStrokes(session.ActiveDrawingLayer.Strokes);
     var inkTicks = Stopwatch.GetTimestamp() - inkTimestamp;
 
     var pixelsTimestamp = Stopwatch.GetTimestamp();
-    context.RestoreLayerPixels(bpw.ActiveDrawingLayer.Pixels);
+    context.RestoreLayerPixels(session.ActiveDrawingLayer.Pixels);
     var pixelsTicks = Stopwatch.GetTimestamp() - pixelsTimestamp;
 
-    PainterDebug.Write($"[Painter][LayerPerf][LoadActive] layer={bpw.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(bpw.ActiveDrawingLayer)} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - total):0.###} inkMs={TicksToMilliseconds(inkTicks):0.###} pixelsMs={TicksToMilliseconds(pixelsTicks):0.###} strokes={bpw.ActiveDrawingLayer.Strokes.Count} hasPixels={bpw.ActiveDrawingLayer.Pixels is not null}");
+    PainterDebug.Write($"[Painter][LayerPerf][LoadActive] layer={session.ActiveDrawingLayer.Name}/{GetDrawingLayerIdentity(session.ActiveDrawingLayer)} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - total):0.###} inkMs={TicksToMilliseconds(inkTicks):0.###} pixelsMs={TicksToMilliseconds(pixelsTicks):0.###} strokes={session.ActiveDrawingLayer.Strokes.Count} hasPixels={session.ActiveDrawingLayer.Pixels is not null}");
 
     // The surface now matches the stored layer exactly, so neither part needs syncing until the
     // next edit.
-    bpw.ActiveDrawingLayerStrokesNeedSync = false;
-    bpw.ActiveDrawingLayerPixelsNeedSync = false;
+    session.ActiveDrawingLayerStrokesNeedSync = false;
+    session.ActiveDrawingLayerPixelsNeedSync = false;
   }
 
   public void ResetDrawingLayers()
   {
     // Clearing the active layer along with the list prevents a later sync from writing into a
     // layer that has been removed.
-    bpw.DrawingLayers.Clear();
-    bpw.ActiveDrawingLayer = null;
-    bpw.ActiveMainLayerIdentity = null;
+    session.DrawingLayers.Clear();
+    session.ActiveDrawingLayer = null;
+    session.ActiveMainLayerIdentity = null;
     // Ids start from 1 again, so layers created after a reset can reuse ids that were used before
     // it.
-    bpw.NextDrawingLayerId = 1;
+    session.NextDrawingLayerId = 1;
   }
 
 

@@ -7,10 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using NorbeTo.Common;
-using NorbeTo.Common.Engine;
 using NorbeTo.UserControls.Painter.Rendering;
-using NorbeTo.UserControls.Painter.Shared;
 
 
 namespace NorbeTo.UserControls.Painter.Application
@@ -37,14 +34,11 @@ namespace NorbeTo.UserControls.Painter.Application
             // in this pass is removed as stale.
             Dictionary<string,              Image>    existingRunVisuals = context.ImageCanvas.Children.OfType<Image>().Where(image => image.Tag is DrawingLayerRunVisualTag).ToDictionary(image => ((DrawingLayerRunVisualTag)image.Tag).Key);
             int existingVisualCount = existingVisuals.Count;
-            int addedVisualCount    = 0, removedVisualCount = 0, sourceChangeCount = 0, cacheMissCount = 0;
+            int removedVisualCount = 0;
             int hiddenLayerCount = 0, collapsedActiveVisualCount = 0, collapsedHiddenVisualCount = 0, staleCount = 0;
-            long renderTicks = 0;
-            int runCompositeCount = 0, runLayerCount = 0;
-            int individualVisualCount = 0, incrementalCompositeCount = 0;
-            BitmapSource? onlyRunBitmap = null;
-            string? onlyRunSignature = null;
-            PainterDebug.WriteVerbose($"[Painter][LayerFlicker][RefreshVisuals][Begin] activeDrawing={( bpw.ActiveDrawingLayer != null ? GetDrawingLayerIdentity(bpw.ActiveDrawingLayer) : "null")} existingVisuals={existingVisualCount} existingRuns={existingRunVisuals.Count} imageChildren={context.ImageCanvas.Children.Count} drawingLayers={bpw.DrawingLayers.Count} painterLayers={painterLayers.Count} providedZ={zByIdentity != null}");
+            // Render statistics of this pass, shared with the pixel-run renderer.
+            PrimaryRenderAccumulator accumulator = default;
+            PainterDebug.WriteVerbose($"[Painter][LayerFlicker][RefreshVisuals][Begin] activeDrawing={( session.ActiveDrawingLayer != null ? GetDrawingLayerIdentity(session.ActiveDrawingLayer) : "null")} existingVisuals={existingVisualCount} existingRuns={existingRunVisuals.Count} imageChildren={context.ImageCanvas.Children.Count} drawingLayers={session.DrawingLayers.Count} painterLayers={painterLayers.Count} providedZ={zByIdentity != null}");
             // Null means the caller gave no precomputed z-order, so indexes are built from the
             // list reversed into back-to-front order, matching the walk below.
             zByIdentity ??= GetLayerVisualZIndexes(painterLayers.Reverse().ToArray());
@@ -72,7 +66,7 @@ namespace NorbeTo.UserControls.Painter.Application
                 // Visibility comes from the list item for this layer when there is one, and falls
                 // back to the layer's own flag only when no item targets it.
                 bool             visible         = painterLayers.FirstOrDefault(i => i.Target == layer)?.IsVisible ?? layer.IsVisible;
-                bool             isActive        = ReferenceEquals(layer, bpw.ActiveDrawingLayer);
+                bool             isActive        = ReferenceEquals(layer, session.ActiveDrawingLayer);
                 bool             hasVisual       = existingVisuals.TryGetValue(layer, out Image? image);
 
                 if (!layer.HasContent )
@@ -152,12 +146,12 @@ namespace NorbeTo.UserControls.Painter.Application
 
                 bool usePixelVisual      = individualPixel || maskedPixel;
                 // Counts as a cache hit only when the bitmap for the chosen path already exists.
-                // On a miss, only the render time is added to renderTicks.
+                // On a miss, only the render time is added to accumulator.RenderTicks.
                 bool usedCache = usePixelVisual ? layer.PixelDisplayBitmap != null : layer.FullBitmap != null;
 
                 if (!usedCache )
                 {
-                    cacheMissCount++;
+                    accumulator.CacheMisses++;
                 }
 
                 long t = Stopwatch.GetTimestamp();
@@ -170,7 +164,7 @@ namespace NorbeTo.UserControls.Painter.Application
 
                 if (!usedCache )
                 {
-                    renderTicks += Stopwatch.GetTimestamp() - t;
+                    accumulator.RenderTicks += Stopwatch.GetTimestamp() - t;
                 }
 
                 PainterDebug.WriteVerbose($"[Painter][LayerVisual][Drawing] layer={layer.Name} key={identity} active=False visible={visible} pixelVisual={usePixelVisual} maskedPixel={maskedPixel} usedCache={usedCache} bitmap={( bitmap != null ? PainterMaskController.DescribeImageSource(bitmap) : "null")} opacityMask={( usePixelVisual ? "layer-mask" : "null")} mask={DescribeDrawingMask(layer, context)} z={( zByIdentity.TryGetValue(identity, out int drawingZ) ? drawingZ : -1)}");
@@ -198,7 +192,7 @@ namespace NorbeTo.UserControls.Painter.Application
                 {
                     image = new Image { IsHitTestVisible = false, Tag = layer };
                     context.ImageCanvas.Children.Add(image);
-                    addedVisualCount++;
+                    accumulator.AddedVisuals++;
                     PainterDebug.WriteVerbose($"[Painter][LayerFlicker][VisualAdded] layer={layer.Name} key={GetDrawingLayerIdentity(layer)} imageChildren={context.ImageCanvas.Children.Count} bitmap={PainterMaskController.DescribeImageSource(bitmap)}");
                 }
                 else if (image.Visibility != Visibility.Visible )
@@ -211,7 +205,7 @@ namespace NorbeTo.UserControls.Painter.Application
                 image.Visibility = Visibility.Visible;
                 if (!ReferenceEquals(image.Source, bitmap) )
                 {
-                    sourceChangeCount++;
+                    accumulator.SourceChanges++;
                 }
 
                 image.Source = bitmap;
@@ -231,12 +225,17 @@ namespace NorbeTo.UserControls.Painter.Application
                     Panel.SetZIndex(image, zIndex);
                 }
 
-                individualVisualCount++;
+                accumulator.IndividualVisuals++;
             }
 
             // Flushes a run still pending after the frontmost layer, which otherwise would never
             // be drawn.
             FlushRun();
+
+            // Draws the pending run of pixel-only layers as one visual.
+            void FlushRun() => RenderPixelDrawingLayerRunOcclusionMainThread(
+                pixelRun, 0, context, ref accumulator, existingRunVisuals, retainedLayers,
+                retainedRunKeys, visibleContentDrawingLayers, zByIdentity);
 
             foreach ((PainterDrawingLayer? layer, Image? image) in existingVisuals)
             {
@@ -270,18 +269,18 @@ namespace NorbeTo.UserControls.Painter.Application
             // The combined bitmap is cached only when both the bitmap and its signature were set
             // during this pass. Otherwise both are cleared together, so a signature is never left
             // paired with an old bitmap.
-            if ( onlyRunBitmap != null && onlyRunSignature != null )
+            if ( accumulator.OnlyRunBitmap != null && accumulator.OnlyRunSignature != null )
             {
-                bpw.VisibleDrawingLayersBitmap          = onlyRunBitmap;
-                bpw.VisibleDrawingLayersBitmapSignature = onlyRunSignature;
+                session.VisibleDrawingLayersBitmap          = accumulator.OnlyRunBitmap;
+                session.VisibleDrawingLayersBitmapSignature = accumulator.OnlyRunSignature;
             }
             else
             {
-                bpw.VisibleDrawingLayersBitmap          = null;
-                bpw.VisibleDrawingLayersBitmapSignature = null;
+                session.VisibleDrawingLayersBitmap          = null;
+                session.VisibleDrawingLayersBitmapSignature = null;
             }
 
-            PainterDebug.Write($"[Painter][LayerFlicker][RefreshVisuals][End] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - refreshTicks):0.###} renderMs={TicksToMilliseconds(renderTicks):0.###} existing={existingVisualCount} runs={runCompositeCount} runLayers={runLayerCount} individual={individualVisualCount} incremental={incrementalCompositeCount} added={addedVisualCount} removed={removedVisualCount} staleRemoved={staleCount} sourceChanges={sourceChangeCount} cacheMisses={cacheMissCount} hidden={hiddenLayerCount} collapsedActive={collapsedActiveVisualCount} collapsedHidden={collapsedHiddenVisualCount} finalVisuals={context.ImageCanvas.Children.OfType<Image>().Count(image => image.Tag is PainterDrawingLayer)} runVisuals={context.ImageCanvas.Children.OfType<Image>().Count(image => image.Tag is DrawingLayerRunVisualTag)} imageChildren={context.ImageCanvas.Children.Count} cachedComposite={bpw.VisibleDrawingLayersBitmap != null}");
+            PainterDebug.Write($"[Painter][LayerFlicker][RefreshVisuals][End] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - refreshTicks):0.###} renderMs={TicksToMilliseconds(accumulator.RenderTicks):0.###} existing={existingVisualCount} runs={accumulator.RunVisuals} runLayers={accumulator.RunLayers} individual={accumulator.IndividualVisuals} incremental={accumulator.IncrementalComposites} added={accumulator.AddedVisuals} removed={removedVisualCount} staleRemoved={staleCount} sourceChanges={accumulator.SourceChanges} cacheMisses={accumulator.CacheMisses} hidden={hiddenLayerCount} collapsedActive={collapsedActiveVisualCount} collapsedHidden={collapsedHiddenVisualCount} finalVisuals={context.ImageCanvas.Children.OfType<Image>().Count(image => image.Tag is PainterDrawingLayer)} runVisuals={context.ImageCanvas.Children.OfType<Image>().Count(image => image.Tag is DrawingLayerRunVisualTag)} imageChildren={context.ImageCanvas.Children.Count} cachedComposite={session.VisibleDrawingLayersBitmap != null}");
         }
 
         /// <summary>
@@ -297,17 +296,17 @@ namespace NorbeTo.UserControls.Painter.Application
             if (existingItem != null)
             {
                 existingItem.IsVisible          = layer.IsVisible;
-                existingItem.Animation          = layer.Animation;
+                existingItem.Animation          = layer.Animation ?? default;
                 existingItem.GenerationError    = layer.GenerationError;
-                existingItem.Status             = layer.Status;
-                existingItem.IsActive           = identity == bpw.ActiveMainLayerIdentity;
+                existingItem.Status             = layer.Status ?? default;
+                existingItem.IsActive           = identity == session.ActiveMainLayerIdentity;
                 existingItem.HasMask            = LayerHasMask(existingItem, identity);
                 existingItem.HasShapeMask       = LayerHasShapeMask(identity);
                 existingItem.IsLocked           = LayerIsLocked(existingItem);
                 ApplyLayerThumbnailSize(existingItem, context.PainterBitmapWidth, context.PainterBitmapHeight);
                 existingItem.MaskPreview        = context.GetExistingLayerMaskPreview(existingItem);
                 existingItem.ShapeMaskPreview   = context.GetExistingShapeMaskPreview(identity);
-                PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem][Reuse] layer={layer.Name}/{identity} layers={painterLayers.Count} drawingLayers={bpw.DrawingLayers.Count}");
+                PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem][Reuse] layer={layer.Name}/{identity} layers={painterLayers.Count} drawingLayers={session.DrawingLayers.Count}");
 
                 return existingItem;
             }
@@ -316,17 +315,17 @@ namespace NorbeTo.UserControls.Painter.Application
             // The flag is raised while the new item is filled in and placed, so handlers watching
             // the list can tell this is a rebuild. The finally block clears it on every return
             // path and on exceptions.
-            bpw.IsRebuildingPainterLayers = true;
+            session.IsRebuildingPainterLayers = true;
             try
             {
                 item.IsVisible          = layer.IsVisible;
                 item.HasMask            = LayerHasMask(item);
                 item.HasShapeMask       = LayerHasShapeMask(GetDrawingLayerIdentity(layer));
                 item.IsLocked           = LayerIsLocked(item);
-                item.Animation          = layer.Animation;
+                item.Animation          = layer.Animation ?? default;
                 item.GenerationError    = layer.GenerationError;
-                item.Status             = layer.Status;
-                item.IsActive           = identity == bpw.ActiveMainLayerIdentity;
+                item.Status             = layer.Status ?? default;
+                item.IsActive           = identity == session.ActiveMainLayerIdentity;
                 ApplyLayerThumbnailSize(item, context.PainterBitmapWidth, context.PainterBitmapHeight);
                 item.MaskPreview        = context.GetExistingLayerMaskPreview(item);
                 item.ShapeMaskPreview   = context.GetExistingShapeMaskPreview(identity);
@@ -351,7 +350,7 @@ namespace NorbeTo.UserControls.Painter.Application
                 {
                     context.UnsubscribeLayer(painterLayers[placeholderIndex]);
                     painterLayers[placeholderIndex] = item;
-                    PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem][PromoteSelection] layer={layer.Name}/{identity} index={placeholderIndex} layers={painterLayers.Count} drawingLayers={bpw.DrawingLayers.Count}");
+                    PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem][PromoteSelection] layer={layer.Name}/{identity} index={placeholderIndex} layers={painterLayers.Count} drawingLayers={session.DrawingLayers.Count}");
 
                     return item;
                 }
@@ -365,13 +364,13 @@ namespace NorbeTo.UserControls.Painter.Application
                 }
 
                 painterLayers.Insert(insertIndex, item);
-                PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem] layer={layer.Name}/{identity} index={insertIndex} layers={painterLayers.Count} drawingLayers={bpw.DrawingLayers.Count}");
+                PainterDebug.Write($"[Painter][LayerPerf][AddPendingDrawingLayerItem] layer={layer.Name}/{identity} index={insertIndex} layers={painterLayers.Count} drawingLayers={session.DrawingLayers.Count}");
 
                 return item;
             }
             finally
             {
-                bpw.IsRebuildingPainterLayers = false;
+                session.IsRebuildingPainterLayers = false;
             }
         }
 
@@ -424,13 +423,13 @@ namespace NorbeTo.UserControls.Painter.Application
         /// </summary>
         private bool ShouldUseIndividualPixelVisual(PainterDrawingLayer layer)
         {
-            PainterDrawingLayer? activeShapeLayer = bpw.ActiveShapeMaskLayer?.Target as PainterDrawingLayer;
+            PainterDrawingLayer? activeShapeLayer = session.ActiveShapeMaskLayer?.Target as PainterDrawingLayer;
             if (activeShapeLayer != null && ReferenceEquals(activeShapeLayer, layer) )
             {
                 return true;
             }
 
-            PainterDrawingLayer? activeLayerMaskTarget = bpw.ActiveMaskLayer?.Target as PainterDrawingLayer;
+            PainterDrawingLayer? activeLayerMaskTarget = session.ActiveMaskLayer?.Target as PainterDrawingLayer;
             if (activeLayerMaskTarget != null && ReferenceEquals(activeLayerMaskTarget, layer) )
             {
                 return true;
@@ -452,7 +451,7 @@ namespace NorbeTo.UserControls.Painter.Application
                 return true;
             }
 
-            if (bpw.ShapeMasks.TryGetValue(identity, out PainterShapeMask? shapeMask)
+            if (session.ShapeMasks.TryGetValue(identity, out PainterShapeMask? shapeMask)
                 && shapeMask.Alpha != null
                 && shapeMask.Alpha.Length > 0
                 && shapeMask.AlphaWidth  > 0

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using NorbeTo.UserControls.Painter.Application;
-using NorbeTo.UserControls.Painter.Layers;
 using NorbeTo.UserControls.Painter.Rendering;
 
 namespace NorbeTo.UserControls.Painter.Application;
@@ -18,14 +17,14 @@ internal sealed partial class PainterLayerController
     {
         long queuedAt = Stopwatch.GetTimestamp();
         PainterDebug.Write(
-            $"[Painter][LayerPerf][ScheduleVisualRefresh] activeDrawing={(bpw.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(bpw.ActiveDrawingLayer))} priority={DispatcherPriority.ContextIdle} painterLayers={context.PainterLayers().Count}");
+            $"[Painter][LayerPerf][ScheduleVisualRefresh] activeDrawing={(session.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(session.ActiveDrawingLayer))} priority={DispatcherPriority.ContextIdle} painterLayers={context.PainterLayers().Count}");
         // ContextIdle puts the refresh behind input and rendering work, so it runs after the
         // current interaction settles. The lambda reads PainterLayers() at run time, not at the
         // moment it was queued.
         context.Dispatcher.BeginInvoke(() =>
         {
             PainterDebug.Write(
-                $"[Painter][LayerPerf][ScheduledVisualRefresh][Begin] queuedMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - queuedAt):0.###} activeDrawing={(bpw.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(bpw.ActiveDrawingLayer))}");
+                $"[Painter][LayerPerf][ScheduledVisualRefresh][Begin] queuedMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - queuedAt):0.###} activeDrawing={(session.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(session.ActiveDrawingLayer))}");
             RefreshDrawingLayerVisuals(context.PainterLayers(), null, context);
             PainterDebug.Write(
                 $"[Painter][LayerPerf][ScheduledVisualRefresh][End] totalSinceQueuedMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - queuedAt):0.###}");
@@ -83,7 +82,7 @@ internal sealed partial class PainterLayerController
                 PainterLayerKind.Drawing when item.Target is PainterDrawingLayer layer => GetDrawingLayerThumbnailCached(layer, context),
                 PainterLayerKind.Image when item.Target is ImageItem image => RenderImagePreview(image),
                 PainterLayerKind.Adjustment => null,
-                PainterLayerKind.ArrowTextGroup => bpw.AnnotationLayerThumbnailPreview ??= PainterWpfRenderHelpers.RenderVisualToBitmap(PainterWpfRenderHelpers.BuildAnnotationSnapshot(context.AnnotationCanvas, context.LayerPreviewMaxPixels, context.LayerPreviewMaxPixels), context.PainterDpiX, context.PainterDpiY),
+                PainterLayerKind.ArrowTextGroup => session.AnnotationLayerThumbnailPreview ??= PainterWpfRenderHelpers.RenderVisualToBitmap(PainterWpfRenderHelpers.BuildAnnotationSnapshot(context.AnnotationCanvas, context.LayerPreviewMaxPixels, context.LayerPreviewMaxPixels), context.PainterDpiX, context.PainterDpiY),
                 _ => null
             };
             long itemElapsed = Stopwatch.GetTimestamp() - itemStart;
@@ -94,7 +93,7 @@ internal sealed partial class PainterLayerController
             if (itemMs >= 25)
             {
                 PainterDebug.Write(
-                    $"[Painter][LayerPerf][PreviewSlow] layer={item.DisplayName}:{item.Kind} key={GetLayerIdentity(item)} elapsedMs={itemMs:0.###} hadCache={hadDrawingCache} mask={item.HasMask} active={item.Target is PainterDrawingLayer checkedLayer && ReferenceEquals(checkedLayer, bpw.ActiveDrawingLayer)}");
+                    $"[Painter][LayerPerf][PreviewSlow] layer={item.DisplayName}:{item.Kind} key={GetLayerIdentity(item)} elapsedMs={itemMs:0.###} hadCache={hadDrawingCache} mask={item.HasMask} active={item.Target is PainterDrawingLayer checkedLayer && ReferenceEquals(checkedLayer, session.ActiveDrawingLayer)}");
             }
 
             if (hadDrawingCache)
@@ -120,7 +119,7 @@ internal sealed partial class PainterLayerController
         }
 
         PainterDebug.Write(
-            $"[Painter][LayerPerf][RefreshPreviews] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalStart):0.###} syncMs={TicksToMilliseconds(syncElapsed):0.###} rebuildMs={TicksToMilliseconds(rebuildElapsed):0.###} previewMs={TicksToMilliseconds(previewElapsed):0.###} rebuild={rebuildLayers} layers={painterLayers.Count} drawingPreviews={drawingPreviews} imagePreviews={imagePreviews} annotationPreviews={annotationPreviews} cacheHits={cachedPreviews} drawingLayers={bpw.DrawingLayers.Count} activeDrawing={(bpw.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(bpw.ActiveDrawingLayer))}");
+            $"[Painter][LayerPerf][RefreshPreviews] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalStart):0.###} syncMs={TicksToMilliseconds(syncElapsed):0.###} rebuildMs={TicksToMilliseconds(rebuildElapsed):0.###} previewMs={TicksToMilliseconds(previewElapsed):0.###} rebuild={rebuildLayers} layers={painterLayers.Count} drawingPreviews={drawingPreviews} imagePreviews={imagePreviews} annotationPreviews={annotationPreviews} cacheHits={cachedPreviews} drawingLayers={session.DrawingLayers.Count} activeDrawing={(session.ActiveDrawingLayer is null ? "null" : GetDrawingLayerIdentity(session.ActiveDrawingLayer))}");
     }
 
     public void RefreshActiveDrawingLayerPreview(ObservableCollection<PainterLayerItem> painterLayers, DrawingLayerContext context)
@@ -128,26 +127,26 @@ internal sealed partial class PainterLayerController
         context.SetLayerPreviewRefreshScheduled(false);
         SyncActiveDrawingLayerFromSurface(force: false, context: context);
 
-        if (!context.HasPainterSurface || bpw.ActiveDrawingLayer is null)
+        if (!context.HasPainterSurface || session.ActiveDrawingLayer is null)
         {
             return;
         }
 
         // Drops the active layer's cache so the next call renders from the freshly synced state
         // instead of returning the old thumbnail.
-        bpw.ActiveDrawingLayer.ThumbnailPreview = null;
+        session.ActiveDrawingLayer.ThumbnailPreview = null;
         // Only the list item that points at the active layer itself is updated; the other items
         // keep their previews.
         PainterLayerItem? activeAppearanceItem = painterLayers.FirstOrDefault(item =>
             item.Kind == PainterLayerKind.Drawing &&
-            ReferenceEquals(item.Target, bpw.ActiveDrawingLayer));
+            ReferenceEquals(item.Target, session.ActiveDrawingLayer));
 
         if (activeAppearanceItem is null)
         {
             return;
         }
 
-        activeAppearanceItem.Preview = GetDrawingLayerThumbnail(bpw.ActiveDrawingLayer, context);
+        activeAppearanceItem.Preview = GetDrawingLayerThumbnail(session.ActiveDrawingLayer, context);
         activeAppearanceItem.MaskPreview = context.GetExistingLayerMaskForLayer(activeAppearanceItem)?.Preview;
     }
 
@@ -155,13 +154,13 @@ internal sealed partial class PainterLayerController
     {
         // The active layer may hold edits that are still only on the live surface, so they are
         // synced into the layer before its thumbnail is read or rendered.
-        if (ReferenceEquals(layer, bpw.ActiveDrawingLayer))
+        if (ReferenceEquals(layer, session.ActiveDrawingLayer))
         {
             SyncActiveDrawingLayerFromSurface(force: false, context: context);
         }
 
         PainterDebug.WriteVerbose(
-            $"[Painter][LayerPreview][Drawing] request layer={layer.Name} id={layer.Id} active={ReferenceEquals(layer, bpw.ActiveDrawingLayer)} strokes={layer.Strokes.Count} hasPixels={layer.Pixels is not null} hasContent={layer.HasContent} cached={layer.ThumbnailPreview is not null} painter={context.PainterBitmapWidth}x{context.PainterBitmapHeight}");
+            $"[Painter][LayerPreview][Drawing] request layer={layer.Name} id={layer.Id} active={ReferenceEquals(layer, session.ActiveDrawingLayer)} strokes={layer.Strokes.Count} hasPixels={layer.Pixels is not null} hasContent={layer.HasContent} cached={layer.ThumbnailPreview is not null} painter={context.PainterBitmapWidth}x{context.PainterBitmapHeight}");
         // Renders only when no cached thumbnail exists. Callers that need fresh output clear
         // ThumbnailPreview first, as RefreshActiveDrawingLayerPreview does.
         layer.ThumbnailPreview ??= RenderDrawingLayerBitmap(layer, context, context.LayerPreviewMaxPixels, context.LayerPreviewMaxPixels);
@@ -174,7 +173,7 @@ internal sealed partial class PainterLayerController
     {
         // Inactive layers reuse their cached thumbnail. The active layer always goes through the
         // sync path, though it still returns its cache if one exists.
-        if (!ReferenceEquals(layer, bpw.ActiveDrawingLayer) && layer.ThumbnailPreview is not null)
+        if (!ReferenceEquals(layer, session.ActiveDrawingLayer) && layer.ThumbnailPreview is not null)
         {
             return layer.ThumbnailPreview;
         }

@@ -13,11 +13,6 @@ using System.Windows.Media.Imaging;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
 using NorbeTo.UserControls.Painter.Rendering;
-using NorbeTo.UserControls.Painter.ShapeDrawing;
-using DrawingLayerContext = NorbeTo.UserControls.Painter.ShapeDrawing.DrawingLayerController.DrawingLayerContext;
-using DrawingTransformContext = NorbeTo.UserControls.Painter.ShapeDrawing.DrawingTransformController.DrawingTransformContext;
-using HistoryController = NorbeTo.UserControls.Painter.History.HistoryController;
-using HistoryControllerContext = NorbeTo.UserControls.Painter.History.HistoryController.HistoryControllerContext;
 
 namespace NorbeTo.UserControls.Painter.Application;
 
@@ -72,7 +67,7 @@ internal sealed partial class PainterLayerController
             // On a cache hit the run is copied in as one pre-blended bitmap. Blending it over the
             // target gives the same result as blending its layers one at a time, because
             // source-over is associative.
-            if (bpw.DrawingLayerRunBitmapCache.TryGetValue(runSignature, out var cachedBitmap) &&
+            if (session.DrawingLayerRunBitmapCache.TryGetValue(runSignature, out var cachedBitmap) &&
                 PainterPixelCompositor.TryCopyPbgraPixels(cachedBitmap, out var runPixels, out int runStride))
             {
                 var cachedRunStart = Stopwatch.GetTimestamp();
@@ -215,7 +210,7 @@ internal sealed partial class PainterLayerController
                 : null;
             int layerMaskWidth = layerMaskPixels is null ? 0 : layerMask!.Width;
             int layerMaskHeight = layerMaskPixels is null ? 0 : layerMask!.Height;
-            bpw.ShapeMasks.TryGetValue(identity, out var shapeMask);
+            session.ShapeMasks.TryGetValue(identity, out var shapeMask);
             byte[]? shapeMaskPixels = shapeMask?.Alpha is { Length: > 0 } alpha
                 ? alpha.ToArray()
                 : null;
@@ -419,7 +414,7 @@ internal sealed partial class PainterLayerController
 
         var previousLayers = layers.Take(layers.Count - 1).ToArray();
         var previousSignature = CreateVisibleDrawingLayersSignature(previousLayers, context);
-        if (!bpw.DrawingLayerRunBitmapCache.TryGetValue(previousSignature, out var cachedBitmap))
+        if (!session.DrawingLayerRunBitmapCache.TryGetValue(previousSignature, out var cachedBitmap))
         {
             return null;
         }
@@ -481,19 +476,19 @@ internal sealed partial class PainterLayerController
     /// </summary>
     private void CacheDrawingLayerRunBitmap(string signature, BitmapSource bitmap)
     {
-        if (!bpw.DrawingLayerRunBitmapCache.ContainsKey(signature))
+        if (!session.DrawingLayerRunBitmapCache.ContainsKey(signature))
         {
-            bpw.DrawingLayerRunBitmapCacheOrder.Enqueue(signature);
+            session.DrawingLayerRunBitmapCacheOrder.Enqueue(signature);
         }
 
-        bpw.DrawingLayerRunBitmapCache[signature] = bitmap;
+        session.DrawingLayerRunBitmapCache[signature] = bitmap;
         // The loop also catches the case where the queue got longer than six some other way.
-        while (bpw.DrawingLayerRunBitmapCacheOrder.Count > 6)
+        while (session.DrawingLayerRunBitmapCacheOrder.Count > 6)
         {
-            var oldest = bpw.DrawingLayerRunBitmapCacheOrder.Dequeue();
+            var oldest = session.DrawingLayerRunBitmapCacheOrder.Dequeue();
             if (!string.Equals(oldest, signature, StringComparison.Ordinal))
             {
-                bpw.DrawingLayerRunBitmapCache.Remove(oldest);
+                session.DrawingLayerRunBitmapCache.Remove(oldest);
             }
         }
     }
@@ -504,7 +499,7 @@ internal sealed partial class PainterLayerController
     /// </summary>
     private IEnumerable<PainterDrawingLayer> GetVisibleContentDrawingLayers(ObservableCollection<PainterLayerItem> painterLayers)
     {
-        return bpw.DrawingLayers.Where(layer =>
+        return session.DrawingLayers.Where(layer =>
         {
             var item = painterLayers.FirstOrDefault(item => ReferenceEquals(item.Target, layer));
             return (item?.IsVisible ?? layer.IsVisible) && layer.HasContent;
@@ -528,7 +523,7 @@ internal sealed partial class PainterLayerController
         {
             var identity = GetDrawingLayerIdentity(layer);
             var layerMask = context.GetExistingLayerMask(identity);
-            bpw.ShapeMasks.TryGetValue(identity, out var shapeMask);
+            session.ShapeMasks.TryGetValue(identity, out var shapeMask);
             builder.Append('|');
             builder.Append(layer.Id);
             builder.Append(':');
@@ -558,7 +553,7 @@ internal sealed partial class PainterLayerController
         DrawingLayerContext context)
     {
         var layerMask = context.GetExistingLayerMask(identity);
-        bpw.ShapeMasks.TryGetValue(identity, out var shapeMask);
+        session.ShapeMasks.TryGetValue(identity, out var shapeMask);
         foreach (var tile in layerPixels.Tiles)
         {
             int tileStride = tile.Width * 4;
@@ -755,7 +750,7 @@ internal sealed partial class PainterLayerController
 
     public NorbeTo.UserControls.Painter.History.Commands.DrawingLayerSnapshot[] CaptureDrawingLayerSnapshots()
     {
-        return bpw.DrawingLayers.Select(CaptureDrawingLayerSnapshot).ToArray();
+        return session.DrawingLayers.Select(CaptureDrawingLayerSnapshot).ToArray();
     }
 
     /// <summary>
@@ -768,23 +763,23 @@ internal sealed partial class PainterLayerController
         int activeLayerId,
         DrawingLayerContext context)
     {
-        bpw.DrawingLayers.Clear();
-        bpw.ActiveDrawingLayer = null;
+        session.DrawingLayers.Clear();
+        session.ActiveDrawingLayer = null;
 
         foreach (var snapshot in snapshots)
         {
-            bpw.DrawingLayers.Add(PainterLayerStateService.RestoreDrawingLayer(snapshot));
+            session.DrawingLayers.Add(PainterLayerStateService.RestoreDrawingLayer(snapshot));
         }
 
-        if (bpw.DrawingLayers.Count == 0)
+        if (session.DrawingLayers.Count == 0)
         {
-            bpw.NextDrawingLayerId = 1;
+            session.NextDrawingLayerId = 1;
         }
         else
         {
-            bpw.NextDrawingLayerId = bpw.DrawingLayers.Max(layer => layer.Id) + 1;
-            bpw.ActiveDrawingLayer = bpw.DrawingLayers.FirstOrDefault(layer => layer.Id == activeLayerId)
-                ?? bpw.DrawingLayers[0];
+            session.NextDrawingLayerId = session.DrawingLayers.Max(layer => layer.Id) + 1;
+            session.ActiveDrawingLayer = session.DrawingLayers.FirstOrDefault(layer => layer.Id == activeLayerId)
+                ?? session.DrawingLayers[0];
         }
 
         LoadActiveDrawingLayerToSurface(context);
@@ -793,16 +788,16 @@ internal sealed partial class PainterLayerController
 
     public void RestoreLayerStates(IReadOnlyList<NorbeTo.UserControls.Painter.History.Commands.DrawingLayerSnapshot> snapshots)
     {
-        PainterLayerStateService.RestoreLayerMaskSlots(bpw, snapshots);
-        PainterDebug.Write($"[Painter][LayerState][Restore] snapshots={snapshots.Count} maskSlots={snapshots.Count(snapshot => snapshot.HasLayerMask)} layersWithMask={bpw.LayersWithMask.Count} ai={DescribeSnapshotLayerStates(snapshots)}");
+        PainterLayerStateService.RestoreLayerMaskSlots(session, snapshots);
+        PainterDebug.Write($"[Painter][LayerState][Restore] snapshots={snapshots.Count} maskSlots={snapshots.Count(snapshot => snapshot.HasLayerMask)} layersWithMask={session.LayersWithMask.Count} ai={DescribeSnapshotLayerStates(snapshots)}");
     }
 
     private NorbeTo.UserControls.Painter.History.Commands.DrawingLayerSnapshot CaptureDrawingLayerSnapshot(PainterDrawingLayer layer)
     {
         // A layer counts as masked if it is marked as masked or holds mask data, so a marked mask
         // slot with no data is still recorded for undo.
-        bool hasLayerMask = bpw.LayersWithMask.Contains(GetDrawingLayerIdentity(layer))
-            || bpw.LayerMasks.ContainsKey(GetDrawingLayerIdentity(layer));
+        bool hasLayerMask = session.LayersWithMask.Contains(GetDrawingLayerIdentity(layer))
+            || session.LayerMasks.ContainsKey(GetDrawingLayerIdentity(layer));
         return PainterLayerStateService.CaptureDrawingLayerSnapshot(layer, hasLayerMask);
     }
 
@@ -823,13 +818,13 @@ internal sealed partial class PainterLayerController
     {
         identity ??= GetLayerIdentity(layer);
         return layer.Kind is PainterLayerKind.Drawing or PainterLayerKind.Adjustment
-            || bpw.LayersWithMask.Contains(identity)
-            || bpw.LayerMasks.ContainsKey(identity);
+            || session.LayersWithMask.Contains(identity)
+            || session.LayerMasks.ContainsKey(identity);
     }
 
     public bool LayerHasShapeMask(string identity)
     {
-        return bpw.ShapeMasks.ContainsKey(identity);
+        return session.ShapeMasks.ContainsKey(identity);
     }
 
     public bool LayerIsLocked(PainterLayerItem layer)

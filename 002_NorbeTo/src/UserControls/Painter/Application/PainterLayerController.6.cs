@@ -6,17 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Linq;
-using NorbeTo.Infrastructure.Windows.Controls;
 using NorbeTo.UserControls.Painter.Adjustments;
-using NorbeTo.UserControls.Painter.Selection;
 using NorbeTo.UserControls.Painter.History.Commands;
-using NorbeTo.UserControls.Painter.Masking;
-using NorbeTo.UserControls.Painter.ArrowText;
-using NorbeTo.UserControls.Painter.Drawing.Layers;
-using NorbeTo.UserControls.Painter.Drawing.Rendering;
 using NorbeTo.UserControls.Painter.Input;
-using NorbeTo.UserControls.Painter.ShapeText;
-using NorbeTo.UserControls.Painter.Transforms;
 
 namespace NorbeTo.UserControls.Painter.Application;
 
@@ -45,11 +37,11 @@ internal sealed partial class PainterLayerController
 
             // The active drawing layer is also shown through the shared ink and soft brush
             // surfaces, so their visibility has to follow it.
-            if (layer.Target == bpw.ActiveDrawingLayer)
+            if (layer.Target == session.ActiveDrawingLayer)
                 ApplyActiveDrawingLayerVisibility(isVisible, context);
             // During a rebuild, RebuildLayers refreshes drawing visuals once at the end, so the
             // refresh is skipped here.
-            if (!bpw.IsRebuildingPainterLayers)
+            if (!session.IsRebuildingPainterLayers)
                 context.RefreshDrawingLayerVisuals(null);
             return;
         }
@@ -69,7 +61,7 @@ internal sealed partial class PainterLayerController
     {
         // The flag marks these IsVisible writes as a sync rather than user changes. The finally
         // block clears it even if a getter throws.
-        bpw.IsSyncingLayerVisibility = true;
+        session.IsSyncingLayerVisibility = true;
         try
         {
             foreach (var layer in painterLayers)
@@ -77,7 +69,7 @@ internal sealed partial class PainterLayerController
         }
         finally
         {
-            bpw.IsSyncingLayerVisibility = false;
+            session.IsSyncingLayerVisibility = false;
         }
     }
 
@@ -106,14 +98,14 @@ internal sealed partial class PainterLayerController
 
         // This flag stays set until the finally block, so SetLayerVisibility skips redundant
         // visual refreshes while items are being rebuilt.
-        bpw.IsRebuildingPainterLayers = true;
+        session.IsRebuildingPainterLayers = true;
         try
         {
             var snapshotSw = Stopwatch.GetTimestamp();
             // This reset is a one-shot request. It is consumed here, and when set, every snapshot
             // starts empty, so visibility, mask, pin and order state fall back to defaults.
-            var clearRuntimeState = bpw.ResetLayerUiStateOnNextRebuild;
-            bpw.ResetLayerUiStateOnNextRebuild = false;
+            var clearRuntimeState = session.ResetLayerUiStateOnNextRebuild;
+            session.ResetLayerUiStateOnNextRebuild = false;
             var previousVisibility = clearRuntimeState
                 ? new Dictionary<string, bool>(StringComparer.Ordinal)
                 : BuildLayerStateSnapshot(painterLayers, layer => layer.IsVisible);
@@ -129,7 +121,7 @@ internal sealed partial class PainterLayerController
             // LayersWithMask is only added to here, never cleared, so mask membership survives a
             // reset of the runtime UI state.
             foreach (var previousLayer in painterLayers.Where(layer => layer.HasMask))
-                bpw.LayersWithMask.Add(GetLayerIdentity(previousLayer));
+                session.LayersWithMask.Add(GetLayerIdentity(previousLayer));
             var previousOrder = clearRuntimeState
                 ? new Dictionary<string, int>(StringComparer.Ordinal)
                 : BuildLayerOrderSnapshot(painterLayers);
@@ -151,11 +143,11 @@ internal sealed partial class PainterLayerController
                         item,
                         ResolveImageLayerName(item, index),
                         item.IsDocumentSource
-                            ? PainterLayerContentKind.Document
-                            : PainterLayerContentKind.Image))
+                            ? PainterLayerContentKind.SourceImage
+                            : PainterLayerContentKind.AddedImage))
                 .ToArray();
             imageLayerCount = imageLayers.Length;
-            var drawingLayerItems = bpw.DrawingLayers
+            var drawingLayerItems = session.DrawingLayers
                 .Select(layer => new PainterLayerItem(
                     PainterLayerKind.Drawing,
                     layer,
@@ -163,8 +155,8 @@ internal sealed partial class PainterLayerController
                     GetDrawingLayerContentKind(layer)))
                 .ToArray();
             drawingLayerCount = drawingLayerItems.Length;
-            var adjustmentLayerItems = bpw.AdjustmentLayers
-                .Select(adjustment => new PainterAdjustmentLayerController(bpw).CreateLayerItem(adjustment))
+            var adjustmentLayerItems = session.AdjustmentLayers
+                .Select(adjustment => new PainterAdjustmentLayerController(session).CreateLayerItem(adjustment))
                 .ToArray();
             var pendingLayerItems = context.IsSelectedAreaActive()
                 ? new[] { CreatePendingSelectionLayer() }
@@ -212,14 +204,14 @@ internal sealed partial class PainterLayerController
                 .ThenByDescending(layer => hasPreviousOrder
                     ? GetLayerSortKey(
                         layer,
-                        bpw.ActiveDrawingLayer,
-                        bpw.DrawingLayers,
+                        session.ActiveDrawingLayer,
+                        session.DrawingLayers,
                         context.AnnotationCanvas,
                         context.Ink)
                     : GetDefaultLayerSortKey(
                         layer,
-                        bpw.ActiveDrawingLayer,
-                        bpw.DrawingLayers,
+                        session.ActiveDrawingLayer,
+                        session.DrawingLayers,
                         context.AnnotationCanvas,
                         context.Ink))
                 .ToArray();
@@ -264,8 +256,8 @@ internal sealed partial class PainterLayerController
             context.ApplyLayerMasks();
             // ActiveMask is resolved after ApplyLayerMasks so that it refers to the mask set that
             // was just applied.
-            bpw.ActiveMask = bpw.ActiveMaskLayer != null
-                ? context.GetOrCreateLayerMask(bpw.ActiveMaskLayer)
+            session.ActiveMask = session.ActiveMaskLayer != null
+                ? context.GetOrCreateLayerMask(session.ActiveMaskLayer)
                 : null;
             masksTicks = Stopwatch.GetTimestamp() - masksSw;
 
@@ -275,7 +267,7 @@ internal sealed partial class PainterLayerController
         }
         finally
         {
-            bpw.IsRebuildingPainterLayers = false;
+            session.IsRebuildingPainterLayers = false;
             PainterDebug.Write(
                 $"[Painter][LayerPerf][RebuildLayers] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalSw):0.###} " +
                 $"snapshotMs={TicksToMilliseconds(snapshotTicks):0.###} " +
@@ -289,7 +281,7 @@ internal sealed partial class PainterLayerController
                 $"reused={reusedExistingLayers} " +
                 $"previousLayers={oldLayerCount} finalLayers={painterLayers.Count} " +
                 $"images={imageLayerCount} drawings={drawingLayerCount} arrowText={arrowTextChildren} " +
-                $"activeDrawing={(bpw.ActiveDrawingLayer != null ? GetDrawingLayerIdentity(bpw.ActiveDrawingLayer) : "null")} " +
+                $"activeDrawing={(session.ActiveDrawingLayer != null ? GetDrawingLayerIdentity(session.ActiveDrawingLayer) : "null")} " +
                 $"imageChildren={context.ImageCanvas.Children.Count}");
         }
     }
@@ -305,8 +297,8 @@ internal sealed partial class PainterLayerController
         var bottomToTop = painterLayers.Reverse().ToArray();
         var zOrder = GetLayerVisualZIndexes(bottomToTop);
         var maxLayerZIndex = 0;
-        var activeDrawingIdentity = bpw.ActiveDrawingLayer != null
-            ? GetDrawingLayerIdentity(bpw.ActiveDrawingLayer)
+        var activeDrawingIdentity = session.ActiveDrawingLayer != null
+            ? GetDrawingLayerIdentity(session.ActiveDrawingLayer)
             : "null";
         var oldInkZ = Panel.GetZIndex(context.Ink);
         var oldSoftZ = Panel.GetZIndex(context.SoftBrushLayer);
@@ -331,7 +323,7 @@ internal sealed partial class PainterLayerController
                     // Only the active drawing layer drives the shared ink and soft brush z-index.
                     // Inactive drawing layers are ordered through RefreshDrawingLayerVisuals
                     // instead.
-                    if (layer.Target != bpw.ActiveDrawingLayer)
+                    if (layer.Target != session.ActiveDrawingLayer)
                         continue;
 
                     // Soft brush and ink passes target the active drawing layer directly.
@@ -372,10 +364,10 @@ internal sealed partial class PainterLayerController
             .ToArray();
         // DrawingLayers is reordered only when the panel holds every drawing layer. If counts
         // differ, the stored order is left alone rather than dropping layers.
-        if (drawingLayers.Length == bpw.DrawingLayers.Count)
+        if (drawingLayers.Length == session.DrawingLayers.Count)
         {
-            bpw.DrawingLayers.Clear();
-            bpw.DrawingLayers.AddRange(drawingLayers);
+            session.DrawingLayers.Clear();
+            session.DrawingLayers.AddRange(drawingLayers);
         }
 
         if (refreshDrawingVisuals)
@@ -384,7 +376,7 @@ internal sealed partial class PainterLayerController
             $"[Painter][LayerPerf][ApplyLayerOrder] totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - totalSw):0.###} " +
             $"activeDrawing={activeDrawingIdentity} inkZ={oldInkZ}->{Panel.GetZIndex(context.Ink)} " +
             $"softZ={oldSoftZ}->{Panel.GetZIndex(context.SoftBrushLayer)} marqueZ={oldMarqueZ}->{Panel.GetZIndex(context.MarqueCanvas)} " +
-            $"layers={painterLayers.Count} drawingLayers={bpw.DrawingLayers.Count} refreshVisuals={refreshDrawingVisuals} maxLayerZ={maxLayerZIndex}");
+            $"layers={painterLayers.Count} drawingLayers={session.DrawingLayers.Count} refreshVisuals={refreshDrawingVisuals} maxLayerZ={maxLayerZIndex}");
         PainterDebug.WriteVerbose(
             $"[Painter][LayerPerf][ApplyLayerOrder][Order] topToBottom={string.Join(" > ", painterLayers.Select(layer => $"{layer.DisplayName}:{layer.Kind}"))}");
     }

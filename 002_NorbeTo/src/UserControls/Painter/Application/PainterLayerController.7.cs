@@ -6,13 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using NorbeTo.Core.Diagnostics;
 using NorbeTo.UserControls.Painter.Adjustments;
-using NorbeTo.UserControls.Annotations;
-using NorbeTo.UserControls.Annotations.Graphics;
 using NorbeTo.UserControls.Painter.Rendering;
-using NorbeTo.UserControls.Painter.Shapes;
-using NorbeTo.UserControls.Painter.Text;
 
 namespace NorbeTo.UserControls.Painter.Application;
 
@@ -62,23 +57,23 @@ internal sealed partial class PainterLayerController
         layer.IsLocked = LayerIsLocked(layer);
         if (layer.Target is PainterDrawingLayer drawingStateLayer)
         {
-            layer.Animation = drawingStateLayer.Animation;
+            layer.Animation = drawingStateLayer.Animation ?? default;
             layer.GenerationError = drawingStateLayer.GenerationError;
-            layer.Status = drawingStateLayer.Status;
+            layer.Status = drawingStateLayer.Status ?? default;
         }
         // Setting the active mask layer and refreshing editing state happen only here, so a layer
         // whose mask disappeared also stops being the active mask layer source.
         if (layer.IsMaskSelected)
         {
-            bpw.ActiveMaskLayer = layer;
+            session.ActiveMaskLayer = layer;
             context.UpdateLayerMaskEditingState();
         }
         if (layer.IsShapeMaskSelected)
         {
-            bpw.ActiveShapeMaskLayer = layer;
+            session.ActiveShapeMaskLayer = layer;
         }
 
-        layer.IsActive = identity == bpw.ActiveMainLayerIdentity;
+        layer.IsActive = identity == session.ActiveMainLayerIdentity;
         // Runs after visibility is settled so the target element matches layer.IsVisible.
         SetLayerVisibility(layer, layer.IsVisible, context);
         ApplyLayerThumbnailSize(layer, context.PainterBitmapWidth, context.PainterBitmapHeight);
@@ -95,16 +90,16 @@ internal sealed partial class PainterLayerController
         }
         if (layer.ContentKind == PainterLayerContentKind.AiGenerated)
         {
-            var mask = bpw.LayerMasks.TryGetValue(identity, out var loadedMask) ? loadedMask : null;
-            PainterDebug.Write($"[Painter][LayerMask][AiGeneratedState] key={identity} name={layer.Name} hasMask={layer.HasMask} layersWithMask={bpw.LayersWithMask.Contains(identity)} layerMaskExists={mask is not null} mask={(mask is not null ? $"{mask.Width}x{mask.Height} fullyVisible={mask.IsFullyVisible} version={mask.Version}" : "null")} maskPreview={layer.MaskPreview is not null} active={layer.IsActive} visible={layer.IsVisible}");
+            var mask = session.LayerMasks.TryGetValue(identity, out var loadedMask) ? loadedMask : null;
+            PainterDebug.Write($"[Painter][LayerMask][AiGeneratedState] key={identity} name={layer.Name} hasMask={layer.HasMask} layersWithMask={session.LayersWithMask.Contains(identity)} layerMaskExists={mask is not null} mask={(mask is not null ? $"{mask.Width}x{mask.Height} fullyVisible={mask.IsFullyVisible} version={mask.Version}" : "null")} maskPreview={layer.MaskPreview is not null} active={layer.IsActive} visible={layer.IsVisible}");
         }
     }
 
     private void EnsureDefaultShapeMask(string identity)
     {
-        if (!bpw.ShapeMasks.ContainsKey(identity))
+        if (!session.ShapeMasks.ContainsKey(identity))
         {
-            bpw.ShapeMasks[identity] = new PainterShapeMask([]);
+            session.ShapeMasks[identity] = new PainterShapeMask([]);
         }
     }
 
@@ -324,7 +319,7 @@ internal sealed partial class PainterLayerController
     }
     private PainterLayerPixels CreateSolidPainterLayerPixels(int width, int height, System.Windows.Media.Color color)
     {
-        // Tiles are bpx square except at the right and bottom edges, which are cut to the
+        // Tiles are pixelTileSize square except at the right and bottom edges, which are cut to the
         // remaining size. The colour is premultiplied by alpha to match Pbgra32: colour (200, 100,
         // 50) at alpha 128 stores 100, 50, 25.
         var stride = width * 4;
@@ -334,12 +329,12 @@ internal sealed partial class PainterLayerController
         var premultipliedGreen = (byte)(color.G * alpha / 255);
         var premultipliedRed = (byte)(color.R * alpha / 255);
         var tiles = new List<PainterLayerPixelTile>();
-        for (var tileY = 0; tileY < height; tileY += bpx)
+        for (var tileY = 0; tileY < height; tileY += pixelTileSize)
         {
-            var tileHeight = Math.Min(bpx, height - tileY);
-            for (var tileX = 0; tileX < width; tileX += bpx)
+            var tileHeight = Math.Min(pixelTileSize, height - tileY);
+            for (var tileX = 0; tileX < width; tileX += pixelTileSize)
             {
-                var tileWidth = Math.Min(bpx, width - tileX);
+                var tileWidth = Math.Min(pixelTileSize, width - tileX);
                 var pixels = new byte[tileWidth * tileHeight * pixelBytes];
                 for (var index = 0; index < pixels.Length; index += pixelBytes)
                 {
@@ -355,7 +350,7 @@ internal sealed partial class PainterLayerController
 
         // Every tile is emitted even when alpha is zero; the last flag says whether any pixel is
         // visible.
-        return new PainterLayerPixels(width, height, stride, bpx, tiles.ToArray(), alpha > 0);
+        return new PainterLayerPixels(width, height, stride, pixelTileSize, tiles.ToArray(), alpha > 0);
     }
 
     private PainterLayerPixels CreatePainterLayerPixelsFromFullBitmap(BitmapSource bitmap, int width, int height)
@@ -374,12 +369,12 @@ internal sealed partial class PainterLayerController
 
         var tiles = new List<PainterLayerPixelTile>();
         var hasPixels = false;
-        for (var tileY = 0; tileY < height; tileY += bpx)
+        for (var tileY = 0; tileY < height; tileY += pixelTileSize)
         {
-            var tileHeight = Math.Min(bpx, height - tileY);
-            for (var tileX = 0; tileX < width; tileX += bpx)
+            var tileHeight = Math.Min(pixelTileSize, height - tileY);
+            for (var tileX = 0; tileX < width; tileX += pixelTileSize)
             {
-                var tileWidth = Math.Min(bpx, width - tileX);
+                var tileWidth = Math.Min(pixelTileSize, width - tileX);
                 var pixels = new byte[tileWidth * tileHeight * pixelBytes];
                 var tileHasPixels = false;
                 for (var row = 0; row < tileHeight; row++)
@@ -409,7 +404,7 @@ internal sealed partial class PainterLayerController
             }
         }
 
-        return new PainterLayerPixels(width, height, stride, bpx, tiles.ToArray(), hasPixels);
+        return new PainterLayerPixels(width, height, stride, pixelTileSize, tiles.ToArray(), hasPixels);
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Controls;
 using System.Windows.Media;
-using NorbeTo.UserControls.Painter.UI.Shared;
 using NorbeTo.UserControls.Painter.History.Commands;
 using UiImage = System.Windows.Controls.Image;
 using UiMenu = System.Windows.Controls.Menu;
@@ -42,7 +41,7 @@ internal sealed partial class PainterLayerController
         // across renders even when content changes.
         var runKey = "pixel-run:" + string.Join(",", orderedLayers.Select(layer => layer.Id));
         var signature = CreateVisibleDrawingLayersSignature(orderedLayers, context);
-        var cacheHit = _painter.DrawingLayerRunBitmapCache.TryGetValue(signature, out var runBitmap);
+        var cacheHit = session.DrawingLayerRunBitmapCache.TryGetValue(signature, out var runBitmap);
         var renderStartedAt = Stopwatch.GetTimestamp();
 
         var usedIncrementalComposite = false;

@@ -195,7 +195,7 @@ internal sealed partial class PainterLayerController
         if (this.session.ActiveDrawingLayer is not null)
         {
             this.session.ActiveMainLayerIdentity = GetDrawingLayerIdentity(this.session.ActiveDrawingLayer);
-            RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+            RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
             return this.session.ActiveDrawingLayer;
         }
 
@@ -209,7 +209,7 @@ internal sealed partial class PainterLayerController
         context.RebuildPainterLayers();
         SelectLayerByTarget(painterLayers, drawingLayer, PainterLayerKind.Drawing, context);
         context.ApplyLayerOrder();
-        RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+        RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
         return drawingLayer;
     }
 
@@ -225,7 +225,7 @@ internal sealed partial class PainterLayerController
             context.RebuildPainterLayers();
             SelectLayerByTarget(painterLayers, inkLayer, PainterLayerKind.Drawing, context);
             context.ApplyLayerOrder();
-            RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+            RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
             return inkLayer;
         }
 
@@ -239,7 +239,7 @@ internal sealed partial class PainterLayerController
         // Input goes to the ink layer, so a hidden ink layer or a hidden panel item is made
         // visible again before returning.
         EnsureDrawingLayerVisibleForInput(inkLayer, painterLayers, context);
-        RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+        RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
         return inkLayer;
     }
 
@@ -278,7 +278,7 @@ internal sealed partial class PainterLayerController
 
         // The current surface content is saved into the active layer before another layer is made
         // active, so strokes in progress are not lost.
-        SyncActiveDrawingLayerFromSurface(importPainterSurface: true, context);
+        SyncActiveDrawingLayerFromSurface(force: true, context);
         // While this flag is set, mask selection is cleared item by item. The finally block resets
         // the flag even if a setter throws.
         this.session.IsSyncingLayerSelection = true;
@@ -342,7 +342,7 @@ internal sealed partial class PainterLayerController
             case PainterLayerKind.Drawing when active.Target is PainterDrawingLayer layer:
                 // Surface content is synced before the removal so that the layer being removed is
                 // not the one left on the surface.
-                SyncActiveDrawingLayerFromSurface(importPainterSurface: true, context);
+                SyncActiveDrawingLayerFromSurface(force: true, context);
                 this.session.DrawingLayers.Remove(layer);
                 if (this.session.ActiveDrawingLayer == layer)
                 {
@@ -381,7 +381,7 @@ internal sealed partial class PainterLayerController
         this.session.ActiveMask = null;
         this.session.ActiveShapeMaskLayer = null;
         context.UpdateLayerMaskEditingState();
-        RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+        RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
         context.MarkDrawingDirty();
     }
 
@@ -446,7 +446,7 @@ internal sealed partial class PainterLayerController
         var layer = painterLayers.FirstOrDefault(item => item.Kind == kind && item.Target == target);
         if (layer is null)
         {
-            RefreshLayerPreviews(painterLayers, reusePreviews: true, context);
+            RefreshLayerPreviews(painterLayers, rebuildLayers: true, context);
             layer = painterLayers.FirstOrDefault(item => item.Kind == kind && item.Target == target);
         }
 

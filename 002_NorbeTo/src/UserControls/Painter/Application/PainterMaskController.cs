@@ -32,7 +32,7 @@ internal sealed class PainterMaskController
         // other layer's mask is replaced when the painter size changes, dropping its painted
         // pixels.
         if (_session.LayerMasks.TryGetValue(identity, out var existingMask)
-            && (layer.Kind == PainterLayerKind.Background || (existingMask.Width == width && existingMask.Height == height)))
+            && (layer.Kind == PainterLayerKind.Image || (existingMask.Width == width && existingMask.Height == height)))
         {
             return existingMask;
         }
@@ -1003,7 +1003,7 @@ internal sealed class PainterMaskController
 
     public static Point GetLayerMaskStampPoint(Point canvasPoint, PainterLayerItem? activeMaskLayer, PainterLayerMask? activeMask)
     {
-        if (activeMaskLayer?.Kind != PainterLayerKind.Background || activeMaskLayer.Target is not ImageItem image)
+        if (activeMaskLayer?.Kind != PainterLayerKind.Image || activeMaskLayer.Target is not ImageItem image)
             return canvasPoint;
 
         // Background masks use image pixels, so the canvas point is moved by the image's Canvas
@@ -1016,7 +1016,7 @@ internal sealed class PainterMaskController
 
     public static double ResolveLayerMaskCoordinateScale(PainterLayerItem? activeMaskLayer, PainterLayerMask? activeMask)
     {
-        if (activeMaskLayer?.Kind != PainterLayerKind.Background || activeMaskLayer.Target is not ImageItem image || activeMask is null)
+        if (activeMaskLayer?.Kind != PainterLayerKind.Image || activeMaskLayer.Target is not ImageItem image || activeMask is null)
             return 1;
 
         // The same ratio scales brush size and spacing so a stroke looks the same on screen
@@ -1122,7 +1122,7 @@ internal sealed class PainterMaskController
 
     private static void GetLayerMaskSize(PainterLayerItem layer, int painterWidth, int painterHeight, out int width, out int height)
     {
-        if (layer.Kind == PainterLayerKind.Background && layer.Target is ImageItem image)
+        if (layer.Kind == PainterLayerKind.Image && layer.Target is ImageItem image)
         {
             width = Math.Max(1, (int)Math.Round(image.Width > 0 ? image.Width : image.ActualWidth));
             height = Math.Max(1, (int)Math.Round(image.Height > 0 ? image.Height : image.ActualHeight));

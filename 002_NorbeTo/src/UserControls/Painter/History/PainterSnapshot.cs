@@ -1,7 +1,7 @@
 using NorbeTo.UserControls.Painter.Adjustments;
 using System.Windows.Ink;
 
-namespace NorbeTo.UserControls.Painter.History;
+namespace NorbeTo.UserControls.Painter.History.Commands;
 
 // 檔案用途：save/reset/load 與圖層刪除的全量狀態還原 snapshot，含 layer 基本屬性與 mask。
 

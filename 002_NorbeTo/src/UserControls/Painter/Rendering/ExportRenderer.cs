@@ -29,10 +29,10 @@ internal sealed class ExportRenderer
         if (!hasPainterSurface)
         {
             return new PainterSaveRenderResult(
-                baseImage: null,
-                outBitmap: outBitmap!,
-                renderImage: outBitmap!,
-                hasDrawing: hasDrawing);
+                Original: null!,
+                InkOnly: outBitmap!,
+                Combined: outBitmap!,
+                HasDrawing: hasDrawing);
         }
 
         var resolvedBaseImage = baseImage;
@@ -524,14 +524,14 @@ internal sealed class ExportRenderer
                         Top: 0d,
                         Width: targetWidth,
                         Height: targetHeight,
-                        LayerMaskAlpha: adjustmentMaskPixels,
-                        LayerMaskWidth: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Width,
-                        LayerMaskHeight: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Height,
-                        LayerMaskStride: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Width,
-                        ShapeMaskAlpha: adjustmentShapeAlpha,
-                        ShapeMaskWidth: adjustmentShapeWidth,
-                        ShapeMaskHeight: adjustmentShapeHeight,
-                        AdjustmentData: adjustment.CaptureRenderData()));
+                        MaskPixels: adjustmentMaskPixels,
+                        MaskWidth: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Width,
+                        MaskHeight: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Height,
+                        MaskStride: adjustmentMaskPixels == null ? 0 : adjustmentMask!.Width,
+                        ShapeAlpha: adjustmentShapeAlpha,
+                        ShapeWidth: adjustmentShapeWidth,
+                        ShapeHeight: adjustmentShapeHeight,
+                        Adjustment: adjustment.CaptureRenderData()));
                     break;
                 case PainterLayerKind.ArrowTextGroup:
                     if (!TryCaptureAnnotationLayerBitmapItem(annotationCanvas, targetWidth, targetHeight, createLayerMaskBrush, out var annotationItem))
@@ -642,7 +642,7 @@ internal sealed class ExportRenderer
             return false;
         }
 
-        item = new LayerStackBitmapItem(frozen, 0d, 0d, targetWidth, targetHeight);
+        item = new LayerStackBitmapItem(frozen, 0d, 0d, targetWidth, targetHeight, null!, 0, 0, 0, null!, 0, 0);
         return true;
     }
 

@@ -64,7 +64,7 @@ internal sealed class InkStrokeInteractionEngine(PainterSession session)
 
         var matrix = new System.Windows.Media.Matrix(1, 0, 0, 1, delta.X, delta.Y);
         foreach (var stroke in session.MovingInkStrokes)
-            stroke.Transform(matrix, applyToStrokeTip: false);
+            stroke.Transform(matrix, applyToStylusTip: false);
 
         session.MovingInkLastPoint = point;
         session.IsMovingInkStroke = true;
