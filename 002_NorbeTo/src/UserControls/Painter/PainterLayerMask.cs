@@ -12,6 +12,7 @@ namespace NorbeTo.UserControls.Painter;
 internal sealed class PainterLayerMask
 {
     private const int PreviewMaxSize = 64;
+    private static int s_lastVersion;
     private readonly byte[] _alpha;
     private WriteableBitmap? _bitmap;
     private WriteableBitmap? _displayBitmap;
@@ -21,6 +22,7 @@ internal sealed class PainterLayerMask
     public PainterLayerMask(int width, int height, double dpiX, double dpiY)
         : this(width, height, dpiX, dpiY, CreateFilled(width * height, 255))
     {
+        Version = Interlocked.Increment(ref s_lastVersion);
     }
 
     private PainterLayerMask(int width, int height, double dpiX, double dpiY, byte[] alpha)
@@ -37,10 +39,13 @@ internal sealed class PainterLayerMask
     public double DpiX { get; }
     public double DpiY { get; }
 
-    /// <summary>Raised on every pixel change, so caches built from an older version can be told apart.</summary>
+    /// <summary>
+    /// Changes with every pixel change, unique across masks, so a cache built from other pixels
+    /// is never taken for current (a clone keeps the version of the pixels it copied).
+    /// </summary>
     public int Version { get; private set; }
 
-    public bool IsFullyVisible => _isFullyVisible ??= Array.TrueForAll(_alpha, static a => a == 255);
+    public bool IsFullyVisible => _isFullyVisible ??= _alpha.AsSpan().IndexOfAnyExcept((byte)255) < 0;
 
     public BitmapSource Bitmap
     {
@@ -92,8 +97,8 @@ internal sealed class PainterLayerMask
     }
 
     /// <summary>
-    /// Writes a row-major rect of bytes; refresh=false leaves the bitmaps and preview to a later
-    /// Flush/RefreshPreview when several rects are written in a row.
+    /// Writes a row-major rect of bytes; refresh=false leaves the preview to a later RefreshPreview
+    /// when several rects are written in a row.
     /// </summary>
     public void WritePixels(Int32Rect rect, byte[] pixels, bool refresh)
     {
@@ -164,7 +169,14 @@ internal sealed class PainterLayerMask
             }
         }
 
+        // Revealing cannot hide a pixel, so a fully visible mask stays so without a rescan.
+        var wasFullyVisible = _isFullyVisible == true;
         MarkChanged();
+        if (reveal && wasFullyVisible)
+        {
+            _isFullyVisible = true;
+        }
+
         return rect;
     }
 
@@ -216,22 +228,19 @@ internal sealed class PainterLayerMask
 
     private void MarkChanged()
     {
-        Version++;
+        Version = Interlocked.Increment(ref s_lastVersion);
         _isFullyVisible = null;
     }
 
     private void FlushOrDefer(Int32Rect rect, bool refresh)
     {
-        if (!refresh)
-        {
-            // The bitmaps are rebuilt from the bytes when next read.
-            _bitmap = null;
-            _displayBitmap = null;
-            return;
-        }
-
+        // The bitmaps always follow the bytes; the preview is rebuilt here only on refresh, else
+        // by the caller's RefreshPreview after its last write.
         Flush(rect);
-        RefreshPreview();
+        if (refresh)
+        {
+            RefreshPreview();
+        }
     }
 
     private void WriteBitmaps(Int32Rect rect, bool display)
