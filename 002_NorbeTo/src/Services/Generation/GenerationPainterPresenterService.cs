@@ -1,3 +1,11 @@
+using System.Collections.Concurrent;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using NorbeTo.Core.ImageGeneration.Dto;
+using NorbeTo.Core.Services.Abstractions;
+using NorbeTo.Core.Utils;
+using NorbeTo.Domain;
+
 namespace NorbeTo.Services.Generation;
 
 public sealed class GenerationPainterPresenterService(IFileResolver fileResolver) : IGenerationPainterPresenterService

@@ -1,3 +1,16 @@
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using NorbeTo.Core;
+using NorbeTo.Core.ClientConfiguration;
+using NorbeTo.Core.ImageGeneration;
+using NorbeTo.Core.ImageGeneration.Dto;
+using NorbeTo.Core.Services.Abstractions;
+using NorbeTo.Core.Utils;
+using NorbeTo.Domain;
+using NorbeTo.Domain.Generation.Enums;
+using NorbeTo.UserControls.Painter;
+using NorbeTo.Workspaces.Services;
+
 namespace NorbeTo.Services.Generation;
 
 public sealed class GenerationPainterStartService

@@ -1,3 +1,5 @@
+using NorbeTo.Domain.ImageGeneration;
+
 namespace NorbeTo.Services.Generation;
 
 public class GenerationState

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
-using NorbeTo.Controls;
 using NorbeTo.Messages;
-using NorbeTo.Core.AI.ApiClients.Cdn;
 using NorbeTo.Core;
 using NorbeTo.Core.Media.Video.Editing;
 using NorbeTo.Core.Services;

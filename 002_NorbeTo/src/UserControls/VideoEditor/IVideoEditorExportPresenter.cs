@@ -1,5 +1,3 @@
-using NorbeTo.Domain.Ffmpeg;
-
 namespace NorbeTo.UserControls.VideoEditor;
 
 /// <summary>

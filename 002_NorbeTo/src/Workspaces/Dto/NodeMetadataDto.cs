@@ -1,5 +1,6 @@
 using NodeEditor.Enums;
 using NodeEditor.Wpf.Enums;
+using NorbeTo.Domain;
 
 namespace NorbeTo.Workspaces.Dto;
 

@@ -1,5 +1,6 @@
 using NorbeTo.Core.Projects.Cloud;
 using NorbeTo.Core.Projects.Cloud.Contracts;
+using NorbeTo.Core.Workspaces;
 using static NorbeTo.Core.Workspaces.ProjectDefinition;
 using NorbeTo.Services;
 using System.Net;

@@ -7,22 +7,17 @@ using NodeEditor.ViewModels;
 using NodeEditor.Wpf;
 using NodeEditor.Wpf.Debugging;
 using NorbeTo.Core.ClientConfiguration.Enums;
-using NorbeTo.Core.Events;
+using NorbeTo.Core.Realtime.Messages;
 using NorbeTo.Core.Extensions;
 using NorbeTo.Core.ImageGeneration;
-using NorbeTo.Core.ImageGeneration.BackgroundTasks;
 using NorbeTo.Core.ImageGeneration.Dto;
 using NorbeTo.Core.Media;
-using NorbeTo.Core.Models.Progress;
 using NorbeTo.Core.Services;
 using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Core.Workspaces;
 using NorbeTo.Domain;
-using NorbeTo.Extensions.Logging;
 using NorbeTo.Helpers;
 using NorbeTo.Helpers.Linq;
-using NorbeTo.Infrastructure.Windows.Nodes;
-using NorbeTo.Infrastructure.Windows.Subject;
 using NorbeTo.Messages;
 using NorbeTo.Models;
 using NorbeTo.Services;
@@ -30,7 +25,6 @@ using NorbeTo.Services.Files;
 using NorbeTo.Services.Nodes;
 using NorbeTo.Services.Presentation;
 using NorbeTo.UserControls.Compare;
-using NorbeTo.ViewModels.PropertiesInspector;
 using NorbeTo.ViewModels.Renderer.Models;
 using NorbeTo.Views.Windows;
 using NorbeTo.Workspaces.Services;
@@ -995,10 +989,9 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             foreach (var mediaNode in targetNodes)
             {
                 var url = NodesHelper.FindoutputFilePathOrUrlByNode(mediaNode);
-                // A node without a URL ends the whole loop, so any remaining matched nodes are not
-                // updated.
+                // A node without a URL is skipped; the remaining matched nodes are still updated.
                 if (string.IsNullOrWhiteSpace(url))
-                    return;
+                    continue;
 
                 // If a cached copy still exists, the node keeps its image and only the top icon
                 // shows that the stored media was deleted.
