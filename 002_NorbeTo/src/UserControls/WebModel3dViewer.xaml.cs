@@ -489,6 +489,25 @@ namespace NorbeTo.UserControls
                 .ConfigureAwait(true);
         }
 
+        /// <summary>
+        /// A binary glTF on disk: at least its 12-byte header, the "glTF" magic, version 2 and a
+        /// declared length equal to the file's.
+        /// </summary>
+        private static bool IsValidGlbFile(string path)
+        {
+            if (!File.Exists(path))
+                return false;
+
+            using var stream = File.OpenRead(path);
+            Span<byte> header = stackalloc byte[12];
+            if (stream.Length < header.Length || stream.Read(header) != header.Length)
+                return false;
+
+            return header[0] == (byte)'g' && header[1] == (byte)'l' && header[2] == (byte)'T' && header[3] == (byte)'F'
+                && BitConverter.ToUInt32(header.Slice(4, 4)) == 2
+                && BitConverter.ToUInt32(header.Slice(8, 4)) == stream.Length;
+        }
+
         // ------------------ Save As flow ------------------
         private async Task SaveCurrentModelAsAsync()
         {

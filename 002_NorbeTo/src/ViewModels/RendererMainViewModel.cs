@@ -203,11 +203,11 @@ public partial class RendererMainViewModel : ViewModelBase
                 PromptViewModel.RefreshCostEstimate();
             // The node id is read when the flag flips, so the drawing node added or removed
             // matches the media shown at that moment.
-            if (e.PropertyName == nameof(NorbeTo.ViewModels.PreviewViewModel.IsSelectedAreaActive))
+            if (e.PropertyName == nameof(NorbeTo.ViewModels.Renderer.PreviewViewModel.IsSelectedAreaActive))
                 OnSelectedAreaActiveChanged(PreviewViewModel.CurrentMedia?.NodeId);
 
-            if (e.PropertyName is nameof(NorbeTo.ViewModels.PreviewViewModel.SelectedAreaPixelWidth)
-                or nameof(NorbeTo.ViewModels.PreviewViewModel.SelectedAreaPixelHeight))
+            if (e.PropertyName is nameof(NorbeTo.ViewModels.Renderer.PreviewViewModel.SelectedAreaPixelWidth)
+                or nameof(NorbeTo.ViewModels.Renderer.PreviewViewModel.SelectedAreaPixelHeight))
                 OnSelectedAreaBoundsChanged();
         };
         PreviewViewModel.PropertyChanged += _previewViewModelPropertyChangedHandler;
@@ -453,7 +453,7 @@ public partial class RendererMainViewModel : ViewModelBase
         if (PromptTemplateParser.HasParameters(promptContent))
         {
             var window = _windowService.ShowSingleWindow<PromptFillWindow>(
-                new PromptFillViewModel.Params { PromptTemplate = promptContent }, waitForChildrenClose: true);
+                new PromptFillViewModel.Params { PromptTemplate = promptContent });
             window.ViewModel.Load(promptContent);
             window.Closed += (_, _) =>
             {

@@ -462,7 +462,7 @@ public static class ImageProcessing
         }, ct);
     }
 
-    public static BitmapImage FilePathToBitmapImage(string filePath)
+    public static BitmapImage FilePathToBitmapImage(this string filePath)
     {
         if (string.IsNullOrWhiteSpace(filePath))
             throw new ArgumentNullException(nameof(filePath));
@@ -556,7 +556,7 @@ public static class ImageProcessing
         return bi;
     }
 
-    public static BitmapImage PngBytesToBitmapImage(byte[] pngBytes)
+    public static BitmapImage PngBytesToBitmapImage(this byte[] pngBytes)
     {
         using var ms = new MemoryStream(pngBytes);
         var bi = new BitmapImage();

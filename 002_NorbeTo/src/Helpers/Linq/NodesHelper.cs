@@ -14,7 +14,7 @@ namespace NorbeTo.Helpers.Linq
 {
     public static class NodesHelper
     {
-        public static (string Source, MediaKind MediaKind)? GetMediaPayload(object payload)
+        public static (string Source, MediaKind MediaKind)? GetMediaPayload(this object payload)
         {
             switch (payload)
             {
@@ -24,7 +24,7 @@ namespace NorbeTo.Helpers.Linq
                 default: return null;
             }
         }
-        public static MediaKind? GetMediaKindFromPayload(object payload)
+        public static MediaKind? GetMediaKindFromPayload(this object payload)
         {
             return payload switch
             {
@@ -33,7 +33,7 @@ namespace NorbeTo.Helpers.Linq
                 _ => null
             };
         }
-        public static object? GetNodePayload(NodeViewModel node)
+        public static object? GetNodePayload(this NodeViewModel node)
         {
             return node switch
             {
@@ -48,7 +48,7 @@ namespace NorbeTo.Helpers.Linq
             return GetMediaKindFromPayload(GetSelectedOrLatestNode(nodes)?.Payload);
         }
         public static void ReplaceLocalMediaReferences(
-        IEnumerable<MediaNodeViewModel> nodes,
+        this IEnumerable<MediaNodeViewModel> nodes,
         string? localPath,
         string fileUrl,
         string thumbnailUrl,
@@ -153,7 +153,7 @@ namespace NorbeTo.Helpers.Linq
                     && !connectedNodeIds.Contains(dummyNode.Id));
         }
         public static MediaNodeViewModel? FindSourceNodeByNode(
-    IReadOnlyList<NodeViewModel> nodes,
+    this IReadOnlyList<NodeViewModel> nodes,
     NodeViewModel? node)
         {
             if (nodes is null || node is null)
@@ -177,9 +177,9 @@ namespace NorbeTo.Helpers.Linq
                     n.Ports.Any(p => p.CustomId == sourceCustomId));
         }
         public static List<string> FindNodeCustomIds(
-        NodeViewModel node,
+        this NodeViewModel node,
         PortType portType,
-        PortDescription portDescription)
+        PortDescription? portDescription = null)
         {
             if (node is null)
                 return new List<string>();
@@ -187,14 +187,14 @@ namespace NorbeTo.Helpers.Linq
             return node.Ports
                 .Where(p =>
                     p.Type == portType &&
-                    p.Description == portDescription &&
+                    (portDescription is null || p.Description == portDescription) &&
                     p.CustomId is not null)
                 .Select(p => p.CustomId!)
                 .ToList();
         }
 
         public static List<MediaNodeViewModel> FindNodeByCustomId(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             string customId)
         {
             return nodes
@@ -204,7 +204,7 @@ namespace NorbeTo.Helpers.Linq
         }
 
         public static MediaNodeViewModel? FindDrawingNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             Guid? drawingKey)
         {
             // A null or empty key returns null, so Guid.Empty can never match a node.
@@ -219,7 +219,7 @@ namespace NorbeTo.Helpers.Linq
         }
 
         public static BitmapNodeViewModel? FindDrawingBitmapNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             Guid? drawingKey)
         {
             if (nodes is null || drawingKey is null || drawingKey == Guid.Empty)
@@ -294,7 +294,7 @@ namespace NorbeTo.Helpers.Linq
         /// 渡されたノードに対して、接続されている透明ノードを探す。
         /// </summary>
         public static DummyMediaNodeViewModel? FindConnectedDummyNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             IEnumerable<Connection> connections,
             NodeViewModel node)
         {
@@ -323,7 +323,7 @@ namespace NorbeTo.Helpers.Linq
         /// <summary>
         /// 指定ノードの出力を透明ノードの入力に接続し、入力ポートの切断を不可にする。
         /// </summary>
-        public static bool EnsureConnectedToDummy(NodeViewModel node, DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
+        public static bool EnsureConnectedToDummy(this NodeViewModel node, DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
         {
             EditorApi editor = EditorApi.Instance;
             PortViewModel? outputPort = node.Ports.FirstOrDefault(port => port.Type == PortType.Output);
@@ -355,7 +355,7 @@ namespace NorbeTo.Helpers.Linq
             inputPort.AllowDisconnection = false;
             return true;
         }
-        public static PortViewModel? FindAvailableInputPort(DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
+        public static PortViewModel? FindAvailableInputPort(this DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
         {
             EditorApi editorApi = EditorApi.Instance;
             string expectedCategory = mediaKind.ToString();
@@ -376,7 +376,7 @@ namespace NorbeTo.Helpers.Linq
         /// <summary>
         /// workflowノードのpayloadから出力ファイルのパスを取り出す。
         /// </summary>
-        public static string? FindoutputFilePathOrUrlByNode(MediaNodeViewModel node)
+        public static string? FindoutputFilePathOrUrlByNode(this MediaNodeViewModel node)
         {
             if (node.Payload is InferenceWorkflowItem item)
                 return item.OutputFileUrl ?? item.InputFileUrl;
@@ -385,14 +385,14 @@ namespace NorbeTo.Helpers.Linq
 
             return null;
         }
-        public static string? GetPrompt(MediaNodeViewModel node)
+        public static string? GetPrompt(this MediaNodeViewModel node)
         {
             if (node.Payload is InferenceWorkflowItem item)
                 return item.Prompt;
             return null;
         }
         public static MediaNodeViewModel? GetSelectedOrLatestNode(
-    IReadOnlyList<NodeViewModel> nodes)
+    this IReadOnlyList<NodeViewModel> nodes)
         {
             // Dummy media nodes are excluded, since they derive from MediaNodeViewModel. Only a
             // selected node is ever returned; with nothing selected the result is null despite the

@@ -87,10 +87,10 @@ namespace NorbeTo.Services.Generation
                 AddKnownInferenceAttempt(attemptState);
 
                 await _nodePresenter.PendingGeneration(
-                    inference: inferenceAttempt.Value,
+                    workflowItem: inferenceAttempt.Value,
                     request: request,
                     imageDetails: imageDetails,
-                    nodeId: dummyNodeId);
+                    dummyNodeId: dummyNodeId);
 
                 return Result.Success();
             }

@@ -341,7 +341,7 @@ namespace NorbeTo.Services.Nodes
                         _videoProcessor.ConvertAsync(
                             payload.FileLocation,
                             VideoQuality.Good,
-                            maxWidth: 1920));
+                            maxLongSide: 1920));
                 }
 
                 node.InnerText = "Reading video metadata…";

@@ -523,7 +523,7 @@ public sealed partial class VlcPlayerViewModel : ObservableObject, IDisposable
         {
             if (!_playAfterOpen || _pendingSeek is not null || !_bufferingComplete) return;
             double position = Math.Max(0, e.Time / 1000.0);
-            _playbackClock.Update(position, forceMediaClock: true);
+            _playbackClock.Update(position, running: true);
             SetPosition(position);
         });
 

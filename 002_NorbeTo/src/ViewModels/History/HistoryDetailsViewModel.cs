@@ -230,9 +230,9 @@ public partial class HistoryDetailsViewModel : ObservableObject
 				
 				Title: "Delete data",
 				Message: "This action cannot be undone. It will permanently delete input/output files and remove the prompt from the cloud.",
-				PrimaryButtonText: "Delete",
-				SecondaryButtonText: "Cancel",
-				Icon: SymbolRegular.Delete24,
+				PrimaryText: "Delete",
+				CloseText: "Cancel",
+				Symbol: SymbolRegular.Delete24,
 				DefaultButton: ContentDialogButton.Close));
 		if (result != ContentDialogResult.Primary)
 		{

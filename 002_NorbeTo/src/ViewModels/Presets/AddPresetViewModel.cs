@@ -632,8 +632,8 @@ public partial class AddPresetViewModel : ObservableObject
                 inputPath,
                 maxSizePx,
                 maxSizePx,
-                transparency: 0,
-                quality: Math.Clamp(jpegQuality, 1, 100));
+                blurRadius: 0,
+                jpegQuality: Math.Clamp(jpegQuality, 1, 100));
 
             if (string.IsNullOrWhiteSpace(tempUri))
             {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Http;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -60,7 +61,7 @@ public partial class CloudProjectsViewModel : ObservableObject
         {
             // The message may arrive off the UI thread; Clear touches bound collections, so it is
             // marshalled to the dispatcher.
-            _ = Application.Current.Dispatcher.InvokeAsync(((CloudProjectsViewModel)recipient).Clear);
+            Application.Current.Dispatcher.InvokeAsync(((CloudProjectsViewModel)recipient).Clear);
         });
     }
 

@@ -10,7 +10,7 @@ public interface IProjectManagerService
 {
     ProjectDefinition CurrentProject { get; }
 
-    void MarkUnsaved(bool isUnsaved);
+    void MarkUnsaved(bool isUnsaved = true);
 
     void SetCurrentProject(string projectName);
 

@@ -177,7 +177,7 @@ public sealed class ProjectCloudService : IProjectCloudService
         {
             // A version conflict turns into a user choice. Primary retries the save as an
             // overwrite, and anything else cancels it.
-            return await _dialogManager.ShowAsync(DialogKey.CloudProjectResolutionRequired, null, ct)
+            return await _dialogManager.ShowAsync(DialogKey.CloudProjectChanged, null, ct)
                 == ContentDialogResult.Primary
                 ? SaveAttemptResult.Conflict
                 : SaveAttemptResult.NotSaved;
@@ -434,14 +434,14 @@ public sealed class ProjectCloudService : IProjectCloudService
                     // opened leaves that project's state alone.
                     _projectManager.UpdateFromCloud(
                         loaded.Project,
-                        revert: () =>
+                        onUndo: () =>
                         {
                             if (contextId == _projectManager.ActiveProjectContextId &&
                                 ReferenceEquals(updatedState, _state) &&
                                 previousState.UserId == CurrentUserId)
                                 _state = previousState;
                         },
-                        replay: () =>
+                        onRedo: () =>
                         {
                             if (contextId == _projectManager.ActiveProjectContextId &&
                                 ReferenceEquals(previousState, _state) &&

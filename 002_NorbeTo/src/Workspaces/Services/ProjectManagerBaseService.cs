@@ -99,7 +99,7 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
         PublishProjectTitle();
     }
 
-    public void MarkUnsaved(bool isUnsaved)
+    public void MarkUnsaved(bool isUnsaved = true)
     {
         // Repeated calls with the same state send no message, so title listeners only see real
         // transitions.
@@ -194,6 +194,34 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
         }
 
         return project;
+    }
+
+    /// <summary>
+    /// The cover of a cloud save: the newest node output (or input) with a thumbnail, as its URL
+    /// and media id; null when no node has one.
+    /// </summary>
+    internal Task<(string? Url, Guid? BlobId)?> CaptureProjectCoverAsync(CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var cover = NodesHelper.GetLatestProjectCover(EditorApi.Instance);
+        return Task.FromResult<(string? Url, Guid? BlobId)?>(
+            cover is { } found ? (found.ThumbnailUrl, found.WorkId) : null);
+    }
+
+    /// <summary>
+    /// The snapshot that is uploaded for a cloud save; the captured document goes as it is.
+    /// </summary>
+    internal ProjectDefinition CaptureDeveloperReview(ProjectDefinition document) => document;
+
+    /// <summary>
+    /// Takes a finished cloud save into the current project, as a local save does: clean only when
+    /// the editor still holds the saved content.
+    /// </summary>
+    internal bool AcceptSaved(ProjectDefinition document, ProjectDefinition saved)
+    {
+        var finalized = IsCurrentContent(document);
+        UpdateProjectInfo(saved, !finalized);
+        return finalized;
     }
 
     /// <summary>

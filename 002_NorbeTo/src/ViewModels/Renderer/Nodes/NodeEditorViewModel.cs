@@ -350,7 +350,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             // exports the selected ones. Any other value does nothing.
             if (!bool.TryParse(all, out var allNodes)) return;
 
-            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(allNodes, skipRestrictedBusinessImgs: true);
+            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(allNodes, imagesOnly: true);
             if (urls.Count == 0) return;
 
             var window = _windowService.ShowSingleWindow<ExportWindow>(true);
@@ -645,7 +645,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             try
             {
-                var service = await _projectManager.SelectServiceAsync(saveAs: false);
+                var service = await _projectManager.SelectServiceAsync(chooseDestination: false);
                 if (service is null)
                     return;
 
@@ -663,7 +663,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             try
             {
-                var service = await _projectManager.SelectServiceAsync(saveAs: true);
+                var service = await _projectManager.SelectServiceAsync(chooseDestination: true);
                 if (service is null)
                     return;
 
@@ -685,7 +685,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
 
             try
             {
-                if (await _projectManager.SelectServiceAsync(saveAs: false) is IProjectCloudService cloudService)
+                if (await _projectManager.SelectServiceAsync(chooseDestination: false) is IProjectCloudService cloudService)
                     await cloudService.ShareAsync();
             }
             catch (Exception ex)
@@ -907,7 +907,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             if (targetNodes.Count == 0) return;
 
-            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(targetNodes);
+            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(targetNodes, imagesOnly: false);
             // One URL uses the single-file save. Two or more use the batch save.
             if (urls.Count == 1)
             {
@@ -940,7 +940,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             if (media is null || media.Value.MediaKind is not (MediaKind.Image or MediaKind.Video))
                 return;
 
-            var source = media.Value.Location;
+            var source = media.Value.Source;
             if (string.IsNullOrWhiteSpace(source))
                 return;
 
@@ -959,7 +959,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             if (media is null || media.Value.MediaKind is not (MediaKind.Image or MediaKind.Video))
                 return;
 
-            var source = media.Value.Location;
+            var source = media.Value.Source;
             if (string.IsNullOrWhiteSpace(source))
                 return;
 
