@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using NorbeTo.Core.Workspaces;
+using NorbeTo.ViewModels.Projects;
 using NorbeTo.Workspaces.Legacy;
 using Xunit;
 
@@ -35,5 +36,23 @@ public class RendererProjectTests
 
         project.Nodes[1].MetadataJson = """{"metadata":{"nodeType":9}}""";
         Assert.Throws<NotSupportedException>(() => LegacyProjectConverter.ConvertToCurrent(project));
+    }
+
+    [Fact]
+    public void CloudSaveDetails_OfferEachFolderOnce_AndANewFolderReusesAnExistingSpelling()
+    {
+        var details = new CloudProjectDetailsViewModel("Villa", "Photos", ["photos", "Work", " "]);
+
+        Assert.Equal(["+ New", "No folder", "photos", "Work"], details.Folders.Select(f => f.DisplayName));
+        Assert.Equal("photos", details.Folder);
+
+        details.SelectedFolder = details.Folders[0];
+        Assert.False(details.CanSubmit);
+        details.NewFolderName = " WORK ";
+        Assert.True(details.CanSubmit);
+        Assert.Equal("Work", details.Folder);
+
+        details.Name = "  ";
+        Assert.False(details.CanSubmit);
     }
 }

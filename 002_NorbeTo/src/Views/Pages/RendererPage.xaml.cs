@@ -52,8 +52,8 @@ public partial class RendererPage : INavigableView<RendererMainViewModel>
     /// </summary>
     private void SwapLayout()
     {
-        var editorRow = Grid.GetRow(NodeEditor);
-        Grid.SetRow(NodeEditor, Grid.GetRow(PreviewArea));
+        var editorRow = Grid.GetRow(EditorHost);
+        Grid.SetRow(EditorHost, Grid.GetRow(PreviewArea));
         Grid.SetRow(PreviewArea, editorRow);
     }
 }

@@ -29,6 +29,8 @@ public class NodeMetadataDto
     public bool CanResize { get; set; }
     public double Width { get; set; }
     public double Height { get; set; }
+    public double X { get; set; }
+    public double Y { get; set; }
     /// <summary>
     /// Size limits default to a range of 30 to 600.
     /// </summary>
