@@ -572,7 +572,7 @@ public partial class ScreenRecordingViewModel : ObservableObject, IDisposable
         ErrorMessage = string.Empty;
         try
         {
-            if (await _videoEditorWindowService.AddFileAsync(path, _lifetime.Token, showWindow: true) &&
+            if (await _videoEditorWindowService.AddFileAsync(path, _lifetime.Token, allowDiscard: true) &&
                 !_lifetime.IsCancellationRequested)
             {
                 MinimizeRequested?.Invoke(this, EventArgs.Empty);
