@@ -584,8 +584,8 @@ public class GenerationNodeStartService
             {
                 try
                 {
-                    // This branch runs inside Task.Run, yet the snackbar calls below are made
-                    // directly and not through the dispatcher as the other branches do.
+                    // This branch runs inside Task.Run, so its snackbar calls go through the
+                    // dispatcher as the other branches do.
                     var existResult = await _serverHttpClient.MediaExist(mediaId);
                     if (existResult.Succeeded)
                     {
@@ -599,8 +599,8 @@ public class GenerationNodeStartService
 
                     if (selectedNode is null)
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 
@@ -608,8 +608,8 @@ public class GenerationNodeStartService
                     var filePathOrUrl = selectedNode.FindoutputFilePathOrUrlByNode();
                     if (string.IsNullOrWhiteSpace(filePathOrUrl))
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 
@@ -619,8 +619,8 @@ public class GenerationNodeStartService
 
                     if (resolvedFilePath is null)
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 

@@ -103,11 +103,12 @@ namespace NorbeTo.Services.Generation
             Guid toolWindowId,
             CancellationToken ct = default)
         {
-            // Value is read before Succeeded is checked, so on failure this relies on ToolMake
-            // still returning a non-null Value.
             var inferenceAttempt = await _serverHttp.ToolMake(request, ct);
 
-
+            // A failure without a workflow item has no attempt to register; the caller gets the
+            // error.
+            if (inferenceAttempt.Value is null)
+                return Result.Failure(inferenceAttempt.Error ?? ErrorDescriptor.GenericError);
 
             var attemptState = new GenerationState
             {

@@ -523,7 +523,7 @@ public partial class PreviewViewModel : ViewModelBase
         await _filesSaver.SaveMedia(CurrentMedia.LocalPath).ConfigureAwait(true);
     }
 
-    private void OnModel3dPreviewReadyMessage(Model3dPreviewReadyMessage msg)
+    private async void OnModel3dPreviewReadyMessage(Model3dPreviewReadyMessage msg)
     {
         try
         {
@@ -534,7 +534,8 @@ public partial class PreviewViewModel : ViewModelBase
             if (nodeId == Guid.Empty || string.IsNullOrWhiteSpace(previewPath))
                 return;
 
-            Application.Current.Dispatcher.Invoke(async () =>
+            // Awaited through the returned task, so failures in the upload or file reach the catch.
+            await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 var node = EditorApi.Instance.Nodes
                     .OfType<MediaNodeViewModel>()
@@ -569,7 +570,7 @@ public partial class PreviewViewModel : ViewModelBase
 
                 // This runs whether or not a matching node was found.
                 _projectManager.MarkUnsaved(true);
-            });
+            }).Task.Unwrap();
         }
         catch (Exception ex)
         {
