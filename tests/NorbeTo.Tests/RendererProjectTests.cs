@@ -1,4 +1,9 @@
+using System.Globalization;
+using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorbeTo.Core.ExternalClients.Server;
+using NorbeTo.Domain;
 using NorbeTo.Core.Workspaces;
 using NorbeTo.ViewModels.Projects;
 using NorbeTo.Workspaces.Legacy;
@@ -54,5 +59,41 @@ public class RendererProjectTests
 
         details.Name = "  ";
         Assert.False(details.CanSubmit);
+    }
+
+    private sealed class OneServer(Func<HttpRequestMessage, string> answer) : HttpMessageHandler, IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(this, false) { BaseAddress = new Uri("http://127.0.0.1:5000/") };
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer(request), System.Text.Encoding.UTF8, "application/json") });
+    }
+
+    [Fact]
+    public async Task HistoryPage_AsksAfterTheLastItemInTheServersDateForm_WhateverTheMachinesCulture()
+    {
+        var asked = "";
+        var server = new OneServer(request =>
+        {
+            asked = Uri.UnescapeDataString(request.RequestUri!.Query);
+            return """{"items":[{"inferenceAttemptId":"6f1c9a52-5d0e-4a55-9c43-0f3b5a1e2d11","createdAt":"2024-05-03T14:05:08.000Z"}],"totalCount":41,"remainingCount":20,"hasMore":true}""";
+        });
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var page = await new ServerHttpClient(NullLoggerFactory.Instance, server)
+                .GetHistory(new DateTime(2024, 5, 3, 14, 5, 9, 123, DateTimeKind.Utc), 20, MediaKind.Video);
+
+            Assert.Contains("lastCreatedDate=2024-05-03T14:05:09.123Z", asked);
+            Assert.Contains("mediaKind=Video", asked);
+            Assert.True(page.Succeeded);
+            Assert.True(page.Value!.HasMore);
+            Assert.Single(page.Value.Items);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
