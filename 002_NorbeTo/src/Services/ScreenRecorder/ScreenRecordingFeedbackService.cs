@@ -286,7 +286,7 @@ public sealed class ScreenRecordingFeedbackService : IScreenRecordingFeedbackSer
             {
                 FrameMode = _isRecording
                     ? ScreenRecordingFrameMode.Optimized
-                    : ScreenRecordingFrameMode.Standard
+                    : ScreenRecordingFrameMode.Full
             });
             return;
         }
