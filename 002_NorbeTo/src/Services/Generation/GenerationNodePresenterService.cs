@@ -100,11 +100,11 @@ public sealed class GenerationNodePresenterService : IGenerationNodePresenterSer
 
         Application.Current.Dispatcher.Invoke(() =>
         {
+            // The node's inner text shows the status, with the reported percentage once there is one.
             var statusDescription = message.Status.GetDescription();
-            if (message.Progress.HasValue)
-            {
-                var progressValue = message.Progress.Value;
-            }
+            targetNode.InnerText = message.Progress.HasValue
+                ? $"{statusDescription} {message.Progress.Value}%"
+                : statusDescription;
         });
     }
 

@@ -60,6 +60,10 @@ namespace NorbeTo.Services.Generation
                 case InferenceJobStatus.Failed:
                     Failed(inference);
                     break;
+
+                case InferenceJobStatus.Running:
+                    _nodePresenter.UpdateProgress(inference);
+                    break;
             }
         }
         /// <summary>
