@@ -28,7 +28,7 @@ using NorbeTo.Services.Ui;
 using NorbeTo.Views.Pages;
 using NorbeTo.Core.ImageGeneration;
 using NorbeTo.Pipes.Messages;
-using WeakReferenceMessenger = CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger;
+using CommunityToolkit.Mvvm.Messaging;
 using NorbeTo.Pipes.Services;
 using NorbeTo.Core.Plugins;
 using NorbeTo.ViewModels.Tools;
@@ -71,6 +71,7 @@ using NorbeTo.Services.Pdf;
 using NorbeTo.Services.ScreenRecorder;
 using NorbeTo.Services.Presentation;
 using NorbeTo.Core.Utils;
+using NorbeTo.Core.Authentication.Abstractions;
 
 namespace NorbeTo
 {
@@ -384,6 +385,14 @@ namespace NorbeTo
                     return;
                 }
 
+                // The host start showed the login window when there is no valid session; the file
+                // is then not opened, so the main window never replaces the login.
+                if (!_host.Services.GetRequiredService<IJwtManager>().HasValidToken())
+                {
+                    logger?.LogInformation("Startup file {Path} not opened: the user must sign in first.", fullPath);
+                    return;
+                }
+
                 // Anything that is not a supported image is treated as a workspace file, which at
                 // this point means it ended in .vm.
                 if (FileExtensions.IsSupportedInputImageFilePath(fullPath))
@@ -431,6 +440,8 @@ namespace NorbeTo
         {
             TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            // Windows Forms dialogs (folder picker, screens) report their thread's exceptions here.
+            System.Windows.Forms.Application.ThreadException += Application_ThreadException;
         }
 
         private void App_OnUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

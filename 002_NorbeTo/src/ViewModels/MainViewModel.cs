@@ -143,7 +143,7 @@ public partial class MainViewModel : ViewModelBase
             _appLaunchStateService.MarkLaunched();
         }
 
-        await _announcementService.ShowStartupAnnouncementAsync(firstLaunch: !hasLaunchedBefore);
+        await _announcementService.ShowStartupAnnouncementAsync(showGettingStarted: !hasLaunchedBefore);
 
         // An incoming ralrovel:// project must not be covered by the startup
         // project picker — the protocol activation opens it directly below.
@@ -248,6 +248,13 @@ public partial class MainViewModel : ViewModelBase
                 Tag = "Tutorial",
                 Icon = new SymbolIcon { Symbol = SymbolRegular.VideoClip24 },
                 TargetPageType = typeof(Views.Pages.TutorialPage)
+            },
+            new NavigationViewItem()
+            {
+                Content = "Tools",
+                Tag = "Tools",
+                Icon = new SymbolIcon { Symbol = SymbolRegular.Apps16 },
+                TargetPageType = typeof(Views.Pages.Tools.ToolsPage)
             }
         };
 

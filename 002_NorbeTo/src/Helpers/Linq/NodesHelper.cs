@@ -532,7 +532,7 @@ namespace NorbeTo.Helpers.Linq
             .Distinct()
             .ToList();
         }
-        public static string? OutputPathFromPayload(MediaNodeViewModel node) =>
+        public static string? OutputPathFromPayload(this MediaNodeViewModel node) =>
             node.Payload switch
             {
                 NodeMediaItem media => media.FileLocation,

@@ -7,7 +7,6 @@ using NorbeTo.Core.Services;
 using NorbeTo.Core.Support;
 using NorbeTo.Core.Support.Contracts;
 using NorbeTo.Core.SystemInfo;
-using NorbeTo.Resources.Localization;
 using NorbeTo.Services;
 using NorbeTo.Views.Windows;
 using System.Collections.ObjectModel;
@@ -290,7 +289,7 @@ public partial class ContactViewModel : ViewModelBase
         }
         catch (Exception)
         {
-            _snackbarService.Error("Cannot open link", "Cannot open the Telegram link.");
+            _snackbarService.Error("Cannot open link", "Cannot open the community link.");
         }
     }
 
