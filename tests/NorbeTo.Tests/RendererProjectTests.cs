@@ -1,7 +1,10 @@
 using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using NorbeTo.Core.ClientConfiguration;
+using NorbeTo.Services.PromptPresets;
 using NorbeTo.Core.ExternalClients.Server;
 using NorbeTo.Domain;
 using NorbeTo.Core.Workspaces;
@@ -95,5 +98,36 @@ public class RendererProjectTests
         {
             CultureInfo.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public async Task PromptPresets_ShowTheEnginesOwnInOrder_AndTheUsersOwn_WhichDeleteRemoves()
+    {
+        var engine = Guid.NewGuid();
+        var deleted = "";
+        var server = new OneServer(request =>
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            if (request.Method == HttpMethod.Delete) deleted = path;
+            return path switch
+            {
+                "/api/clientconfiguration/get-prompt-presets" =>
+                    $$"""[{"name":"Later","order":2,"engineIds":["{{engine}}"]},{"name":"Other engine","order":0,"engineIds":["{{Guid.NewGuid()}}"]},{"name":"First","order":1,"engineIds":["{{engine}}"]}]""",
+                "/api/userconfiguration/my-prompt-presets" => """[{"id":"6f1c9a52-5d0e-4a55-9c43-0f3b5a1e2d11","name":"Mine","isUserPreset":true}]""",
+                _ => "{}"
+            };
+        });
+        var presets = new PromptPresetService(new ServerHttpClient(NullLoggerFactory.Instance, server),
+            new ServiceCollection().BuildServiceProvider(), NullLogger<PromptPresetService>.Instance);
+
+        presets.SetSelectedEngine(new ClientInferenceEngineResponse { Id = engine, Name = "Engine" });
+        await presets.LoadAllAsync();
+
+        Assert.Equal(["First", "Later"], presets.RecommendedForSelectedEngine.Select(p => p.Name));
+        Assert.Equal("Mine", Assert.Single(presets.UserItems).Name);
+
+        await presets.DeleteAsync(presets.UserItems[0]);
+        Assert.Equal("/api/userconfiguration/delete-prompt-preset/6f1c9a52-5d0e-4a55-9c43-0f3b5a1e2d11", deleted);
+        Assert.Empty(presets.UserItems);
     }
 }
