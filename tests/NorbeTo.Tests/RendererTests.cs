@@ -14,7 +14,7 @@ using Xunit;
 
 namespace NorbeTo.Tests;
 
-public class RendererProjectTests
+public class RendererTests
 {
     [Fact]
     public void LegacyProject_OpensWithCurrentNodeMetadata_AndCurrentNodesStayAsTheyAre()
