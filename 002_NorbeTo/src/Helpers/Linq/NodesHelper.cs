@@ -48,7 +48,7 @@ namespace NorbeTo.Helpers.Linq
             return GetMediaKindFromPayload(GetSelectedOrLatestNode(nodes)?.Payload);
         }
         public static void ReplaceLocalMediaReferences(
-        IEnumerable<MediaNodeViewModel> nodes,
+        this IEnumerable<MediaNodeViewModel> nodes,
         string? localPath,
         string fileUrl,
         string thumbnailUrl,
@@ -177,9 +177,9 @@ namespace NorbeTo.Helpers.Linq
                     n.Ports.Any(p => p.CustomId == sourceCustomId));
         }
         public static List<string> FindNodeCustomIds(
-        NodeViewModel node,
+        this NodeViewModel node,
         PortType portType,
-        PortDescription portDescription)
+        PortDescription? portDescription = null)
         {
             if (node is null)
                 return new List<string>();
@@ -187,14 +187,14 @@ namespace NorbeTo.Helpers.Linq
             return node.Ports
                 .Where(p =>
                     p.Type == portType &&
-                    p.Description == portDescription &&
+                    (portDescription is null || p.Description == portDescription) &&
                     p.CustomId is not null)
                 .Select(p => p.CustomId!)
                 .ToList();
         }
 
         public static List<MediaNodeViewModel> FindNodeByCustomId(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             string customId)
         {
             return nodes
@@ -204,7 +204,7 @@ namespace NorbeTo.Helpers.Linq
         }
 
         public static MediaNodeViewModel? FindDrawingNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             Guid? drawingKey)
         {
             // A null or empty key returns null, so Guid.Empty can never match a node.
@@ -219,7 +219,7 @@ namespace NorbeTo.Helpers.Linq
         }
 
         public static BitmapNodeViewModel? FindDrawingBitmapNode(
-            IReadOnlyList<NodeViewModel> nodes,
+            this IReadOnlyList<NodeViewModel> nodes,
             Guid? drawingKey)
         {
             if (nodes is null || drawingKey is null || drawingKey == Guid.Empty)
@@ -323,7 +323,7 @@ namespace NorbeTo.Helpers.Linq
         /// <summary>
         /// 指定ノードの出力を透明ノードの入力に接続し、入力ポートの切断を不可にする。
         /// </summary>
-        public static bool EnsureConnectedToDummy(NodeViewModel node, DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
+        public static bool EnsureConnectedToDummy(this NodeViewModel node, DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
         {
             EditorApi editor = EditorApi.Instance;
             PortViewModel? outputPort = node.Ports.FirstOrDefault(port => port.Type == PortType.Output);
@@ -355,7 +355,7 @@ namespace NorbeTo.Helpers.Linq
             inputPort.AllowDisconnection = false;
             return true;
         }
-        public static PortViewModel? FindAvailableInputPort(DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
+        public static PortViewModel? FindAvailableInputPort(this DummyMediaNodeViewModel dummyNode, MediaKind mediaKind)
         {
             EditorApi editorApi = EditorApi.Instance;
             string expectedCategory = mediaKind.ToString();
@@ -392,7 +392,7 @@ namespace NorbeTo.Helpers.Linq
             return null;
         }
         public static MediaNodeViewModel? GetSelectedOrLatestNode(
-    IReadOnlyList<NodeViewModel> nodes)
+    this IReadOnlyList<NodeViewModel> nodes)
         {
             // Dummy media nodes are excluded, since they derive from MediaNodeViewModel. Only a
             // selected node is ever returned; with nothing selected the result is null despite the

@@ -25,12 +25,9 @@ using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
-using NorbeTo.Clients.Workflows.Api;
 using NorbeTo.Core.ClientConfiguration;
 using NorbeTo.Core.ClientConfiguration.Enums;
-using NorbeTo.Core.ClientConfiguration.Options;
 using NorbeTo.Core.ExternalClients.Server;
-using NorbeTo.Core.ExternalClients.Workflows;
 using NorbeTo.Core.Extensions;
 using NorbeTo.Core.Generation.Models;
 using NorbeTo.Core.ImageGeneration;
@@ -41,13 +38,6 @@ using NorbeTo.Core.Utils;
 using NorbeTo.Domain;
 using NorbeTo.Domain.Generation.Enums;
 using NorbeTo.Domain.ImageGeneration;
-using NorbeTo.Domain.ImageGeneration.Enums;
-using NorbeTo.Domain.ImageGeneration.Models;
-using NorbeTo.Domain.ImageGeneration.Requests;
-using NorbeTo.Domain.ImageGeneration.Responses;
-using NorbeTo.Domain.Workflows;
-using NorbeTo.Domain.Workflows.Requests;
-using NorbeTo.Domain.Workflows.Responses;
 using NorbeTo.Helpers.Linq;
 using NorbeTo.ViewModels.Renderer.Models;
 using NorbeTo.Workspaces.Services;
@@ -594,8 +584,8 @@ public class GenerationNodeStartService
             {
                 try
                 {
-                    // This branch runs inside Task.Run, yet the snackbar calls below are made
-                    // directly and not through the dispatcher as the other branches do.
+                    // This branch runs inside Task.Run, so its snackbar calls go through the
+                    // dispatcher as the other branches do.
                     var existResult = await _serverHttpClient.MediaExist(mediaId);
                     if (existResult.Succeeded)
                     {
@@ -609,8 +599,8 @@ public class GenerationNodeStartService
 
                     if (selectedNode is null)
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 
@@ -618,8 +608,8 @@ public class GenerationNodeStartService
                     var filePathOrUrl = selectedNode.FindoutputFilePathOrUrlByNode();
                     if (string.IsNullOrWhiteSpace(filePathOrUrl))
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 
@@ -629,8 +619,8 @@ public class GenerationNodeStartService
 
                     if (resolvedFilePath is null)
                     {
-                        _snackbarService.Caution("Generation error",
-                            "Additional file path not found for the dummy node");
+                        await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
+                            "Additional file path not found for the dummy node"));
                         continue;
                     }
 

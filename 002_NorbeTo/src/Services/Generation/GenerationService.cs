@@ -60,6 +60,10 @@ namespace NorbeTo.Services.Generation
                 case InferenceJobStatus.Failed:
                     Failed(inference);
                     break;
+
+                case InferenceJobStatus.Running:
+                    _nodePresenter.UpdateProgress(inference);
+                    break;
             }
         }
         /// <summary>
@@ -87,10 +91,10 @@ namespace NorbeTo.Services.Generation
                 AddKnownInferenceAttempt(attemptState);
 
                 await _nodePresenter.PendingGeneration(
-                    inference: inferenceAttempt.Value,
+                    workflowItem: inferenceAttempt.Value,
                     request: request,
                     imageDetails: imageDetails,
-                    nodeId: dummyNodeId);
+                    dummyNodeId: dummyNodeId);
 
                 return Result.Success();
             }
@@ -103,11 +107,12 @@ namespace NorbeTo.Services.Generation
             Guid toolWindowId,
             CancellationToken ct = default)
         {
-            // Value is read before Succeeded is checked, so on failure this relies on ToolMake
-            // still returning a non-null Value.
             var inferenceAttempt = await _serverHttp.ToolMake(request, ct);
 
-
+            // A failure without a workflow item has no attempt to register; the caller gets the
+            // error.
+            if (inferenceAttempt.Value is null)
+                return Result.Failure(inferenceAttempt.Error ?? ErrorDescriptor.GenericError);
 
             var attemptState = new GenerationState
             {

@@ -1,5 +1,6 @@
 using NodeEditor.Enums;
 using NodeEditor.Wpf.Enums;
+using NorbeTo.Domain;
 
 namespace NorbeTo.Workspaces.Dto;
 
@@ -28,6 +29,8 @@ public class NodeMetadataDto
     public bool CanResize { get; set; }
     public double Width { get; set; }
     public double Height { get; set; }
+    public double X { get; set; }
+    public double Y { get; set; }
     /// <summary>
     /// Size limits default to a range of 30 to 600.
     /// </summary>

@@ -7,22 +7,17 @@ using NodeEditor.ViewModels;
 using NodeEditor.Wpf;
 using NodeEditor.Wpf.Debugging;
 using NorbeTo.Core.ClientConfiguration.Enums;
-using NorbeTo.Core.Events;
+using NorbeTo.Core.Realtime.Messages;
 using NorbeTo.Core.Extensions;
 using NorbeTo.Core.ImageGeneration;
-using NorbeTo.Core.ImageGeneration.BackgroundTasks;
 using NorbeTo.Core.ImageGeneration.Dto;
 using NorbeTo.Core.Media;
-using NorbeTo.Core.Models.Progress;
 using NorbeTo.Core.Services;
 using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Core.Workspaces;
 using NorbeTo.Domain;
-using NorbeTo.Extensions.Logging;
 using NorbeTo.Helpers;
 using NorbeTo.Helpers.Linq;
-using NorbeTo.Infrastructure.Windows.Nodes;
-using NorbeTo.Infrastructure.Windows.Subject;
 using NorbeTo.Messages;
 using NorbeTo.Models;
 using NorbeTo.Services;
@@ -30,7 +25,6 @@ using NorbeTo.Services.Files;
 using NorbeTo.Services.Nodes;
 using NorbeTo.Services.Presentation;
 using NorbeTo.UserControls.Compare;
-using NorbeTo.ViewModels.PropertiesInspector;
 using NorbeTo.ViewModels.Renderer.Models;
 using NorbeTo.Views.Windows;
 using NorbeTo.Workspaces.Services;
@@ -356,7 +350,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             // exports the selected ones. Any other value does nothing.
             if (!bool.TryParse(all, out var allNodes)) return;
 
-            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(allNodes, skipRestrictedBusinessImgs: true);
+            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(allNodes, imagesOnly: true);
             if (urls.Count == 0) return;
 
             var window = _windowService.ShowSingleWindow<ExportWindow>(true);
@@ -651,7 +645,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             try
             {
-                var service = await _projectManager.SelectServiceAsync(saveAs: false);
+                var service = await _projectManager.SelectServiceAsync(chooseDestination: false);
                 if (service is null)
                     return;
 
@@ -669,7 +663,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             try
             {
-                var service = await _projectManager.SelectServiceAsync(saveAs: true);
+                var service = await _projectManager.SelectServiceAsync(chooseDestination: true);
                 if (service is null)
                     return;
 
@@ -691,7 +685,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
 
             try
             {
-                if (await _projectManager.SelectServiceAsync(saveAs: false) is IProjectCloudService cloudService)
+                if (await _projectManager.SelectServiceAsync(chooseDestination: false) is IProjectCloudService cloudService)
                     await cloudService.ShareAsync();
             }
             catch (Exception ex)
@@ -913,7 +907,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
         {
             if (targetNodes.Count == 0) return;
 
-            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(targetNodes);
+            var urls = NodesHelper.CollectImagesAndVideosMediaUrls(targetNodes, imagesOnly: false);
             // One URL uses the single-file save. Two or more use the batch save.
             if (urls.Count == 1)
             {
@@ -946,7 +940,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             if (media is null || media.Value.MediaKind is not (MediaKind.Image or MediaKind.Video))
                 return;
 
-            var source = media.Value.Location;
+            var source = media.Value.Source;
             if (string.IsNullOrWhiteSpace(source))
                 return;
 
@@ -965,7 +959,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             if (media is null || media.Value.MediaKind is not (MediaKind.Image or MediaKind.Video))
                 return;
 
-            var source = media.Value.Location;
+            var source = media.Value.Source;
             if (string.IsNullOrWhiteSpace(source))
                 return;
 
@@ -995,10 +989,9 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
             foreach (var mediaNode in targetNodes)
             {
                 var url = NodesHelper.FindoutputFilePathOrUrlByNode(mediaNode);
-                // A node without a URL ends the whole loop, so any remaining matched nodes are not
-                // updated.
+                // A node without a URL is skipped; the remaining matched nodes are still updated.
                 if (string.IsNullOrWhiteSpace(url))
-                    return;
+                    continue;
 
                 // If a cached copy still exists, the node keeps its image and only the top icon
                 // shows that the stored media was deleted.
