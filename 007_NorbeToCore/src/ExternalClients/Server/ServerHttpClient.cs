@@ -136,7 +136,7 @@ public class ServerHttpClient : HttpClientBase
         // for the first page.
         return GetAsync<KeySetPaginatedResult<InferenceWorkflowItem>>(HttpMethod.Get, "api/image/history-v4", new Dictionary<string, string>
         {
-            { "lastCreatedDate", lastCreatedDate != null ? lastCreatedDate.Value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture) : "" },
+            { "lastCreatedDate", lastCreatedDate != null ? lastCreatedDate.Value.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture) : "" },
             { "pageSize", pageSize.ToString() },
             { "mediaKind", mediaKind?.ToString() ?? "" }
         }, cancellationToken);
