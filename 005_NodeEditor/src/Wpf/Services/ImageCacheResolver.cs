@@ -66,8 +66,17 @@ public static class ImageCacheResolver
         if (File.Exists(destinationPath))
             return;
 
-        // A cancelled wait throws OperationCanceledException, as the copy or download would.
-        using (await FileLocks.LockAsync(destinationPath, ct).ConfigureAwait(false))
+        // A cancelled wait continues into the body (AsyncKeyedLock throws, so that is caught), and
+        // the copy or download then observes the token.
+        IDisposable? fileLock = null;
+        try
+        {
+            fileLock = await FileLocks.LockAsync(destinationPath, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        using (fileLock)
         {
             // Double check: another holder may have finished the file while this call waited for
             // the lock.
