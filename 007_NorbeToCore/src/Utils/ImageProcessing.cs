@@ -364,10 +364,9 @@ public static class ImageProcessing
             Position = AnchorPositionMode.Center
         }));
 
-        // The white canvas flattens any alpha before JPEG encoding. Its size is fixed at 1024x1024
-        // and the resized image is drawn at its top-left. A new canvas carries no metadata, so
-        // none is written.
-        using var canvas = new Image<Rgba32>(1024, 1024, SixLabors.ImageSharp.Color.White);
+        // The white canvas, of the resized image's size, flattens any alpha before JPEG encoding.
+        // A new canvas carries no metadata, so none is written.
+        using var canvas = new Image<Rgba32>(width, height, SixLabors.ImageSharp.Color.White);
         canvas.Mutate(c => c.DrawImage(img, 1f));
         JpegEncoder jpegEncoder = new JpegEncoder { Quality = Math.Clamp(jpegQuality, 1, 100) };
         canvas.Save(outputPath, jpegEncoder);
