@@ -19,12 +19,11 @@ public class SubscriptionDto
     public BillingPeriodDowngradeDto? PendingBillingPeriodDowngrade { get; init; }
 
     /// <summary>
-    /// True while the subscription gives access: active, on trial, waiting for payment or
-    /// cancelled but not yet ended.
+    /// True while the subscription gives access: active, on trial, or cancelled but not yet
+    /// ended. A subscription waiting for payment does not.
     /// </summary>
     public bool HasValidSubscription => Status is SubscriptionStatus.Active
         or SubscriptionStatus.Trialing
-        or SubscriptionStatus.PastDue
         or SubscriptionStatus.PendingCancellation
         or SubscriptionStatus.PendingTrialCancellation;
 }
