@@ -122,8 +122,7 @@ public partial class ToolsViewModel : ViewModelBase
     [RelayCommand]
     private void OpenPanoramaTool()
     {
-        // Passing activate brings an already open panorama window to the front instead of opening
-        // a second one.
+        // An already open panorama window is brought to the front instead of opening a second one.
         _windowService.ShowSingleWindow<PanoramaToolWindow>();
     }
 
