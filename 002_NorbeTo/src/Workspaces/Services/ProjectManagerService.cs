@@ -427,7 +427,7 @@ public sealed class ProjectManagerService : IProjectManagerService {
 			}
 
 			// Other statuses, such as still running, leave the node as it is.
-			if (workflowItem.Status is InferenceJobStatus.Failed or InferenceJobStatus.Cancelled or InferenceJobStatus.Expired) {
+			if (workflowItem.Status is InferenceJobStatus.Failed or InferenceJobStatus.Cancelled or InferenceJobStatus.Stale) {
 				_generationNodePresenterService.SetFailed(workflowItem, node.NodeId);
 			}
 		}
