@@ -71,6 +71,7 @@ using NorbeTo.Services.Pdf;
 using NorbeTo.Services.ScreenRecorder;
 using NorbeTo.Services.Presentation;
 using NorbeTo.Core.Utils;
+using NorbeTo.Core.Authentication.Abstractions;
 
 namespace NorbeTo
 {
@@ -381,6 +382,14 @@ namespace NorbeTo
                 if (!isPrimaryInstance)
                 {
                     ExternalApiNamedPipeClient.SendOpenFile(fullPath);
+                    return;
+                }
+
+                // The host start showed the login window when there is no valid session; the file
+                // is then not opened, so the main window never replaces the login.
+                if (!_host.Services.GetRequiredService<IJwtManager>().HasValidToken())
+                {
+                    logger?.LogInformation("Startup file {Path} not opened: the user must sign in first.", fullPath);
                     return;
                 }
 
