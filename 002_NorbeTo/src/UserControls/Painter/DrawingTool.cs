@@ -8,7 +8,7 @@ public static class DrawingToolExtensions
     /// manual strokes.
     /// </summary>
     public static bool IsInkDrawingTool(this DrawingTool tool)
-        => tool is DrawingTool.Draw or DrawingTool.Line or DrawingTool.Rectangle or DrawingTool.Arrow or DrawingTool.Erase;
+        => tool is DrawingTool.Draw or DrawingTool.Line or DrawingTool.Rectangle or DrawingTool.Arrow;
 
     // Only the pen path uses WPF's native InkCanvas drawing path. The other tools remain
     // manual strokes because their semantics do not match WPF InkCanvas.
