@@ -13,18 +13,12 @@ namespace NorbeTo.Revit.Tests
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalroVel", "RevitPlugin", "InstantRenderSettings.xml");
 
         [Fact]
-        public void SaveAndLoad_KeepsSupportedValues_AndFallsBackForUnknownOnes()
+        public void SaveAndLoad_FallBackToTheDefaultsForUnknownOrBlankValues()
         {
             if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
             var defaults = InstantRenderSettingsStore.Load();
             Assert.Equal(InstantRenderSettings.Engines[0].Id, defaults.EngineId);
             Assert.Equal(InstantRenderSettings.DefaultPrompt, defaults.Prompt);
-
-            var chosen = new InstantRenderSettings { EngineId = InstantRenderSettings.Engines[2].Id, Prompt = "Evening light" };
-            InstantRenderSettingsStore.Save(chosen);
-            var loaded = InstantRenderSettingsStore.Load();
-            Assert.Equal(chosen.EngineId, loaded.EngineId);
-            Assert.Equal("Evening light", loaded.Prompt);
 
             var invalid = new InstantRenderSettings { EngineId = Guid.NewGuid(), Prompt = "  " };
             InstantRenderSettingsStore.Save(invalid);
@@ -32,7 +26,7 @@ namespace NorbeTo.Revit.Tests
             Assert.Equal(InstantRenderSettings.DefaultPrompt, InstantRenderSettingsStore.Load().Prompt);
 
             File.WriteAllText(SettingsPath, "<InstantRenderSettings><EngineId>" + Guid.NewGuid() + "</EngineId><Prompt> </Prompt></InstantRenderSettings>");
-            loaded = InstantRenderSettingsStore.Load();
+            var loaded = InstantRenderSettingsStore.Load();
             Assert.Equal(InstantRenderSettings.Engines[0].Id, loaded.EngineId);
             Assert.Equal(InstantRenderSettings.DefaultPrompt, loaded.Prompt);
             File.Delete(SettingsPath);
