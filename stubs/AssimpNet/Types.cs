@@ -1,10 +1,10 @@
 // Stand-in for the AssimpNet types that the model export uses: the export format description,
-// the post-processing flags, the scene with its metadata, and the library's exception.
+// the post-processing flags and the scene with its metadata.
 namespace Assimp;
 
-public sealed class ExportFormatDescription(string formatId)
+public sealed class ExportFormatDescription
 {
-    public string FormatId { get; } = formatId;
+    public string? FormatId { get; }
 }
 
 [Flags]
@@ -38,5 +38,3 @@ public sealed class Metadata : Dictionary<string, Metadata.Entry>
         public object Data { get; } = data;
     }
 }
-
-public sealed class AssimpException(string message) : Exception(message);

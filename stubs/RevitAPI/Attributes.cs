@@ -6,7 +6,6 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode
     {
-        Manual,
         ReadOnly
     }
 

@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; }
 
         /// <summary>
-        /// Writes the active view to options.FilePath (the image type's extension added) with the
+        /// Writes the active view to options.FilePath as a PNG (the extension added) with the
         /// longer side options.PixelSize pixels wide.
         /// </summary>
         public void ExportImage(ImageExportOptions options)
@@ -48,14 +48,12 @@ namespace Autodesk.Revit.DB
             var scale = options.PixelSize / (double)Math.Max(view.Width, view.Height);
             var width = Math.Max(1, (int)Math.Round(view.Width * scale));
             var height = Math.Max(1, (int)Math.Round(view.Height * scale));
-            var format = options.HLRandWFViewsFileType == ImageFileType.JPEGLossless ? ImageFormat.Jpeg : ImageFormat.Png;
-            var extension = format == ImageFormat.Jpeg ? ".jpg" : ".png";
 
             using (var bitmap = new Bitmap(width, height))
             using (var graphics = Graphics.FromImage(bitmap))
             {
                 graphics.Clear(Color.White);
-                bitmap.Save(Path.ChangeExtension(options.FilePath, extension), format);
+                bitmap.Save(Path.ChangeExtension(options.FilePath, ".png"), ImageFormat.Png);
             }
         }
     }
@@ -72,21 +70,16 @@ namespace Autodesk.Revit.DB
 
     public enum ExportRange
     {
-        VisibleRegionOfCurrentView,
-        CurrentView,
-        SetOfViews
+        VisibleRegionOfCurrentView
     }
 
     public enum ZoomFitType
     {
-        FitToPage,
-        Zoom
+        FitToPage
     }
 
     public enum ImageFileType
     {
-        BMP,
-        JPEGLossless,
         PNG
     }
 

@@ -36,7 +36,7 @@ namespace Autodesk.Revit.UI
 
     public static class UIThemeManager
     {
-        public static UITheme CurrentTheme { get; internal set; }
+        public static UITheme CurrentTheme { get; }
     }
 
     public class UIControlledApplication
@@ -56,13 +56,6 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels()
         {
             return new List<RibbonPanel>(_panels);
-        }
-
-        /// <summary>Host side: the user switched the UI theme.</summary>
-        public void SetTheme(UITheme theme)
-        {
-            UIThemeManager.CurrentTheme = theme;
-            ThemeChanged?.Invoke(this, new ThemeChangedEventArgs());
         }
     }
 

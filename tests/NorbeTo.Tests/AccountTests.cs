@@ -41,7 +41,6 @@ public class AccountTests
     private sealed class DarkTheme : IThemeService
     {
         public ApplicationTheme GetTheme() => ApplicationTheme.Dark;
-        public bool SetTheme(ApplicationTheme applicationTheme) => false;
     }
 
     private static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>

@@ -1,4 +1,4 @@
-// Stand-in for WPF-UI 4.x (not served here): the application themes, the manager that swaps the
+// Stand-in for WPF-UI 4.x (not served here): the application themes, the manager that reads the
 // theme dictionary, and the accent colour manager.
 using System.Windows;
 using System.Windows.Media;
@@ -17,22 +17,6 @@ internal static class ApplicationThemeManager
     /// <summary>The theme of the ThemesDictionary merged last into the application's resources (Light when none is).</summary>
     public static ApplicationTheme GetAppTheme()
         => FindThemesDictionary()?.Theme ?? ApplicationTheme.Light;
-
-    /// <summary>Switches the application's ThemesDictionary to the theme, adding one when there is none.</summary>
-    public static void Apply(ApplicationTheme theme)
-    {
-        var resources = Application.Current?.Resources
-            ?? throw new InvalidOperationException("There is no application to apply the theme to.");
-
-        if (FindThemesDictionary() is { } themes)
-        {
-            themes.Theme = theme;
-        }
-        else
-        {
-            resources.MergedDictionaries.Insert(0, new ThemesDictionary { Theme = theme });
-        }
-    }
 
     private static ThemesDictionary? FindThemesDictionary()
         => Application.Current?.Resources.MergedDictionaries.OfType<ThemesDictionary>().LastOrDefault();
