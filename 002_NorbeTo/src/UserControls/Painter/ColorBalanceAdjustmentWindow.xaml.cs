@@ -118,8 +118,8 @@ public partial class ColorBalanceAdjustmentWindow : PainterAdjustmentWindowBase
 
     private void Reset_Click(object sender, RoutedEventArgs e)
     {
-        // All nine values are reset inside one interactive edit, so the reset undoes as a single
-        // step.
+        // All nine values are reset inside one interactive edit, so the painter previews and saves
+        // the reset once.
         StartInteractiveEdit();
         Adjustment.ShadowsCyanRed = 0;
         Adjustment.ShadowsMagentaGreen = 0;
@@ -131,7 +131,7 @@ public partial class ColorBalanceAdjustmentWindow : PainterAdjustmentWindowBase
         Adjustment.HighlightsMagentaGreen = 0;
         Adjustment.HighlightsYellowBlue = 0;
         // Refreshes the visible sliders to the zeroed values before the edit is completed, so the
-        // display and the recorded edit agree.
+        // display and the saved values agree.
         SynchronizeTone();
         CompleteInteractiveEdit();
     }

@@ -165,6 +165,8 @@ public partial class PreviewViewModel : ViewModelBase
 
     public Func<Task<System.Windows.Media.Imaging.BitmapSource?>>? RenderSelectedBitmapAsync { get; set; }
 
+    public Func<Task<NorbeTo.UserControls.Painter.PainterAiGenerationSelection?>>? AiGenerateSelectionAsync { get; set; }
+
     public Action<Guid?, bool>? DrawingSaveStateChanged { get; set; }
 
     public Action<Guid?, System.Windows.Media.Imaging.BitmapSource?>? DrawingPreviewChanged { get; set; }

@@ -19,6 +19,7 @@ public partial class PromptViewModel : ViewModelBase
     private readonly NodeEditorViewModel _nodeEditorViewModel;
     private readonly PreviewViewModel _previewViewModel;
     private readonly GenerationNodeStartService _generationNodeStartService;
+    private readonly GenerationPainterStartService _generationPainterStartService;
     private readonly ServerHttpClient _serverHttpClient;
     private readonly RendererPromptState _rendererPromptState;
     private int _costRequestVersion;
@@ -55,6 +56,7 @@ public partial class PromptViewModel : ViewModelBase
         NodeEditorViewModel nodeEditorViewModel,
         PreviewViewModel previewViewModel,
         GenerationNodeStartService generationNodeStartService,
+        GenerationPainterStartService generationPainterStartService,
         ServerHttpClient serverHttpClient,
         RendererPromptState rendererPromptState)
     {
@@ -62,6 +64,7 @@ public partial class PromptViewModel : ViewModelBase
         _nodeEditorViewModel = nodeEditorViewModel ?? throw new ArgumentNullException(nameof(nodeEditorViewModel));
         _previewViewModel = previewViewModel ?? throw new ArgumentNullException(nameof(previewViewModel));
         _generationNodeStartService = generationNodeStartService ?? throw new ArgumentNullException(nameof(generationNodeStartService));
+        _generationPainterStartService = generationPainterStartService ?? throw new ArgumentNullException(nameof(generationPainterStartService));
         _serverHttpClient = serverHttpClient ?? throw new ArgumentNullException(nameof(serverHttpClient));
         _rendererPromptState = rendererPromptState ?? throw new ArgumentNullException(nameof(rendererPromptState));
 
@@ -188,6 +191,16 @@ public partial class PromptViewModel : ViewModelBase
         NotifyCanGenerateChanged();
         try
         {
+            // An active painter selection is generated into its own painter layer, not a node.
+            if (_previewViewModel.IsSelectedAreaActive && _previewViewModel.AiGenerateSelectionAsync is { } aiGenerateSelection)
+            {
+                var selection = await aiGenerateSelection();
+                if (selection is not null)
+                    await _generationPainterStartService.RenderPainterSelection(selection, engine, Prompt, IsPromptVisible,
+                        [], _enginesViewModel.OptionsViewModel?.BuildArgs() ?? [], null);
+                return;
+            }
+
             var drawing = await _nodeEditorViewModel.RenderDirtyDrawingIfActiveAsync();
             var source = _nodeEditorViewModel.SelectedNode ?? _nodeEditorViewModel.FindBestRenderCandidateSourceNode();
             var dummyNode = await _nodeEditorViewModel.AcquireDummyMediaNodeForGeneration(source, engine.Role, engine.InputMediaKind);
