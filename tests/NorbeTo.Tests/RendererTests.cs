@@ -6,10 +6,13 @@ using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core.ClientConfiguration;
 using NorbeTo.Services.PromptPresets;
 using NorbeTo.Core.ExternalClients.Server;
+using NorbeTo.Core.Projects.Local;
+using NorbeTo.Core.Services;
 using NorbeTo.Domain;
 using NorbeTo.Core.Workspaces;
 using NorbeTo.ViewModels.Projects;
 using NorbeTo.Workspaces.Legacy;
+using NorbeTo.Workspaces.Services;
 using Xunit;
 
 namespace NorbeTo.Tests;
@@ -62,6 +65,39 @@ public class RendererTests
 
         details.Name = "  ";
         Assert.False(details.CanSubmit);
+    }
+
+    private sealed class OpenedProjects : IProjectLocalService
+    {
+        public List<(string Path, string? Cover)> Opened { get; } = [];
+        public ProjectDefinition.ProjectSource Source => ProjectDefinition.ProjectSource.Local;
+        public Task LoadFromPath(string filePath, CancellationToken ct, string? coverUrl = null)
+        {
+            Opened.Add((filePath, coverUrl));
+            return Task.CompletedTask;
+        }
+        public Task LoadFromUri(Uri resourceUri, CancellationToken ct) => throw new NotSupportedException();
+        public Task<string> Autosave(CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> SaveAsync(bool saveAs = false, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task LoadAsync(Uri projectUri, CancellationToken ct) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task ExampleProjects_EachTileOpensTheProjectShippedBesideTheProgram_UnderItsName()
+    {
+        var opened = new OpenedProjects();
+        var examples = new ProjectsExamplesViewModel(null!, opened);
+        var storage = new ProjectLocalStorageService(new DataCryptoService());
+
+        foreach (var item in examples.Items)
+            await examples.OpenCommand.ExecuteAsync(item);
+
+        Assert.Equal(examples.Items.Select(item => (item.FilePath, (string?)item.CoverUrl)), opened.Opened);
+        foreach (var item in examples.Items)
+        {
+            Assert.True(File.Exists(item.CoverUrl), item.CoverUrl);
+            Assert.Equal(item.Name, (await storage.LoadAsync(item.FilePath, default)).Name);
+        }
     }
 
     private sealed class OneServer(Func<HttpRequestMessage, string> answer) : HttpMessageHandler, IHttpClientFactory

@@ -1,6 +1,9 @@
 using NorbeTo.Core;
 using NorbeTo.ViewModels;
 using NorbeTo.ViewModels.Announcement;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Navigation;
 using Wpf.Ui.Controls;
 
 namespace NorbeTo.Views.Windows;
@@ -21,5 +24,20 @@ public partial class AnnouncementWindow : FluentWindow, IAppWindow
         ViewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         DataContext = ViewModel;
         InitializeComponent();
+        // The video banner plays each page's clip as the page changes, and loops.
+        VideoBanner.Play();
+    }
+
+    private void OnVideoBannerEnded(object sender, RoutedEventArgs e)
+    {
+        VideoBanner.Position = TimeSpan.Zero;
+        VideoBanner.Play();
+    }
+
+    // A window hosts no navigation, so the push link opens in the default browser.
+    private void OnPushLinkRequestNavigate(object sender, RequestNavigateEventArgs e)
+    {
+        Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
+        e.Handled = true;
     }
 }
