@@ -80,6 +80,14 @@ public partial class PromptViewModel : ViewModelBase
 
     public string CostText => Cost is null ? string.Empty : $"{Cost.Cost:0.##} credits";
 
+    /// <summary>
+    /// An arrow with text drawn on the Draw tab goes with the request, as the painter resolves it.
+    /// </summary>
+    private List<GenerationInstruction> Instructions =>
+        _previewViewModel.IsDrawTabActive && _previewViewModel.HasVisibleArrowTextContent
+            ? [GenerationInstruction.ArrowWithText]
+            : [];
+
     partial void OnPromptChanged(string? value)
     {
         _rendererPromptState.Prompt = value;
@@ -160,7 +168,7 @@ public partial class PromptViewModel : ViewModelBase
             _enginesViewModel.SelectedEngine,
             _nodeEditorViewModel.SelectedNode ?? _nodeEditorViewModel.FindBestRenderCandidateSourceNode(),
             Prompt,
-            Array.Empty<GenerationInstruction>(),
+            Instructions,
             IsCostLoading,
             IsCostDirty,
             Cost,
@@ -199,11 +207,12 @@ public partial class PromptViewModel : ViewModelBase
                 Engine = engine,
                 Prompt = Prompt,
                 IsPromptVisible = IsPromptVisible,
-                Instructions = [],
+                Instructions = Instructions,
                 SelectedNode = source!,
                 DummyMediaNode = dummyNode,
                 Args = _enginesViewModel.OptionsViewModel?.BuildArgs() ?? [],
-                DrawingCombined = drawing
+                DrawingCombined = drawing,
+                DrawingKey = _previewViewModel.CurrentMedia?.NodeId
             });
         }
         finally

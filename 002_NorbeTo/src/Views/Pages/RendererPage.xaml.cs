@@ -1,7 +1,10 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using CommunityToolkit.Mvvm.Messaging;
 using NorbeTo.Messages;
+using NorbeTo.UserControls.Player;
 using NorbeTo.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 
@@ -14,6 +17,9 @@ namespace NorbeTo.Views.Pages;
 /// </summary>
 public partial class RendererPage : INavigableView<RendererMainViewModel>
 {
+    private static readonly DependencyPropertyDescriptor PlayerFullscreenDescriptor =
+        DependencyPropertyDescriptor.FromProperty(VlcPlayerControl.IsFullscreenProperty, typeof(VlcPlayerControl));
+
     public RendererPage(RendererMainViewModel viewModel)
     {
         ViewModel = viewModel;
@@ -30,8 +36,13 @@ public partial class RendererPage : INavigableView<RendererMainViewModel>
     private async void RendererPage_Loaded(object sender, RoutedEventArgs e)
     {
         WeakReferenceMessenger.Default.Register<SwapRendererLayoutMessage>(this, (_, _) => SwapLayout());
-        WeakReferenceMessenger.Default.Register<VideoPlayerFullScreenMessage>(this,
-            (_, message) => PreviewPlayer.IsFullscreen = message.Value);
+        // The player opens and closes its own full-screen window through its full-screen button.
+        WeakReferenceMessenger.Default.Register<VideoPlayerFullScreenMessage>(this, (_, message) =>
+        {
+            if (message.Value != PreviewPlayer.IsFullscreen)
+                PreviewPlayer.BtnFull.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        });
+        PlayerFullscreenDescriptor.AddValueChanged(PreviewPlayer, PreviewPlayer_IsFullscreenChanged);
         WeakReferenceMessenger.Default.Register<PauseVideoPreviewMessage>(this, (_, message) =>
         {
             if (string.Equals(PreviewPlayer.Source, message.Value, StringComparison.OrdinalIgnoreCase))
@@ -45,6 +56,20 @@ public partial class RendererPage : INavigableView<RendererMainViewModel>
     private void RendererPage_Unloaded(object sender, RoutedEventArgs e)
     {
         WeakReferenceMessenger.Default.UnregisterAll(this);
+        PlayerFullscreenDescriptor.RemoveValueChanged(PreviewPlayer, PreviewPlayer_IsFullscreenChanged);
+    }
+
+    /// <summary>
+    /// When the player leaves full screen, the main window loses the borderless, topmost frame
+    /// that PreviewViewModel.OpenFullscreen gave it.
+    /// </summary>
+    private void PreviewPlayer_IsFullscreenChanged(object? sender, EventArgs e)
+    {
+        if (PreviewPlayer.IsFullscreen || Window.GetWindow(this) is not { } window)
+            return;
+
+        window.Topmost = false;
+        window.WindowStyle = WindowStyle.SingleBorderWindow;
     }
 
     /// <summary>
