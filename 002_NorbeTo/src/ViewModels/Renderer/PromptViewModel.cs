@@ -83,6 +83,14 @@ public partial class PromptViewModel : ViewModelBase
 
     public string CostText => Cost is null ? string.Empty : $"{Cost.Cost:0.##} credits";
 
+    /// <summary>
+    /// An arrow with text drawn on the Draw tab goes with the request, as the painter resolves it.
+    /// </summary>
+    private List<GenerationInstruction> Instructions =>
+        _previewViewModel.IsDrawTabActive && _previewViewModel.HasVisibleArrowTextContent
+            ? [GenerationInstruction.ArrowWithText]
+            : [];
+
     partial void OnPromptChanged(string? value)
     {
         _rendererPromptState.Prompt = value;
@@ -163,7 +171,7 @@ public partial class PromptViewModel : ViewModelBase
             _enginesViewModel.SelectedEngine,
             _nodeEditorViewModel.SelectedNode ?? _nodeEditorViewModel.FindBestRenderCandidateSourceNode(),
             Prompt,
-            Array.Empty<GenerationInstruction>(),
+            Instructions,
             IsCostLoading,
             IsCostDirty,
             Cost,
@@ -197,7 +205,7 @@ public partial class PromptViewModel : ViewModelBase
                 var selection = await aiGenerateSelection();
                 if (selection is not null)
                     await _generationPainterStartService.RenderPainterSelection(selection, engine, Prompt, IsPromptVisible,
-                        [], _enginesViewModel.OptionsViewModel?.BuildArgs() ?? [], null);
+                        Instructions, _enginesViewModel.OptionsViewModel?.BuildArgs() ?? [], null);
                 return;
             }
 
@@ -212,11 +220,12 @@ public partial class PromptViewModel : ViewModelBase
                 Engine = engine,
                 Prompt = Prompt,
                 IsPromptVisible = IsPromptVisible,
-                Instructions = [],
+                Instructions = Instructions,
                 SelectedNode = source!,
                 DummyMediaNode = dummyNode,
                 Args = _enginesViewModel.OptionsViewModel?.BuildArgs() ?? [],
-                DrawingCombined = drawing
+                DrawingCombined = drawing,
+                DrawingKey = _previewViewModel.CurrentMedia?.NodeId
             });
         }
         finally
