@@ -55,14 +55,14 @@ public interface IContentDialogManager
     Task ShowInfoIconAsync(
         string title,
         string message,
-        SymbolRegular symbol = SymbolRegular.Info24,
+        SymbolRegular symbol = SymbolRegular.Info16,
         bool oneButton = false,
         CancellationToken cancellationToken = default);
 
     Task ShowInfoIconCloseAsync(
         string title,
         string message,
-        SymbolRegular symbol = SymbolRegular.Info24,
+        SymbolRegular symbol = SymbolRegular.Info16,
         CancellationToken cancellationToken = default);
 
     /// <summary>
