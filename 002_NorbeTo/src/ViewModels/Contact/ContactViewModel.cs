@@ -289,7 +289,7 @@ public partial class ContactViewModel : ViewModelBase
         }
         catch (Exception)
         {
-            _snackbarService.Error("Cannot open link", "Cannot open the community link.");
+            _snackbarService.Error("Cannot open link", "Cannot open the Telegram link.");
         }
     }
 
