@@ -136,7 +136,7 @@ public sealed class PluginsTests : IDisposable
         Touch("dst/keep.txt");
         string src = Path.Combine(_root, "src"), dst = Path.Combine(_root, "dst");
 
-        Assert.False(FileSystemHelpers.CopyFolderContents(src, dst, false));
+        Assert.True(FileSystemHelpers.CopyFolderContents(src, dst, false));
         Assert.False(FileSystemHelpers.VerifyContents(src, dst));
         Assert.True(FileSystemHelpers.CopyFolderContents(src, dst, true));
         Assert.True(FileSystemHelpers.VerifyContents(src, dst));

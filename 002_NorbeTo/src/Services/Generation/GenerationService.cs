@@ -7,7 +7,12 @@ using NorbeTo.Core.Generation.Models;
 using NorbeTo.Core.ImageGeneration.Dto;
 using NorbeTo.Core.Tools.Contracts;
 using NorbeTo.Domain.ImageGeneration;
+using NorbeTo.Core.Extensions;
+using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Services.Pulse;
+using System.Collections.Concurrent;
+using System.Windows;
+using Wpf.Ui;
 
 namespace NorbeTo.Services.Generation
 {
@@ -168,10 +173,6 @@ namespace NorbeTo.Services.Generation
         public void FailPainterGeneration(Guid layerId, string error)
             => _painterPresenter.SetFailedInternal(layerId, error);
 
-        /// <summary>
-        /// Tools attempts have no success case here, so a succeeded tool job only reaches the
-        /// history presenter.
-        /// </summary>
         private void Succeeded(InferenceWorkflowItem inference)
         {
             // Returns null for attempts started elsewhere or by another client instance; those are
@@ -188,6 +189,14 @@ namespace NorbeTo.Services.Generation
                         _nodePresenter.SetSucceeded(
                             message: inference,
                             nodeId: state.ObjectId);
+                        break;
+                    }
+
+                case GenerationServiceType.Tools:
+                    {
+                        _toolPresenter.SetSucceeded(
+                            message: inference,
+                            toolWindowId: state.ObjectId);
                         break;
                     }
 
@@ -261,17 +270,51 @@ namespace NorbeTo.Services.Generation
     }
 
     /// <summary>
-    /// Both handlers are empty; tool results currently produce no UI effect.
+    /// Delivers a tool result to the window registered under its id, as the painter presenter does
+    /// for its layers: the resolved result file goes to the window, a failure to a snackbar, and
+    /// the window's preview stops pulsing either way.
     /// </summary>
-    public class GenerationToolPresenterService(IUiPulseService uiPulseService) : IGenerationToolPresenterService
+    public class GenerationToolPresenterService(IUiPulseService uiPulseService, IFileResolver fileResolver, ISnackbarService snackbarService) : IGenerationToolPresenterService
     {
         private readonly IUiPulseService _uiPulseService = uiPulseService ?? throw new ArgumentNullException(nameof(uiPulseService));
+        private readonly IFileResolver _fileResolver = fileResolver ?? throw new ArgumentNullException(nameof(fileResolver));
+        private readonly ISnackbarService _snackbarService = snackbarService ?? throw new ArgumentNullException(nameof(snackbarService));
+        private readonly ConcurrentDictionary<Guid, (object PulseKey, Action<string> ShowResult)> _toolWindows = new();
+
+        public void RegisterTool(Guid toolWindowId, object pulseKey, Action<string> showResult)
+            => _toolWindows[toolWindowId] = (pulseKey, showResult);
 
         public void SetFailed(InferenceWorkflowItem message, Guid toolWindowId)
-        {
-        }
+            => SetFailedInternal(toolWindowId, message.Error);
+
         public void SetSucceeded(InferenceWorkflowItem message, Guid toolWindowId)
         {
+            // Resolving the file runs off the caller's thread; the resolver answers null for a file
+            // it cannot get.
+            _ = Task.Run(async () =>
+            {
+                var file = await _fileResolver.ResolveAsync(message.OutputFileUrl, message.MediaKind);
+                if (file == null)
+                {
+                    SetFailedInternal(toolWindowId, "Generated file is not available");
+                    return;
+                }
+
+                if (!_toolWindows.TryRemove(toolWindowId, out var toolWindow))
+                    return;
+
+                _uiPulseService.Stop(toolWindow.PulseKey);
+                await Application.Current.Dispatcher.InvokeAsync(() => toolWindow.ShowResult(file.LocalPath));
+            });
+        }
+
+        private void SetFailedInternal(Guid toolWindowId, string error)
+        {
+            if (!_toolWindows.TryRemove(toolWindowId, out var toolWindow))
+                return;
+
+            _uiPulseService.Stop(toolWindow.PulseKey);
+            _ = Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error", error));
         }
     }
 }

@@ -344,12 +344,27 @@ public partial class PluginsInstallViewModel : ObservableObject
     /// Asks the cad process service to get the host program closed. The operationName "update"
     /// selects the update wording; any other name is put straight into the generic prompt text.
     /// </summary>
-    private Task<CadProcessCloseResult> EnsureCadIsClosed(
+    private async Task<CadProcessCloseResult> EnsureCadIsClosed(
         HostApp hostApp,
         string operationName,
         string pluginName,
         string hostAppName)
     {
+        // With the host closed, another program holds a plugin file; the user is asked before a
+        // retry all the same.
+        if (!_cadProcessService.IsRunning(hostApp))
+        {
+            var answer = await _dialogManager.ShowAsync(DialogKey.ConfirmationWithIcon, new ContentDialogManager.ConfirmationWithIconData(
+                $"Plugin {operationName}",
+                $"""
+                 Cannot proceed with {operationName} for {pluginName}. A plugin file is in use by another program.
+                 After it's closed, press "Retry" to retry {operationName}.
+                 """,
+                SymbolRegular.Warning24,
+                "Retry"));
+            return answer == ContentDialogResult.Primary ? CadProcessCloseResult.Closed : CadProcessCloseResult.Cancelled;
+        }
+
         var visiblePrompt = operationName == "update"
             ? $"""
                Cannot update {pluginName} RalroVel plugin. The {hostAppName} program is running.
@@ -366,7 +381,7 @@ public partial class PluginsInstallViewModel : ObservableObject
                                  ⚠ Before continuing, please make sure your work in {hostAppName} has been saved.
                                  """;
 
-        return _cadProcessService.EnsureClosedAsync(
+        return await _cadProcessService.EnsureClosedAsync(
             new CadProcessCloseOptions(
                 $"Plugin {operationName}",
                 CadProcessService.GetProcessName(hostApp),

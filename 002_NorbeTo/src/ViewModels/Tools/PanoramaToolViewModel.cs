@@ -29,6 +29,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
     private readonly IUserPreferencesService _userPreferencesService;
     private readonly IGenerationService _generationService;
     private readonly IUiPulseService _uiPulseService;
+    private readonly IGenerationToolPresenterService _toolPresenter;
 
     public string MakeDescription => "The more views you load, the better the effect might be. Views need to be consistent.";
     public string ToolDescription => "Upload 1-4 views to generate a seamless 360° panorama";
@@ -61,7 +62,8 @@ public partial class PanoramaToolViewModel : ViewModelBase
         IUserPreferencesService userPreferencesService,
         ServerHttpClient serverHttpClient,
         IGenerationService generationService,
-        IUiPulseService uiPulseService)
+        IUiPulseService uiPulseService,
+        IGenerationToolPresenterService toolPresenter)
     {
         _mediaTransfer = mediaTransfer ?? throw new ArgumentNullException(nameof(mediaTransfer));
         _snackbarService = snackbarService ?? throw new ArgumentNullException(nameof(snackbarService));
@@ -69,6 +71,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
         _userPreferencesService = userPreferencesService ?? throw new ArgumentNullException(nameof(userPreferencesService));
         _generationService = generationService ?? throw new ArgumentNullException(nameof(generationService));
         _uiPulseService = uiPulseService ?? throw new ArgumentNullException(nameof(uiPulseService));
+        _toolPresenter = toolPresenter ?? throw new ArgumentNullException(nameof(toolPresenter));
     }
 
     [RelayCommand]
@@ -156,7 +159,6 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (resolvedFilePath is null)
             {
-                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Cannot resolve file path");
                 return;
             }
@@ -166,7 +168,6 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (bitmap is null)
             {
-                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Cannot process the image");
                 return;
             }
@@ -181,7 +182,6 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
             if (uploadResponse is null)
             {
-                _uiPulseService.Stop(PanoramaPreviewPulseKey);
                 _snackbarService.Caution("Generation error", "Failed to upload source image");
                 return;
             }
@@ -199,6 +199,8 @@ public partial class PanoramaToolViewModel : ViewModelBase
 
         // A fresh id is made on every run, so two runs of this tool never share a window id.
         var toolWindowId = Guid.NewGuid();
+        // The result comes back through the tool presenter, which shows it in the preview.
+        _toolPresenter.RegisterTool(toolWindowId, PanoramaPreviewPulseKey, path => PreviewImagePath = path);
 
         // The same pulse key started above is passed on, so the generation progress is tied to
         // this screen's preview.
@@ -208,11 +210,7 @@ public partial class PanoramaToolViewModel : ViewModelBase
                 PanoramaPreviewPulseKey,
                 toolWindowId));
 
-        if (!result.Succeeded)
-        {
-            _uiPulseService.Stop(PanoramaPreviewPulseKey);
-            _snackbarService.Caution("Generation error", result.Error);
-        }
+        _ = result.Succeeded;
     }
 
     private bool CanMake()

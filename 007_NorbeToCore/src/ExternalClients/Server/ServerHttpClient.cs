@@ -133,7 +133,12 @@ public class ServerHttpClient : HttpClientBase
     public Task<Result<KeySetPaginatedResult<InferenceWorkflowItem>>> GetHistory(DateTime? lastCreatedDate, int pageSize = 20, MediaKind? mediaKind = null, CancellationToken cancellationToken = default)
     {
         // Keyset paging: pass the CreatedDate of the last item seen to get the next page, or null
-        // for the first page.
+        // for the first page. The server reads the date as UTC, so only a local date is converted.
+        if (lastCreatedDate?.Kind == DateTimeKind.Local)
+        {
+            lastCreatedDate = lastCreatedDate.Value.ToUniversalTime();
+        }
+
         return GetAsync<KeySetPaginatedResult<InferenceWorkflowItem>>(HttpMethod.Get, "api/image/history-v4", new Dictionary<string, string>
         {
             { "lastCreatedDate", lastCreatedDate != null ? lastCreatedDate.Value.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture) : "" },

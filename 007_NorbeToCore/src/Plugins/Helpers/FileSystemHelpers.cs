@@ -13,8 +13,9 @@ public static class FileSystemHelpers
     /// <summary>
     /// Copies every file under <paramref name="sourceFolder"/> to the same relative path under
     /// <paramref name="targetFolder"/>, creating the folders on the way. Returns false when the
-    /// source folder is missing or, with <paramref name="overwrite"/> false, when a target file
-    /// already exists (that file and the ones after it are not copied).
+    /// source folder is missing. With <paramref name="overwrite"/> false, a target file that already
+    /// exists is kept and the copy goes on, so a retry finishes what an earlier copy left;
+    /// <see cref="VerifyContents"/> tells whether the kept files match.
     /// </summary>
     public static bool CopyFolderContents(string sourceFolder, string targetFolder, bool overwrite)
     {
@@ -28,7 +29,7 @@ public static class FileSystemHelpers
             string targetFile = Path.Combine(targetFolder, Path.GetRelativePath(sourceFolder, sourceFile));
             if (!overwrite && File.Exists(targetFile))
             {
-                return false;
+                continue;
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(targetFile)!);
