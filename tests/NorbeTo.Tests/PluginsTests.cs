@@ -137,8 +137,6 @@ public sealed class PluginsTests : IDisposable
         string src = Path.Combine(_root, "src"), dst = Path.Combine(_root, "dst");
 
         Assert.True(FileSystemHelpers.CopyFolderContents(src, dst, false));
-        Assert.False(FileSystemHelpers.VerifyContents(src, dst));
-        Assert.True(FileSystemHelpers.CopyFolderContents(src, dst, true));
         Assert.True(FileSystemHelpers.VerifyContents(src, dst));
 
         FileSystemHelpers.RemoveContents(src, dst, true);

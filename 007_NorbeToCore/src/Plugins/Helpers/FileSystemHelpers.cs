@@ -14,8 +14,8 @@ public static class FileSystemHelpers
     /// Copies every file under <paramref name="sourceFolder"/> to the same relative path under
     /// <paramref name="targetFolder"/>, creating the folders on the way. Returns false when the
     /// source folder is missing. With <paramref name="overwrite"/> false, a target file that already
-    /// exists is kept and the copy goes on, so a retry finishes what an earlier copy left;
-    /// <see cref="VerifyContents"/> tells whether the kept files match.
+    /// holds the source's bytes is left as it is and any other is replaced, so a retry finishes
+    /// what an earlier copy left, stale files included.
     /// </summary>
     public static bool CopyFolderContents(string sourceFolder, string targetFolder, bool overwrite)
     {
@@ -27,13 +27,13 @@ public static class FileSystemHelpers
         foreach (string sourceFile in Directory.EnumerateFiles(sourceFolder, "*", SearchOption.AllDirectories))
         {
             string targetFile = Path.Combine(targetFolder, Path.GetRelativePath(sourceFolder, sourceFile));
-            if (!overwrite && File.Exists(targetFile))
+            if (!overwrite && SameBytes(sourceFile, new FileInfo(targetFile)))
             {
                 continue;
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(targetFile)!);
-            File.Copy(sourceFile, targetFile, overwrite);
+            File.Copy(sourceFile, targetFile, true);
         }
 
         return true;
@@ -52,10 +52,7 @@ public static class FileSystemHelpers
 
         foreach (string sourceFile in Directory.EnumerateFiles(sourceFolder, "*", SearchOption.AllDirectories))
         {
-            var target = new FileInfo(Path.Combine(targetFolder, Path.GetRelativePath(sourceFolder, sourceFile)));
-            if (!target.Exists ||
-                target.Length != new FileInfo(sourceFile).Length ||
-                !File.ReadAllBytes(sourceFile).AsSpan().SequenceEqual(File.ReadAllBytes(target.FullName)))
+            if (!SameBytes(sourceFile, new FileInfo(Path.Combine(targetFolder, Path.GetRelativePath(sourceFolder, sourceFile)))))
             {
                 return false;
             }
@@ -63,6 +60,11 @@ public static class FileSystemHelpers
 
         return true;
     }
+
+    private static bool SameBytes(string sourceFile, FileInfo target)
+        => target.Exists
+           && target.Length == new FileInfo(sourceFile).Length
+           && File.ReadAllBytes(sourceFile).AsSpan().SequenceEqual(File.ReadAllBytes(target.FullName));
 
     /// <summary>
     /// Deletes from <paramref name="targetFolder"/> every file that <paramref name="sourceFolder"/>
