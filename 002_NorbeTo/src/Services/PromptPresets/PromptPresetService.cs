@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using NorbeTo.Core.ApplicationConfiguration;
 using NorbeTo.Core.ClientConfiguration;
 using NorbeTo.Core.ExternalClients.Server;
+using NorbeTo.Core.Services;
 using NorbeTo.Views.Windows;
 
 namespace NorbeTo.Services.PromptPresets;
@@ -87,14 +88,18 @@ public sealed class PromptPresetService
 
     private void OpenWindow(PromptPresetResponse? preset)
     {
-        var window = _serviceProvider.GetRequiredService<AddPresetWindow>();
+        // The window service gives each window its own scope, so every window has a view model
+        // of its own: Add starts empty, and no saving state is left from an earlier window.
+        var window = _serviceProvider.GetRequiredService<IWindowService>()
+            .ShowSingleWindow<AddPresetWindow>(showAsDialog: true);
         if (preset != null)
             window.ViewModel.LoadForEdit(preset);
 
-        window.ShowDialog();
-
-        if (window.ViewModel.WasSaved)
-            _ = LoadUserItemsAsync();
+        window.Closed += (_, _) =>
+        {
+            if (window.ViewModel.WasSaved)
+                _ = LoadUserItemsAsync();
+        };
     }
 
     private async Task LoadUserItemsAsync()
