@@ -7,19 +7,29 @@ using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core;
 using NorbeTo.Core.Authentication;
 using NorbeTo.Core.Authentication.Abstractions;
 using NorbeTo.Core.ExternalClients;
+using NorbeTo.Core.Extensions;
 using NorbeTo.Core.ExternalClients.Server;
 using NorbeTo.Core.ExternalClients.Server.Payment;
 using NorbeTo.Core.Fingerprints;
+using NorbeTo.Core.Generation.Messages;
+using NorbeTo.Core.Generation.Models;
+using NorbeTo.Core.ImageGeneration.Dto;
 using NorbeTo.Core.Messages;
 using NorbeTo.Core.Payments;
 using NorbeTo.Core.Payments.Subscriptions;
 using NorbeTo.Core.Projects.Cloud;
 using NorbeTo.Core.Services;
+using NorbeTo.Core.Services.Abstractions;
+using NorbeTo.Core.Tools.Contracts;
 using NorbeTo.Core.Workspaces;
+using NorbeTo.Domain.ImageGeneration;
+using NorbeTo.Infrastructure.Windows;
+using NorbeTo.Services.Generation;
 using Xunit;
 
 namespace NorbeTo.Tests;
@@ -54,9 +64,28 @@ public class CoreServerTests
         public string Decrypt(string encryptedToken) => encryptedToken;
     }
 
-    private sealed class Fingerprint : IClientFingerprintService
+    /// <summary>
+    /// The node, tool-window and history presenters (WPF in the app). It records what the node and
+    /// tool-window ones are handed; one SetFailed serves both, told apart by the id.
+    /// </summary>
+    private sealed class Presenters : IGenerationNodePresenterService, IGenerationToolPresenterService, IGenerationHistoryPresenterService
     {
-        public string GetFingerprint() => "fp-1";
+        public List<string> Calls { get; } = [];
+
+        public Task PendingGeneration(InferenceWorkflowItem workflowItem, MediaGenerationRequest request, ImageDetails imageDetails, Guid dummyNodeId)
+        {
+            Calls.Add($"pending {dummyNodeId}");
+            return Task.CompletedTask;
+        }
+
+        public void UpdateProgress(InferenceWorkflowItem message) => Calls.Add($"progress {message.InferenceAttemptId}");
+        public void SetSucceeded(InferenceWorkflowItem message, Guid nodeId) => Calls.Add($"succeeded {nodeId}");
+        public void SetFailed(InferenceWorkflowItem message, Guid nodeId) => Calls.Add($"failed {nodeId}");
+        public void SetFailedInternal(Guid nodeId, string error) => Calls.Add($"failed {nodeId}");
+        public void Reset(Guid nodeId) => Calls.Add($"reset {nodeId}");
+        public void Attach(System.Collections.ObjectModel.ObservableCollection<InferenceWorkflowItem> items) { }
+        public void Detach(System.Collections.ObjectModel.ObservableCollection<InferenceWorkflowItem> items) { }
+        public void Update(InferenceWorkflowItem item) { }
     }
 
     private static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>
@@ -70,40 +99,24 @@ public class CoreServerTests
     }
 
     /// <summary>
-    /// The "Server" and "TokenRefresher" clients with Core's handlers in Core's order.
+    /// Core's registrations as the app makes them, over a test configuration, with the test's
+    /// server as the primary handler of both server clients. DPAPI is Windows-only, so the token
+    /// store encrypts with a plain protection here.
     /// </summary>
     private static ServiceProvider Services(FakeServer server)
     {
+        var configuration = new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "app", "appsettings.json"))
+            .AddInMemoryCollection([new("ExternalClients:Server:Address", "http://server.test/")])
+            .Build();
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        services.AddTransient<UnauthorizedResponseHttpHandler>();
-        services.AddTransient<AuthorizationHttpHandler>();
-        services.AddTransient<AddFingerprintHttpHandler>();
-        services.AddTransient<DnsRetryHttpHandler>();
-        services.AddSingleton<IClientFingerprintService, Fingerprint>();
-        services.AddHttpClient(HttpClientNames.Server, c => c.BaseAddress = new Uri("http://server.test/"))
-            .ConfigurePrimaryHttpMessageHandler(() => server)
-            .AddHttpMessageHandler<AuthorizationHttpHandler>()
-            .AddHttpMessageHandler<AddFingerprintHttpHandler>()
-            .AddHttpMessageHandler<UnauthorizedResponseHttpHandler>()
-            .AddHttpMessageHandler<DnsRetryHttpHandler>();
-        services.AddHttpClient(HttpClientNames.TokenRefresher, c => c.BaseAddress = new Uri("http://server.test/"))
-            .ConfigurePrimaryHttpMessageHandler(() => server)
-            .AddHttpMessageHandler<DnsRetryHttpHandler>();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.RegisterCoreServices(configuration);
+        services.RegisterWindowsInfrastructure();
         services.AddSingleton<IDataProtection, PlainProtection>();
-        services.AddSingleton<IJwtManager, JwtManager>();
-        services.AddSingleton<IRefreshTokenClient, RefreshTokenClient>();
-        services.AddSingleton<SignOutRequestService>();
-        services.AddSingleton<AccessTokenRefresher>();
-        services.AddSingleton<IDataCryptoService, DataCryptoService>();
-        services.AddScoped<ServerHttpClient>();
-        services.AddScoped<PaymentHttpClient>();
-        services.AddScoped<OrganizationHttpClient>();
-        services.AddScoped<IAuthService, AuthService>();
-        services.AddScoped<IPaymentService, PaymentService>();
-        services.AddScoped<ISubscriptionEligibilityService, SubscriptionEligibilityService>();
-        services.AddScoped<IProjectCloudStorageService, ProjectCloudStorageService>();
+        foreach (var name in new[] { HttpClientNames.Server, HttpClientNames.TokenRefresher })
+            services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => server);
         var provider = services.BuildServiceProvider();
         // Each test starts signed out, whatever an earlier test stored.
         provider.GetRequiredService<IJwtManager>().RemoveToken();
@@ -131,7 +144,7 @@ public class CoreServerTests
         Assert.Equal(12.5m, customer.Value.CreditsBalance);
         var customerRequest = server.Requests[1].Request;
         Assert.Equal($"Bearer {token}", customerRequest.Headers.Authorization?.ToString());
-        Assert.Equal("fp-1", customerRequest.Headers.GetValues("X-Appfpt").Single());
+        Assert.Equal(provider.GetRequiredService<IClientFingerprintService>().GetFingerprint(), customerRequest.Headers.GetValues("X-Appfpt").Single());
     }
 
     [Fact]
@@ -159,6 +172,49 @@ public class CoreServerTests
         Assert.False(result.Succeeded);
         Assert.Equal(HttpStatusCode.Unauthorized, result.StatusCode);
         Assert.Same(server.Requests[1].Request, reported?.Request);
+    }
+
+    [Fact]
+    public async Task SignOut_RequestedByTheServer_StopsRequests_AndSigningOutRemovesTheToken()
+    {
+        var server = new FakeServer((_, _) => Json(new Dictionary<string, bool>()));
+        using var provider = Services(server);
+        var jwt = provider.GetRequiredService<IJwtManager>();
+        jwt.SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        var client = provider.GetRequiredService<ServerHttpClient>();
+        var auth = provider.GetRequiredService<IAuthService>();
+
+        // As the realtime handler does on the server's sign-out notice.
+        provider.GetRequiredService<SignOutRequestService>().RequestSignOut("Password changed");
+        var refused = await Assert.ThrowsAsync<OperationCanceledException>(() => client.GetFeatureFlags());
+        await auth.SignOut();
+        var anonymous = await client.GetFeatureFlags();
+
+        Assert.Contains("signing out", refused.Message);
+        Assert.Null(jwt.GetToken());
+        Assert.True(anonymous.Succeeded);
+        Assert.Null(Assert.Single(server.Requests).Request.Headers.Authorization);
+    }
+
+    [Fact]
+    public async Task Generation_RoutesEachServerMessageToThePresenterOfItsAttempt_AndIgnoresAnotherClients()
+    {
+        Guid nodeAttempt = Guid.NewGuid(), toolAttempt = Guid.NewGuid(), nodeId = Guid.NewGuid(), toolWindowId = Guid.NewGuid();
+        var attempts = new Queue<Guid>([nodeAttempt, toolAttempt]);
+        var server = new FakeServer((_, _) => Json(new { inferenceAttemptId = attempts.Dequeue(), createdAt = DateTime.UtcNow, status = "Created" }));
+        using var provider = Services(server);
+        var presenters = new Presenters();
+        var generation = new GenerationService(provider.GetRequiredService<ServerHttpClient>(), presenters, presenters,
+            new GenerationPainterPresenterService(provider.GetRequiredService<IFileResolver>()), presenters, NullLogger<GenerationService>.Instance);
+
+        Assert.True((await generation.GenerateOnNode(new MediaGenerationRequest { EngineId = Guid.NewGuid(), Prompt = "Villa at dusk" }, new ImageDetails(), nodeId)).Succeeded);
+        Assert.True((await generation.GenerateOnTool(new PanoramaToolRequest { MediaIds = [Guid.NewGuid()] }, new object(), toolWindowId)).Succeeded);
+        // The server's updates as the realtime handler passes them on; the first is another client's.
+        foreach (var (attempt, status) in new[] { (Guid.NewGuid(), InferenceJobStatus.Failed), (nodeAttempt, InferenceJobStatus.Succeeded), (toolAttempt, InferenceJobStatus.Failed) })
+            WeakReferenceMessenger.Default.Send(new InferenceServerMessage(new InferenceWorkflowItem { InferenceAttemptId = attempt, CreatedAt = DateTime.UtcNow, Status = status }));
+        WeakReferenceMessenger.Default.UnregisterAll(generation);
+
+        Assert.Equal([$"pending {nodeId}", $"succeeded {nodeId}", $"failed {toolWindowId}"], presenters.Calls);
     }
 
     [Fact]

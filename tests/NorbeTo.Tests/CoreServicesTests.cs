@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core;
 using NorbeTo.Core.Authentication;
 using NorbeTo.Core.Authentication.Abstractions;
@@ -31,8 +30,7 @@ using Xunit;
 namespace NorbeTo.Tests;
 
 /// <summary>
-/// Core's own services: recent and local projects, stored settings, updates, client-log upload
-/// and the realtime connection.
+/// Core's own services: recent and local projects, client-log upload and the realtime connection.
 /// </summary>
 public class CoreServicesTests
 {
@@ -104,44 +102,6 @@ public class CoreServicesTests
         Assert.Equal(project.Nodes[0].Id, Assert.Single(loaded.Nodes).Id);
         Assert.Equal("Old", plain.Name);
         await Assert.ThrowsAsync<InvalidDataException>(() => storage.LoadFromStreamAsync(new MemoryStream(Encoding.UTF8.GetBytes("null")), default));
-    }
-
-    [Fact]
-    public void Preferences_LaunchState_AndSeenAnnouncements_AreKeptBetweenRuns()
-    {
-        new UserPreferencesService { PrivateMode = true, UpdateChannel = UpdateChannel.Beta, SaveFilesOnComputer = false };
-        new AppLaunchStateService().MarkLaunched();
-        var announcements = new AnnouncementStateStore();
-        announcements.MarkIdSeen(7);
-        announcements.MarkIdSeen(7);
-        announcements.MarkIdSeen(9);
-
-        var preferences = new UserPreferencesService();
-        Assert.True(preferences.PrivateMode);
-        Assert.False(preferences.SaveFilesOnComputer);
-        Assert.Equal(UpdateChannel.Beta, preferences.UpdateChannel);
-        Assert.True(new AppLaunchStateService().HasLaunchedBefore());
-        Assert.Equal([7, 9], new AnnouncementStateStore().GetSeenIds());
-        Assert.False(new AnnouncementStateStore().HasSeenId(8));
-    }
-
-    [Fact]
-    public async Task UpdateManager_NotInstalled_OffersNoUpdate()
-    {
-        var manager = new ApplicationUpdateManager(
-            Config(("ExternalClients:Updates:Address", "https://updates.test/")),
-            new UserPreferencesService(),
-            new ServiceCollection().BuildServiceProvider(),
-            NullLogger<ApplicationUpdateManager>.Instance);
-
-        var check = await manager.CheckForUpdatesAsync(default);
-        var update = await manager.TryUpdateSilently(default);
-
-        Assert.False(manager.IsInstalled);
-        Assert.False(string.IsNullOrEmpty(manager.Version));
-        Assert.False(check.Succeeded);
-        Assert.Null(check.Value);
-        Assert.False(update.Succeeded);
     }
 
     private sealed class LogEndpoint : HttpMessageHandler

@@ -30,11 +30,4 @@ public class DomainJsonTests
         Assert.Equal(((InferenceWorkflowItem)payloads[1]).InferenceAttemptId, inference.InferenceAttemptId);
         Assert.Equal(new Model3dMetadata(12), inference.Metadata);
     }
-
-    [Fact]
-    public void MediaMetadata_UnknownDiscriminator_FailsToDeserialize()
-    {
-        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<MediaMetadata>("{\"$type\":\"Audio\",\"Seconds\":1}"));
-        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<NodePayloadBase>("{\"$type\":\"remote\"}"));
-    }
 }

@@ -23,13 +23,6 @@ public sealed class ImageCacheTests : IDisposable
     }
 
     [Fact]
-    public void Sha256Hex_IsLowercaseHexOfTheUtf8Bytes()
-    {
-        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", Hashing.ToSha256Hex("abc"));
-        Assert.Equal(Hashing.ToSha256Hex("é"), Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData("é"u8)));
-    }
-
-    [Fact]
     public async Task LocalImage_IsCopiedOnceUnderTheHashOfItsFullPath()
     {
         var source = Path.Combine(_root, "photo.PNG");

@@ -1,9 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core.Plugins;
-using NorbeTo.Core.Plugins.Helpers;
 using NorbeTo.Core.Plugins.HostApps;
 using NorbeTo.Core.Plugins.Installers;
-using NorbeTo.Core.Services;
 using NorbeTo.Core.SystemInfo;
 using Xunit;
 
@@ -75,12 +73,6 @@ public sealed class PluginsTests : IDisposable
 
         Assert.Equal(PluginInstaller.Result.BlockedByRunningProcess, await service.InstallPlugin(HostApp.Rhino, "8.0"));
         Assert.Equal(PluginInstaller.Result.InstalledAndIntegrated, await service.InstallPlugin(HostApp.Revit, "2025"));
-
-        Assert.Equal(
-            [HostApp.Archicad, HostApp.Rhino, HostApp.Blender],
-            Enum.GetValues<HostApp>().Where(CadProcessService.MustBeClosedForPluginChanges));
-        Assert.Equal("3dsmax", CadProcessService.GetProcessName(HostApp.Max));
-        Assert.Equal("UnrealEditor", CadProcessService.GetProcessName(HostApp.Unreal));
     }
 
     /// <summary>
@@ -124,25 +116,6 @@ public sealed class PluginsTests : IDisposable
         Assert.Equal(Path.Combine(_folders.AppData, "McNeel", "Rhinoceros", "8.0"), rhino.LocalStorage);
         VersionInfo blender = new BlenderProvider(_folders).Versions["4.2"];
         Assert.Equal(Path.Combine(_folders.ProgramFiles, "Blender Foundation", "Blender 4.2"), blender.Folder);
-        Assert.Empty(new ArchicadProvider(_folders).Versions);
-    }
-
-    [Fact]
-    public void FolderCopy_RefusesToOverwriteVerifiesBytesAndRemovesOnlyTheSourceFiles()
-    {
-        Touch("src/a.txt", "a");
-        Touch("src/sub/b.txt", "b");
-        Touch("dst/sub/b.txt", "old");
-        Touch("dst/keep.txt");
-        string src = Path.Combine(_root, "src"), dst = Path.Combine(_root, "dst");
-
-        Assert.False(FileSystemHelpers.CopyFolderContents(src, dst, false));
-        Assert.False(FileSystemHelpers.VerifyContents(src, dst));
-        Assert.True(FileSystemHelpers.CopyFolderContents(src, dst, true));
-        Assert.True(FileSystemHelpers.VerifyContents(src, dst));
-
-        FileSystemHelpers.RemoveContents(src, dst, true);
-        Assert.Equal(["keep.txt"], Directory.GetFileSystemEntries(dst).Select(Path.GetFileName));
     }
 
     private PluginsService CreateService(

@@ -9,6 +9,7 @@ using NorbeTo.Core.Media.Video.Editing;
 using NorbeTo.Core.Media.Video.Ffmpeg;
 using NorbeTo.Core.Media.Video.Ffmpeg.Installation;
 using NorbeTo.Core.Models.ScreenRecorder;
+using NorbeTo.Core.Services;
 using NorbeTo.Core.Services.ScreenRecorder;
 using NorbeTo.Domain;
 using Xunit;
@@ -153,30 +154,50 @@ public class VideoToolsTests(VideoToolsFixture fixture) : IClassFixture<VideoToo
             [new VideoEditorSegment(media, 0, 1, 0, 1)], false, new VideoEditorRenderSettings(255, 144, 30, VideoQuality.Low, false), output, null, default));
     }
 
-    [Fact]
-    public async Task A_recording_ffmpeg_cannot_start_fails_with_its_error_and_leaves_the_recorder_free()
-    {
-        // GDI capture exists only on Windows, so ffmpeg refuses its options here.
-        var output = Directory.CreateTempSubdirectory("norbeto-recording").FullName;
-        var recorder = new FfmpegScreenRecorderService(fixture.Tools, new ScreenRecorderOptions { OutputDirectory = output }, NullLogger<FfmpegScreenRecorderService>.Instance);
-        var region = new ScreenCaptureRegion(new CaptureDisplay(0, 0, @"\\.\DISPLAY1", 0, 0, 1920, 1080), 0, 0, 640, 360);
-        var settings = new ScreenRecordingSettings(VideoQuality.Good, 30, ScreenRecordingMethod.GdiBitBlt);
-
-        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings));
-        // The exit code and ffmpeg's own error lines.
-        Assert.Contains("FFmpeg exit code 1", failure.Message);
-        Assert.Contains("offset_x", failure.Message);
-        var again = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings));
-        Assert.DoesNotContain("already running", again.Message);
-        await recorder.StopAsync();
-        Assert.Empty(Directory.GetFiles(output, "*.mp4"));
-
-        var window = new CaptureWindow(1, 1, "Editor", "app");
-        await Assert.ThrowsAsync<ArgumentException>(() => recorder.StartAsync(window, settings with { Method = ScreenRecordingMethod.DesktopDuplication }));
-    }
-
     private sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);
+    }
+}
+
+/// <summary>
+/// The screen recorder's own rules, with a script in ffmpeg's place that fails at once and reports
+/// the arguments it was given (and, for desktop duplication, its refusal of the display): no
+/// capture runs.
+/// </summary>
+public class ScreenRecorderTests
+{
+    private sealed class ScriptTools(string ffmpeg) : IFfmpegToolsProvider
+    {
+        public Task<bool> IsAvailableAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Task DownloadAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task DownloadAsync(IProgress<DownloadProgress>? progress, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task<string> GetFfmpegPathAsync(CancellationToken cancellationToken = default) => Task.FromResult(ffmpeg);
+        public Task<string> GetFfprobePathAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task Recorder_CapturesInVirtualDesktopCoordinatesAtEvenSizes_AndFallsBackFromARefusedDesktopDuplication()
+    {
+        var folder = Directory.CreateTempSubdirectory("norbeto-recorder").FullName;
+        var ffmpeg = Path.Combine(folder, "ffmpeg");
+        File.WriteAllText(ffmpeg, """
+            #!/bin/sh
+            echo "$*" >&2
+            case "$*" in *ddagrab*) echo "[Parsed_ddagrab_0 @ 0x1] Selected output not supported" >&2 ;; esac
+            exit 1
+            """);
+        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var recorder = new FfmpegScreenRecorderService(new ScriptTools(ffmpeg), new ScreenRecorderOptions { OutputDirectory = folder }, NullLogger<FfmpegScreenRecorderService>.Instance);
+        // An odd-sized area of the second display, which stands right of a 1920-wide first one.
+        var region = new ScreenCaptureRegion(new CaptureDisplay(0, 1, @"\\.\DISPLAY2", 1920, 0, 1920, 1080), 10, 20, 641, 361);
+        var settings = new ScreenRecordingSettings(VideoQuality.Good, 30, ScreenRecordingMethod.GdiBitBlt);
+
+        var gdi = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings));
+        var auto = await Assert.ThrowsAsync<InvalidOperationException>(() => recorder.StartAsync(region, settings with { Method = ScreenRecordingMethod.Auto }));
+
+        Assert.Contains("-f gdigrab -framerate 30 -draw_mouse 1 -offset_x 1930 -offset_y 20 -video_size 640x360 -i desktop", gdi.Message);
+        Assert.Contains("gfxcapture=hmonitor=0x0:capture_cursor=1:max_framerate=30,hwdownload,format=bgra,crop=640:360:10:20", auto.Message);
+        await Assert.ThrowsAsync<ArgumentException>(() => recorder.StartAsync(new CaptureWindow(1, 1, "Editor", "app"), settings with { Method = ScreenRecordingMethod.DesktopDuplication }));
     }
 }
