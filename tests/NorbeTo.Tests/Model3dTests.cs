@@ -14,9 +14,10 @@ namespace NorbeTo.Tests;
 public class Model3dTests
 {
     /// <summary>
-    /// One textured triangle under a node moved one unit along X.
+    /// One textured triangle under a node moved one unit along X; with <paramref name="plainFirst"/>
+    /// the scene first holds the same triangle without UVs or material, in place.
     /// </summary>
-    private static byte[] TriangleGlb(byte[] png)
+    private static byte[] TriangleGlb(byte[] png, bool plainFirst = false)
     {
         var data = new MemoryStream();
         void Floats(params float[] values) { foreach (var value in values) data.Write(BitConverter.GetBytes(value)); }
@@ -31,9 +32,13 @@ public class Model3dTests
         {
             asset = new { version = "2.0" },
             scene = 0,
-            scenes = new[] { new { nodes = new[] { 0 } } },
-            nodes = new[] { new { mesh = 0, translation = new[] { 1f, 0, 0 } } },
-            meshes = new[] { new { name = "tri", primitives = new[] { new { attributes = new { POSITION = 0, NORMAL = 1, TEXCOORD_0 = 2 }, indices = 3, material = 0 } } } },
+            scenes = new[] { new { nodes = plainFirst ? new[] { 1, 0 } : new[] { 0 } } },
+            nodes = new object[] { new { mesh = 0, translation = new[] { 1f, 0, 0 } }, new { mesh = 1 } },
+            meshes = new object[]
+            {
+                new { name = "tri", primitives = new[] { new { attributes = new { POSITION = 0, NORMAL = 1, TEXCOORD_0 = 2 }, indices = 3, material = 0 } } },
+                new { name = "plain", primitives = new[] { new { attributes = new { POSITION = 0, NORMAL = 1 }, indices = 3 } } },
+            },
             materials = new[] { new { name = "Red paint", pbrMetallicRoughness = new { baseColorFactor = new[] { 1f, 0, 0, 1 }, baseColorTexture = new { index = 0 } } } },
             textures = new[] { new { source = 0 } },
             images = new[] { new { bufferView = 4, mimeType = "image/png" } },
@@ -86,6 +91,19 @@ public class Model3dTests
         var texture = new MemoryStream();
         zip.GetEntry("textures/chair_0.png")!.Open().CopyTo(texture);
         Assert.Equal(png, texture.ToArray());
+    }
+
+    [Fact]
+    public async Task Obj_zip_export_numbers_positions_uvs_and_normals_apart_across_meshes()
+    {
+        var destination = Path.Combine(Directory.CreateTempSubdirectory("norbeto-model").FullName, "two.zip");
+
+        await ExportService().ExportAsync(TriangleGlb([0x89, (byte)'P', (byte)'N', (byte)'G'], plainFirst: true), destination, Model3dExportFormat.ObjZip);
+
+        using var zip = ZipFile.OpenRead(destination);
+        var obj = new StreamReader(zip.GetEntry("two.obj")!.Open()).ReadToEnd().Split('\n', StringSplitOptions.TrimEntries);
+        Assert.Equal(3, obj.Count(line => line.StartsWith("vt ")));
+        Assert.Equal(["f 1//1 2//2 3//3", "f 4/1/4 5/2/5 6/3/6"], obj.Where(line => line.StartsWith("f ")));
     }
 
     [Fact]

@@ -64,7 +64,8 @@ public sealed class ObjZipModel3dExportStrategy : IModel3dExportStrategy
         using var obj = new StreamWriter(Path.Combine(directory, name + ".obj"));
         obj.WriteLine("mtllib " + name + ".mtl");
         var groupNames = UniqueNames(model.Primitives.Select(primitive => primitive.Name));
-        int offset = 1;
+        // OBJ numbers v, vt and vn lines apart, so each kind keeps its own count across meshes.
+        int positionOffset = 1, uvOffset = 1, normalOffset = 1;
         for (int p = 0; p < model.Primitives.Count; p++)
         {
             var primitive = model.Primitives[p];
@@ -79,21 +80,23 @@ public sealed class ObjZipModel3dExportStrategy : IModel3dExportStrategy
             if (primitive.Material is { } material && material < materialNames.Count)
                 obj.WriteLine("usemtl " + materialNames[material]);
 
-            // Positions, UVs and normals share one index, as in glTF.
+            // Positions, UVs and normals share one index within a mesh, as in glTF.
             string Corner(int index)
             {
-                int i = index + offset;
+                int v = index + positionOffset, vt = index + uvOffset, vn = index + normalOffset;
                 return (primitive.Uvs is not null, primitive.Normals is not null) switch
                 {
-                    (true, true) => $"{i}/{i}/{i}",
-                    (true, false) => $"{i}/{i}",
-                    (false, true) => $"{i}//{i}",
-                    _ => i.ToString(CultureInfo.InvariantCulture),
+                    (true, true) => $"{v}/{vt}/{vn}",
+                    (true, false) => $"{v}/{vt}",
+                    (false, true) => $"{v}//{vn}",
+                    _ => v.ToString(CultureInfo.InvariantCulture),
                 };
             }
             for (int i = 0; i + 2 < primitive.Indices.Length; i += 3)
                 obj.WriteLine("f " + Corner(primitive.Indices[i]) + " " + Corner(primitive.Indices[i + 1]) + " " + Corner(primitive.Indices[i + 2]));
-            offset += primitive.Positions.Length;
+            positionOffset += primitive.Positions.Length;
+            uvOffset += primitive.Uvs?.Length ?? 0;
+            normalOffset += primitive.Normals?.Length ?? 0;
         }
     }
 
