@@ -229,6 +229,39 @@ public class CoreServerTests
     }
 
     [Fact]
+    public async Task CloudSave_GoesUpWithTheCapturedNodes_AndTheBoundStateUpdatesThatProjectNextTime()
+    {
+        // The app's cloud save (ProjectCloudService) starts on WPF's dispatcher and captures the WPF
+        // editor, which don't run here; this is the path it goes through below them: the capture
+        // goes to Core's storage with a new state, and the next save sends the bound state again.
+        var id = Guid.NewGuid();
+        var server = new FakeServer((_, body) => Json(new
+        {
+            id, createdAt = DateTime.UtcNow, fileSha256 = new string('a', 64),
+            version = body.Contains("name=Version") ? "v2" : "v1"
+        }));
+        using var provider = Services(server);
+        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        var storage = provider.GetRequiredService<IProjectCloudStorageService>();
+        var state = new CloudProjectState("user-1", "House", null);
+        var node = new NodeDto { Id = Guid.NewGuid() };
+        var capture = new ProjectDefinition { Name = "House", Source = ProjectDefinition.ProjectSource.Cloud, Nodes = [node] };
+
+        var saved = await storage.SaveAsync(state, capture, null, CancellationToken.None);
+        await storage.SaveAsync(state, capture, null, CancellationToken.None);
+
+        var (first, second) = (server.Requests[0].Body, server.Requests[1].Body);
+        var uploaded = JsonSerializer.Deserialize<ProjectDefinition>(provider.GetRequiredService<IDataCryptoService>()
+            .Decrypt(System.Text.RegularExpressions.Regex.Match(first, @"VMENC1:\S+").Value))!;
+        Assert.Equal(node.Id, Assert.Single(uploaded.Nodes).Id);
+        Assert.Same(capture, saved);
+        Assert.DoesNotContain("name=Id", first);
+        Assert.Contains($"name=Id\r\n\r\n{id}", second);
+        Assert.Contains("name=Version\r\n\r\nv1", second);
+        Assert.Equal((id, "v2"), (state.Id, state.Version));
+    }
+
+    [Fact]
     public async Task Payments_AndOrganizations_ReadTheServersAnswers()
     {
         var server = new FakeServer((request, _) => request.RequestUri!.AbsolutePath switch

@@ -132,7 +132,8 @@ public sealed class ProjectCloudService : IProjectCloudService
 
         // Assigned inside the save callback, which must finish before this value is read below.
         ProjectDefinition saved = default!;
-        var project = _projectManager.CaptureDeveloperReview(document);
+        // The editor is captured as the local save does, under the cloud name and origin.
+        var project = _projectManager.CaptureProject(state.Name, ProjectSource.Cloud);
         await RunSaveWithProgressAsync(document, cover?.Url!,
         async (progress, saveCt) =>
         {
@@ -143,16 +144,18 @@ public sealed class ProjectCloudService : IProjectCloudService
                 state, project, cover?.BlobId, saveCt);
         }, ct);
 
-        // When the content changed during the upload, the user is asked first. Declining still
-        // reports success, because the upload itself completed.
-        if (!_projectManager.IsCurrentContent(document) && !await _projectManager.UnsavedInfo())
-            return true;
         // The save result is applied only to the same context and account it was made for.
         // Otherwise the upload still counts as saved, but the editor is not marked clean.
         if (activeProjectContextId != _projectManager.ActiveProjectContextId ||
             state.UserId != CurrentUserId)
             return true;
-        if (!_projectManager.AcceptSaved(document, saved))
+        // The editor is compared with what went up (a confirmed pending save is the earlier
+        // capture): content changed during the upload leaves it unsaved, as a local save does.
+        // The cloud state is bound either way, so the next save updates this project.
+        var finalized = _projectManager.AcceptSaved(saved, saved);
+        _state = state;
+        _boundProjectContextId = _projectManager.ActiveProjectContextId;
+        if (!finalized)
             return true;
 
         ShowSavedNotification(state.Id!.Value, _projectManager.CurrentProject!.Name!, state.UserId);
@@ -175,10 +178,13 @@ public sealed class ProjectCloudService : IProjectCloudService
         }
         catch (ProjectVersionConflictException)
         {
-            // A version conflict turns into a user choice. Primary retries the save as an
-            // overwrite, and anything else cancels it.
-            return await _dialogManager.ShowAsync(DialogKey.CloudProjectChanged, null, ct)
-                == ContentDialogResult.Primary
+            // A version conflict turns into a user choice, run under the lock this save holds.
+            // Update merges the cloud copy into the editor and saves again on its version; Save
+            // as new saves a copy under new details; anything else cancels it.
+            var choice = await _dialogManager.ShowAsync(DialogKey.CloudProjectChanged, null, ct);
+            if (choice == ContentDialogResult.Secondary)
+                return await SaveAttemptAsync(document, userId, activeProjectContextId, true, ct);
+            return choice == ContentDialogResult.Primary && await UpdateFromCloudCoreAsync(ct)
                 ? SaveAttemptResult.Conflict
                 : SaveAttemptResult.NotSaved;
         }
@@ -513,9 +519,9 @@ public sealed class ProjectCloudService : IProjectCloudService
 
             var result = await SaveAttemptAsync(
                 document, userId, activeProjectContextId, saveAs, ct);
-            // Each retry after a conflict passes saveAs false, so the retry overwrites the state
-            // chosen on the first attempt instead of asking for new details again. The loop ends
-            // only when the user declines the resolution dialog or a save completes.
+            // Each retry after a conflict passes saveAs false, so the retry saves the updated state
+            // instead of asking for new details again. The loop ends only when the user declines
+            // the resolution dialog or a save completes.
             while (result == SaveAttemptResult.Conflict)
                 result = await SaveAttemptAsync(
                     document, userId, activeProjectContextId, false, ct);

@@ -209,11 +209,6 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
     }
 
     /// <summary>
-    /// The snapshot that is uploaded for a cloud save; the captured document goes as it is.
-    /// </summary>
-    internal ProjectDefinition CaptureDeveloperReview(ProjectDefinition document) => document;
-
-    /// <summary>
     /// Takes a finished cloud save into the current project, as a local save does: clean only when
     /// the editor still holds the saved content.
     /// </summary>
