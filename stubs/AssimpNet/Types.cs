@@ -31,10 +31,10 @@ public enum MetaDataType
 /// </summary>
 public sealed class Metadata : Dictionary<string, Metadata.Entry>
 {
-    public readonly struct Entry(MetaDataType dataType, object data)
+    public readonly struct Entry
     {
-        public MetaDataType DataType { get; } = dataType;
-
-        public object Data { get; } = data;
+        public Entry(MetaDataType dataType, object data)
+        {
+        }
     }
 }

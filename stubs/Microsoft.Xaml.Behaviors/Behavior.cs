@@ -22,7 +22,7 @@ public abstract class Behavior : Animatable
         _associatedType = associatedType;
     }
 
-    /// <summary>The element this behaviour is attached to, or null while detached.</summary>
+    /// <summary>The element this behaviour is attached to, or null before it is attached.</summary>
     protected DependencyObject? AssociatedObjectCore { get; private set; }
 
     internal void Attach(DependencyObject dependencyObject)
@@ -38,17 +38,6 @@ public abstract class Behavior : Animatable
         AssociatedObjectCore = dependencyObject;
         WritePostscript();
         OnAttached();
-    }
-
-    internal void Detach()
-    {
-        if (AssociatedObjectCore is null)
-            return;
-
-        OnDetaching();
-        WritePreamble();
-        AssociatedObjectCore = null;
-        WritePostscript();
     }
 
     protected virtual void OnAttached()

@@ -27,11 +27,9 @@ public static class Interaction
     }
 }
 
-/// <summary>The behaviours of one element; each one added is attached to it, each one removed is detached.</summary>
+/// <summary>The behaviours of one element; each one added is attached to it.</summary>
 public sealed class BehaviorCollection : FreezableCollection<Behavior>
 {
-    private readonly List<Behavior> _attached = new();
-
     public BehaviorCollection()
     {
         ((INotifyCollectionChanged)this).CollectionChanged += OnCollectionChanged;
@@ -44,47 +42,18 @@ public sealed class BehaviorCollection : FreezableCollection<Behavior>
         AssociatedObject = associatedObject;
         foreach (var behavior in this)
         {
-            AttachItem(behavior);
+            behavior.Attach(associatedObject);
         }
     }
 
     private void OnCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (e.Action == NotifyCollectionChangedAction.Reset)
-        {
-            foreach (var behavior in _attached.ToList())
-            {
-                DetachItem(behavior);
-            }
-            foreach (var behavior in this)
-            {
-                AttachItem(behavior);
-            }
+        if (AssociatedObject is null)
             return;
-        }
-
-        foreach (Behavior behavior in e.OldItems ?? Array.Empty<Behavior>())
-        {
-            DetachItem(behavior);
-        }
         foreach (Behavior behavior in e.NewItems ?? Array.Empty<Behavior>())
         {
-            AttachItem(behavior);
+            behavior.Attach(AssociatedObject);
         }
-    }
-
-    private void AttachItem(Behavior behavior)
-    {
-        if (AssociatedObject is null || _attached.Contains(behavior))
-            return;
-        behavior.Attach(AssociatedObject);
-        _attached.Add(behavior);
-    }
-
-    private void DetachItem(Behavior behavior)
-    {
-        if (_attached.Remove(behavior))
-            behavior.Detach();
     }
 
     protected override Freezable CreateInstanceCore() => new BehaviorCollection();

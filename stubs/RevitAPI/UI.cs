@@ -94,9 +94,9 @@ namespace Autodesk.Revit.UI
         }
 
         public string Name { get; }
-        public string Text { get; set; }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        public string Text { get; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
         public string ToolTip { get; set; }
     }
 

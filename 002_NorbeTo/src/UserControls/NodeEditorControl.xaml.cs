@@ -374,6 +374,7 @@ public partial class NodeEditorControl
             return;
         }
 
+        (pasteImageMenuItem.Command as CommunityToolkit.Mvvm.Input.IRelayCommand)?.NotifyCanExecuteChanged();
         pasteImageMenuItem.IsEnabled = _clipboardImagePasteService.HasImageInClipboard();
     }
 }

@@ -26,8 +26,7 @@ public static class ApplicationAccentColorManager
 {
     /// <summary>
     /// Sets the accent colour resources of the application from one colour: the accent fill as
-    /// given, and an accent text colour darker on the light theme and lighter on the dark one.
-    /// With either system flag set, the Windows accent (glass) colour replaces the given one.
+    /// given, and a darker accent text colour for the light theme.
     /// </summary>
     public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light,
         bool systemGlassColor = false, bool systemAccentColor = false)
@@ -35,11 +34,10 @@ public static class ApplicationAccentColorManager
         var resources = Application.Current?.Resources
             ?? throw new InvalidOperationException("There is no application to apply the accent to.");
 
-        var accent = systemGlassColor || systemAccentColor ? SystemParameters.WindowGlassColor : systemAccent;
-        var text = applicationTheme == ApplicationTheme.Dark ? Mix(accent, Colors.White, 0.4) : Mix(accent, Colors.Black, 0.4);
+        var text = Mix(systemAccent, Colors.Black, 0.4);
 
-        resources["SystemAccentColor"] = accent;
-        resources["AccentFillColorDefaultBrush"] = Frozen(accent);
+        resources["SystemAccentColor"] = systemAccent;
+        resources["AccentFillColorDefaultBrush"] = Frozen(systemAccent);
         resources["AccentTextFillColorPrimaryBrush"] = Frozen(text);
     }
 

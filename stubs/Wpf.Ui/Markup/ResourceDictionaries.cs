@@ -5,7 +5,7 @@ using Wpf.Ui.Appearance;
 
 namespace Wpf.Ui.Markup;
 
-/// <summary>The brushes of the light or dark theme (Resources/Theme/*.xaml).</summary>
+/// <summary>The brushes of the theme (Resources/Theme/Light.xaml).</summary>
 public class ThemesDictionary : ResourceDictionary
 {
     private ApplicationTheme _theme;

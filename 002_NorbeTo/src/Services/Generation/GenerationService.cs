@@ -274,7 +274,10 @@ namespace NorbeTo.Services.Generation
     /// for its layers: the resolved result file goes to the window, a failure to a snackbar, and
     /// the window's preview stops pulsing either way.
     /// </summary>
-    public class GenerationToolPresenterService(IUiPulseService uiPulseService, IFileResolver fileResolver, ISnackbarService snackbarService) : IGenerationToolPresenterService
+    public class GenerationToolPresenterService(
+        IUiPulseService uiPulseService,
+        IFileResolver fileResolver,
+        ISnackbarService snackbarService) : IGenerationToolPresenterService
     {
         private readonly IUiPulseService _uiPulseService = uiPulseService ?? throw new ArgumentNullException(nameof(uiPulseService));
         private readonly IFileResolver _fileResolver = fileResolver ?? throw new ArgumentNullException(nameof(fileResolver));

@@ -15,12 +15,16 @@ public partial class SecurityPage : INavigableView<SecurityViewModel>
 
         InitializeComponent();
 
-        // A PasswordBox can't bind its Password, so the boxes are emptied here when the view model clears its fields.
+        // A PasswordBox can't bind its Password, so the boxes are emptied here when the view model
+        // clears its fields.
         ViewModel.PropertyChanged += (_, _) =>
         {
-            if (string.IsNullOrEmpty(ViewModel.CurrentPassword) && CurrentPasswordInput.Password.Length > 0) CurrentPasswordInput.Clear();
-            if (string.IsNullOrEmpty(ViewModel.NewPassword) && NewPasswordInput.Password.Length > 0) NewPasswordInput.Clear();
-            if (string.IsNullOrEmpty(ViewModel.PasswordConfirm) && PasswordConfirmInput.Password.Length > 0) PasswordConfirmInput.Clear();
+            if (string.IsNullOrEmpty(ViewModel.CurrentPassword) && CurrentPasswordInput.Password.Length > 0)
+                CurrentPasswordInput.Clear();
+            if (string.IsNullOrEmpty(ViewModel.NewPassword) && NewPasswordInput.Password.Length > 0)
+                NewPasswordInput.Clear();
+            if (string.IsNullOrEmpty(ViewModel.PasswordConfirm) && PasswordConfirmInput.Password.Length > 0)
+                PasswordConfirmInput.Clear();
         };
     }
 

@@ -14,11 +14,14 @@ public partial class ResetPasswordPage : UserControl
         DataContext = viewModel;
         InitializeComponent();
 
-        // A PasswordBox can't bind its Password, so the boxes are emptied here when the view model clears its fields.
+        // A PasswordBox can't bind its Password, so the boxes are emptied here when the view model
+        // clears its fields.
         ViewModel.PropertyChanged += (_, _) =>
         {
-            if (string.IsNullOrEmpty(ViewModel.NewPassword) && NewPasswordInput.Password.Length > 0) NewPasswordInput.Clear();
-            if (string.IsNullOrEmpty(ViewModel.ConfirmNewPassword) && ConfirmNewPasswordInput.Password.Length > 0) ConfirmNewPasswordInput.Clear();
+            if (string.IsNullOrEmpty(ViewModel.NewPassword) && NewPasswordInput.Password.Length > 0)
+                NewPasswordInput.Clear();
+            if (string.IsNullOrEmpty(ViewModel.ConfirmNewPassword) && ConfirmNewPasswordInput.Password.Length > 0)
+                ConfirmNewPasswordInput.Clear();
         };
     }
 
