@@ -1,8 +1,10 @@
-// The model viewer: shows the glTF/GLB that WebModel3dViewer posts ("load"), exports it as GLB,
-// captures it as PNG, and posts the toolbar's clicks back as "ui-action" messages.
+// The model viewer: shows the glTF/GLB, OBJ or FBX that WebModel3dViewer posts ("load"), exports it
+// as GLB, captures it as PNG, and posts the toolbar's clicks back as "ui-action" messages.
 import * as THREE from 'three';
 import { OrbitControls } from 'three/addons/controls/OrbitControls.js';
 import { GLTFLoader } from 'three/addons/loaders/GLTFLoader.js';
+import { OBJLoader } from 'three/addons/loaders/OBJLoader.js';
+import { FBXLoader } from 'three/addons/loaders/FBXLoader.js';
 import { GLTFExporter } from 'three/addons/exporters/GLTFExporter.js';
 
 const webview = window.chrome.webview;
@@ -78,11 +80,15 @@ function disposeModel() {
 async function load(url, requestId) {
     latestRequestId = requestId;
     try {
-        const gltf = await new GLTFLoader().loadAsync(url);
+        // The control hosts each file under its own extension; anything else is read as glTF.
+        const extension = new URL(url).pathname.split('.').pop().toLowerCase();
+        const loaded = extension === 'obj' ? await new OBJLoader().loadAsync(url)
+            : extension === 'fbx' ? await new FBXLoader().loadAsync(url)
+            : (await new GLTFLoader().loadAsync(url)).scene;
         // A newer load was posted meanwhile: it decides what is shown.
         if (requestId !== latestRequestId) return;
         disposeModel();
-        model = gltf.scene;
+        model = loaded;
         scene.add(model);
         frame(model);
         post({ type: 'model-loaded', requestId });

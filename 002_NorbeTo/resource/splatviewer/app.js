@@ -1,4 +1,4 @@
-// The splat viewer: shows the .ply/.splat/.ksplat that WebSplatViewer posts ("load"), captures it
+// The splat viewer: shows the .spz that WebSplatViewer posts ("load"), captures it
 // as PNG, and offers the share link the control hands over.
 import * as GaussianSplats3D from './node_modules/@mkkellogg/gaussian-splats-3d/build/gaussian-splats-3d.module.js';
 
@@ -17,9 +17,10 @@ async function load(url, requestId) {
         await viewer?.dispose();
         // Without cross-origin isolation the page has no SharedArrayBuffer for the sort worker.
         viewer = new GaussianSplats3D.Viewer({ sharedMemoryForWorkers: false, gpuAcceleratedSort: false });
-        await viewer.addSplatScene(url, {
+        // The library's promise drops then()'s rejection handler; its catch() hands a failure on.
+        await new Promise((resolve, reject) => viewer.addSplatScene(url, {
             onProgress: (percent, label) => post({ type: 'status', message: `Loading ${label ?? ''}` }),
-        });
+        }).then(resolve).catch(reject));
         viewer.start();
         post({ type: 'splat-loaded', requestId });
     } catch (error) {
