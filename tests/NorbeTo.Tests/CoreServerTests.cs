@@ -1,18 +1,13 @@
 using System.Net;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorbeTo.Core;
 using NorbeTo.Core.Authentication;
 using NorbeTo.Core.Authentication.Abstractions;
 using NorbeTo.Core.ExternalClients;
-using NorbeTo.Core.Extensions;
 using NorbeTo.Core.ExternalClients.Server;
 using NorbeTo.Core.ExternalClients.Server.Payment;
 using NorbeTo.Core.Fingerprints;
@@ -28,9 +23,9 @@ using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Core.Tools.Contracts;
 using NorbeTo.Core.Workspaces;
 using NorbeTo.Domain.ImageGeneration;
-using NorbeTo.Infrastructure.Windows;
 using NorbeTo.Services.Generation;
 using Xunit;
+using static NorbeTo.Tests.TestServices;
 
 namespace NorbeTo.Tests;
 
@@ -41,87 +36,32 @@ namespace NorbeTo.Tests;
 /// </summary>
 public class CoreServerTests
 {
-    [ModuleInitializer]
-    internal static void KeepUserDataInTemp() =>
-        // The token store (user.config under LocalApplicationData) goes to a temp folder.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("norbeto-tests").FullName);
-
-    private sealed class FakeServer(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
-            Requests.Add((request, body));
-            return answer(request, body);
-        }
-    }
-
-    private sealed class PlainProtection : IDataProtection
-    {
-        public string Encrypt(string token) => token;
-        public string Decrypt(string encryptedToken) => encryptedToken;
-    }
-
     /// <summary>
     /// The node, tool-window and history presenters (WPF in the app). It records what the node and
-    /// tool-window ones are handed; one SetFailed serves both, told apart by the id.
+    /// the tool-window ones are handed, each apart.
     /// </summary>
     private sealed class Presenters : IGenerationNodePresenterService, IGenerationToolPresenterService, IGenerationHistoryPresenterService
     {
-        public List<string> Calls { get; } = [];
+        public List<string> NodeCalls { get; } = [];
+        public List<string> ToolCalls { get; } = [];
 
         public Task PendingGeneration(InferenceWorkflowItem workflowItem, MediaGenerationRequest request, ImageDetails imageDetails, Guid dummyNodeId)
         {
-            Calls.Add($"pending {dummyNodeId}");
+            NodeCalls.Add($"pending {dummyNodeId}");
             return Task.CompletedTask;
         }
 
-        public void UpdateProgress(InferenceWorkflowItem message) => Calls.Add($"progress {message.InferenceAttemptId}");
-        public void SetSucceeded(InferenceWorkflowItem message, Guid nodeId) => Calls.Add($"succeeded {nodeId}");
-        public void SetFailed(InferenceWorkflowItem message, Guid nodeId) => Calls.Add($"failed {nodeId}");
-        public void SetFailedInternal(Guid nodeId, string error) => Calls.Add($"failed {nodeId}");
-        public void Reset(Guid nodeId) => Calls.Add($"reset {nodeId}");
+        public void UpdateProgress(InferenceWorkflowItem message) => NodeCalls.Add($"progress {message.InferenceAttemptId}");
+        public void SetSucceeded(InferenceWorkflowItem message, Guid nodeId) => NodeCalls.Add($"succeeded {nodeId}");
+        public void SetFailed(InferenceWorkflowItem message, Guid nodeId) => NodeCalls.Add($"failed {nodeId}");
+        public void SetFailedInternal(Guid nodeId, string error) => NodeCalls.Add($"failed {nodeId}");
+        public void Reset(Guid nodeId) => NodeCalls.Add($"reset {nodeId}");
+        void IGenerationToolPresenterService.SetSucceeded(InferenceWorkflowItem message, Guid toolWindowId) => ToolCalls.Add($"succeeded {toolWindowId}");
+        void IGenerationToolPresenterService.SetFailed(InferenceWorkflowItem message, Guid toolWindowId) => ToolCalls.Add($"failed {toolWindowId}");
         public void RegisterTool(Guid toolWindowId, object pulseKey, Action<string> showResult) { }
         public void Attach(System.Collections.ObjectModel.ObservableCollection<InferenceWorkflowItem> items) { }
         public void Detach(System.Collections.ObjectModel.ObservableCollection<InferenceWorkflowItem> items) { }
         public void Update(InferenceWorkflowItem item) { }
-    }
-
-    private static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>
-        new(status) { Content = JsonContent.Create(body) };
-
-    private static string Jwt(string userId, DateTime expires)
-    {
-        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." +
-               Part($"{{\"sub\":\"{userId}\",\"exp\":{new DateTimeOffset(expires).ToUnixTimeSeconds()}}}") + ".";
-    }
-
-    /// <summary>
-    /// Core's registrations as the app makes them, over a test configuration, with the test's
-    /// server as the primary handler of both server clients. DPAPI is Windows-only, so the token
-    /// store encrypts with a plain protection here.
-    /// </summary>
-    private static ServiceProvider Services(FakeServer server)
-    {
-        var configuration = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "app", "appsettings.json"))
-            .AddInMemoryCollection([new("ExternalClients:Server:Address", "http://server.test/")])
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.RegisterCoreServices(configuration);
-        services.RegisterWindowsInfrastructure();
-        services.AddSingleton<IDataProtection, PlainProtection>();
-        foreach (var name in new[] { HttpClientNames.Server, HttpClientNames.TokenRefresher })
-            services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => server);
-        var provider = services.BuildServiceProvider();
-        // Each test starts signed out, whatever an earlier test stored.
-        provider.GetRequiredService<IJwtManager>().RemoveToken();
-        return provider;
     }
 
     [Fact]
@@ -133,7 +73,7 @@ public class CoreServerTests
             "/api/account/login" => Json(new { succeeded = true, accessToken = token, refreshToken = "r1", expiresAt = DateTime.UtcNow.AddDays(1) }),
             _ => Json(new { creditsBalance = 12.5m })
         });
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         var auth = provider.GetRequiredService<IAuthService>();
 
         var login = await auth.Login("a@b.c", "Secret-1", rememberMe: true);
@@ -157,7 +97,7 @@ public class CoreServerTests
             "/api/account/refresh-token" => Json(new { accessToken = fresh, refreshToken = "r2", expiresAt = DateTime.UtcNow.AddDays(1) }),
             _ => new HttpResponseMessage(HttpStatusCode.Unauthorized)
         });
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddMinutes(-5)), "r1", DateTime.UtcNow.AddDays(1)));
         var recipient = new object();
         HttpRequestUnauthorizedMessage? reported = null;
@@ -179,9 +119,9 @@ public class CoreServerTests
     public async Task SignOut_RequestedByTheServer_StopsRequests_AndSigningOutRemovesTheToken()
     {
         var server = new FakeServer((_, _) => Json(new Dictionary<string, bool>()));
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         var jwt = provider.GetRequiredService<IJwtManager>();
-        jwt.SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        SignIn(provider);
         var client = provider.GetRequiredService<ServerHttpClient>();
         var auth = provider.GetRequiredService<IAuthService>();
 
@@ -203,7 +143,7 @@ public class CoreServerTests
         Guid nodeAttempt = Guid.NewGuid(), toolAttempt = Guid.NewGuid(), nodeId = Guid.NewGuid(), toolWindowId = Guid.NewGuid();
         var attempts = new Queue<Guid>([nodeAttempt, toolAttempt]);
         var server = new FakeServer((_, _) => Json(new { inferenceAttemptId = attempts.Dequeue(), createdAt = DateTime.UtcNow, status = "Created" }));
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         var presenters = new Presenters();
         var generation = new GenerationService(provider.GetRequiredService<ServerHttpClient>(), presenters, presenters,
             new GenerationPainterPresenterService(provider.GetRequiredService<IFileResolver>()), presenters, NullLogger<GenerationService>.Instance);
@@ -215,7 +155,8 @@ public class CoreServerTests
             WeakReferenceMessenger.Default.Send(new InferenceServerMessage(new InferenceWorkflowItem { InferenceAttemptId = attempt, CreatedAt = DateTime.UtcNow, Status = status }));
         WeakReferenceMessenger.Default.UnregisterAll(generation);
 
-        Assert.Equal([$"pending {nodeId}", $"succeeded {nodeId}", $"failed {toolWindowId}"], presenters.Calls);
+        Assert.Equal([$"pending {nodeId}", $"succeeded {nodeId}"], presenters.NodeCalls);
+        Assert.Equal([$"failed {toolWindowId}"], presenters.ToolCalls);
     }
 
     [Fact]
@@ -226,7 +167,7 @@ public class CoreServerTests
             "/api/account/register" => Json(new { codeResendToken = "resend-1" }),
             _ => Json(new { errors = new Dictionary<string, string[]> { ["Email"] = ["Unknown address"] } }, HttpStatusCode.BadRequest)
         });
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         var auth = provider.GetRequiredService<IAuthService>();
 
         var registered = await auth.Register("a@b.c", "Secret-1", "Secret-1");
@@ -244,7 +185,7 @@ public class CoreServerTests
     public async Task DnsFailures_AreTriedTwiceInAll()
     {
         var server = new FakeServer((_, _) => throw new HttpRequestException(HttpRequestError.NameResolutionError, "no such host"));
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
 
         var result = await provider.GetRequiredService<ServerHttpClient>().GetFeatureFlags();
 
@@ -257,8 +198,8 @@ public class CoreServerTests
     public async Task CloudSave_RefusedByItsLocalValidation_NeverReachesTheServer()
     {
         var server = new FakeServer((_, _) => Json(new { }));
-        using var provider = Services(server);
-        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        using var provider = CoreServices(server);
+        SignIn(provider);
         var storage = provider.GetRequiredService<IProjectCloudStorageService>();
         var state = new CloudProjectState("user-1", "  ", null);
 
@@ -274,8 +215,8 @@ public class CoreServerTests
     public async Task CloudSave_LostConnection_KeepsTheSaveAsPending()
     {
         var server = new FakeServer((_, _) => throw new HttpRequestException(HttpRequestError.ConnectionError, "connection reset"));
-        using var provider = Services(server);
-        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        using var provider = CoreServices(server);
+        SignIn(provider);
         var state = new CloudProjectState("user-1", "House", null);
 
         await Assert.ThrowsAsync<IOException>(() => provider.GetRequiredService<IProjectCloudStorageService>()
@@ -297,8 +238,8 @@ public class CoreServerTests
             id, createdAt = DateTime.UtcNow, fileSha256 = new string('a', 64),
             version = body.Contains("name=Version") ? "v2" : "v1"
         }));
-        using var provider = Services(server);
-        provider.GetRequiredService<IJwtManager>().SaveToken(new AuthToken(Jwt("user-1", DateTime.UtcNow.AddHours(1)), "r1", DateTime.UtcNow.AddDays(1)));
+        using var provider = CoreServices(server);
+        SignIn(provider);
         var storage = provider.GetRequiredService<IProjectCloudStorageService>();
         var state = new CloudProjectState("user-1", "House", null);
         var node = new NodeDto { Id = Guid.NewGuid() };
@@ -327,7 +268,7 @@ public class CoreServerTests
             "/api/subscription/plan" => Json(new[] { new { planId = Guid.NewGuid(), planName = "Pro", showTrial = false } }),
             _ => Json(new { items = new[] { new { userId = "u2", userEmail = "m@b.c", role = "Member", credits = 40 } }, totalCount = 21, page = 2 })
         });
-        using var provider = Services(server);
+        using var provider = CoreServices(server);
         var organizationId = Guid.NewGuid();
 
         var activation = await provider.GetRequiredService<ISubscriptionEligibilityService>().GetActivationStateAsync();

@@ -4,13 +4,10 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using NorbeTo.Core;
 using NorbeTo.Core.Authentication;
-using NorbeTo.Core.Authentication.Abstractions;
 using NorbeTo.Core.FeatureFlags;
 using NorbeTo.Core.Logging;
 using NorbeTo.Core.Media;
@@ -19,9 +16,9 @@ using NorbeTo.Core.Projects.Local;
 using NorbeTo.Core.Realtime;
 using NorbeTo.Core.Realtime.Messages;
 using NorbeTo.Core.Services;
-using NorbeTo.Core.Services.Abstractions;
 using NorbeTo.Core.Workspaces;
 using Xunit;
+using static NorbeTo.Tests.TestServices;
 
 // Several classes store settings in the one user.config (ConfigService), which is not safe to
 // write from two tests at once.
@@ -34,31 +31,6 @@ namespace NorbeTo.Tests;
 /// </summary>
 public class CoreServicesTests
 {
-    private static string Jwt(string userId)
-    {
-        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." +
-               Part($"{{\"sub\":\"{userId}\",\"exp\":{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}") + ".";
-    }
-
-    private sealed class SignedIn(string userId) : IJwtManager
-    {
-        public AuthToken GetToken() => new(Jwt(userId), "refresh", DateTime.UtcNow.AddDays(1));
-        public void SaveToken(AuthToken authToken) { }
-        public void RemoveToken() { }
-        public bool HasValidToken() => true;
-        public bool IsAccessTokenExpired(string accessToken) => false;
-    }
-
-    private sealed class NoRefresh : IRefreshTokenClient
-    {
-        public Task<Result<AuthToken>> RefreshTokenAsync(string refreshToken, string accessToken, CancellationToken cancellationToken) =>
-            Task.FromResult(Result<AuthToken>.Failure("no refresh in tests"));
-    }
-
-    private static IConfiguration Config(params (string Key, string Value)[] values) =>
-        new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => new KeyValuePair<string, string?>(v.Key, v.Value))).Build();
-
     [Fact]
     public void RecentProjects_NewestFirst_OncePerPath_Limited_AndMissingFilesCleanedUp()
     {
@@ -104,39 +76,20 @@ public class CoreServicesTests
         await Assert.ThrowsAsync<InvalidDataException>(() => storage.LoadFromStreamAsync(new MemoryStream(Encoding.UTF8.GetBytes("null")), default));
     }
 
-    private sealed class LogEndpoint : HttpMessageHandler
-    {
-        public TaskCompletionSource<(HttpRequestMessage Request, string Body)> First { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            First.TrySetResult((request, await request.Content!.ReadAsStringAsync(ct)));
-            return new HttpResponseMessage(HttpStatusCode.OK);
-        }
-    }
-
     [Fact]
     public async Task ServerLogging_QueuesTheUsersWarnings_AndPostsThemWithTheirToken()
     {
-        var endpoint = new LogEndpoint();
-        var configuration = Config(
-            ("ExternalClients:Server:Address", "http://server.test/"),
-            ("ServerLogging:Enabled", "true"),
-            ("ServerLogging:SendIntervalSeconds", "0"));
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(configuration);
-        services.AddSingleton<IJwtManager>(new SignedIn("user-1"));
-        services.AddSingleton<IRefreshTokenClient, NoRefresh>();
-        services.AddSingleton<AccessTokenRefresher>();
-        services.AddSingleton<SignOutRequestService>();
-        services.AddSingleton<IUserPreferencesService, UserPreferencesService>();
-        services.AddSingleton<ApplicationUpdateManager>();
-        services.AddServerLogging(configuration);
-        services.AddHttpClient("ClientLogs").ConfigurePrimaryHttpMessageHandler(() => endpoint);
-        await using var provider = services.BuildServiceProvider();
-        foreach (var hosted in provider.GetServices<IHostedService>())
-            await hosted.StartAsync(default);
+        var first = new TaskCompletionSource<(HttpRequestMessage Request, string Body)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var server = new FakeServer((request, body) =>
+        {
+            first.TrySetResult((request, body));
+            return new HttpResponseMessage(HttpStatusCode.OK);
+        });
+        await using var provider = CoreServices(server, services => services.AddSingleton<ApplicationUpdateManager>(),
+            ("ServerLogging:Enabled", "true"), ("ServerLogging:SendIntervalSeconds", "0"));
+        var token = SignIn(provider);
+        var sender = provider.GetServices<IHostedService>().OfType<ServerLogSendingService>().Single();
+        await sender.StartAsync(default);
         var logger = provider.GetRequiredService<ILogger<CoreServicesTests>>();
 
         // Below the level, and suppressed: neither is queued, so the first upload is the third.
@@ -144,14 +97,13 @@ public class CoreServicesTests
         using (ServerLogContext.Suppress())
             logger.LogWarning("from the upload itself");
         logger.LogWarning("disk full");
-        var (request, body) = await endpoint.First.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var (request, body) = await first.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await sender.StopAsync(default);
 
         Assert.Equal("http://server.test/api/ClientLogger/add-log", request.RequestUri!.ToString());
-        Assert.Equal($"Bearer {Jwt("user-1")}", request.Headers.Authorization!.ToString());
+        Assert.Equal($"Bearer {token}", request.Headers.Authorization!.ToString());
         Assert.Contains("disk full", body);
         Assert.Contains("\"level\":\"Warning\"", body);
-        foreach (var hosted in provider.GetServices<IHostedService>())
-            await hosted.StopAsync(default);
     }
 
     private sealed class NotificationHub : Hub
@@ -178,17 +130,10 @@ public class CoreServicesTests
         hub.MapHub<NotificationHub>("/hubs/notifications");
         await hub.StartAsync();
 
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton(Config(("ExternalClients:Server:Address", hub.Urls.Single() + "/")));
-        services.AddSingleton<IJwtManager>(new SignedIn("user-1"));
-        services.AddSingleton<IRefreshTokenClient, NoRefresh>();
-        services.AddSingleton<AccessTokenRefresher>();
-        services.AddSingleton<SignOutRequestService>();
-        services.AddSingleton<FeatureFlagService>();
-        services.AddSingleton<MediaUpdateWaiter>();
-        services.AddSingleton<SignalRealtimeHandler>();
-        await using var provider = services.BuildServiceProvider();
+        // The feature flags the handler loads on connecting are not found, so only the hub's count.
+        var server = new FakeServer((_, _) => new HttpResponseMessage(HttpStatusCode.NotFound));
+        await using var provider = CoreServices(server, null, ("ExternalClients:Server:Address", hub.Urls.Single() + "/"));
+        SignIn(provider);
         var flagsChanged = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var deleted = new TaskCompletionSource<Guid>(TaskCreationOptions.RunContinuationsAsynchronously);
         var statuses = new List<RealtimeConnectionStatus>();
