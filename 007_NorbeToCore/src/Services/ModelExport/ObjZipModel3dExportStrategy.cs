@@ -20,7 +20,7 @@ public sealed class ObjZipModel3dExportStrategy : IModel3dExportStrategy
     {
         using var workspace =
             await Model3dExportWorkspace.CreateAsync(sourceGlb, cancellationToken);
-        var glb = await File.ReadAllBytesAsync(workspace.SourceGlbPath, cancellationToken);
+        var glb = sourceGlb.ToArray();
         var name = Path.GetFileNameWithoutExtension(destinationPath) is { Length: > 0 } n ? n : "model";
         var package = Path.Combine(workspace.Directory, "package");
         var zip = Path.Combine(workspace.Directory, "model.zip");

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace NorbeTo.Infrastructure.Windows.Interop;
 
 /// <summary>
-/// The user32 calls behind DisplayInterop and CaptureWindowInterop.
+/// The user32 calls behind DisplayInterop, CaptureWindowInterop and CaptureRegionFrame.
 /// </summary>
 internal static class NativeMethods
 {
@@ -63,6 +63,9 @@ internal static class NativeMethods
 
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern bool GetClientRect(IntPtr hwnd, out RECT rect);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    internal static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
 
     [DllImport("user32.dll")]
     internal static extern bool ClientToScreen(IntPtr hwnd, ref POINT point);

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -124,21 +123,8 @@ public sealed class CaptureRegionFrame : IDisposable
     private Rect WindowPixels()
     {
         var handle = new WindowInteropHelper(_window).Handle;
-        return GetWindowRect(handle, out var rect)
+        return NativeMethods.GetWindowRect(handle, out var rect)
             ? new Rect(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top)
             : ScreenBounds(_region);
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeRect
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(IntPtr hWnd, out NativeRect rect);
 }
