@@ -268,7 +268,11 @@ namespace NorbeTo.Attached
                 // meanwhile.
                 fe.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
                 {
-                    if (GetIsRunning(fe)) StartContinuous(fe);
+                    if (GetIsRunning(fe))
+                    {
+                        EnsureHooks(fe);
+                        StartContinuous(fe);
+                    }
                 }));
             }
         }
@@ -407,19 +411,20 @@ namespace NorbeTo.Attached
             if (st.Adorner != null)
             {
                 st.Adorner.StopAnimation();
-                // The adorner is removed from its layer and the hooks are detached, so an element
-                // that is loaded again starts from fresh state.
+                // The adorner is removed from its layer and the hooks are detached (Loaded stays
+                // hooked while running), so an element that is loaded again starts from fresh state.
                 AdornerLayer.GetAdornerLayer(fe)?.Remove(st.Adorner);
                 st.Adorner = null;
             }
 
-            if (st.HookedLoaded) fe.Loaded -= Fe_Loaded;
+            var keepLoaded = st.HookedLoaded && GetIsRunning(fe);
+            if (st.HookedLoaded && !keepLoaded) fe.Loaded -= Fe_Loaded;
             if (st.HookedUnloaded) fe.Unloaded -= Fe_Unloaded;
             if (st.HookedSizeChanged) fe.SizeChanged -= Fe_SizeChanged;
 
             // Clearing the state lets EnsureHooks subscribe the events again on the next start or
             // pulse.
-            SetState(fe, null);
+            SetState(fe, keepLoaded ? new State { HookedLoaded = true } : null);
         }
 
         private static State GetOrCreateAdornerState(FrameworkElement fe)
@@ -520,7 +525,8 @@ namespace NorbeTo.Attached
             public void UpdateGeometryAndDash()
             {
                 UpdateGeometry();
-                ConfigureDashArray();
+                if (!(AdornedElement is FrameworkElement fe && GetEffectMode(fe) == FlowPulseEffectMode.Pulse))
+                    ConfigureDashArray();
                 InvalidateMeasure();
                 InvalidateArrange();
             }
