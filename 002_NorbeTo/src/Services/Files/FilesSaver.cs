@@ -117,14 +117,22 @@ namespace NorbeTo.Services.Files
                     targetFolder = folderDialog.SelectedPath;
                 }
 
-                // Two sources with the same file name still produce the same target path, and the
-                // later one overwrites the earlier.
+                // Two sources with the same file name get a numbered suffix so each has its own
+                // target path.
+                var usedTargetPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var saveRequests = uniqueSources
                 .Select(source =>
                 {
                     var mediaType = MediaTypeMapper.GetFromUrl(source);
                     var fileName = SetMediaFileName(source, mediaType);
                     var targetPath = Path.Combine(targetFolder, fileName);
+                    var suffix = 1;
+                    while (!usedTargetPaths.Add(targetPath))
+                    {
+                        targetPath = Path.Combine(
+                            targetFolder,
+                            $"{Path.GetFileNameWithoutExtension(fileName)}_{suffix++}{Path.GetExtension(fileName)}");
+                    }
 
                     return new
                     {
