@@ -47,8 +47,14 @@ public sealed class GenerationPainterPresenterService(IFileResolver fileResolver
         // later pending result overwrites an earlier one.
         if (!_layerCallbacks.TryGetValue(layerId, out var callbacks))
         {
-            _pendingResults[layerId] = PendingPainterLayerResult.Success(message);
-            return;
+            var pending = PendingPainterLayerResult.Success(message);
+            _pendingResults[layerId] = pending;
+
+            // A layer that registered meanwhile may have looked before the result was stored, so
+            // the stored result is taken back and delivered here once the callbacks are present.
+            if (!_layerCallbacks.TryGetValue(layerId, out callbacks)
+                || !_pendingResults.TryRemove(new KeyValuePair<Guid, PendingPainterLayerResult>(layerId, pending)))
+                return;
         }
 
         // Resolving and decoding the file run off the caller's thread; every failure inside is
@@ -112,8 +118,13 @@ public sealed class GenerationPainterPresenterService(IFileResolver fileResolver
 
         if (!_layerCallbacks.TryGetValue(layerId, out var callbacks))
         {
-            _pendingResults[layerId] = PendingPainterLayerResult.Failure(error);
-            return;
+            var pending = PendingPainterLayerResult.Failure(error);
+            _pendingResults[layerId] = pending;
+
+            // As for a success, a layer that registered meanwhile gets the stored failure here.
+            if (!_layerCallbacks.TryGetValue(layerId, out callbacks)
+                || !_pendingResults.TryRemove(new KeyValuePair<Guid, PendingPainterLayerResult>(layerId, pending)))
+                return;
         }
 
 
