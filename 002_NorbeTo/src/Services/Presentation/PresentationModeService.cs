@@ -71,6 +71,10 @@ public sealed class PresentationModeService : IPresentationModeService
     /// -1 means the current source is shown but none of its downstream nodes.
     /// </summary>
     private int _currentIndex = -1;
+    /// <summary>
+    /// Bumped by each ShowDummy call so an older call resuming after an await can tell it is stale.
+    /// </summary>
+    private int _showDummyVersion;
 
     public event Action<bool>? IsActiveChanged;
 
@@ -460,6 +464,7 @@ public sealed class PresentationModeService : IPresentationModeService
     /// </summary>
     private async Task ShowDummy(MediaNodeViewModel node)
     {
+        var version = ++_showDummyVersion;
         CancelCompletionTimer(node.Id);
         DeleteTemporaryConnectionsForTarget(node.Id);
         DeleteDummyForTarget(node.Id);
@@ -482,6 +487,10 @@ public sealed class PresentationModeService : IPresentationModeService
             ?? inputNodes.FirstOrDefault()
             ?? FindSourceNodeFor(node);
         await UpdateSourceNodeSidePanels(sourceNode);
+        if (!IsDummyRequestCurrent(node.Id, version))
+        {
+            return;
+        }
         // Inputs are revealed before the temporary connections are built, since only connections
         // to visible nodes are copied.
         RevealInputNodes(inputNodes);
@@ -492,6 +501,15 @@ public sealed class PresentationModeService : IPresentationModeService
             engine.InputMediaKind);
         if (dummyNode is null)
         {
+            return;
+        }
+
+        if (!IsDummyRequestCurrent(node.Id, version))
+        {
+            if (!_dummyNodeIdsByTargetNodeId.ContainsValue(dummyNode.Id) && FindNode(dummyNode.Id) is not null)
+            {
+                EditorApi.Instance.DeleteNode(dummyNode.Id);
+            }
             return;
         }
 
@@ -510,6 +528,15 @@ public sealed class PresentationModeService : IPresentationModeService
         CreateTemporaryConnectionsForTarget(node, dummyNode, isProcessing: false);
         _dummyMediaNodeService.RequestDummyMediaNodeSync(BuildDummyState(engine), dummyNode);
         EditorApi.Instance.ZoomToNode(dummyNode.Id, 0.8, 20, 400, false);
+    }
+
+    private bool IsDummyRequestCurrent(Guid nodeId, int version)
+    {
+        return IsActive
+            && version == _showDummyVersion
+            && _currentIndex >= 0
+            && _currentIndex < _orderedNodeIds.Count
+            && _orderedNodeIds[_currentIndex] == nodeId;
     }
 
     private static void PlaceDummyAtTargetNode(DummyMediaNodeViewModel dummyNode, MediaNodeViewModel targetNode)
