@@ -279,7 +279,7 @@ namespace NorbeTo.UserControls.Lists
                         : -1;
                     // Only a single-item replace at a valid position is patched in place; anything
                     // else falls back to a full rebuild.
-                    if (replaceIdx >= 0 && replaceIdx < DisplayItems.Count && e.NewItems?.Count == 1)
+                    if (replaceIdx >= 0 && replaceIdx < DisplayItems.Count && e.NewItems?.Count == 1 && e.NewItems[0] is not null)
                     {
                         var newItem = e.NewItems[0];
                         DisplayItems[replaceIdx] = GetTileContainer(newItem);
