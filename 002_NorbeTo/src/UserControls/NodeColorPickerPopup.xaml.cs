@@ -28,6 +28,11 @@ public partial class NodeColorPickerPopup : UserControl
             Mouse.PreviewMouseDownOutsideCapturedElementEvent,
             new MouseButtonEventHandler(Popup_PreviewMouseDownOutsideCapturedElement),
             true);
+        // Capture taken elsewhere (or lost on deactivation) while open also dismisses the picker.
+        AddHandler(
+            Mouse.LostMouseCaptureEvent,
+            new MouseEventHandler(Picker_LostMouseCapture),
+            true);
     }
     public static Task<string> ShowAtMouseAsync(UIElement placementTarget)
     {
@@ -67,6 +72,24 @@ public partial class NodeColorPickerPopup : UserControl
     }
     private void Popup_PreviewMouseDownOutsideCapturedElement(object sender, MouseButtonEventArgs e)
     {
+        _result.TrySetResult(null);
+        ClosePopup();
+    }
+    private void Picker_LostMouseCapture(object sender, MouseEventArgs e)
+    {
+        if (_popup == null || !_popup.IsOpen)
+        {
+            return;
+        }
+        if (Mouse.Captured is DependencyObject captured && IsAncestorOf(captured))
+        {
+            return;
+        }
+        // A child (such as a color button) released its own capture: take it back for this control.
+        if (Mouse.Captured == null && e.OriginalSource != this && Mouse.Capture(this, CaptureMode.SubTree))
+        {
+            return;
+        }
         _result.TrySetResult(null);
         ClosePopup();
     }
