@@ -467,6 +467,7 @@ internal sealed class PainterImageController
     {
         ImageSnapshot[] before = CaptureSnapshots(context.ImageCanvas);
         context.SelectImage(null);
+        context.SetSourceImage(null);
         ClearImageItems(context.ImageCanvas);
         context.CommitImagesReplaced(before, Array.Empty<ImageSnapshot>(), "Clear images");
     }
@@ -497,6 +498,11 @@ internal sealed class PainterImageController
         // including indices.
         ImageSnapshot[] before = CaptureSnapshots(context.ImageCanvas);
         context.ImageCanvas.Children.Remove(image);
+        if (image.IsDocumentSource)
+        {
+            context.SetSourceImage(null);
+        }
+
         if (ReferenceEquals(context.SelectedImage(), image))
         {
             context.SelectImage(null);
