@@ -408,8 +408,8 @@ internal sealed partial class PainterLayerController
     }
 
     /// <summary>
-    /// Pixels whose centre lies outside the polygon get alpha zero; colour bytes are left as they
-    /// are, so in premultiplied Pbgra32 those pixels keep non-zero colour with zero alpha. The
+    /// Pixels whose centre lies outside the polygon get all four bytes set to zero, so in
+    /// premultiplied Pbgra32 they are fully transparent with no colour. The
     /// result is frozen so it can be shared across threads.
     /// </summary>
     private static BitmapSource ApplyPolygonAlphaMask(BitmapSource bitmap, int width, int height, IReadOnlyList<System.Windows.Point> polygon)
@@ -430,7 +430,7 @@ internal sealed partial class PainterLayerController
                 if (!IsPointInPolygon(new System.Windows.Point(x + 0.5, y + 0.5), polygon))
                 {
                     var offset = y * stride + x * 4;
-                    pixels[offset + 3] = 0;
+                    Array.Clear(pixels, offset, 4);
                 }
             }
         }
