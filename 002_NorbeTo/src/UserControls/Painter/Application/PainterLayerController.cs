@@ -136,10 +136,10 @@ internal sealed partial class PainterLayerController
                         // outline merely touches an edge.
                         if (useSelectionMask && !IsPointInPolygon(new Point(tileX + column + 0.5, tileY + row + 0.5), selectionPoints!))
                         {
-                            // Only alpha is cleared. With Pbgra32 the colour channels are
-                            // premultiplied, so those stale colour bytes never show once alpha is
-                            // zero.
-                            tileBytes[pixelOffset + 3] = 0;
+                            // All four channels are cleared. With Pbgra32 the colour channels are
+                            // premultiplied, so they must be zero along with alpha to stay
+                            // invisible.
+                            Array.Clear(tileBytes, pixelOffset, 4);
                         }
 
                         // Checked after masking, so a tile whose pixels are all outside the
