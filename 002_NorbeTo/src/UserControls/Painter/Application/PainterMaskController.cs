@@ -1010,8 +1010,8 @@ internal sealed class PainterMaskController
         // offset and scaled by mask size over item size; e.g. an item 500 wide at left 100 with a
         // 1000-wide mask maps x=150 to 100.
         return new Point(
-            (canvasPoint.X - GetCanvasLeft(image)) * (activeMask?.Width ?? 1) / Math.Max(1, image.Width),
-            (canvasPoint.Y - GetCanvasTop(image)) * (activeMask?.Height ?? 1) / Math.Max(1, image.Height));
+            (canvasPoint.X - GetCanvasLeft(image)) * (activeMask?.Width ?? 1) / Math.Max(1, image.Width > 0 ? image.Width : image.ActualWidth),
+            (canvasPoint.Y - GetCanvasTop(image)) * (activeMask?.Height ?? 1) / Math.Max(1, image.Height > 0 ? image.Height : image.ActualHeight));
     }
 
     public static double ResolveLayerMaskCoordinateScale(PainterLayerItem? activeMaskLayer, PainterLayerMask? activeMask)
@@ -1021,7 +1021,7 @@ internal sealed class PainterMaskController
 
         // The same ratio scales brush size and spacing so a stroke looks the same on screen
         // whatever the mask resolution.
-        return activeMask.Width / Math.Max(1, image.Width);
+        return activeMask.Width / Math.Max(1, image.Width > 0 ? image.Width : image.ActualWidth);
     }
 
     private Int32Rect StampLine(Point from, Point to, LayerMaskStrokeContext context)
@@ -1188,7 +1188,7 @@ internal sealed class PainterMaskController
 
         if (dirtyRect is { } targetDirtyRect && !targetDirtyRect.IsEmpty)
         {
-            UpdateSourceMaskPreviewDirtyRect(image, mask, targetDirtyRect, width, height);
+            UpdateSourceMaskPreviewDirtyRect(image, mask, targetDirtyRect, mask.Width, mask.Height);
             image.SourceMaskPreviewMaskVersion = mask.Version;
             image.Source = image.SourceMaskPreviewBitmap;
             PainterDebug.Write(() =>
@@ -1258,8 +1258,7 @@ internal sealed class PainterMaskController
         var preview = image.SourceMaskPreviewBitmap!;
         var basePixels = image.SourceMaskPreviewBasePixels!;
         var baseStride = image.SourceMaskPreviewBaseStride;
-        // The dirty rect is in mask pixels, but it is scaled from the item size here; this matches
-        // the mask only when the mask and item sizes are equal.
+        // The dirty rect is in mask pixels and is scaled from the mask size passed by the caller.
         var previewRect = ScaleRect(dirtyRect, targetWidth, targetHeight, preview.PixelWidth, preview.PixelHeight);
         if (previewRect.IsEmpty)
             return;
