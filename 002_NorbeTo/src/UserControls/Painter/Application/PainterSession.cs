@@ -275,12 +275,22 @@ namespace NorbeTo.UserControls.Painter.Application
                 SetCachedDrawingSaveState(ActiveDrawingKey, snapshot.IsSaved);
 
                 // Evicts from the least recently used end. The 21st distinct key pushes out the
-                // oldest one and drops its unsaved mark, so that drawing's changes no longer count
-                // as unsaved.
+                // oldest saved one. Drawings with unsaved changes are kept, so the cache can grow
+                // past the limit while they stay unsaved.
                 while (DrawingCache.Count > DrawingCacheLimit)
                 {
-                    LinkedListNode<string> oldUsageNode = DrawingCacheUsage.Last!;
-                    DrawingCacheUsage.RemoveLast();
+                    LinkedListNode<string>? oldUsageNode = DrawingCacheUsage.Last;
+                    while (oldUsageNode is not null && (oldUsageNode == usageNode || UnsavedDrawingKeys.Contains(oldUsageNode.Value) || !DrawingCache[oldUsageNode.Value].Snapshot.IsSaved))
+                    {
+                        oldUsageNode = oldUsageNode.Previous;
+                    }
+
+                    if (oldUsageNode is null)
+                    {
+                        break;
+                    }
+
+                    DrawingCacheUsage.Remove(oldUsageNode);
                     DrawingCache.Remove(oldUsageNode.Value);
                     UnsavedDrawingKeys.Remove(oldUsageNode.Value);
                 }
