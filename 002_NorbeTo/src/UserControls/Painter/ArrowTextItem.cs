@@ -916,14 +916,16 @@ public sealed class ArrowTextItem : Canvas
         var headStart = tip + direction * headLength;
         var headWidth = PainterDrawingSizeResolver.Sizes.ResolveArrowHeadWidth(headLength);
         var geometry = new StreamGeometry();
-        using var ctx = geometry.Open();
-        // Figures are open and unfilled, so only the stroke is drawn and hit-tested, and the shaft
-        // and head share one geometry.
-        ctx.BeginFigure(start, false, false);
-        ctx.LineTo(tip, true, false);
-        ctx.BeginFigure(headStart + side * headWidth, false, false);
-        ctx.LineTo(tip, true, false);
-        ctx.LineTo(headStart - side * headWidth, true, false);
+        using (var ctx = geometry.Open())
+        {
+            // Figures are open and unfilled, so only the stroke is drawn and hit-tested, and the shaft
+            // and head share one geometry.
+            ctx.BeginFigure(start, false, false);
+            ctx.LineTo(tip, true, false);
+            ctx.BeginFigure(headStart + side * headWidth, false, false);
+            ctx.LineTo(tip, true, false);
+            ctx.LineTo(headStart - side * headWidth, true, false);
+        }
         // Frozen so the geometry can be reused for rendering and collision tests without change
         // tracking.
         geometry.Freeze();
