@@ -164,6 +164,7 @@ public class ImageItem : Control
         AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnLmbDown), true);
         AddHandler(MouseMoveEvent, new MouseEventHandler(OnMouseMove), true);
         AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler(OnLmbUp), true);
+        AddHandler(LostMouseCaptureEvent, new MouseEventHandler(OnDragCaptureLost), true);
     }
 
     internal FrameworkElement GetAdjustmentEffectTarget()
@@ -487,6 +488,41 @@ public class ImageItem : Control
 
             e.Handled = true;
         }
+    }
+
+    private void OnDragCaptureLost(object sender, MouseEventArgs e)
+    {
+        if (!_isPressing || e.OriginalSource != this)
+        {
+            return;
+        }
+
+        bool wasDragging = _isDragging;
+        _isPressing = false;
+        _isDragging = false;
+        if (wasDragging)
+        {
+            Canvas.SetLeft(this, _dragCurrentLeft);
+            Canvas.SetTop(this, _dragCurrentTop);
+        }
+        RenderTransform = null;
+        _dragTransform = null;
+        var painter = _dragPainter ?? FindAncestor<PainterView>(this);
+        painter?.HideSnapGuides();
+        if (wasDragging)
+        {
+            painter?.CommitImageGeometryChanged(
+                this,
+                _historyStartLeft,
+                _historyStartTop,
+                _historyStartWidth,
+                _historyStartHeight,
+                _historyStartZIndex,
+                "Move image");
+            painter?.RequestEndImageMoveDiagnostics("capture-lost");
+        }
+
+        _dragPainter = null;
     }
 
     // ---- 开始缩放：记录起始几何与固定锚点 ----
