@@ -68,9 +68,11 @@ public partial class PainterView
                         continue;
 
                     var alphaOffset = y * stride + x * 4;
-                    // Only alpha is zeroed; colour bytes stay. In Pbgra32 a pixel with alpha 0 but
-                    // nonzero colour is not a valid premultiplied value, so consumers that sum
-                    // colour channels could pick up residue from outside the lasso.
+                    // All four channels are zeroed. In Pbgra32 a pixel with alpha 0 must also have
+                    // zero colour to be a valid premultiplied value.
+                    pixels[alphaOffset + 0] = 0;
+                    pixels[alphaOffset + 1] = 0;
+                    pixels[alphaOffset + 2] = 0;
                     pixels[alphaOffset + 3] = 0;
                 }
             }
@@ -369,6 +371,9 @@ public partial class PainterView
                         continue;
 
                     var alphaOffset = y * stride + x * 4;
+                    pixels[alphaOffset + 0] = 0;
+                    pixels[alphaOffset + 1] = 0;
+                    pixels[alphaOffset + 2] = 0;
                     pixels[alphaOffset + 3] = 0;
                 }
             }
@@ -445,8 +450,8 @@ public partial class PainterView
             var renderTarget = new RenderTargetBitmap(
                 pixelBounds.Width,
                 pixelBounds.Height,
-                PainterDpiX > 0 ? PainterDpiX : 96d,
-                PainterDpiY > 0 ? PainterDpiY : 96d,
+                96d,
+                96d,
                 PixelFormats.Pbgra32);
             var createMs = Stopwatch.GetTimestamp() - createStart;
 
