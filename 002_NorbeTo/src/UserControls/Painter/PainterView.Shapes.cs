@@ -275,7 +275,7 @@ public partial class PainterView
 
         // The cut is capped at 45% of the shorter adjacent edge so the two cuts can never meet or
         // cross a neighbouring fillet. With edges of 100 and 40 units the fillet is at most 18.
-        var fillet = Math.Clamp(distance, minFillet, Math.Min(startLength, endLength) * 0.45);
+        var fillet = Math.Min(Math.Max(distance, minFillet), Math.Min(startLength, endLength) * 0.45);
         // Both adjacent curves are split so their remaining parts keep the original shape; the
         // left curve is cut at 1 − fillet/startLength, measured back from the corner. This ratio
         // uses straight-line length, so on a curved edge it is an approximation.
