@@ -132,7 +132,7 @@ internal sealed class ExportRenderer
         }
 
         var annotationsStart = Stopwatch.GetTimestamp();
-        if (annotations != null)
+        if (annotations != null && annotations.Visibility == Visibility.Visible)
         {
             var annotationsCanvas = PainterWpfRenderHelpers.BuildAnnotationSnapshot(annotations, targetWidth, targetHeight);
             annotationsCanvas.OpacityMask = createLayerMaskBrush("arrowTextGroup");
