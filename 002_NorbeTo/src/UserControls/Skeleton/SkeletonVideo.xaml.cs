@@ -360,7 +360,10 @@ namespace NorbeTo.UserControls.Skeleton
             mediaElement.LoadedBehavior = MediaState.Manual;
             mediaElement.UnloadedBehavior = MediaState.Manual;
 
-            if (!await EnsureLocalVideoSourceAsync(url))
+            bool ready;
+            try { ready = await EnsureLocalVideoSourceAsync(url); }
+            catch { return; }
+            if (!ready)
                 return;
 
             // Setting Position can throw before the media opens, and that failure is ignored
