@@ -26,7 +26,20 @@ namespace NorbeTo.UserControls.Tables
 
             // The build waits for Loaded so every XAML column is in place; it runs again on each
             // Loaded, which is why both builders clear their panels first.
-            Loaded += (_, _) => BuildTable();
+            Loaded += (_, _) =>
+            {
+                if (ItemsSource is INotifyCollectionChanged collection)
+                {
+                    collection.CollectionChanged -= OnCollectionChanged;
+                    collection.CollectionChanged += OnCollectionChanged;
+                }
+                BuildTable();
+            };
+            Unloaded += (_, _) =>
+            {
+                if (ItemsSource is INotifyCollectionChanged collection)
+                    collection.CollectionChanged -= OnCollectionChanged;
+            };
         }
 
         /// <summary>
@@ -174,7 +187,7 @@ namespace NorbeTo.UserControls.Tables
             if (e.OldValue is INotifyCollectionChanged oldCollection)
                 oldCollection.CollectionChanged -= control.OnCollectionChanged;
 
-            if (e.NewValue is INotifyCollectionChanged newCollection)
+            if (control.IsLoaded && e.NewValue is INotifyCollectionChanged newCollection)
                 newCollection.CollectionChanged += control.OnCollectionChanged;
 
             // Before Loaded, nothing is built here; the Loaded handler picks up the current source
