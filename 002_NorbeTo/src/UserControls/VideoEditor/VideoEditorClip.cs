@@ -23,7 +23,7 @@ public sealed class VideoEditorClip : ObservableObject
         set { if (!double.IsFinite(value)) return;
             // Start stays at least MinimumDuration before End; a non-finite value is ignored
             // rather than clamped.
-            if (SetProperty(ref _start, Math.Clamp(value, 0, End - MinimumDuration))) Changed(); }
+            if (SetProperty(ref _start, Math.Clamp(value, 0, Math.Max(0, End - MinimumDuration)))) Changed(); }
     }
     public double End
     {
@@ -31,7 +31,7 @@ public sealed class VideoEditorClip : ObservableObject
         set { if (!double.IsFinite(value)) return;
             // End stays within the media length and at least MinimumDuration after Start, so
             // Duration is never below 0.1 unless the media is shorter.
-            if (SetProperty(ref _end, Math.Clamp(value, Start + MinimumDuration, Media.DurationSeconds))) Changed(); }
+            if (SetProperty(ref _end, Math.Clamp(value, Math.Min(Start + MinimumDuration, Media.DurationSeconds), Media.DurationSeconds))) Changed(); }
     }
     public double Duration => End - Start;
     /// <summary>
