@@ -192,10 +192,13 @@ namespace NorbeTo.UserControls
                     if (PresentationSource.FromVisual(this) != null)
                         return;
 
-                    // This cancels any load in flight. The WebView itself and its event hooks are
-                    // left attached.
+                    // This cancels any load in flight. The WebView itself is left attached; its
+                    // message hook and asset host are registered again on the next load.
                     _cts?.Cancel();
                     UnhookMessenger();
+                    if (Browser?.CoreWebView2 != null)
+                        Browser.CoreWebView2.WebMessageReceived -= OnWebMessageReceived;
+                    _webViewEventsHooked = false;
                     _appAssetsHost?.Dispose();
                     _appAssetsHost = null;
                 }));
