@@ -764,14 +764,15 @@ public partial class ZoomImageViewer
         // larger, coercion lifts this to zoom 1, so the view stays at fit.
         var newZoom = CoerceZoom(1.0 / fitScale);
         Zoom = newZoom;
+        // Layout is updated first so the centering and the clamp use the viewport and extent of
+        // the new scale.
+        Scroller.UpdateLayout();
 
         var newScale = fitScale * Zoom;
 
         var newOffsetX = oldCenterX * newScale - Scroller.ViewportWidth / 2.0;
         var newOffsetY = oldCenterY * newScale - Scroller.ViewportHeight / 2.0;
 
-        // ExtentWidth still holds the pre-zoom layout at this point, so the clamp uses the old
-        // extent.
         newOffsetX = Math.Max(0, Math.Min(newOffsetX, Scroller.ExtentWidth - Scroller.ViewportWidth));
         newOffsetY = Math.Max(0, Math.Min(newOffsetY, Scroller.ExtentHeight - Scroller.ViewportHeight));
 
