@@ -162,6 +162,6 @@ public sealed partial class AnnouncementWindowViewModel : ObservableObject, IPar
 
     private void CloseWindow(Window? window)
     {
-        window.Close();
+        window?.Close();
     }
 }
