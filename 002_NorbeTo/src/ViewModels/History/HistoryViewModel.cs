@@ -38,6 +38,7 @@ namespace NorbeTo.ViewModels.History
 
         private bool _isInitialized;
         private bool _preserveStateOnNextUnload;
+        private int _historyRequestVersion;
 
         private readonly ServerHttpClient _httpClient;
         private readonly INavigationViewPageProvider _pageService;
@@ -267,6 +268,12 @@ namespace NorbeTo.ViewModels.History
         private async Task GetHistoryItems(HistoryLoadMode loadMode, DateTime? lastCreateDate = null)
         {
             MediaKind? selectedMediaKind = SelectedMediaFilter?.MediaKind;
+            // A replace supersedes every request started before it, so their late responses are dropped.
+            if (loadMode == HistoryLoadMode.Replace)
+            {
+                _historyRequestVersion++;
+            }
+            var requestVersion = _historyRequestVersion;
             CancellationToken cancellationToken;
             try
             {
@@ -283,6 +290,11 @@ namespace NorbeTo.ViewModels.History
             // captured context, so the observable collection is changed there.
             var resultOfHistoryItems = await Task.Run(async () =>
                 await _httpClient.GetHistory(lastCreateDate, PageSize, selectedMediaKind, cancellationToken));
+
+            if (requestVersion != _historyRequestVersion)
+            {
+                return;
+            }
 
             // On failure, HistoryResult and the collection stay as they were, and the user only
             // gets a notification.
