@@ -274,16 +274,17 @@ namespace NorbeTo.ViewModels.Organizations
             // With no active source, for example before the first Load, the request cannot be
             // cancelled.
             var ct = _cts?.Token ?? CancellationToken.None;
+            var searchText = MemberSearchText;
             IsLoadingMembers = true;
             try
             {
                 var minLoadingTaskDelay = addMinLoadingTime ? Task.Delay(300, ct) : Task.CompletedTask;
-                var membersTask = Task.Run(() => _httpClient.GetOrganizationMembers(Membership.OrganizationId, page, MembersPageSize, MemberSearchText), ct);
+                var membersTask = Task.Run(() => _httpClient.GetOrganizationMembers(Membership.OrganizationId, page, MembersPageSize, searchText), ct);
 
                 // If the token is cancelled, the delay or Task.Run throws and the exception leaves
                 // this method; the finally block still clears the loading flag.
                 await Task.WhenAll(minLoadingTaskDelay, membersTask);
-                if (ct.IsCancellationRequested) return;
+                if (ct.IsCancellationRequested || searchText != MemberSearchText) return;
                 var membersResult = await membersTask;
 
                 if (!membersResult.Succeeded)
