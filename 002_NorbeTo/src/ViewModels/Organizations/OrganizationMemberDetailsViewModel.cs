@@ -239,7 +239,7 @@ public partial class OrganizationMemberDetailsViewModel : OrganizationViewModelB
             // The 300 ms delay is only added for user-triggered loads (expand, next, previous) so
             // the loading indicator does not flicker; it shares the load token, so a newer Load
             // cancels it early.
-            var minLoadingTask = addMinLoadingTime ? Task.Delay(300, token) : Task.CompletedTask;
+            var minLoadingTask = addMinLoadingTime ? Task.Delay(300, token).ContinueWith(_ => { }, TaskScheduler.Default) : Task.CompletedTask;
 
             // Requires MemberDetails to be loaded; Load always fetches member details before
             // history, and expanding earlier would dereference null.
