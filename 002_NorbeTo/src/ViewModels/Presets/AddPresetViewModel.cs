@@ -88,7 +88,7 @@ public partial class AddPresetViewModel : ObservableObject
         _serverHttpClient = serverHttpClient ?? throw new ArgumentNullException(nameof(serverHttpClient));
         _uiPulseService = uiPulseService ?? throw new ArgumentNullException(nameof(uiPulseService));
 		
-		_snackbar = snackbarService ?? throw new ArgumentNullException(nameof(snackbarService));
+		_snackbar = snackbarService;
     }
 
     public int TitleMaxLength => 64;
