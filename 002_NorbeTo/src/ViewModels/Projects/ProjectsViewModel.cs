@@ -100,7 +100,7 @@ public partial class ProjectsViewModel : ViewModelBase
         // Navigation happens first so the renderer page exists before the project is loaded into
         // it.
         _navigationService.Navigate(typeof(RendererPage));
-        await Application.Current.Dispatcher.BeginInvoke(async () =>
+        await await Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             // Yielding at Render priority and waiting briefly lets the new page draw before the
             // load begins.
