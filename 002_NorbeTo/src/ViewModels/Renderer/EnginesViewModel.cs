@@ -86,7 +86,7 @@ public partial class EnginesViewModel : ViewModelBase
     /// <summary>
     /// Selected engine, which overrides the default engine for the role if set.
     /// </summary>
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(LockedEngineForSelectedRole))]
     private ClientInferenceEngineResponse? _selectedEngine;
 
     /// <summary>
@@ -140,7 +140,7 @@ public partial class EnginesViewModel : ViewModelBase
     /// <summary>
     /// Role used for filtering server registry entries for the UI.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(EnginesForSelectedRole)), NotifyPropertyChangedFor(nameof(SelectedCategory))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(EnginesForSelectedRole)), NotifyPropertyChangedFor(nameof(SelectedCategory)), NotifyPropertyChangedFor(nameof(LockedEngineForSelectedRole))]
     private EngineRole? _selectedRole;
 
     /// <summary>
@@ -296,6 +296,7 @@ public partial class EnginesViewModel : ViewModelBase
         FilterUiFormDefinitions(_hiddenFormKeys);
 
         OnPropertyChanged(nameof(EnginesForSelectedRole));
+        OnPropertyChanged(nameof(LockedEngineForSelectedRole));
     }
 
     /// <summary>
