@@ -41,6 +41,7 @@ public partial class PreviewViewModel : ViewModelBase
     private readonly LinksService _linksService;
     private readonly IFilesSaver _filesSaver;
     private readonly IVideoEditorWindowService _videoEditorWindowService;
+    private int _previewVersion;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsMediaLoaded))]
@@ -340,6 +341,7 @@ public partial class PreviewViewModel : ViewModelBase
 
         if (model is null)
         {
+            Interlocked.Increment(ref _previewVersion);
             ClearMedia();
             return;
         }
@@ -415,8 +417,14 @@ public partial class PreviewViewModel : ViewModelBase
 
         // File resolution runs on a pool thread so a download or disk access does not block the UI
         // thread.
+        var version = Interlocked.Increment(ref _previewVersion);
         var resolvedLocalFile = await Task.Run(async () =>
             await _fileResolver.ResolveAsync(model.FilePath, model.Kind, true, CancellationToken.None));
+
+        if (version != Volatile.Read(ref _previewVersion))
+        {
+            return;
+        }
 
         if (resolvedLocalFile is null)
         {
@@ -431,6 +439,11 @@ public partial class PreviewViewModel : ViewModelBase
         // on the dispatcher. Background priority lets pending input and rendering run first.
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
+            if (version != Volatile.Read(ref _previewVersion))
+            {
+                return;
+            }
+
             CurrentMedia = new CurrentMediaModel
             {
                 NodeId = model.SourceNodeId,
