@@ -66,6 +66,7 @@ public partial class RendererMainViewModel : ViewModelBase
     private readonly System.ComponentModel.PropertyChangedEventHandler _previewViewModelPropertyChangedHandler;
     private readonly System.ComponentModel.PropertyChangedEventHandler _currentMediaPropertyChangedHandler;
     private readonly System.ComponentModel.PropertyChangedEventHandler _featureFlagsPropertyChangedHandler;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _sharedViewModelPropertyChangedHandler;
     private readonly Action<int> _unwatchedCountChangedHandler;
     /// <summary>
     /// Tracks which CurrentMedia instance holds our handler, so the handler can be detached when
@@ -135,9 +136,9 @@ public partial class RendererMainViewModel : ViewModelBase
         PromptPresetsViewModel.SetPromptAction = HandleSetPromptFromPreset;
         PromptPresetsViewModel.AppendPromptAction = HandleAppendPromptFromPreset;
 
-        // The Customer handler is a lambda that is never kept or removed, so this view model stays
-        // subscribed to the shared view model after Close or Dispose.
-        _sharedViewModel.PropertyChanged += (_, e) =>
+        // The Customer handler is kept in a field so it can be removed from the shared view model
+        // on Close or Dispose.
+        _sharedViewModelPropertyChangedHandler = (_, e) =>
         {
             if (e.PropertyName != nameof(SharedViewModel.Customer)) return;
             OnPropertyChanged(nameof(Customer));
@@ -147,6 +148,7 @@ public partial class RendererMainViewModel : ViewModelBase
             Application.Current.Dispatcher.InvokeAsync(
                 () => EnginesViewModel.HandleSubscriptionChanged(Customer?.Subscription));
         };
+        _sharedViewModel.PropertyChanged += _sharedViewModelPropertyChangedHandler;
 
         _featureFlagsPropertyChangedHandler = (_, e) =>
         {
@@ -552,5 +554,6 @@ public partial class RendererMainViewModel : ViewModelBase
             _subscribedCurrentMedia.PropertyChanged -= _currentMediaPropertyChangedHandler;
         _unwatchedService.UnwatchedCountChanged -= _unwatchedCountChangedHandler;
         _featureFlagService.PropertyChanged -= _featureFlagsPropertyChangedHandler;
+        _sharedViewModel.PropertyChanged -= _sharedViewModelPropertyChangedHandler;
     }
 }
