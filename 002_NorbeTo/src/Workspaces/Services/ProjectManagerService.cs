@@ -172,9 +172,8 @@ public sealed class ProjectManagerService : IProjectManagerService {
 		// Creates the target folder if missing; GetDirectoryName is assumed non-null because the
 		// dialog gives a full path.
 		Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
-		// ConfigureAwait(false) means the recent-list update and title message below may run off
-		// the UI thread.
-		await File.WriteAllTextAsync(filePath, persistedContent, Encoding.UTF8).ConfigureAwait(false);
+		// The recent-list update and title message below continue on the calling thread.
+		await File.WriteAllTextAsync(filePath, persistedContent, Encoding.UTF8);
 
 		var imagePreview = nodeEditor.GetLatestImage();
 
@@ -338,14 +337,14 @@ public sealed class ProjectManagerService : IProjectManagerService {
 
 				// Each step runs on the dispatcher because it touches node view models; Background
 				// and then ContextIdle let the added nodes render before status refresh and zoom.
-				await Application.Current.Dispatcher.InvokeAsync<Task>(async () => {
+				await await Application.Current.Dispatcher.InvokeAsync<Task>(async () => {
 					linkedCt.ThrowIfCancellationRequested();
 					// With merge, the loaded nodes are placed 300 units to the right of the
 					// existing graph.
 					added = await ProjectMapper.ApplyToClient(main, project, merge, offsetX: 300);
 				}, System.Windows.Threading.DispatcherPriority.Background);
 
-				await Application.Current.Dispatcher.InvokeAsync<Task>(async () => {
+				await await Application.Current.Dispatcher.InvokeAsync<Task>(async () => {
 					linkedCt.ThrowIfCancellationRequested();
 					await RefreshProcessingNodesAsync(main, linkedCt);
 					linkedCt.ThrowIfCancellationRequested();
@@ -366,6 +365,7 @@ public sealed class ProjectManagerService : IProjectManagerService {
 				// name but flags changes, since the merged graph differs from both sources.
 				if (!merge) {
 					SetCurrentProject(project.Name);
+					MarkUnsaved(false);
 				}
 
 				if (merge) {
