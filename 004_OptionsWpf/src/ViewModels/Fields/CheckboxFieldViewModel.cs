@@ -88,9 +88,9 @@ public sealed class CheckboxFieldViewModel : FieldViewModel
             .Select(option => option.Value)
             .ToList();
 
-        // Counts only the options offered now; when rules leave one option, the value becomes a
+        // Counts all options, not only those offered now; a group with one option gives a
         // bool.
-        if (Options.Count == 1)
+        if (_allOptions.Count == 1)
         {
             return values.Count == 1;
         }
