@@ -1190,7 +1190,8 @@ namespace NodeEditor.UserControls
 
                 // Falls back to the logical parent where there is no visual parent, such as inside
                 // popups or flow content.
-                current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current);
+                current = (current is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(current) : null)
+                    ?? LogicalTreeHelper.GetParent(current);
             }
 
             return false;
