@@ -272,13 +272,15 @@ public class EditorViewModel
         if (startPort == null || endPort == null)
             return false;
 
-        // A node is found only through a port that has AllowConnection set. If neither port allows
-        // it, both lookups give null, ReferenceEquals(null, null) is true, and the link is
-        // refused.
+        // A node is found only through a port that has AllowConnection set. If either port does
+        // not allow it, its lookup gives null and a new link is refused; an existing link, which
+        // code may have made to such a port, is re-checked without this.
         var startNode = Nodes.FirstOrDefault(n =>
             n.Ports.Any(p => p.Id == startPort.Id && p.AllowConnection));
         var endNode = Nodes.FirstOrDefault(n =>
             n.Ports.Any(p => p.Id == endPort.Id && p.AllowConnection));
+        if (ignoredConnection == null && (startNode == null || endNode == null))
+            return false;
 
         // Refuses links from a node to itself.
         if (ReferenceEquals(startNode, endNode))
@@ -292,9 +294,15 @@ public class EditorViewModel
         // checked the same way as one from output to input.
         if (fromNodeId.HasValue && toNodeId.HasValue &&
             Connections.Any(c =>
-                !ReferenceEquals(c, ignoredConnection) &&
-                c.StartNodeId == fromNodeId.Value &&
-                c.EndNodeId == toNodeId.Value))
+            {
+                if (ReferenceEquals(c, ignoredConnection))
+                    return false;
+                var inputFirst = Nodes.SelectMany(n => n.Ports)
+                    .FirstOrDefault(p => p.Id == c.StartPortId)?.Type == Wpf.Enums.PortType.Input;
+                var existingFrom = inputFirst ? c.EndNodeId : c.StartNodeId;
+                var existingTo = inputFirst ? c.StartNodeId : c.EndNodeId;
+                return existingFrom == fromNodeId.Value && existingTo == toNodeId.Value;
+            }))
         {
             return false;
         }
