@@ -655,9 +655,8 @@ namespace NodeEditor.Wpf.Attached
             StopFlowAnimation(s);
             StopPulseAnimation(s);
 
-            // A null original stroke is not written back, so the effect's brush stays on that
-            // shape.
-            if (st.OriginalStroke != null) s.Stroke = st.OriginalStroke;
+            // Assigned even when null, so a shape that had no stroke goes back to none.
+            s.Stroke = st.OriginalStroke;
             if (st.OriginalThickness.HasValue) s.StrokeThickness = st.OriginalThickness.Value;
 
             // Assigned even when null, so a shape that had no dash array goes back to solid.
