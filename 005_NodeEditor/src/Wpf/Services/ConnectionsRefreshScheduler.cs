@@ -111,10 +111,12 @@ public static class ConnectionsRefreshScheduler
         // ignored and the first caller's vm is used.
         if (_queuedFull)
         {
-            // A pending full-scope request stays full scope here only if no id was added, since
-            // any added id narrows it to targeted.
-            if (affectedNodeId.HasValue)
+            // A pending full-scope request (empty set) stays full scope; a full-scope request
+            // widens a pending targeted one by clearing the set.
+            if (affectedNodeId.HasValue && _fullAffectedNodeIds.Count > 0)
                 _fullAffectedNodeIds.Add(affectedNodeId.Value);
+            else
+                _fullAffectedNodeIds.Clear();
             return;
         }
 
