@@ -352,6 +352,7 @@ internal sealed class UndoRedoService
 
     private void Apply(Action action)
     {
+        var wasApplyingHistory = _isApplyingHistory;
         _isApplyingHistory = true;
         try
         {
@@ -359,7 +360,7 @@ internal sealed class UndoRedoService
         }
         finally
         {
-            _isApplyingHistory = false;
+            _isApplyingHistory = wasApplyingHistory;
         }
     }
 
