@@ -54,6 +54,23 @@ namespace NodeEditor.Wpf.Services.Layout
                 roots.Add(layoutNodes.First().Id);
             }
 
+            // Nodes reachable from no root, such as a separate cycle, start further roots; those
+            // that reach the most nodes are taken first, so only the head of a cycle becomes one.
+            var reachedFromRoots = new HashSet<Guid>();
+            foreach (var r in roots)
+            {
+                MarkReachable(r, layoutConnections, reachedFromRoots);
+            }
+
+            foreach (var n in layoutNodes.OrderByDescending(x => GetDescendantsCount(x.Id, layoutConnections)))
+            {
+                if (!reachedFromRoots.Contains(n.Id))
+                {
+                    roots.Add(n.Id);
+                    MarkReachable(n.Id, layoutConnections, reachedFromRoots);
+                }
+            }
+
             var selectedRootNodeId = GetLayoutNodeId(rootNodeId, layoutContext.NodeIdToLayoutNodeId);
 
             // A valid explicit root replaces all detected roots, so nodes not reachable from it
@@ -667,6 +684,30 @@ namespace NodeEditor.Wpf.Services.Layout
         {
             _descCounts.Clear();
             _directChildrenCounts.Clear();
+        }
+
+        private static void MarkReachable(
+            Guid startId,
+            IReadOnlyCollection<LayoutConnection> connections,
+            HashSet<Guid> reached)
+        {
+            var pending = new Stack<Guid>();
+            if (reached.Add(startId))
+            {
+                pending.Push(startId);
+            }
+
+            while (pending.Count > 0)
+            {
+                var current = pending.Pop();
+                foreach (var c in connections)
+                {
+                    if (c.StartNodeId == current && reached.Add(c.EndNodeId))
+                    {
+                        pending.Push(c.EndNodeId);
+                    }
+                }
+            }
         }
 
         private void EnsureNoOverlapPerColumn(
