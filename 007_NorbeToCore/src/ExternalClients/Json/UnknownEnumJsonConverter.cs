@@ -86,9 +86,26 @@ public sealed class UnknownEnumJsonConverter : JsonConverterFactory
 
                 // Enum.TryParse also accepts numeric strings, so "3" parses even though it is a
                 // string token.
-                return Enum.TryParse(stringValue, ignoreCase: true, out TEnum value)
-                    ? value
-                    : _fallbackValue;
+                if (Enum.TryParse(stringValue, ignoreCase: true, out TEnum value))
+                {
+                    return value;
+                }
+
+                if (_namingPolicy is not null)
+                {
+                    foreach (var candidate in Enum.GetValues<TEnum>())
+                    {
+                        if (string.Equals(
+                                _namingPolicy.ConvertName(candidate.ToString()),
+                                stringValue,
+                                StringComparison.OrdinalIgnoreCase))
+                        {
+                            return candidate;
+                        }
+                    }
+                }
+
+                return _fallbackValue;
             }
 
             if (_allowIntegerValues && reader.TokenType == JsonTokenType.Number)
@@ -97,7 +114,8 @@ public sealed class UnknownEnumJsonConverter : JsonConverterFactory
                 if (reader.TryGetInt64(out var numberValue) &&
                     Enum.TryParse(
                         numberValue.ToString(CultureInfo.InvariantCulture),
-                        out TEnum value))
+                        out TEnum value) &&
+                    Enum.IsDefined(value))
                 {
                     return value;
                 }
