@@ -133,6 +133,7 @@ public static class ImageProcessing
 
                 await img.SaveAsync(fs, encoder, ct).ConfigureAwait(false);
                 await fs.FlushAsync(ct).ConfigureAwait(false);
+                await fs.DisposeAsync().ConfigureAwait(false);
 
                 File.Move(tempPath, outPath, overwrite: true);
             }
@@ -289,14 +290,13 @@ public static class ImageProcessing
                 dc.DrawRectangle(
                     brush: Brushes.White,
                     pen: null,
-                    rectangle: new Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight));
+                    rectangle: new Rect(0, 0, bmp.Width, bmp.Height));
 
-                // The drawing uses pixel sizes while the render target uses the source DPI. For a
-                // non-96-DPI bitmap the drawing units and pixels differ, so the image may not fill
-                // the target exactly.
+                // The drawing uses device-independent sizes and the render target uses the source
+                // DPI, so for any DPI the image fills the target exactly.
                 dc.DrawImage(
                     imageSource: bmp,
-                    rectangle: new Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight));
+                    rectangle: new Rect(0, 0, bmp.Width, bmp.Height));
             }
 
             RenderTargetBitmap rtb = new RenderTargetBitmap(
