@@ -394,7 +394,7 @@ namespace NorbeTo.ViewModels.Organizations
             IsLoadingCreditHistory = true;
             try
             {
-                var minLoadingTaskDelay = addMinLoadingTime ? Task.Delay(300, ct) : Task.CompletedTask;
+                var minLoadingTaskDelay = addMinLoadingTime ? Task.Delay(300, ct).ContinueWith(_ => { }, TaskScheduler.Default) : Task.CompletedTask;
                 // This request gets no token, so cancelling stops only the delay; the check after
                 // WhenAll then discards the result.
                 var transactionsTask = Task.Run(() => _httpClient.GetOrganizationCreditHistory(Membership.OrganizationId, page, TransactionsPageSize));
