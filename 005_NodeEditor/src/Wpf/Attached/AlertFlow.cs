@@ -192,12 +192,8 @@ namespace NodeEditor.Wpf.Attached
                     state.FlowTransform.BeginAnimation(TranslateTransform.XProperty, null);
                 }
 
-                // A null original stroke is not written back, so the alert brush stays on a Path
-                // that started with no stroke.
-                if (state.OriginalStroke != null)
-                {
-                    path.Stroke = state.OriginalStroke;
-                }
+                // Assigned even when null, so a Path that had no stroke goes back to none.
+                path.Stroke = state.OriginalStroke;
                 if (state.OriginalThickness.HasValue)
                 {
                     path.StrokeThickness = state.OriginalThickness.Value;
