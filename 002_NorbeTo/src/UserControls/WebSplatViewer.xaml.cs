@@ -227,9 +227,15 @@ public partial class WebSplatViewer : UserControl
     private async Task EnsureWebViewReadyAsync()
     {
         // The method can run both from Loaded and from every load, so it returns early once the
-        // core exists and the handlers are attached.
+        // core exists and the handlers are attached; an asset host released on detach is
+        // registered again first.
         if (_webViewEventsHooked && Browser.CoreWebView2 is not null)
         {
+            _appAssetsHost ??= EmbeddedAssetsHost.HostFromAssembly(
+                Browser.CoreWebView2,
+                AppAssetsOrigin,
+                typeof(WebSplatViewer).Assembly,
+                ".resource.splatviewer.");
             return;
         }
 
