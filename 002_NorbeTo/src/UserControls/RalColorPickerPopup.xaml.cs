@@ -280,6 +280,11 @@ public partial class RalColorPickerPopup : UserControl
                 Mouse.PreviewMouseDownOutsideCapturedElementEvent,
                 new MouseButtonEventHandler(Popup_PreviewMouseDownOutsideCapturedElement),
                 true);
+            // Capture taken elsewhere (or lost on deactivation) while open also dismisses the picker.
+            AddHandler(
+                Mouse.LostMouseCaptureEvent,
+                new MouseEventHandler(Picker_LostMouseCapture),
+                true);
         }
         /// <summary>
         /// Creating the shared picker ahead of time removes the build delay from the first open.
@@ -358,6 +363,25 @@ public partial class RalColorPickerPopup : UserControl
         }
         private void Popup_PreviewMouseDownOutsideCapturedElement(object sender, MouseButtonEventArgs e)
         {
+            _result.TrySetResult(null);
+            ClosePopup();
+        }
+        private void Picker_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            if (_popup == null || !_popup.IsOpen)
+            {
+                return;
+            }
+            if (Mouse.Captured is DependencyObject captured && IsAncestorOf(captured))
+            {
+                return;
+            }
+            // A child (such as the search box or a color button) released its own capture: take it
+            // back for this control.
+            if (Mouse.Captured == null && e.OriginalSource != this && Mouse.Capture(this, CaptureMode.SubTree))
+            {
+                return;
+            }
             _result.TrySetResult(null);
             ClosePopup();
         }
