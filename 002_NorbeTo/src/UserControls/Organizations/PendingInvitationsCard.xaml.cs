@@ -40,6 +40,22 @@ public partial class PendingInvitationsCard : UserControl
     public PendingInvitationsCard()
     {
         InitializeComponent();
+        // The collection's handler is held only while loaded, so an unloaded card is not kept
+        // alive by a collection that outlives it.
+        Loaded += (_, _) =>
+        {
+            if (Invitations is INotifyCollectionChanged collection)
+            {
+                collection.CollectionChanged -= OnCollectionChanged;
+                collection.CollectionChanged += OnCollectionChanged;
+            }
+            UpdateEmptyMessageVisibility();
+        };
+        Unloaded += (_, _) =>
+        {
+            if (Invitations is INotifyCollectionChanged collection)
+                collection.CollectionChanged -= OnCollectionChanged;
+        };
     }
 
     /// <summary>
@@ -55,7 +71,7 @@ public partial class PendingInvitationsCard : UserControl
             oldCollection.CollectionChanged -= card.OnCollectionChanged;
         
         // Subscribe to new collection
-        if (e.NewValue is INotifyCollectionChanged newCollection)
+        if (card.IsLoaded && e.NewValue is INotifyCollectionChanged newCollection)
             newCollection.CollectionChanged += card.OnCollectionChanged;
         
         card.UpdateEmptyMessageVisibility();
