@@ -449,10 +449,7 @@ namespace NorbeTo.UserControls.Painter
                 tempCanvas.Children.Add(snapshot);
             }
 
-            RenderTargetBitmap bitmap = PainterWpfRenderHelpers.RenderVisualToBitmap(
-                tempCanvas,
-                PainterDpiX > 0 ? PainterDpiX : 96.0,
-                PainterDpiY > 0 ? PainterDpiY : 96.0);
+            RenderTargetBitmap bitmap = PainterWpfRenderHelpers.RenderVisualToBitmap(tempCanvas);
             PainterDebug.Write($"[Painter][Marque][SelectedBitmap][AnnotationCrop] items={annotationItems.Length} pixelBounds={FormatInt32Rect(pixelBounds)} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - startedTicks):0.###} bitmap={FormatBitmap(bitmap)}");
             return bitmap;
         }
@@ -493,10 +490,7 @@ namespace NorbeTo.UserControls.Painter
                 return null;
 
             long startedTicks = Stopwatch.GetTimestamp();
-            RenderTargetBitmap bitmap = PainterWpfRenderHelpers.RenderVisualToBitmap(
-                inkCanvas,
-                PainterDpiX > 0 ? PainterDpiX : 96.0,
-                PainterDpiY > 0 ? PainterDpiY : 96.0);
+            RenderTargetBitmap bitmap = PainterWpfRenderHelpers.RenderVisualToBitmap(inkCanvas);
             PainterDebug.Write($"[Painter][Marque][SelectedBitmap][StrokeLayerCrop] strokes={copiedStrokes}/{strokes.Count} pixelBounds={FormatInt32Rect(pixelBounds)} totalMs={TicksToMilliseconds(Stopwatch.GetTimestamp() - startedTicks):0.###} bitmap={FormatBitmap(bitmap)}");
             return bitmap;
         }
