@@ -17,6 +17,7 @@ using NorbeTo.Core.Realtime;
 using NorbeTo.Core.Realtime.Messages;
 using NorbeTo.Core.Services;
 using NorbeTo.Core.Workspaces;
+using NorbeTo.Domain.Media.Analysis;
 using Xunit;
 using static NorbeTo.Tests.TestServices;
 
@@ -114,7 +115,7 @@ public class CoreServicesTests
         {
             await Clients.Caller.SendAsync("SignOutRequested", new { reason = "Password changed" });
             await Clients.Caller.SendAsync("MediaDeletedFromServer", new { id = Deleted });
-            await Clients.Caller.SendAsync("MediaUpdated", new { mediaId = Updated, width = 640, height = 360, analysisState = 1 });
+            await Clients.Caller.SendAsync("MediaUpdated", new { mediaId = Updated, width = 640, height = 360, analysisState = 7 });
             await Clients.Caller.SendAsync("FeatureFlagsChanged", new Dictionary<string, bool> { ["EngineOffers"] = true });
         }
     }
@@ -150,6 +151,8 @@ public class CoreServicesTests
         await handler.Stop();
 
         Assert.Equal(640, update!.Width);
+        // A state number this client does not know reads as the fallback, not as an undefined value.
+        Assert.Equal(AnalysisState.Pending, update.AnalysisState);
         Assert.Equal(NotificationHub.Deleted, deletedId);
         Assert.True(provider.GetRequiredService<FeatureFlagService>().EngineOffers);
         Assert.Equal("Password changed", provider.GetRequiredService<SignOutRequestService>().Reason);

@@ -23,7 +23,8 @@ public class OptionsFormTests
             { "controlType": "slider", "key": "strength", "label": "Strength", "min": 0, "max": 1, "step": 0.1, "defaultValue": 0.5,
               "visibleWhen": [ { "fieldKey": "mode", "operator": "Equals", "values": [ "img2img" ] } ] },
             { "controlType": "checkbox", "key": "extras", "label": "Extras", "defaultValue": [ "upscale" ],
-              "options": [ { "value": "upscale", "label": "Upscale" }, { "value": "denoise", "label": "Denoise" } ] },
+              "options": [ { "value": "upscale", "label": "Upscale" }, { "value": "denoise", "label": "Denoise",
+                           "availableWhen": [ { "fieldKey": "quality", "operator": "GreaterThan", "values": [ 5 ] } ] } ] },
             { "controlType": "fileUpload", "key": "files", "label": "Files", "maxFiles": 2 },
             { "controlType": "select", "key": "engine", "label": "Engine", "defaultValue": "a",
               "options": [ { "value": "a", "label": "A" } ],
@@ -55,6 +56,7 @@ public class OptionsFormTests
         Assert.Equal(["extras", "mode", "quality"], args.Keys.Order());
         Assert.Equal("txt2img", args["MODE"].GetString());
         Assert.Equal(3, args["quality"].GetDouble());
+        // Only "upscale" is offered at this quality, yet the group of two still sends a list.
         Assert.Equal(["upscale"], args["extras"].EnumerateArray().Select(item => item.GetString()));
         Assert.Equal("mode: txt2img\nquality: 3\nextras: [\"upscale\"]", panel.BuildInfoString());
         Assert.Equal("mode: txt2img", panel.BuildInfoString(maxItems: 1));
