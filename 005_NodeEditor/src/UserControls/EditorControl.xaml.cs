@@ -145,7 +145,7 @@ namespace NodeEditor.UserControls
                 ApplyQualityForScale(ZoomTransform.ScaleX);
             };
             PreviewMouseDown += EditorControl_PreviewMouseDown;
-            PreviewKeyDown += MainWindow_PreviewKeyDown;
+            PreviewKeyDown += EditorControl_PreviewKeyDown;
         }
 
         private void EditorControl_PreviewMouseDown(object sender, MouseButtonEventArgs e)
@@ -1088,7 +1088,7 @@ namespace NodeEditor.UserControls
             e.Handled = true;
         }
 
-        private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
+        private void EditorControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Keys go to a focused text box untouched, so typing never triggers editor shortcuts.
             if (IsTextInputFocused())
