@@ -966,9 +966,9 @@ namespace NodeEditor.UserControls
                     : HitTestFilterBehavior.Continue,
                 result =>
                 {
-                    if (result.VisualHit is Ellipse e2 && e2 != _startEllipse)
+                    if (result.VisualHit is Ellipse hitEllipse && hitEllipse != _startEllipse)
                     {
-                        newHoveredEllipse = e2;
+                        newHoveredEllipse = hitEllipse;
                         return HitTestResultBehavior.Stop;
                     }
                     return HitTestResultBehavior.Continue;
