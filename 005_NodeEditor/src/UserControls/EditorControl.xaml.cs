@@ -496,9 +496,9 @@ namespace NodeEditor.UserControls
         }
 
 
-        public Ellipse? FindEllipseByPortId(Guid fixedPortId)
+        public Ellipse? FindEllipseByPortId(Guid portId)
         {
-            return FindEllipseInVisualTree(EditorCanvas, fixedPortId);
+            return FindEllipseInVisualTree(EditorCanvas, portId);
         }
 
         Point? CalculatePortPosition(Guid portId)
@@ -684,7 +684,7 @@ namespace NodeEditor.UserControls
         }
 
 
-        private Ellipse? FindEllipseInVisualTree(DependencyObject parent, Guid fixedPortId)
+        private Ellipse? FindEllipseInVisualTree(DependencyObject parent, Guid portId)
         {
             int childCount = VisualTreeHelper.GetChildrenCount(parent);
             for (int i = 0; i < childCount; i++)
@@ -693,9 +693,9 @@ namespace NodeEditor.UserControls
                 if (child is Ellipse ellipse)
                 {
                     if (ellipse.DataContext is PortViewModel port &&
-                        port.Id == fixedPortId) return ellipse;
+                        port.Id == portId) return ellipse;
                 }
-                var result = FindEllipseInVisualTree(child, fixedPortId);
+                var result = FindEllipseInVisualTree(child, portId);
                 if (result != null) return result;
             }
             return null;
