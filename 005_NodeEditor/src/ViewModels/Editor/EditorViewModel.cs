@@ -381,7 +381,7 @@ public class EditorViewModel
                 {
                     // The input still has links, so it takes its value from the last remaining
                     // one, checking both link directions. If links exist in both directions, the
-                    // start-side match at line 357 runs last and wins. CustomId is not copied back
+                    // start-side match below runs last and wins. CustomId is not copied back
                     // here.
                     var sameEndConnections = Connections.Where(c => c.EndPortId == endPort.Id).ToList();
 
