@@ -370,8 +370,7 @@ namespace NodeEditor.Wpf.Services.NodePosition
 
             if (alignNodes.Count == 0)
             {
-                // Same value as DefaultX and DefaultY.
-                return (50, 50);
+                return (DefaultX, DefaultY);
             }
 
             NodeSnapshot edgeNode = GetEdgeNode(alignNodes, position);
