@@ -224,30 +224,27 @@ namespace NodeEditor.Wpf.Services.NodePosition
             NodeEditor.Wpf.Enums.NodePosition position,
             double margin)
         {
-            double baseX = newNodeWidth;
-            double baseY = newNodeHeight;
-
             return position switch
             {
-                NodeEditor.Wpf.Enums.NodePosition.Left => (anchorNode.X - baseX - margin,
-                    anchorNode.Y + (anchorNode.Height - baseY) / 2),
+                NodeEditor.Wpf.Enums.NodePosition.Left => (anchorNode.X - newNodeWidth - margin,
+                    anchorNode.Y + (anchorNode.Height - newNodeHeight) / 2),
 
                 NodeEditor.Wpf.Enums.NodePosition.Right => (anchorNode.X + anchorNode.Width + margin,
-                    anchorNode.Y + (anchorNode.Height - baseY) / 2),
+                    anchorNode.Y + (anchorNode.Height - newNodeHeight) / 2),
 
-                NodeEditor.Wpf.Enums.NodePosition.Top => (anchorNode.X + (anchorNode.Width - baseX) / 2,
-                    anchorNode.Y - baseY - margin),
+                NodeEditor.Wpf.Enums.NodePosition.Top => (anchorNode.X + (anchorNode.Width - newNodeWidth) / 2,
+                    anchorNode.Y - newNodeHeight - margin),
 
-                NodeEditor.Wpf.Enums.NodePosition.Bottom => (anchorNode.X + (anchorNode.Width - baseX) / 2,
+                NodeEditor.Wpf.Enums.NodePosition.Bottom => (anchorNode.X + (anchorNode.Width - newNodeWidth) / 2,
                     anchorNode.Y + anchorNode.Height + margin),
 
                 NodeEditor.Wpf.Enums.NodePosition.Random => (anchorNode.X + anchorNode.Width + margin, anchorNode.Y),
 
                 NodeEditor.Wpf.Enums.NodePosition.RightNear => (anchorNode.X + anchorNode.Width + NearHorizontalDistance,
-                    anchorNode.Y + (anchorNode.Height - baseY) / 2),
+                    anchorNode.Y + (anchorNode.Height - newNodeHeight) / 2),
 
-                NodeEditor.Wpf.Enums.NodePosition.LeftNear => (anchorNode.X - baseX - NearHorizontalDistance,
-                    anchorNode.Y + (anchorNode.Height - baseY) / 2),
+                NodeEditor.Wpf.Enums.NodePosition.LeftNear => (anchorNode.X - newNodeWidth - NearHorizontalDistance,
+                    anchorNode.Y + (anchorNode.Height - newNodeHeight) / 2),
 
                 _ => (anchorNode.X + anchorNode.Width + margin, anchorNode.Y)
             };
