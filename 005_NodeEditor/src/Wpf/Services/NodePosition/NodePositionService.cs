@@ -272,9 +272,7 @@ namespace NodeEditor.Wpf.Services.NodePosition
             // baseY+50, baseY-100, baseY+150, baseY-200 and so on.
             if (IsNearPosition(position))
             {
-                double nearCollisionPadding = NearVisualPadding;
-
-                if (!Collides(nodes, baseX, baseY, width, height, nearCollisionPadding))
+                if (!Collides(nodes, baseX, baseY, width, height, NearVisualPadding))
                 {
                     return (baseX, baseY);
                 }
@@ -285,7 +283,7 @@ namespace NodeEditor.Wpf.Services.NodePosition
                 int direction = 1;
                 int step = 0;
 
-                while (Collides(nodes, x, y, width, height, nearCollisionPadding) && tryIndex < NearMaxTries)
+                while (Collides(nodes, x, y, width, height, NearVisualPadding) && tryIndex < NearMaxTries)
                 {
                     step++;
                     // Because the sign flips each try while the step grows, the offsets are not
