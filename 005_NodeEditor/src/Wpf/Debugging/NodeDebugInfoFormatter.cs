@@ -41,12 +41,11 @@ namespace NodeEditor.Wpf.Debugging
 
                 // Pattern cases are tested in order, so a type deriving from an earlier case
                 // reports under that case.
-                case BitmapNodeViewModel:
-                    var bmp = (BitmapNodeViewModel)node;
-                    sb.AppendLine($"InnerText: {S(bmp.InnerText)}");
-                    sb.AppendLine($"PayloadType: {bmp.Payload?.GetType().FullName ?? "-"}");
-                    sb.AppendLine($"HasBitmap: {bmp.Bitmap != null}");
-                    sb.AppendLine($"CenterIcon: {bmp.CenterIcon}");
+                case BitmapNodeViewModel bitmap:
+                    sb.AppendLine($"InnerText: {S(bitmap.InnerText)}");
+                    sb.AppendLine($"PayloadType: {bitmap.Payload?.GetType().FullName ?? "-"}");
+                    sb.AppendLine($"HasBitmap: {bitmap.Bitmap != null}");
+                    sb.AppendLine($"CenterIcon: {bitmap.CenterIcon}");
                     break;
             }
 
