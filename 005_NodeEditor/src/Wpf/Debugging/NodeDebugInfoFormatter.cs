@@ -104,10 +104,10 @@ namespace NodeEditor.Wpf.Debugging
 
             // Only media and bitmap nodes have a payload; every other node type reports "Payload:
             // -".
-            var payload = node is MediaNodeViewModel media2
-                ? media2.Payload
-                : node is BitmapNodeViewModel bmp2
-                    ? bmp2.Payload
+            var payload = node is MediaNodeViewModel mediaNode
+                ? mediaNode.Payload
+                : node is BitmapNodeViewModel bitmapNode
+                    ? bitmapNode.Payload
                     : null;
 
             if (payload == null)
@@ -171,7 +171,7 @@ namespace NodeEditor.Wpf.Debugging
             // never throws.
             try
             {
-                var json = new JsonSerializerOptions
+                var options = new JsonSerializerOptions
                 {
                     WriteIndented = true,
                     ReferenceHandler = ReferenceHandler.IgnoreCycles
@@ -188,7 +188,7 @@ namespace NodeEditor.Wpf.Debugging
 
                     return JsonSerializer.Serialize(
                         document.RootElement,
-                        json);
+                        options);
                 }
 
                 // Serializing by the runtime type includes members that exist only on derived
@@ -196,7 +196,7 @@ namespace NodeEditor.Wpf.Debugging
                 return JsonSerializer.Serialize(
                     payload,
                     payload.GetType(),
-                    json);
+                    options);
             }
             catch
             {
