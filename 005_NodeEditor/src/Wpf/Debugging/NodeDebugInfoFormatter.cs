@@ -21,11 +21,11 @@ namespace NodeEditor.Wpf.Debugging
             switch (node)
             {
                 case MediaNodeViewModel media:
-                    sb.AppendLine($"Name: {S(media.Name)}");
-                    sb.AppendLine($"Subname: {S(media.Subname)}");
-                    sb.AppendLine($"Info: {S(media.Info)}");
-                    sb.AppendLine($"InnerText: {S(media.InnerText)}");
-                    sb.AppendLine($"ImageUrl: {S(media.ImageUrl)}");
+                    sb.AppendLine($"Name: {TextOrDash(media.Name)}");
+                    sb.AppendLine($"Subname: {TextOrDash(media.Subname)}");
+                    sb.AppendLine($"Info: {TextOrDash(media.Info)}");
+                    sb.AppendLine($"InnerText: {TextOrDash(media.InnerText)}");
+                    sb.AppendLine($"ImageUrl: {TextOrDash(media.ImageUrl)}");
                     sb.AppendLine($"MediaKind: {media.MediaKind}");
                     sb.AppendLine($"PayloadType: {media.Payload?.GetType().FullName ?? "-"}");
                     sb.AppendLine($"IsProcessing: {media.IsProcessing}");
@@ -34,15 +34,15 @@ namespace NodeEditor.Wpf.Debugging
                     break;
 
                 case GroupNodeViewModel group:
-                    sb.AppendLine($"Name: {S(group.Name)}");
-                    sb.AppendLine($"Subname: {S(group.Subname)}");
-                    sb.AppendLine($"Info: {S(group.Info)}");
+                    sb.AppendLine($"Name: {TextOrDash(group.Name)}");
+                    sb.AppendLine($"Subname: {TextOrDash(group.Subname)}");
+                    sb.AppendLine($"Info: {TextOrDash(group.Info)}");
                     break;
 
                 // Pattern cases are tested in order, so a type deriving from an earlier case
                 // reports under that case.
                 case BitmapNodeViewModel bitmap:
-                    sb.AppendLine($"InnerText: {S(bitmap.InnerText)}");
+                    sb.AppendLine($"InnerText: {TextOrDash(bitmap.InnerText)}");
                     sb.AppendLine($"PayloadType: {bitmap.Payload?.GetType().FullName ?? "-"}");
                     sb.AppendLine($"HasBitmap: {bitmap.Bitmap != null}");
                     sb.AppendLine($"CenterIcon: {bitmap.CenterIcon}");
@@ -85,14 +85,14 @@ namespace NodeEditor.Wpf.Debugging
                     $"Id={port.Id}\n" +
                     $"CustomId={port.CustomId}\n" +
                     $"Type={port.Type}\n" +
-                    $"Category={S(port.Category)}\n" +
-                    $"Description={S(port.Description.ToString())}\n" +
+                    $"Category={TextOrDash(port.Category)}\n" +
+                    $"Description={TextOrDash(port.Description.ToString())}\n" +
                     $"Icon={port.Icon}\n" +
                     $"IsHidden={port.IsHidden}\n" +
                     $"IsConnected={port.IsConnected}\n" +
                     $"AllowConnection={port.AllowConnection}\n" +
                     $"AllowDisconnection={port.AllowDisconnection}\n" +
-                    $"Value={V(port.Value)}"
+                    $"Value={ValueOrDash(port.Value)}"
                 );
 
                 index++;
@@ -130,13 +130,13 @@ namespace NodeEditor.Wpf.Debugging
             else
             {
                 sb.AppendLine("Value:");
-                sb.AppendLine(V(payload));
+                sb.AppendLine(ValueOrDash(payload));
             }
 
             return sb.ToString();
         }
 
-        private static string S(string? v)
+        private static string TextOrDash(string? v)
         {
             // Null, empty and whitespace-only text all print as "-", so they cannot be told apart
             // in the report.
@@ -145,7 +145,7 @@ namespace NodeEditor.Wpf.Debugging
                 : v.Trim();
         }
 
-        private static string V(object? o)
+        private static string ValueOrDash(object? o)
         {
             return o?.ToString() ?? "-";
         }
