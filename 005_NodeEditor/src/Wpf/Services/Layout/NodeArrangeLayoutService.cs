@@ -656,13 +656,13 @@ namespace NodeEditor.Wpf.Services.Layout
             // Counts distinct nodes reachable through outgoing links, not including the start
             // node. The visited set stops cycles, and a node looping back to itself adds nothing.
             var visited = new HashSet<Guid> { nodeId };
-            var q = new Stack<Guid>();
-            q.Push(nodeId);
-            var cnt = 0;
+            var pending = new Stack<Guid>();
+            pending.Push(nodeId);
+            var count = 0;
 
-            while (q.Count > 0)
+            while (pending.Count > 0)
             {
-                var current = q.Pop();
+                var current = pending.Pop();
                 foreach (var next in connections
                     .Where(c => c.StartNodeId == current)
                     .Select(c => c.EndNodeId)
@@ -670,14 +670,14 @@ namespace NodeEditor.Wpf.Services.Layout
                 {
                     if (visited.Add(next))
                     {
-                        cnt++;
-                        q.Push(next);
+                        count++;
+                        pending.Push(next);
                     }
                 }
             }
 
-            _descCounts[nodeId] = cnt;
-            return cnt;
+            _descCounts[nodeId] = count;
+            return count;
         }
 
         private void ClearCountsCaches()
