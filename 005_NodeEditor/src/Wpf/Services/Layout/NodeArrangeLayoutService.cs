@@ -15,7 +15,7 @@ namespace NodeEditor.Wpf.Services.Layout
         // Cache for subtree height measurement per invocation
         private readonly Dictionary<Guid, double> _subtreeHeights = new();
         // Caches for descendants and direct children counts
-        private readonly Dictionary<Guid, int> _descCounts = new();
+        private readonly Dictionary<Guid, int> _descendantsCounts = new();
         private readonly Dictionary<Guid, int> _directChildrenCounts = new();
 
         public IReadOnlyList<NodeViewModel> ArrangeFlatSlots(
@@ -648,7 +648,7 @@ namespace NodeEditor.Wpf.Services.Layout
             Guid nodeId,
             IReadOnlyCollection<LayoutConnection> connections)
         {
-            if (_descCounts.TryGetValue(nodeId, out var cached))
+            if (_descendantsCounts.TryGetValue(nodeId, out var cached))
             {
                 return cached;
             }
@@ -676,13 +676,13 @@ namespace NodeEditor.Wpf.Services.Layout
                 }
             }
 
-            _descCounts[nodeId] = count;
+            _descendantsCounts[nodeId] = count;
             return count;
         }
 
         private void ClearCountsCaches()
         {
-            _descCounts.Clear();
+            _descendantsCounts.Clear();
             _directChildrenCounts.Clear();
         }
 
