@@ -93,9 +93,9 @@ namespace NodeEditor.Wpf.Services.Layout
             var measured = new HashSet<Guid>();
             foreach (var r in roots)
             {
-                if (nodesById.TryGetValue(r, out var rn))
+                if (nodesById.TryGetValue(r, out var rootNode))
                 {
-                    MeasureSubtreeHeight(rn, nodesById, layoutConnections, verticalGap, groupGap, measured);
+                    MeasureSubtreeHeight(rootNode, nodesById, layoutConnections, verticalGap, groupGap, measured);
                 }
             }
 
