@@ -468,8 +468,8 @@ namespace NodeEditor.Wpf.Services.Layout
                     double requiredTopPrev = prev.Top + prev.Height + groupGap;
                     if (cur.Top < requiredTopPrev)
                     {
-                        double shift2 = requiredTopPrev - cur.Top;
-                        intervals[i] = cur with { Top = cur.Top + shift2, Bottom = cur.Bottom + shift2 };
+                        double overlapShift = requiredTopPrev - cur.Top;
+                        intervals[i] = cur with { Top = cur.Top + overlapShift, Bottom = cur.Bottom + overlapShift };
                     }
                 }
             }
