@@ -443,11 +443,8 @@ namespace NodeEditor.Wpf.Services.Layout
                 var cur = intervals[i];
                 double nextTop = intervals[i + 1].Top - groupGap;
 
-                // Compute desired anchor Y for this group (path to parent port)
-                double anchorY = cur.Anchor;
-
                 // Desired bottom for the group so that it is centered on its port anchor
-                double desiredBottom = anchorY + (cur.Height / 2.0);
+                double desiredBottom = cur.Anchor + (cur.Height / 2.0);
 
                 // The new bottom is never lower than the current one
                 double canBottom = Math.Min(cur.Bottom, Math.Max(nextTop, desiredBottom));
