@@ -415,12 +415,12 @@ namespace NodeEditor.Wpf.Attached
             if (GetIsDashed(s) || double.IsNaN(GetArcPercent(s)))
             {
                 // The 0.02 floors keep both dash and gap positive. Example: SegmentPercent 0.18
-                // gives {1.8, 8.2}. Values above 1 push t past 10, and u is then held at 0.02.
-                double shape = Math.Max(0.02, GetSegmentPercent(s));
-                double t = 10.0 * shape;
-                double u = Math.Max(0.02, 10.0 - t);
+                // gives {1.8, 8.2}. Values above 1 push dash past 10, and gap is then held at 0.02.
+                double segmentPercent = Math.Max(0.02, GetSegmentPercent(s));
+                double dash = 10.0 * segmentPercent;
+                double gap = Math.Max(0.02, 10.0 - dash);
 
-                s.StrokeDashArray = new DoubleCollection { t, u };
+                s.StrokeDashArray = new DoubleCollection { dash, gap };
                 return;
             }
 
