@@ -260,7 +260,7 @@ internal sealed class UndoRedoService
             return;
         }
 
-        var dummyNodes = nodes.OfType<DummyMediaNodeViewModel>().Cast<NodeViewModel>().ToList();
+        var dummyNodes = nodes.OfType<DummyMediaNodeViewModel>().ToList();
         RemoveNodesWithoutHistory(dummyNodes);
 
         var trackedNodes = nodes.Where(node => node is not DummyMediaNodeViewModel).ToList();
