@@ -753,7 +753,7 @@ public static class ImageProcessing
         }
     }
 
-    public static string? CreateThumbnailToTempImagesharp(string thumbnailUrl, int? targetWidth = null, int? targetHeight = null, int blurRadius = 0, int jpegQuality = 85)
+    public static string? CreateThumbnailToTempImageSharp(string thumbnailUrl, int? targetWidth = null, int? targetHeight = null, int blurRadius = 0, int jpegQuality = 85)
     {
         try
         {

@@ -628,7 +628,7 @@ public partial class AddPresetViewModel : ObservableObject
             }
 
             // 1) vytvorí JPG temp (bez alpha blending)
-            var tempUri = ImageProcessing.CreateThumbnailToTempImagesharp(
+            var tempUri = ImageProcessing.CreateThumbnailToTempImageSharp(
                 inputPath,
                 maxSizePx,
                 maxSizePx,
