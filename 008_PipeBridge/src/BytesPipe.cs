@@ -97,20 +97,13 @@ namespace PipeBridge
             if (string.IsNullOrEmpty(pipeName)) pipeName = "TorvaTec_AiRenderer_PromptImagePipe";
             if (connectTimeoutMs <= 0) connectTimeoutMs = 3000;
 
-            // Copies arguments into locals captured by the thread lambda; the byte array itself is
-            // still shared, so callers should not change it until the send has finished.
-            var localData = data;
-            var localOp = operationType;
-            var localPlugin = pluginType;
-            var localPipe = pipeName;
-            var localTimeout = connectTimeoutMs;
-            var localMetadata = metadataJson;
-
+            // The thread uses the caller's byte array, not a copy, so callers should not change it
+            // until the send has finished.
             var t = new Thread(() =>
             {
                 try
                 {
-                    SendBytes(localData, localOp, localPlugin, localPipe, localTimeout, localMetadata);
+                    SendBytes(data, operationType, pluginType, pipeName, connectTimeoutMs, metadataJson);
                 }
                 catch (Exception ex)
                 {
