@@ -376,7 +376,7 @@ namespace NorbeTo.Helpers.Linq
         /// <summary>
         /// workflowノードのpayloadから出力ファイルのパスを取り出す。
         /// </summary>
-        public static string? FindoutputFilePathOrUrlByNode(this MediaNodeViewModel node)
+        public static string? FindOutputFilePathOrUrlByNode(this MediaNodeViewModel node)
         {
             if (node.Payload is InferenceWorkflowItem item)
                 return item.OutputFileUrl ?? item.InputFileUrl;

@@ -305,7 +305,7 @@ public class GenerationNodeStartService
                     return;
                 }
 
-                var filePathOrUrl = sourceNode.FindoutputFilePathOrUrlByNode();
+                var filePathOrUrl = sourceNode.FindOutputFilePathOrUrlByNode();
                 if (string.IsNullOrWhiteSpace(filePathOrUrl))
                 {
                     _generationFinishService.SetFailedInternal(
@@ -605,7 +605,7 @@ public class GenerationNodeStartService
                     }
 
                     // Get file path or URL and resolve
-                    var filePathOrUrl = selectedNode.FindoutputFilePathOrUrlByNode();
+                    var filePathOrUrl = selectedNode.FindOutputFilePathOrUrlByNode();
                     if (string.IsNullOrWhiteSpace(filePathOrUrl))
                     {
                         await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",

@@ -988,7 +988,7 @@ namespace NorbeTo.ViewModels.Renderer.Nodes
 
             foreach (var mediaNode in targetNodes)
             {
-                var url = NodesHelper.FindoutputFilePathOrUrlByNode(mediaNode);
+                var url = NodesHelper.FindOutputFilePathOrUrlByNode(mediaNode);
                 // A node without a URL is skipped; the remaining matched nodes are still updated.
                 if (string.IsNullOrWhiteSpace(url))
                     continue;
