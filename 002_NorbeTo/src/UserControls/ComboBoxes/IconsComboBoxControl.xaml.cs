@@ -8,14 +8,14 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Forms = System.Windows.Forms;
 using Point = System.Windows.Point;
-using WindowControl = System.Windows.Controls.UserControl;
+using UserControl = System.Windows.Controls.UserControl;
 
 namespace NorbeTo.UserControls.ComboBoxes;
 
 /// <summary>
 /// Interaction logic for IconsComboBoxControl.xaml
 /// </summary>
-public partial class IconsComboBoxControl : WindowControl
+public partial class IconsComboBoxControl : UserControl
 {
     public static readonly DependencyProperty IsMultiSelectProperty =
         DependencyProperty.Register(

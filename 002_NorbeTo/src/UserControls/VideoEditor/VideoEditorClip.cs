@@ -1,12 +1,12 @@
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NorbeTo.Core.Media.Video.Editing;
-using Svt = System.Windows.Media;
+using WpfMedia = System.Windows.Media;
 namespace NorbeTo.UserControls.VideoEditor;
 public sealed class VideoEditorClip : ObservableObject
 {
     public const double MinimumDuration = 0.1;
-    public VideoEditorClip(VideoEditorMedia media, Svt.ImageSource thumbnail)
+    public VideoEditorClip(VideoEditorMedia media, WpfMedia.ImageSource thumbnail)
     {
         // A new clip spans the whole media at normal speed.
         _end = media.DurationSeconds;
@@ -15,7 +15,7 @@ public sealed class VideoEditorClip : ObservableObject
         Thumbnail = thumbnail;
     }
     public VideoEditorMedia Media { get; }
-    public Svt.ImageSource Thumbnail { get; }
+    public WpfMedia.ImageSource Thumbnail { get; }
     public string Name => Path.GetFileName(Media.FilePath);
     public double Start
     {
