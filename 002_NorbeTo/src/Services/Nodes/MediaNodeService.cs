@@ -455,28 +455,28 @@ namespace NorbeTo.Services.Nodes
                 // from the Input fields instead of the Output fields.
                 var isSourceItem = inferenceWorkflow.InferenceAttemptId == Guid.Empty;
                 var centerIcon = NodeIcon.None;
-                var bottomIcon = NodeIcon.None;
-                string? deletedFile = null;
+                var topIcon = NodeIcon.None;
+                string? imageUrl = null;
 
                 if (inferenceWorkflow.MediaKind == Domain.MediaKind.Image)
                 {
                     centerIcon = NodeIcon.None;
-                    deletedFile = isSourceItem ? inferenceWorkflow.InputFileUrl : inferenceWorkflow.OutputFileUrl;
+                    imageUrl = isSourceItem ? inferenceWorkflow.InputFileUrl : inferenceWorkflow.OutputFileUrl;
                 }
                 else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Video)
                 {
                     centerIcon = NodeIcon.VideoCameraBack;
-                    deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
+                    imageUrl = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
                 }
                 else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Model3d)
                 {
                     centerIcon = NodeIcon.Code3d;
-                    deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
+                    imageUrl = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
                 }
                 else if (inferenceWorkflow.MediaKind == Domain.MediaKind.Splats)
                 {
                     centerIcon = NodeIcon.Visual3d;
-                    deletedFile = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
+                    imageUrl = isSourceItem ? inferenceWorkflow.InputThumbnailUrl : inferenceWorkflow.OutputThumbnailUrl;
                 }
 
                 // Only images and videos get a media id; 3D models and splats get null, and
@@ -508,17 +508,17 @@ namespace NorbeTo.Services.Nodes
                 {
                     if (resolvedMedia != null)
                     {
-                        bottomIcon = NodeIcon.CheckBioHazard;
+                        topIcon = NodeIcon.CheckBioHazard;
                         centerIcon = NodeIcon.None;
                     }
                     else
                     {
-                        bottomIcon = NodeIcon.None;
+                        topIcon = NodeIcon.None;
                         centerIcon = NodeIcon.Delete;
                     }
                 }
 
-                var bottomIcon2 = inferenceWorkflow.MediaKind switch
+                var outPortIcon = inferenceWorkflow.MediaKind switch
                 {
                     Domain.MediaKind.Video => NodeIcon.VideoCameraBack,
                     Domain.MediaKind.Image => NodeIcon.Photo,
@@ -543,16 +543,16 @@ namespace NorbeTo.Services.Nodes
                     centerIcon == NodeIcon.Delete ? "File deleted" : null,
                     size.Width,
                     size.Height,
-                    deletedFile,
+                    imageUrl,
                     linkedInputMediaId.ToString(),
                     nodeMediaId.ToString(),
                     MediaKind.Image.ToString(),
                     inferenceWorkflow.MediaKind.ToString(),
                     NodePosition.Spawn,
-                    bottomIcon,
+                    topIcon,
                     centerIcon,
                     NodeIcon.Photo,
-                    bottomIcon2,
+                    outPortIcon,
                     null,
                     false,
                     20,
@@ -578,14 +578,14 @@ namespace NorbeTo.Services.Nodes
 
                 // Zooms to the first node whose input or output matches the clicked media, after
                 // any rearranging has finished.
-                var xNode = EditorApi.Instance.Nodes
+                var clickedMediaNode = EditorApi.Instance.Nodes
                     .OfType<MediaNodeViewModel>()
                     .Where(x => (x.Payload is InferenceWorkflowItem inferenceWorkflow) && (inferenceWorkflow.InputMediaId == mediaId || inferenceWorkflow.OutputMediaId == mediaId))
                     .FirstOrDefault();
 
-                if (xNode!=null)
+                if (clickedMediaNode!=null)
                 {
-                    EditorApi.Instance.ZoomToNode(xNode.Id);
+                    EditorApi.Instance.ZoomToNode(clickedMediaNode.Id);
                 }
             }, System.Windows.Threading.DispatcherPriority.ContextIdle);
 
