@@ -71,30 +71,30 @@ namespace NorbeTo.Services.Nodes
             await _semaphore.WaitAsync();
             try
             {
-                DummyMediaNodeViewModel? node2;
+                DummyMediaNodeViewModel? dummyNode;
                 if (selectedEngineRole == EngineRole.Unknown)
-                    node2 = await AddStandaloneDummyMediaNode();
+                    dummyNode = await AddStandaloneDummyMediaNode();
                 else if (node != null)
-                    node2 = await AddConnectedDummyMediaNode(node, engineInput);
+                    dummyNode = await AddConnectedDummyMediaNode(node, engineInput);
                 else
                 {
                     DeleteDummyMediaNodes();
-                    node2 = null;
+                    dummyNode = null;
                 }
-                if (acquireForGeneration && node2 != null)
+                if (acquireForGeneration && dummyNode != null)
                 {
                     // The sync must run while IsProcessing is still false, because the sync skips
                     // processing nodes.
-                    DummyMediaNodeSync(_currentState, node2);
+                    DummyMediaNodeSync(_currentState, dummyNode);
 
                     // The sync can delete the node when its connections can no longer be kept.
                     // Null is returned then, so a deleted node is never reserved.
-                    if (!EditorApi.Instance.Nodes.Contains(node2))
+                    if (!EditorApi.Instance.Nodes.Contains(dummyNode))
                         return null;
 
-                    node2.IsProcessing = true;
+                    dummyNode.IsProcessing = true;
                 }
-                return node2;
+                return dummyNode;
             }
             finally
             {
