@@ -174,16 +174,16 @@ public sealed class GenerationNodePresenterService : IGenerationNodePresenterSer
         {
             try
             {
-                var localOutputPath = await _fileResolver.ResolveAsync(
+                var resolvedOutput = await _fileResolver.ResolveAsync(
                     message.OutputFileUrl,
                     message.MediaKind);
 
                 // If the file cannot be resolved locally, the node stays finalized but keeps its
                 // processing state and border.
-                if (localOutputPath == null)
+                if (resolvedOutput == null)
                     return;
 
-                await ImageProcessing.BlurImage(localOutputPath.LocalPath, 300, 30, 70, CancellationToken.None);
+                await ImageProcessing.BlurImage(resolvedOutput.LocalPath, 300, 30, 70, CancellationToken.None);
 
                 var outPortIcon = NodeIcon.None;
                 Application.Current.Dispatcher.Invoke(() =>
@@ -266,7 +266,7 @@ public sealed class GenerationNodePresenterService : IGenerationNodePresenterSer
                 if (_preferences.SaveFilesOnComputer)
                 {
                     _fileResolver.EnsureGeneratedOutputFile(
-                        localOutputPath.LocalPath, 
+                        resolvedOutput.LocalPath, 
                         message.MediaKind, 
                         message.Prompt, 
                         node.Name,

@@ -65,7 +65,7 @@ public class GenerationNodeStartService
     private readonly ILogger<GenerationNodeStartService> _logger;
 
     // Jobs
-    private readonly IGenerationNodePresenterService _generationFinishService;
+    private readonly IGenerationNodePresenterService _nodePresenter;
 
     public GenerationNodeStartService(
         ISnackbarService snackbarService,
@@ -76,7 +76,7 @@ public class GenerationNodeStartService
         MediaTransfer imageUpload,
         ServerHttpClient serverHttpClient,
         ILogger<GenerationNodeStartService> logger,
-        IGenerationNodePresenterService generationFinishService)
+        IGenerationNodePresenterService nodePresenter)
     {
         _snackbarService = snackbarService;
         _fileResolver = fileResolver;
@@ -86,7 +86,7 @@ public class GenerationNodeStartService
         _imageUpload = imageUpload;
         _serverHttpClient = serverHttpClient;
         _logger = logger;
-        _generationFinishService = generationFinishService;
+        _nodePresenter = nodePresenter;
     }
 
     // ----------------------------
@@ -217,7 +217,7 @@ public class GenerationNodeStartService
         // failed.
         if (resolvedSource is null)
         {
-            _generationFinishService.SetFailedInternal(
+            _nodePresenter.SetFailedInternal(
                 model.DummyMediaNode.Id,
                 "Source file path not found for the dummy node");
             
@@ -257,7 +257,7 @@ public class GenerationNodeStartService
         }
         else
         {
-            _generationFinishService.SetFailedInternal(
+            _nodePresenter.SetFailedInternal(
                 model.DummyMediaNode.Id,
                 startResult.Error ?? "Cannot start the generation");
             
@@ -278,7 +278,7 @@ public class GenerationNodeStartService
             // the request is then sent without a primary media id.
             string localSourceMediaPath = null;
             Guid? primaryMediaId = null;
-            string blurredThumnailPath = null;
+            string blurredThumbnailPath = null;
 
             if (IsMediaRequired(model.Engine.Role))
             {
@@ -286,7 +286,7 @@ public class GenerationNodeStartService
 
                 if (selectedNode is null)
                 {
-                    _generationFinishService.SetFailedInternal(
+                    _nodePresenter.SetFailedInternal(
                         model.DummyMediaNode.Id,
                         "Input media is required");
 
@@ -299,7 +299,7 @@ public class GenerationNodeStartService
 
                 if (sourceNode == null)
                 {
-                    _generationFinishService.SetFailedInternal(
+                    _nodePresenter.SetFailedInternal(
                         model.DummyMediaNode.Id,
                         "Source file path not found for the dummy node");
                     return;
@@ -308,28 +308,28 @@ public class GenerationNodeStartService
                 var filePathOrUrl = sourceNode.FindOutputFilePathOrUrlByNode();
                 if (string.IsNullOrWhiteSpace(filePathOrUrl))
                 {
-                    _generationFinishService.SetFailedInternal(
+                    _nodePresenter.SetFailedInternal(
                         model.DummyMediaNode.Id,
                         "Source file path not found for the dummy node");
                     return;
                 }
 
-                ResolvedFile? resolvedFilePath =
+                ResolvedFile? resolvedFile =
                     await Task.Run(async () =>
                         await _fileResolver.ResolveAsync(
                             filePathOrUrl,
                             nodeMediaKind));
 
-                if (resolvedFilePath is null)
+                if (resolvedFile is null)
                 {
-                    _generationFinishService.SetFailedInternal(
+                    _nodePresenter.SetFailedInternal(
                         model.DummyMediaNode.Id,
                         "Source file path not found for the dummy node");
                     
                     return;
                 }
 
-                blurredThumnailPath = resolvedFilePath.BlurredThumbnailPath;
+                blurredThumbnailPath = resolvedFile.BlurredThumbnailPath;
 
                 // For video sources the blurred thumbnail is taken from the node's still image
                 // when it resolves; otherwise the video's own blurred thumbnail is kept.
@@ -343,7 +343,7 @@ public class GenerationNodeStartService
 
                     if (resolvedSourceThumb is not null)
                     {
-                        blurredThumnailPath = resolvedSourceThumb?.BlurredThumbnailPath;
+                        blurredThumbnailPath = resolvedSourceThumb?.BlurredThumbnailPath;
                     }
                 }
 
@@ -354,7 +354,7 @@ public class GenerationNodeStartService
 
                 if (sourcePortId is null)
                 {
-                    _generationFinishService.SetFailedInternal(
+                    _nodePresenter.SetFailedInternal(
                         model.DummyMediaNode.Id,
                         "Source port not found on the dummy node");
                     return;
@@ -384,17 +384,17 @@ public class GenerationNodeStartService
                     if (nodeMediaKind == MediaKind.Video)
                     {
                         primaryUpload = await _imageUpload.SendVideoGetId(
-                            resolvedFilePath.LocalPath,
+                            resolvedFile.LocalPath,
                             _userPreferencesService.PrivateMode);
                     }
                     else
                     {
                         var bitmap = await Task.Run(() =>
-                            resolvedFilePath.LocalPath.FilePathToBitmapImage());
+                            resolvedFile.LocalPath.FilePathToBitmapImage());
 
                         if (bitmap is null)
                         {
-                            _generationFinishService.SetFailedInternal(
+                            _nodePresenter.SetFailedInternal(
                                 model.DummyMediaNode.Id,
                                 "Cannot process the bitmap");
                             return;
@@ -409,7 +409,7 @@ public class GenerationNodeStartService
 
                     if (primaryUpload is null)
                     {
-                        _generationFinishService.SetFailedInternal(
+                        _nodePresenter.SetFailedInternal(
                             model.DummyMediaNode.Id,
                             "Media upload failed");
                         return;
@@ -440,7 +440,7 @@ public class GenerationNodeStartService
             if (IsMediaRequired(model.Engine.Role) &&
                 (!primaryMediaId.HasValue || primaryMediaId == Guid.Empty))
             {
-                _generationFinishService.SetFailedInternal(
+                _nodePresenter.SetFailedInternal(
                     model.DummyMediaNode.Id,
                     "Input media is required");
                 return;
@@ -469,7 +469,7 @@ public class GenerationNodeStartService
 
             var imageDetails = new ImageDetails
             {
-                BlurredThumbnailLocalPath = blurredThumnailPath
+                BlurredThumbnailLocalPath = blurredThumbnailPath
             };
 
             var result = await Task.Run(async () =>
@@ -487,7 +487,7 @@ public class GenerationNodeStartService
             {
                 // A start failure resets the node rather than marking it failed. Only exceptions,
                 // caught below, leave the node in the failed state with the message.
-                _generationFinishService.Reset(model.DummyMediaNode.Id);
+                _nodePresenter.Reset(model.DummyMediaNode.Id);
 
                 // Render runs across awaits that may not resume on the UI thread, so the snackbar
                 // is marshalled to the dispatcher.
@@ -504,7 +504,7 @@ public class GenerationNodeStartService
         {
             _logger.LogError(ex, "Error in generation service");
 
-            _generationFinishService.SetFailedInternal(
+            _nodePresenter.SetFailedInternal(
                 model.DummyMediaNode.Id,
                 ex.Message);
         }
@@ -613,11 +613,11 @@ public class GenerationNodeStartService
                         continue;
                     }
 
-                    var resolvedFilePath = await _fileResolver.ResolveAsync(
+                    var resolvedFile = await _fileResolver.ResolveAsync(
                         filePathOrUrl, 
                         additionalMediaKind);
 
-                    if (resolvedFilePath is null)
+                    if (resolvedFile is null)
                     {
                         await Application.Current.Dispatcher.InvokeAsync(() => _snackbarService.Caution("Generation error",
                             "Additional file path not found for the dummy node"));
@@ -625,7 +625,7 @@ public class GenerationNodeStartService
                     }
 
                     // Upload media
-                    var result = await UploadAdditionalMediaAsync(resolvedFilePath.LocalPath, additionalMediaKind);
+                    var result = await UploadAdditionalMediaAsync(resolvedFile.LocalPath, additionalMediaKind);
                     // An upload that returns null here is dropped silently, unlike the local-file
                     // branch, which notifies.
                     if (result == null) continue;
