@@ -276,7 +276,6 @@ public class GenerationNodeStartService
         {
             // These stay null for roles that need no input media, such as the image generator, and
             // the request is then sent without a primary media id.
-            string localSourceMediaPath = null;
             Guid? primaryMediaId = null;
             string blurredThumbnailPath = null;
 
