@@ -70,13 +70,13 @@ public class PdfGenerationService : IPdfGenerationService
 
         // The title is cut to 50 characters only for the suggested file name; the title page still
         // shows the full text.
-        var titeSafe = titlePage?.Title;
-        if (titeSafe?.Length > 50)
+        var fileNameTitle = titlePage?.Title;
+        if (fileNameTitle?.Length > 50)
         {
-            titeSafe = titeSafe.Substring(0, 50);
+            fileNameTitle = fileNameTitle.Substring(0, 50);
         }
 
-        var savePath = GetSaveFilePath(titeSafe?.Trim());
+        var savePath = GetSaveFilePath(fileNameTitle?.Trim());
         if (string.IsNullOrWhiteSpace(savePath))
         {
             return false;
@@ -316,15 +316,13 @@ public class PdfGenerationService : IPdfGenerationService
                 graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 graphics.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 
-                var text = WatermarkText;
-
                 // The font size follows the image width, so the watermark looks the same at any
                 // resolution; a 1200-pixel-wide image gets 100-pixel text.
                 var repeatedFontSize = bitmap.Width / 12f;
 
                 using var font = new System.Drawing.Font("Arial", repeatedFontSize, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
 
-                var textSize = graphics.MeasureString(text, font);
+                var textSize = graphics.MeasureString(WatermarkText, font);
 
                 using var brush = new SolidBrush(System.Drawing.Color.FromArgb(70, 128, 128, 128));
 
@@ -349,7 +347,7 @@ public class PdfGenerationService : IPdfGenerationService
                     for (float x = startX; x < endX; x += stepX)
                     {
                         graphics.DrawString(
-                            text,
+                            WatermarkText,
                             font,
                             brush,
                             x,
