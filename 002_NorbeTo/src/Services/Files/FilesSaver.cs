@@ -124,7 +124,7 @@ namespace NorbeTo.Services.Files
                 .Select(source =>
                 {
                     var mediaType = MediaTypeMapper.GetFromUrl(source);
-                    var fileName = SetMediaFileName(source, mediaType);
+                    var fileName = BuildMediaFileName(source, mediaType);
                     var targetPath = Path.Combine(targetFolder, fileName);
                     var suffix = 1;
                     while (!usedTargetPaths.Add(targetPath))
@@ -237,7 +237,7 @@ namespace NorbeTo.Services.Files
                     return false;
                 }
 
-                var saveFileName = SetMediaFileName(source, mediaType);
+                var saveFileName = BuildMediaFileName(source, mediaType);
 
                 var dialog = new SaveFileDialog
                 {
@@ -379,7 +379,7 @@ namespace NorbeTo.Services.Files
         /// Prefixes the source name, for example "cat.png" becomes "RalroVel_cat.png". If no name
         /// can be taken, the current time is used, as in "RalroVel_20240101_120000.png".
         /// </summary>
-        private static string SetMediaFileName(string source, MediaTypeInfo mediaType)
+        private static string BuildMediaFileName(string source, MediaTypeInfo mediaType)
         {
             var sourceFileName = GetFileName(source);
 
