@@ -505,14 +505,14 @@ public partial class RendererMainViewModel : ViewModelBase
     {
         // The selection is captured before the layout swap, so the zoom targets the node that was
         // selected before the swap.
-        var wasPreviewSelected = NodeEditorViewModel.SelectedNode;
+        var selectedNode = NodeEditorViewModel.SelectedNode;
         WeakReferenceMessenger.Default.Send(new SwapRendererLayoutMessage());
-        if (wasPreviewSelected is null) return;
+        if (selectedNode is null) return;
         // Background priority runs the zoom after the swapped layout has been processed.
         Application.Current?.Dispatcher?.Invoke(() =>
         {
             EditorApi.Instance.ZoomToNode(
-                wasPreviewSelected.Id, 
+                selectedNode.Id, 
                 targetScale: 0.8,
                 padding: 20,
                 durationMs: 400);

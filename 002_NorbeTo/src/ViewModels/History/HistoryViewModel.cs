@@ -80,7 +80,7 @@ namespace NorbeTo.ViewModels.History
         private ObservableCollection<InferenceWorkflowItem> _imageCollection;
 
         [ObservableProperty]
-        private ObservableCollection<string> _skeketonObjects =
+        private ObservableCollection<string> _skeletonObjects =
             new(Enumerable.Range(0, SkeletonImagesCount).Select(e => e.ToString()));
 
         [EditorBrowsable(EditorBrowsableState.Never)]

@@ -291,9 +291,9 @@ public partial class OrganizationMemberDetailsViewModel : OrganizationViewModelB
             return;
         }
 
-        var conformationResult = System.Windows.Forms.MessageBox.Show("Do you confirm that you want to leave this organization?", "Are you sure", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        var confirmationResult = System.Windows.Forms.MessageBox.Show("Do you confirm that you want to leave this organization?", "Are you sure", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
-        if (conformationResult != DialogResult.Yes)
+        if (confirmationResult != DialogResult.Yes)
         {
             return;
         }

@@ -257,7 +257,7 @@ public partial class LoadFileViewModel : ViewModelBase
         }
     }
 
-    private void OnPipeSendView(object? a, PipeSendViewMessage message)
+    private void OnPipeSendView(object? recipient, PipeSendViewMessage message)
     {
         if (message?.Value == null) return;
 
@@ -276,7 +276,7 @@ public partial class LoadFileViewModel : ViewModelBase
         });
     }
 
-    private void OnPipeInstantRender(object? a, PipeInstantRenderMessage message)
+    private void OnPipeInstantRender(object? recipient, PipeInstantRenderMessage message)
     {
         if (message?.Value == null) return;
 
@@ -342,7 +342,7 @@ public partial class LoadFileViewModel : ViewModelBase
         });
     }
 
-    private void OnPipeOpenImageFile(object? a, PipeOpenImageFileMessage message)
+    private void OnPipeOpenImageFile(object? recipient, PipeOpenImageFileMessage message)
     {
         if (string.IsNullOrWhiteSpace(message.Value))
             return;

@@ -395,11 +395,11 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
         }, DispatcherPriority.Background).Task.Unwrap();
     }
 
-    private async Task RefreshProcessingNodesAsync(EditorApi main, CancellationToken ct)
+    private async Task RefreshProcessingNodesAsync(EditorApi editor, CancellationToken ct)
     {
         // Only media nodes still processing or glowing with a recorded attempt Id are queried; an
         // empty Guid has no server job.
-        var processingNodes = main.Nodes
+        var processingNodes = editor.Nodes
             .OfType<MediaNodeViewModel>()
             .Where(node => node.IsProcessing || node.BorderEffect == NodeBorderEffect.Glow)
             .Select(node => new
