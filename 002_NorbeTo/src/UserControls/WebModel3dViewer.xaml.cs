@@ -1405,16 +1405,16 @@ private async Task HandleFileDropAsync(string filePath)
 
         private void HandleModelLoaded(JsonElement root)
         {
-            long incomingRidNum = root.TryGetProperty("requestId", out var ridEl) ? ridEl.GetInt64() : 0L;
+            long incomingRequestId = root.TryGetProperty("requestId", out var requestIdEl) ? requestIdEl.GetInt64() : 0L;
 
             // A requestId of 0 or a missing requestId is never treated as stale. Only a nonzero id
             // that differs from the latest load is dropped. For example, if loads 3 and 4 were
             // both posted and model-loaded arrives for 3, it is ignored, and only the reply for 4
             // completes the wait.
-            bool isStaleByNum = incomingRidNum != 0L
-                                && incomingRidNum != Volatile.Read(ref _latestLoadRequestId);
+            bool isStale = incomingRequestId != 0L
+                           && incomingRequestId != Volatile.Read(ref _latestLoadRequestId);
 
-            if (isStaleByNum)
+            if (isStale)
                 return;
 
             _modelLoadedInJs = true;
