@@ -19,6 +19,6 @@ public class BrushScaledSizeConverter : IMultiValueConverter
 
     public object[] ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture)
     {
-        return targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+        return targetTypes.Select(_ => Binding.DoNothing).ToArray();
     }
 }

@@ -24,7 +24,7 @@ public class CostToTextConverter : IValueConverter
             ? decimal.Truncate(actual).ToString(ci)
             : actual.ToString(ci);
 
-        return text + "";
+        return text;
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo? culture) 

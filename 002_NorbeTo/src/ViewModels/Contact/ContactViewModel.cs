@@ -78,7 +78,7 @@ public partial class ContactViewModel : ViewModelBase
     /// as the topic choices.
     /// </summary>
     public IReadOnlyList<TicketCategory> Category { get; } =
-        Enum.GetValues<TicketCategory>().Cast<TicketCategory>().ToList();
+        Enum.GetValues<TicketCategory>().ToList();
 
     public ObservableCollection<string> Files { get; } = [];
 

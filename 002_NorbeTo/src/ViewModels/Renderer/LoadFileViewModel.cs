@@ -301,7 +301,7 @@ public partial class LoadFileViewModel : ViewModelBase
             {
                 // The upload still runs in private mode; the private mode flag is passed on, and
                 // only the reference swap below depends on it.
-                return await _imageUpload.SendImageGetId((BitmapSource)message.Value!, PluginTypeToName(message.PluginType) +
+                return await _imageUpload.SendImageGetId(message.Value!, PluginTypeToName(message.PluginType) +
                                                     "_InstantRender_SourceImage", _userPreferencesService.PrivateMode);
             });
 
