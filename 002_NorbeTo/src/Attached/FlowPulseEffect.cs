@@ -748,11 +748,9 @@ namespace NorbeTo.Attached
                 // Shifting the offset by the full dash pattern length each cycle brings the
                 // segment back to where it started. IsCumulative then keeps repeats seamless
                 // rather than jumping back.
-                var delta = lenDip;
-
                 var anim = new DoubleAnimation
                 {
-                    By = delta,                // CONSTANT: total distance per cycle
+                    By = lenDip,               // CONSTANT: total distance per cycle
                     Duration = TimeSpan.FromSeconds(Math.Max(0.05, GetPeriodSeconds(fe))),
                     RepeatBehavior = RepeatBehavior.Forever,
                     IsCumulative = true,       // keep adding to current offset each repeat

@@ -785,15 +785,14 @@ private async Task HandleFileDropAsync(string filePath)
                 catch (Exception ex)
                 {
                     await PostStatusToViewerAsync(false);
-                    var errSnapshot = ex;
                     await Dispatcher.InvokeAsync(() =>
                     {
                         HasError = true;
-                        ErrorText = "Cannot load 3D model (web):\n" + errSnapshot.Message;
+                        ErrorText = "Cannot load 3D model (web):\n" + ex.Message;
                     }).Task.ConfigureAwait(true);
                     // A failed load also fails any LoadModelForSaveAsync waiting on the
                     // model-loaded task.
-                    _modelLoadedTcs?.TrySetException(errSnapshot);
+                    _modelLoadedTcs?.TrySetException(ex);
                 }
             }
             finally

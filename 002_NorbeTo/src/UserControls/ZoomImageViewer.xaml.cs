@@ -753,12 +753,10 @@ public partial class ZoomImageViewer
             return;
         }
 
-        var baseScale = currentScale;
-
         // The viewport center is converted to image DIPs at the current scale and re-projected at
         // the new scale. This keeps the same spot centered when switching to 1:1.
-        var oldCenterX = (Scroller.HorizontalOffset + Scroller.ViewportWidth / 2.0) / baseScale;
-        var oldCenterY = (Scroller.VerticalOffset + Scroller.ViewportHeight / 2.0) / baseScale;
+        var oldCenterX = (Scroller.HorizontalOffset + Scroller.ViewportWidth / 2.0) / currentScale;
+        var oldCenterY = (Scroller.VerticalOffset + Scroller.ViewportHeight / 2.0) / currentScale;
 
         // 1/fitScale makes the rendered scale exactly 1. When the image already fits at 1 or
         // larger, coercion lifts this to zoom 1, so the view stays at fit.
