@@ -718,7 +718,7 @@ public partial class ZoomImageViewer
         h = Img?.Source?.Height ?? 0;
     }
 
-    private static bool Nearly(double a, double b, double eps = 0.01) => Math.Abs(a - b) <= eps;
+    private static bool Nearly(double a, double b, double eps = ScaleEpsilon) => Math.Abs(a - b) <= eps;
 
     private void ZoomOverlay_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {

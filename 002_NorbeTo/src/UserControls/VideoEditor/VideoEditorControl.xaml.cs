@@ -290,14 +290,14 @@ namespace NorbeTo.UserControls.VideoEditor
             // way on both sides, so that time stays under the cursor after zooming. For example,
             // with offset 200, mouseX 100 and zoom 10, time is 29. At zoom 12 the new offset is 29
             // * 12 + 10 - 100 = 258.
-            var time = (TimelineScroll.HorizontalOffset + mouseX - 10) / oldZoom;
+            var time = (TimelineScroll.HorizontalOffset + mouseX - VideoTimelineControl.TimelineLeft) / oldZoom;
             // One wheel notch (Delta 120) scales the zoom by 1.2. The result is kept within the 1
             // to 150 range of ZoomSlider.
             Session.TimelineZoom = Math.Clamp(oldZoom * Math.Pow(1.2, e.Delta / 120d), 1, 150);
             // The layout is updated first so the new width exists before scrolling to an offset
             // beyond the old extent.
             TimelineScroll.UpdateLayout();
-            TimelineScroll.ScrollToHorizontalOffset(Math.Max(0, time * Session.TimelineZoom + 10 - mouseX));
+            TimelineScroll.ScrollToHorizontalOffset(Math.Max(0, time * Session.TimelineZoom + VideoTimelineControl.TimelineLeft - mouseX));
         }
 
         private void SpeedEditStarted(object sender, MouseButtonEventArgs e)

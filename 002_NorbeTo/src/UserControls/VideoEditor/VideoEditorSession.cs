@@ -215,7 +215,7 @@ public sealed partial class VideoEditorSession : ObservableObject
         var (clip, source) = Locate(Position);
         // Both halves must be at least 0.1 s of source, which also prevents a split exactly on a
         // clip edge.
-        if (clip is null || source - clip.Start < 0.1 || clip.End - source < 0.1)
+        if (clip is null || source - clip.Start < VideoEditorClip.MinimumDuration || clip.End - source < VideoEditorClip.MinimumDuration)
             return;
         // The right half is given End before Start so it is never briefly set up with Start past
         // End.

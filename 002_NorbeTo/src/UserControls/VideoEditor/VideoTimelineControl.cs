@@ -474,10 +474,10 @@ public sealed class VideoTimelineControl : FrameworkElement
         // A left trim may reach back into the gap before the clip, but no further than the source
         // start allows at this speed, and never before zero. It must keep at least 0.1 source
         // seconds of clip.
-        double lower = _dragMode == 2 ? Math.Max(0, _originalOffset - Math.Min(_originalGap, _originalStart / speed)) : _originalOffset + .1 / speed;
+        double lower = _dragMode == 2 ? Math.Max(0, _originalOffset - Math.Min(_originalGap, _originalStart / speed)) : _originalOffset + VideoEditorClip.MinimumDuration / speed;
         // A right trim may extend up to the end of the source media, converted to timeline seconds
         // at the clip's speed.
-        double upper = _dragMode == 2 ? _originalOffset + length - .1 / speed : _originalOffset + (_dragClip.Media.DurationSeconds - _originalStart) / speed;
+        double upper = _dragMode == 2 ? _originalOffset + length - VideoEditorClip.MinimumDuration / speed : _originalOffset + (_dragClip.Media.DurationSeconds - _originalStart) / speed;
         // For any clip except the last, a right trim may only grow into the gap that followed it,
         // so the next clip keeps its position.
         if (_dragMode == 3 && Session.Clips.IndexOf(_dragClip) < Session.Clips.Count - 1)
