@@ -14,7 +14,7 @@ using NorbeTo.ViewModels.Account.Payments;
 using NorbeTo.ViewModels.Announcement;
 using NorbeTo.ViewModels.Contact;
 using NorbeTo.ViewModels.Login;
-using NorbeTo.ViewModels.NewFolder;
+using NorbeTo.ViewModels.Export;
 using NorbeTo.ViewModels.Organizations;
 using NorbeTo.ViewModels.Plugins;
 using NorbeTo.ViewModels.Presets;

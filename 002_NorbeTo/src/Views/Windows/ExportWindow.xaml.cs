@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using NorbeTo.Core;
 using NorbeTo.ViewModels;
-using NorbeTo.ViewModels.NewFolder;
+using NorbeTo.ViewModels.Export;
 using System.Windows;
 using Wpf.Ui.Controls;
 

@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using NorbeTo.Services.Pdf;
 
-namespace NorbeTo.ViewModels.NewFolder;
+namespace NorbeTo.ViewModels.Export;
 
 public partial class ExportViewModel : ObservableObject
 {
