@@ -10,8 +10,8 @@ namespace NorbeTo.UserControls.Painter;
 
 public partial class PainterView
 {
-    // ImageShapeMaskResizePreview is the positional record in PainterView.6.xaml.cs; a second part here
-    // re-declared five of its properties over fields the constructor never set.
+    // ImageShapeMaskResizePreview is the positional record in PainterView.HistoryWorkflow.cs; a second
+    // part here re-declared five of its properties over fields the constructor never set.
 
     /// <summary>
     /// Thin adapter over the view's image controller that bundles the view's canvases, selection
