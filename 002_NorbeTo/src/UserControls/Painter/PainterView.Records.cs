@@ -11,18 +11,9 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using NorbeTo.Services.Generation;
 using NorbeTo.UserControls.Painter.History.Commands;
-using PainterDispatcher = System.Windows.Threading.Dispatcher;
-using Application = System.Windows.Application;
-using IOPath = System.IO.Path;
-using Timer = System.Windows.Threading.DispatcherTimer;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32.SafeHandles;
 using Wpf.Ui.Controls;
-using ViewerElipse = System.Windows.Shapes.Ellipse;
-using Point = System.Windows.Point;
-using CollectionViewer = System.Windows.Controls.ListBox;
-using CollectionViewerSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
-using Brush = System.Windows.Media.Brush;
 
 
 namespace NorbeTo.UserControls.Painter;
