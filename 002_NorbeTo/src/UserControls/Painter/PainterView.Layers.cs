@@ -24,7 +24,6 @@ using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
 using NorbeTo.UserControls.Painter.Rendering;
-using Velopack;
 using Wpf.Ui.Controls;
 using WpfColor = System.Windows.Media.Color;
 using MediaBrushes = System.Windows.Media.Brushes;

@@ -1,4 +1,3 @@
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using NorbeTo.Services;
 using NorbeTo.UserControls.Painter.Application;

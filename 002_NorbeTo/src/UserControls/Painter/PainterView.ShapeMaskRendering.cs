@@ -2,7 +2,6 @@ using NorbeTo.Domain;
 using NorbeTo.UserControls.Painter.Application;
 using NorbeTo.UserControls.Painter.History;
 using NorbeTo.UserControls.Painter.History.Commands;
-using LiveChartsCore.Defaults;
 using Microsoft.Win32;
 using Serilog;
 using System;
@@ -21,10 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using VlcPlayer = LibVLCSharp.Shared.MediaPlayer;
-using WpfApplication = System.Windows.Application;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfWindow = System.Windows.Window;
 
 namespace NorbeTo.UserControls.Painter
 {

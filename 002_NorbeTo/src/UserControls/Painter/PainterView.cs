@@ -17,8 +17,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using Wpf.Ui.Controls;
 using Action = System.Action;
 using Clipboard = System.Windows.Clipboard;
