@@ -266,7 +266,7 @@ public partial class PainterView : UserControl, IPainterHistoryTarget
         _adjustmentLayerController = new PainterAdjustmentLayerController(_session);
         _maskController = new PainterMaskController(_session);
         _inkStrokeEngine = new InkStrokeInteractionEngine(_session);
-        _softBrushSurface = new SoftBrushSurface(_session, PainterLayerPixelTileSize, 1d);
+        _softBrushSurface = new SoftBrushSurface(_session, PainterLayerPixelTileSize, MinimumSoftBrushSpacingPx);
         _dataObjectImageImportService = new DataObjectImageImportService(_fileImportService);
         _imageController = new PainterImageController(_dataObjectImageImportService);
         _imageWorkflow = new PainterViewImageWorkflow(this);
@@ -287,12 +287,12 @@ public partial class PainterView : UserControl, IPainterHistoryTarget
         // re-renders.
         _shapeMaskUpdateTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
-            Interval = TimeSpan.FromMilliseconds(35)
+            Interval = TimeSpan.FromMilliseconds(ShapeMaskRenderDebounceMilliseconds)
         };
         _shapeMaskUpdateTimer.Tick += ShapeMaskUpdateTimer_Tick;
         _adjustmentCompositeScaleTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
-            Interval = TimeSpan.FromMilliseconds(120)
+            Interval = TimeSpan.FromMilliseconds(AdjustmentCompositeScaleDebounceMilliseconds)
         };
         // This is a one-shot debounce: the timer stops itself and then applies only the most
         // recent pending scale.
