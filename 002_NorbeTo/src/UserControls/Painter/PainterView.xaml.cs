@@ -97,9 +97,7 @@ public partial class PainterView : UserControl, IPainterHistoryTarget
             return point;
         }
 
-        var renderSize = ResolveShapeMaskRenderSize(identity);
-        var width = renderSize.Item1;
-        var height = renderSize.Item2;
+        var (width, height) = ResolveShapeMaskRenderSize(identity);
         return new Point(Math.Clamp(point.X, 0, width), Math.Clamp(point.Y, 0, height));
     }
 
