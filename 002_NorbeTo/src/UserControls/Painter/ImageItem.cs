@@ -243,7 +243,7 @@ public class ImageItem : Control
     private bool _isPressing;
     private bool _isDragging;
     private System.Windows.Point _pressCanvasPt;
-    private System.Windows.Point _startimageLT;
+    private System.Windows.Point _dragStartImagePosition;
     private double _historyStartLeft;
     private double _historyStartTop;
     private double _historyStartWidth;
@@ -341,7 +341,7 @@ public class ImageItem : Control
         if (double.IsNaN(imageLeft)) imageLeft = 0;
         if (double.IsNaN(imageTop)) imageTop = 0;
 
-        _startimageLT = new System.Windows.Point(imageLeft, imageTop);
+        _dragStartImagePosition = new System.Windows.Point(imageLeft, imageTop);
         _historyStartLeft = imageLeft;
         _historyStartTop = imageTop;
         _historyStartWidth = Width;
@@ -357,7 +357,7 @@ public class ImageItem : Control
         CaptureMouse();
         PainterDebug.Write(
             $"[Painter][ImageDebug] ImageItem drag armed " +
-            $"image={GetHashCode()} startLeft={_startimageLT.X:0.##} startTop={_startimageLT.Y:0.##} " +
+            $"image={GetHashCode()} startLeft={_dragStartImagePosition.X:0.##} startTop={_dragStartImagePosition.Y:0.##} " +
             $"pressX={_pressCanvasPt.X:0.##} pressY={_pressCanvasPt.Y:0.##} captured={IsMouseCaptured}");
         e.Handled = true;
     }
@@ -397,11 +397,11 @@ public class ImageItem : Control
             // unsnapped rect is used.
             var snapped = painter?.ApplyImageSnap(
                 this,
-                _startimageLT.X + dx,
-                _startimageLT.Y + dy,
+                _dragStartImagePosition.X + dx,
+                _dragStartImagePosition.Y + dy,
                 Width,
                 Height)
-                ?? new System.Windows.Rect(_startimageLT.X + dx, _startimageLT.Y + dy, Width, Height);
+                ?? new System.Windows.Rect(_dragStartImagePosition.X + dx, _dragStartImagePosition.Y + dy, Width, Height);
             long snapTicks = diagnosticsEnabled ? Stopwatch.GetTimestamp() - snapStart : 0;
 
             _dragCurrentLeft = snapped.Left;
@@ -411,8 +411,8 @@ public class ImageItem : Control
 
             // While dragging, only a RenderTransform offset is applied, which avoids re-laying out
             // the canvas. Canvas.Left/Top are written once on mouse up.
-            _dragTransform.X = snapped.Left - _startimageLT.X;
-            _dragTransform.Y = snapped.Top - _startimageLT.Y;
+            _dragTransform.X = snapped.Left - _dragStartImagePosition.X;
+            _dragTransform.Y = snapped.Top - _dragStartImagePosition.Y;
             RenderTransform = _dragTransform;
             long previewStart = diagnosticsEnabled ? Stopwatch.GetTimestamp() : 0;
             bool requestedImagePreview = painter?.UpdateImageDragAdjustmentPreview(
