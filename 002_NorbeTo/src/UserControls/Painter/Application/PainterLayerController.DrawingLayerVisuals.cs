@@ -233,7 +233,7 @@ namespace NorbeTo.UserControls.Painter.Application
             FlushRun();
 
             // Draws the pending run of pixel-only layers as one visual.
-            void FlushRun() => RenderPixelDrawingLayerRunOcclusionMainThread(
+            void FlushRun() => RenderPixelDrawingLayerRunVisual(
                 pixelRun, 0, context, ref accumulator, existingRunVisuals, retainedLayers,
                 retainedRunKeys, visibleContentDrawingLayers, zByIdentity);
 

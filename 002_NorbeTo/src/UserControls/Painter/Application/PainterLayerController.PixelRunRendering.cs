@@ -16,7 +16,7 @@ internal sealed partial class PainterLayerController
     /// Draws a consecutive run of visible pixel layers as one cached bitmap on a single canvas
     /// Image. Layers in the run are marked retained even when no bitmap results.
     /// </summary>
-    private void RenderPixelDrawingLayerRunOcclusionMainThread(
+    private void RenderPixelDrawingLayerRunVisual(
         List<PainterDrawingLayer> pendingPixelRun,
         int outsideGroupCount,
         DrawingLayerContext context,
