@@ -118,7 +118,7 @@ internal static class PainterWpfRenderHelpers
         var strokeCount = 0;
         if (ink != null)
         {
-            var wfInk = new InkCanvas
+            var scaledInk = new InkCanvas
             {
                 Background = Brushes.Transparent,
                 Width = width,
@@ -145,11 +145,11 @@ internal static class PainterWpfRenderHelpers
                     newAttributes.Height = Math.Max(0.1, newAttributes.Height * Math.Abs(scaleY));
                     newStroke.DrawingAttributes = newAttributes;
                 }
-                wfInk.Strokes.Add(newStroke);
+                scaledInk.Strokes.Add(newStroke);
                 strokeCount++;
             }
 
-            raw.Children.Add(wfInk);
+            raw.Children.Add(scaledInk);
         }
         var strokesTicks = Stopwatch.GetTimestamp() - strokesStopwatch;
 
