@@ -154,17 +154,17 @@ public partial class PanoramaToolViewModel : ViewModelBase
         {
             // Resolving, decoding and uploading run on the thread pool so the UI thread stays
             // responsive. Each awaited result then resumes here in order.
-            var resolvedFilePath = await Task.Run(async () =>
+            var resolvedFile = await Task.Run(async () =>
                 await _fileResolver.ResolveAsync(imagePath, MediaKind.Image));
 
-            if (resolvedFilePath is null)
+            if (resolvedFile is null)
             {
                 _snackbarService.Caution("Generation error", "Cannot resolve file path");
                 return;
             }
 
             var bitmap = await Task.Run(() =>
-                ImageProcessing.FilePathToBitmapImage(resolvedFilePath.LocalPath));
+                ImageProcessing.FilePathToBitmapImage(resolvedFile.LocalPath));
 
             if (bitmap is null)
             {
