@@ -373,9 +373,15 @@ public sealed class ProjectManagerBaseService : IProjectManagerService
             var editor = EditorApi.Instance;
             var added = await ProjectMapper.ApplyToClient(editor, project, merge);
             // Job status is refreshed after the nodes exist so restored processing nodes can be
-            // resolved against the server.
-            await RefreshProcessingNodesAsync(editor, ct);
-            ct.ThrowIfCancellationRequested();
+            // resolved against the server. The graph is applied by now, so a cancelled refresh
+            // leaves the nodes as they are and the load still completes.
+            try
+            {
+                await RefreshProcessingNodesAsync(editor, ct);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+            }
             var focus = added.GetSelectedOrLatestNode() ?? added.FirstOrDefault();
             if (focus is not null)
             {
