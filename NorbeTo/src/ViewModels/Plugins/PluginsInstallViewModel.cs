@@ -118,19 +118,18 @@ public partial class PluginsInstallViewModel : ObservableObject
                     continue;
                 }
 
-                // ExecuteOperation is called here, so every pending operation starts right away
-                // and all of them run concurrently. The second loop only awaits the tasks in list
-                // order to collect their results.
+                // Each operation is awaited here, so the operations and their close prompts run
+                // one after another. The second loop collects their results in list order.
                 operations.Add(new PluginOperationTask(
                     hostApp,
                     plugin,
                     operation,
-                    ExecuteOperation(hostApp, plugin, operation)));
+                    Task.FromResult(await ExecuteOperation(hostApp, plugin, operation))));
             }
         }
 
-        // Results are awaited in the order the operations were queued, so the summary lists them
-        // in Plugins dictionary order rather than completion order.
+        // Results are read in the order the operations ran, so the summary lists them in Plugins
+        // dictionary order.
         foreach (var (hostApp, plugin, operation, task) in operations)
         {
             var result = await task;
